@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using Stubs;
+
+namespace Host
+{
+    /// <summary>dotnet run --project host [-- --server PORT | --connect 127.0.0.1:PORT] [--dedicated]</summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            bool dedicated = false;
+            int port = 0;
+            string connect = null, name = "Tester";
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--dedicated") dedicated = true;
+                else if (args[i] == "--server" && i + 1 < args.Length) port = int.Parse(args[++i]);
+                else if (args[i] == "--connect" && i + 1 < args.Length) connect = args[++i];
+                else if (args[i] == "--name" && i + 1 < args.Length) name = args[++i];
+                else { Console.Error.WriteLine("usage: host [--server PORT | --connect HOST:PORT] [--dedicated] [--name NAME]"); return 2; }
+            }
+            Loader.LoadPlugins(dedicated);
+            Loader.StartWorld(dedicated, port, connect, name);
+
+            var lines = new ConcurrentQueue<string>();
+            bool inputOpen = true;
+            var reader = new Thread(() => { string l; while ((l = Console.In.ReadLine()) != null) lines.Enqueue(l); inputOpen = false; }) { IsBackground = true };
+            reader.Start();
+            // Frames at 50 a second; a server keeps running when its input closes, a player's session ends with it.
+            while (inputOpen || dedicated || port > 0 || !lines.IsEmpty)
+            {
+                var start = DateTime.UtcNow;
+                string line;
+                while (lines.TryDequeue(out line)) Loader.Type(line);
+                Engine.Frame();
+                int wait = 20 - (int)(DateTime.UtcNow - start).TotalMilliseconds;
+                if (wait > 0) Thread.Sleep(wait);
+            }
+            Engine.Run(2f);
+            Engine.Quit();
+            return 0;
+        }
+    }
+}

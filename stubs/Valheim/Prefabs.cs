@@ -1,0 +1,15 @@
+// Stand-in for the game's prefabs that the jobs use by name: ZNetScene registers these at its Awake.
+using System.Collections.Generic;
+using Stubs;
+using UnityEngine;
+
+internal static partial class Prefabs
+{
+    internal static List<GameObject> All()
+    {
+        return new List<GameObject>
+        {
+            Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player)),
+        };
+    }
+}

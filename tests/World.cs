@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using BepInEx.Bootstrap;
+using Stubs;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>The world as the host starts it: the plugins loaded once per test run in a fresh folder, a new scene
+/// for each test; a dedicated server in a second host process where a job needs one.</summary>
+public static class World
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "obleno-tests-" + Process.GetCurrentProcess().Id);
+    static readonly List<Process> servers = new List<Process>();
+
+    static World()
+    {
+        Directory.CreateDirectory(Dir);
+        Directory.SetCurrentDirectory(Dir);
+        Inputs.Output = null;
+        Host.Loader.LoadPlugins(false);
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { foreach (var p in servers) try { p.Kill(true); } catch { } };
+    }
+
+    /// <summary>A new scene: a server with the local player (or a client of connect), frames run once.</summary>
+    public static Player Start(string connect = null)
+    {
+        Engine.Reset();
+        ZInput.heldButtons.Clear();
+        lock (Inputs.Lines) Inputs.Lines.Clear();
+        Host.Loader.StartWorld(false, 0, connect);
+        Engine.Frame();
+        return Player.m_localPlayer;
+    }
+
+    public static BepInEx.Configuration.ConfigFile Config(string guid) { return Chainloader.PluginInfos[guid].Instance.Config; }
+
+    public static string[] Log(string contains) { lock (Inputs.Lines) return Inputs.Lines.Where(l => l.Contains(contains)).ToArray(); }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Starts `host --dedicated --server PORT` in its own folder, after writing the given files there
+    /// (relative path -> text); returns the port once it listens.</summary>
+    public static int StartServer(Dictionary<string, string> files = null)
+    {
+        string dir = Path.Combine(Dir, "server" + servers.Count);
+        Directory.CreateDirectory(dir);
+        foreach (var f in files ?? new Dictionary<string, string>())
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, f.Key)));
+            File.WriteAllText(Path.Combine(dir, f.Key), f.Value);
+        }
+        int port = FreePort();
+        var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Host.Loader).Assembly.Location + "\" --dedicated --server " + port)
+        { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        var p = Process.Start(psi);
+        servers.Add(p);
+        var ready = new System.Threading.ManualResetEventSlim();
+        p.OutputDataReceived += (s, e) => { if (e.Data != null) { File.AppendAllText(Path.Combine(dir, "out.log"), e.Data + "\n"); if (e.Data.Contains("listening")) ready.Set(); } };
+        p.BeginOutputReadLine();
+        Assert.True(ready.Wait(30000), "the dedicated server did not start");
+        return port;
+    }
+
+    public static ItemDrop.ItemData Bow(string prefab, float drain)
+    {
+        var item = new ItemDrop.ItemData();
+        item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+        item.m_shared.m_skillType = Skills.SkillType.Bows;
+        item.m_shared.m_attack.m_drawStaminaDrain = drain;
+        item.m_shared.m_attack.m_drawDurationMin = 1f;
+        item.m_dropPrefab = Engine.Prefab(prefab);
+        return item;
+    }
+}
