@@ -112,8 +112,9 @@ namespace Stubs
             if (go != null)
             {
                 foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (var c in go.components.ToList()) DestroyNow(c);
+                foreach (var c in go.components.Skip(1).ToList()) DestroyNow(c);
                 go.destroyed = true;
+                go.transform.destroyed = true;
                 if (go.transform.parentRef != null) go.transform.parentRef.children.Remove(go.transform);
                 objects.Remove(go);
                 return;
