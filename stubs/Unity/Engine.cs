@@ -157,6 +157,7 @@ namespace Stubs
             go.SetActiveQuiet(false);
             go.layer = src.layer; go.tag = src.tag;
             map[src] = go;
+            if (src.transform is RectTransform) RectTransform.Replace(go);
             map[src.transform] = go.transform;
             go.transform.localScale = src.transform.localScale;
             foreach (var c in src.components.Skip(1))
@@ -317,9 +318,7 @@ namespace Stubs
                 }
             }
             foreach (var b in live) if (Runs(b) && b.started) Call(b, "LateUpdate");
-            GUI.BeginFrame();
-            foreach (var b in behaviours.ToList()) if (Runs(b) && b.started) Call(b, "OnGUI");
-            GUI.EndFrame();
+            Gui.Frame(() => { foreach (var b in behaviours.ToList()) if (Runs(b) && b.started) Call(b, "OnGUI"); });
             RunRoutines(true);
             foreach (var d in pendingDestroy.ToList())
                 if (d.Value <= Time.time) { pendingDestroy.Remove(d); DestroyNow(d.Key); }
@@ -357,6 +356,7 @@ namespace Stubs
                 if (!go.destroyed && go.transform.parentRef == null && !go.keep && !go.isPrefab) DestroyNow(go);
             pendingDestroy.Clear();
             Input.Clear();
+            Gui.Reset();
         }
 
         /// <summary>A prefab: an object outside the scene that gets no messages; Instantiate makes live copies.</summary>
