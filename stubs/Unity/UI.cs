@@ -102,6 +102,7 @@ namespace UnityEngine
             if (old.parentRef != null) old.parentRef.children[old.parentRef.children.IndexOf(old)] = rt;
             foreach (Transform c in old.children) { c.parentRef = rt; rt.children.Add(c); }
             go.components[0] = rt;
+            old.destroyed = true;
             return rt;
         }
     }
