@@ -33,7 +33,6 @@ public partial class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     public uint DataRevision { get; set; }
@@ -45,7 +44,6 @@ public partial class ZDO
     public bool IsValid() { return ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this; }
 
     public long GetOwner() { return m_owner; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
     public void SetOwner(long uid)
     {
@@ -76,12 +74,11 @@ public partial class ZDO
     }
 
     public void Set(int hash, float value) { Put(m_floats, hash, value); }
-    public void Set(int hash, int value) { Put(m_ints, hash, value); }
+    public void Set(int hash, int value, bool okForNotOwner = false) { Put(m_ints, hash, value); }
     public void Set(int hash, long value) { Put(m_longs, hash, value); }
     public void Set(int hash, bool value) { Put(m_ints, hash, value ? 1 : 0); }
     public void Set(int hash, string value) { Put(m_strings, hash, value); }
     public void Set(int hash, Vector3 value) { Put(m_vec3, hash, value); }
-    public void Set(int hash, Quaternion value) { Put(m_quats, hash, value); }
     public void Set(int hash, byte[] bytes) { m_bytes[hash] = bytes; DataRevision++; }
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
@@ -89,14 +86,7 @@ public partial class ZDO
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, byte[] bytes) { Set(name.GetStableHashCode(), bytes); }
-    // A ZDOID is kept as two longs, under the name and the name with "_u"/"_i", as the game does.
-    public void Set(string name, ZDOID id)
-    {
-        Set((name + "_u").GetStableHashCode(), id.UserID);
-        Set((name + "_i").GetStableHashCode(), (long)id.ID);
-    }
 
     public float GetFloat(int hash, float defaultValue = 0f) { return Take(m_floats, hash, defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { return Take(m_ints, hash, defaultValue); }
@@ -104,7 +94,6 @@ public partial class ZDO
     public bool GetBool(int hash, bool defaultValue = false) { return Take(m_ints, hash, defaultValue ? 1 : 0) != 0; }
     public string GetString(int hash, string defaultValue = "") { return Take(m_strings, hash, defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Take(m_vec3, hash, defaultValue); }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return Take(m_quats, hash, defaultValue); }
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return Take(m_bytes, hash, defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
@@ -112,13 +101,7 @@ public partial class ZDO
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
     public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetByteArray(name.GetStableHashCode(), defaultValue); }
-    public ZDOID GetZDOID(string name)
-    {
-        long user = GetLong((name + "_u").GetStableHashCode(), 0L);
-        return new ZDOID(user, (uint)GetLong((name + "_i").GetStableHashCode(), 0L));
-    }
 
     // Everything the object holds, in the order Deserialize reads it back.
     public void Serialize(ZPackage pkg)
@@ -136,7 +119,6 @@ public partial class ZDO
         pkg.Write(m_longs.Count); foreach (var kv in m_longs) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_strings.Count); foreach (var kv in m_strings) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_vec3.Count); foreach (var kv in m_vec3) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_quats.Count); foreach (var kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_bytes.Count); foreach (var kv in m_bytes) { pkg.Write(kv.Key); pkg.Write(kv.Value ?? new byte[0]); }
     }
 
@@ -156,14 +138,13 @@ public partial class ZDO
         if (takeData)
         {
             DataRevision = dataRev; Persistent = persistent; m_prefab = prefab; m_position = pos; m_rotation = rot;
-            m_floats.Clear(); m_ints.Clear(); m_longs.Clear(); m_strings.Clear(); m_vec3.Clear(); m_quats.Clear(); m_bytes.Clear();
+            m_floats.Clear(); m_ints.Clear(); m_longs.Clear(); m_strings.Clear(); m_vec3.Clear(); m_bytes.Clear();
         }
         int n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); float v = pkg.ReadSingle(); if (takeData) m_floats[k] = v; }
         n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); int v = pkg.ReadInt(); if (takeData) m_ints[k] = v; }
         n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); long v = pkg.ReadLong(); if (takeData) m_longs[k] = v; }
         n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); string v = pkg.ReadString(); if (takeData) m_strings[k] = v; }
         n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); Vector3 v = pkg.ReadVector3(); if (takeData) m_vec3[k] = v; }
-        n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); Quaternion v = pkg.ReadQuaternion(); if (takeData) m_quats[k] = v; }
         n = pkg.ReadInt(); for (int i = 0; i < n; i++) { int k = pkg.ReadInt(); byte[] v = pkg.ReadByteArray(); if (takeData) m_bytes[k] = v; }
         return Revisions(ownerRev, dataRev);
     }

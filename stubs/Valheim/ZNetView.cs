@@ -44,7 +44,6 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return m_zdo; }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
-    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     internal void ResetZDO() { m_zdo = null; }
     public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
@@ -52,19 +51,11 @@ public partial class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     // To the object's owner, wherever it is.
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)

@@ -31,11 +31,9 @@ public partial class ZPackage
     public void Write(int data) { m_writer.Write(data); }
     public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
-    public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
     public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
-    public void Write(byte data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? ""); }
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
@@ -46,11 +44,9 @@ public partial class ZPackage
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
     public string ReadString() { return m_reader.ReadString(); }
     public byte[] ReadByteArray() { int n = m_reader.ReadInt32(); return m_reader.ReadBytes(n); }
     public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }

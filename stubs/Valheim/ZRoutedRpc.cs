@@ -28,8 +28,6 @@ public partial class ZRoutedRpc
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = new ZRpc.Method(f); }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

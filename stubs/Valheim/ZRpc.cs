@@ -11,14 +11,9 @@ public partial class ZRpc
 
     public ZRpc(ZSocket socket) { m_socket = socket; }
 
-    public ZSocket GetSocket() { return m_socket; }
-
     public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = new Method(f); }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name.GetStableHashCode()] = new Method(f); }
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) { m_functions[name.GetStableHashCode()] = new Method(f); }
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) { m_functions[name.GetStableHashCode()] = new Method(f); }
-    public void Register<T, U, V, B>(string name, Action<ZRpc, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = new Method(f); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -47,11 +42,9 @@ public partial class ZRpc
             if (p is int) pkg.Write((int)p);
             else if (p is uint) pkg.Write((uint)p);
             else if (p is long) pkg.Write((long)p);
-            else if (p is ulong) pkg.Write((ulong)p);
             else if (p is float) pkg.Write((float)p);
             else if (p is double) pkg.Write((double)p);
             else if (p is bool) pkg.Write((bool)p);
-            else if (p is byte) pkg.Write((byte)p);
             else if (p is string) pkg.Write((string)p);
             else if (p is byte[]) pkg.Write((byte[])p);
             else if (p is ZPackage) pkg.Write((ZPackage)p);
@@ -67,11 +60,9 @@ public partial class ZRpc
         if (t == typeof(int)) return pkg.ReadInt();
         if (t == typeof(uint)) return pkg.ReadUInt();
         if (t == typeof(long)) return pkg.ReadLong();
-        if (t == typeof(ulong)) return pkg.ReadULong();
         if (t == typeof(float)) return pkg.ReadSingle();
         if (t == typeof(double)) return pkg.ReadDouble();
         if (t == typeof(bool)) return pkg.ReadBool();
-        if (t == typeof(byte)) return pkg.ReadByte();
         if (t == typeof(string)) return pkg.ReadString();
         if (t == typeof(byte[])) return pkg.ReadByteArray();
         if (t == typeof(ZPackage)) return pkg.ReadPackage();
