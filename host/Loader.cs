@@ -63,6 +63,9 @@ namespace Host
             NetConfig.PlayerName = playerName;
             new GameObject("_NetScene").AddComponent<ZNetScene>();
             new GameObject("_ZNet").AddComponent<ZNet>();
+            Sea.Dry();
+            new GameObject("_EnvMan").AddComponent<EnvMan>();
+            if (!dedicated) { var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>(); }
             if (!dedicated) SpawnPlayer(playerName, Vector3.zero);
         }
 
