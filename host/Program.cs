@@ -19,14 +19,14 @@ namespace Host
                 else if (args[i] == "--server" && i + 1 < args.Length) port = int.Parse(args[++i]);
                 else if (args[i] == "--connect" && i + 1 < args.Length) connect = args[++i];
                 else if (args[i] == "--name" && i + 1 < args.Length) name = args[++i];
-                else { Console.Error.WriteLine("usage: host [--server PORT | --connect HOST:PORT] [--dedicated] [--name NAME]"); return 2; }
+                else { System.Console.Error.WriteLine("usage: host [--server PORT | --connect HOST:PORT] [--dedicated] [--name NAME]"); return 2; }
             }
             Loader.LoadPlugins(dedicated);
             Loader.StartWorld(dedicated, port, connect, name);
 
             var lines = new ConcurrentQueue<string>();
             bool inputOpen = true;
-            var reader = new Thread(() => { string l; while ((l = Console.In.ReadLine()) != null) lines.Enqueue(l); inputOpen = false; }) { IsBackground = true };
+            var reader = new Thread(() => { string l; while ((l = System.Console.In.ReadLine()) != null) lines.Enqueue(l); inputOpen = false; }) { IsBackground = true };
             reader.Start();
             // Frames at 50 a second; a server keeps running when its input closes, a player's session ends with it.
             while (inputOpen || dedicated || port > 0 || !lines.IsEmpty)
