@@ -27,17 +27,17 @@ public class BowStaminaTests
         p.GetSkills().GetSkill(Skills.SkillType.Bows).m_level = 100f;
         Assert.Equal(20f * 0.2f, bow.GetDrawStaminaDrain(), 3);
 
-        // Holding the draw: 0.5 s drawing at 4/s, then fully drawn at 4 x 0.5 x 0.5 (the game halves it too).
-        float before = p.GetStamina();
+        // Holding the draw: 4/s while drawing, then 4 x 0.5 x 0.5 once fully drawn (the game halves it too).
         Inputs.Hold(KeyCode.Mouse0);
-        Engine.Run(1f);
+        float s0 = p.GetStamina();
+        Engine.Run(0.5f);
+        Assert.Equal(2f, s0 - p.GetStamina(), 1);
+        Engine.Run(0.7f);
         Assert.True(p.GetAttackDrawPercentage() >= 1f);
-        float drawing = before - p.GetStamina();
+        float s1 = p.GetStamina();
         Engine.Run(1f);
         Inputs.Release(KeyCode.Mouse0);
-        float held = before - p.GetStamina() - drawing;
-        Assert.Equal(4f, drawing, 0);
-        Assert.Equal(1f, held, 1);
+        Assert.Equal(1f, s1 - p.GetStamina(), 1);
     }
 
     [Fact]
@@ -68,7 +68,8 @@ public class BowStaminaTests
         Assert.True(Engine.RunUntil(() => World.Log("Bow stamina rules from the server").Length > 0, 20f, true));
         // the cap 0.5 takes the cut below the local 0.8, the per-bow 0.8 applies: 20 x 0.8 x 0.5
         Assert.Equal(8f, bow.GetDrawStaminaDrain(), 3);
-        Assert.Equal(20f * 0.2f, World.Bow("BowFineWood", 20f).GetDrawStaminaDrain(), 3);
+        // the server's cap replaces the client's own 0.9 for every bow: 20 x 0.5
+        Assert.Equal(10f, World.Bow("BowFineWood", 20f).GetDrawStaminaDrain(), 3);
     }
 
     [Fact]
