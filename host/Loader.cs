@@ -65,8 +65,12 @@ namespace Host
             new GameObject("_ZNet").AddComponent<ZNet>();
             Sea.Dry();
             new GameObject("_EnvMan").AddComponent<EnvMan>();
-            if (!dedicated) { var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>(); }
-            if (!dedicated) SpawnPlayer(playerName, Vector3.zero);
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            new GameObject("_Console").AddComponent<Console>();
+            if (dedicated) return;
+            var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>();
+            new GameObject("_GameCamera").AddComponent<GameCamera>();
+            SpawnPlayer(playerName, Vector3.zero);
         }
 
         public static Player SpawnPlayer(string name, Vector3 position)
@@ -75,6 +79,7 @@ namespace Host
             var player = go.GetComponent<Player>();
             player.SetPlayerID(Math.Abs((long)name.GetHashCode()) + 1, name);
             player.SetLocalPlayer();
+            player.OnSpawned(false);
             return player;
         }
 
@@ -83,6 +88,7 @@ namespace Host
         {
             if (string.IsNullOrWhiteSpace(line)) return;
             Inputs.Print("> " + line);
+            if (line.StartsWith("/")) { if (global::Console.instance != null) global::Console.instance.TryRunCommand(line.Substring(1)); return; }
         }
     }
 }

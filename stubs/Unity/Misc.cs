@@ -46,8 +46,8 @@ namespace UnityEngine
         public static string inputString = "";
 
         internal static void BeginFrame() { }
-        internal static void EndFrame() { before.Clear(); before.UnionWith(held); ZInput.EndFrame(); mouseScrollDelta = Vector2.zero; inputString = ""; }
-        internal static void Clear() { held.Clear(); before.Clear(); axes.Clear(); }
+        internal static void EndFrame() { before.Clear(); before.UnionWith(held); ZInput.EndFrame(); Stubs.Pad.EndFrame(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+        internal static void Clear() { held.Clear(); before.Clear(); axes.Clear(); Stubs.Pad.Clear(); }
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return held.Contains(key) && !before.Contains(key); }

@@ -34,6 +34,7 @@ public partial class Character
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
+        Walk(dt);
         Vector3 pos = transform.position;
         m_liquidLevel = Sea.Level;
         bool inWater = Sea.Level > Sea.Bed && pos.y < Sea.Level && !IsDead();

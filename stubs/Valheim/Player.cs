@@ -36,7 +36,12 @@ public partial class Player : Humanoid
     public long GetPlayerID() { return m_playerID; }
     public void SetLocalPlayer() { m_localPlayer = this; }
     /// <summary>The stand-in's way to name a player (the game reads it from the profile).</summary>
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; m_name = name; }
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID; m_playerName = name; m_name = name;
+        ZNetView nv = GetComponent<ZNetView>();
+        if (nv != null && nv.IsValid()) nv.GetZDO().Set(ZDOVars.s_playerID, playerID);
+    }
     public Skills GetSkills() { return m_skills; }
     public override float GetSkillFactor(Skills.SkillType skill) { return m_skills.GetSkillFactor(skill); }
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { m_skills.RaiseSkill(skill, value); }
@@ -64,6 +69,8 @@ public partial class Player : Humanoid
         if (m_localPlayer != this) return;
         float dt = Time.deltaTime;
         UpdateBowDraw(dt);
+        UpdateInteract(dt);
+        UpdateTeleport(dt);
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina) AddStamina(m_staminaRegen * dt);
     }

@@ -7,9 +7,11 @@ internal static partial class Prefabs
 {
     internal static List<GameObject> All()
     {
-        return new List<GameObject>
+        var all = new List<GameObject>
         {
-            Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player)),
+            Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController)),
         };
+        all.AddRange(Pets());
+        return all;
     }
 }

@@ -1,0 +1,30 @@
+// Stand-in for Valheim's Minimap pins: added, removed and listed.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Minimap
+{
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Sprite m_icon;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+    }
+
+    private readonly List<PinData> m_pins = new List<PinData>();
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) { m_pins.Remove(pin); }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Valheim's ObjectDB: the item prefabs and status effects by name.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+
+    protected virtual void Awake() { instance = this; }
+    public GameObject GetItemPrefab(string name) { return m_items.Find(i => i != null && i.name == name); }
+    public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash); }
+}
