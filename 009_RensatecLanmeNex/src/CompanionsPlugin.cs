@@ -8,7 +8,7 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace Rensatec.LanmeNex {
-    // Terminal: list the installed Obleno mods (prefix Obleno*).
+    // Terminal: list the installed Obleno mods (GUID prefix rensatec.obleno.).
     [HarmonyPatch(typeof(Terminal), "InitTerminal")]
     internal static class P_Terminal_Init {
         static void Postfix() {
@@ -19,7 +19,7 @@ namespace Rensatec.LanmeNex {
                         foreach (KeyValuePair<string, PluginInfo> kv in BepInEx.Bootstrap.Chainloader.PluginInfos) {
                             PluginInfo pi = kv.Value;
                             if (pi != null && pi.Metadata != null && pi.Metadata.Name != null
-                                && pi.Metadata.Name.StartsWith("Obleno", StringComparison.Ordinal)) {
+                                && pi.Metadata.GUID.StartsWith("rensatec.obleno.", StringComparison.Ordinal)) {
                                 args.Context.AddString(pi.Metadata.Name + "  " + pi.Metadata.Version);
                                 n++;
                             }
@@ -212,11 +212,12 @@ namespace Rensatec.LanmeNex {
             if (!nv.IsOwner()) nv.ClaimOwnership();
             ZDO z = nv.GetZDO();
             Tameable tb = go.GetComponent<Tameable>();
+            // Owned before Tame, so the Tame postfix leaves it alone: mhcpet has already counted
+            // it in the pens.
+            z.Set("mhc_owner", me.GetPlayerID());
             if (tb != null && mTame != null) {
                 try { mTame.Invoke(tb, null); } catch { }
             }
-            // These owner and home writes come after Tame, so they replace whatever the Tame
-            // postfix stamped for the closest player.
             z.Set("mhc_owner", me.GetPlayerID());
             z.Set("mhc_ownername", me.GetPlayerName());
             z.Set("mhc_home", go.transform.position);

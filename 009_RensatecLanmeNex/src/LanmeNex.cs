@@ -383,6 +383,16 @@ namespace Rensatec.LanmeNex {
             return list;
         }
 
+        // Every loaded pet, of any owner (an offered pet still belongs to the giver).
+        internal static List<Character> MyPets() {
+            List<Character> list = new List<Character>();
+            foreach (Character ch in Character.GetAllCharacters()) {
+                ZDO z;
+                if (IsPet(ch, out z)) list.Add(ch);
+            }
+            return list;
+        }
+
         internal static int FollowerCount(long id) {
             int n = 0;
             foreach (Character ch in Character.GetAllCharacters()) {

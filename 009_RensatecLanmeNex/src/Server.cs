@@ -303,7 +303,7 @@ namespace Rensatec.LanmeNex
                 foreach (KeyValuePair<string, PluginInfo> kvp in Chainloader.PluginInfos)
                 {
                     PluginInfo pi = kvp.Value;
-                    if (pi != null && pi.Metadata != null && pi.Metadata.Name != null && pi.Metadata.Name.StartsWith("Obleno", StringComparison.Ordinal))
+                    if (pi != null && pi.Metadata != null && pi.Metadata.Name != null && pi.Metadata.GUID.StartsWith("rensatec.obleno.", StringComparison.Ordinal))
                         sb.Append(pi.Metadata.Name).Append('=').Append(pi.Metadata.Version).Append(';');
                 }
             }

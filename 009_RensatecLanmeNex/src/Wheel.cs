@@ -561,6 +561,19 @@ namespace Rensatec.LanmeNex
             catch { return Vector2.zero; }
         }
 
+        // The mouse wheel this frame, read like MouseDelta; 0 without a mouse.
+        private static float MouseScroll()
+        {
+            try
+            {
+                object c = Control(Dev("Mouse", ref pMouse), "scroll");
+                if (c == null) return 0f;
+                MethodInfo rd = c.GetType().GetMethod("ReadValue", System.Type.EmptyTypes);
+                return rd != null ? ((Vector2)rd.Invoke(c, null)).y : 0f;
+            }
+            catch { return 0f; }
+        }
+
         private void Steer()
         {
             Vector2 s = PadVec("rightStick");
@@ -690,7 +703,7 @@ namespace Rensatec.LanmeNex
                     if (!CompanionsPlugin.IsPet(pet, out z) || z.GetLong("mhc_follow", 0L) != me.GetPlayerID()) continue;
                     ZNetView zn = pet.GetComponent<ZNetView>();
                     if (!zn.IsOwner()) zn.ClaimOwnership();
-                    if (z.GetInt("mhc_mode", 0) == 2) z.Set("mhc_mode", 0); // passive becomes defend
+                    if (z.GetInt("mhc_mode", 0) == 2) z.Set("mhc_mode", 0); // passive becomes attack
                     PetBrain pb = pet.GetComponent<PetBrain>();
                     if (pb != null) pb.AttackTarget(foe);
                 }
