@@ -15,6 +15,7 @@ public partial class Humanoid : Character
         if (item == null) return false;
         var t = item.m_shared.m_itemType;
         if (t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.Shield || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) m_leftItem = item;
+        else if (EquipWorn(item)) { }
         else m_rightItem = item;
         item.m_equipped = true;
         return true;
@@ -25,6 +26,7 @@ public partial class Humanoid : Character
         if (item == null) return;
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
+        UnequipWorn(item);
         item.m_equipped = false;
     }
 }

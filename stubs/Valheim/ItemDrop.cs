@@ -25,7 +25,7 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public float m_weight = 1f;
             public Attack m_attack = new Attack();
-            public Attack m_secondaryAttack = new Attack();
+            public Attack m_secondaryAttack = new Attack { m_attackType = Attack.AttackType.None };
         }
 
         public SharedData m_shared = new SharedData();
@@ -36,6 +36,7 @@ public partial class ItemDrop : MonoBehaviour
         public ItemData Clone()
         {
             var c = (ItemData)MemberwiseClone();
+            c.m_customData = new System.Collections.Generic.Dictionary<string, string>(m_customData);
             return c;
         }
 

@@ -10,6 +10,7 @@ internal static partial class Prefabs
         var all = new List<GameObject>
         {
             Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController)),
+            Grave(),
         };
         all.AddRange(Pets());
         return all;
