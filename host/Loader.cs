@@ -67,7 +67,10 @@ namespace Host
             new GameObject("_EnvMan").AddComponent<EnvMan>();
             new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             new GameObject("_Console").AddComponent<Console>();
+            new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+            new GameObject("_Game").AddComponent<Game>();
             if (dedicated) return;
+            new GameObject("_Chat").AddComponent<Chat>();
             var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>();
             new GameObject("_GameCamera").AddComponent<GameCamera>();
             SpawnPlayer(playerName, Vector3.zero);
@@ -89,6 +92,7 @@ namespace Host
             if (string.IsNullOrWhiteSpace(line)) return;
             Inputs.Print("> " + line);
             if (line.StartsWith("/")) { if (global::Console.instance != null) global::Console.instance.TryRunCommand(line.Substring(1)); return; }
+            if (Chat.instance != null) Chat.instance.SendText(Talker.Type.Normal, line);
         }
     }
 }

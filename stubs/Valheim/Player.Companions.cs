@@ -1,0 +1,108 @@
+// Stand-in for Valheim's Player: its custom data (kept in its profile), eating, what it is doing (bed, riding, crouching,
+// running, intro, god/ghost/fly modes) and the creature it looks at.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Player
+{
+    public partial class Food
+    {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+    }
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    private readonly List<Food> m_foods = new List<Food>();
+    private bool m_inBed, m_sleeping, m_godMode, m_ghostMode, m_debugFly;
+    private Character m_hoveringCreature;
+
+    public List<Food> GetFoods() { return m_foods; }
+
+    /// <summary>Eats one of the item from the inventory: up to three foods, not the same twice while it lasts.</summary>
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (item == null || (item.m_shared.m_food <= 0f && item.m_shared.m_foodStamina <= 0f)) return false;
+        if (m_foods.Count >= 3 || m_foods.Exists(f => f.m_name == item.m_shared.m_name)) return false;
+        m_foods.Add(new Food { m_name = item.m_shared.m_name, m_item = item.Clone(), m_time = item.m_shared.m_foodBurnTime, m_health = item.m_shared.m_food, m_stamina = item.m_shared.m_foodStamina });
+        if (m_inventory.ContainsItem(item)) m_inventory.RemoveItem(item, 1);
+        return true;
+    }
+
+    public bool InBed() { return m_inBed; }
+    public bool IsSleeping() { return m_sleeping; }
+    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
+    public void AttachStop() { m_inBed = false; m_sleeping = false; }
+    public bool IsAttached() { return m_inBed; }
+    public bool IsCrouching() { return this == m_localPlayer && ZInput.GetButton("Crouch"); }
+    public override bool IsRunning() { return this == m_localPlayer && ZInput.GetButton("Run"); }
+    public bool InIntro() { return false; }
+    public bool InGodMode() { return m_godMode; }
+    public bool InGhostMode() { return m_ghostMode; }
+    public bool InDebugFlyMode() { return m_debugFly; }
+    public bool IsDebugFlying() { return m_debugFly; }
+
+    /// <summary>The creature under the crosshair: the nearest living one within 20 m ahead, within 10 degrees.</summary>
+    public Character GetHoverCreature()
+    {
+        m_hoveringCreature = null;
+        float best = 20f;
+        foreach (Character c in GetAllCharacters())
+        {
+            if (c == this || c.IsDead()) continue;
+            Vector3 to = c.transform.position - transform.position;
+            if (to.magnitude > best || Vector3.Angle(transform.forward, to) > 10f) continue;
+            best = to.magnitude;
+            m_hoveringCreature = c;
+        }
+        return m_hoveringCreature;
+    }
+
+    /// <summary>Lies down in a bed (the game's bed Interact does this); sleeping follows when the night comes.</summary>
+    public void AttachStart(Transform attachPoint)
+    {
+        m_inBed = true;
+        if (attachPoint != null) transform.position = attachPoint.position;
+    }
+
+}
+
+public partial class Bed : MonoBehaviour
+{
+    private ZNetView m_nview;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    public long GetOwner() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_owner) : 0L; }
+    public string GetOwnerName() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName) : ""; }
+    public bool IsMine() { return Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID(); }
+
+    /// <summary>E on a bed: an unclaimed bed becomes the player's; their own bed they lie down in.</summary>
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        Player p = human as Player;
+        if (repeat || p == null || m_nview == null || m_nview.GetZDO() == null) return false;
+        if (GetOwner() == 0L) { m_nview.ClaimOwnership(); m_nview.GetZDO().Set(ZDOVars.s_owner, p.GetPlayerID()); m_nview.GetZDO().Set(ZDOVars.s_ownerName, p.GetPlayerName()); return true; }
+        if (GetOwner() != p.GetPlayerID()) return false;
+        p.AttachStart(transform);
+        return true;
+    }
+}
+
+public partial class Game : MonoBehaviour
+{
+    public static Game instance;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>Writes the local player's profile (name, id, custom data) to characters/&lt;name&gt;.json.</summary>
+    public void SavePlayerProfile(bool setLogoutPoint, bool logout = false)
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null) return;
+        System.IO.Directory.CreateDirectory("characters");
+        var profile = new Dictionary<string, object> { { "name", p.GetPlayerName() }, { "id", p.GetPlayerID() }, { "customData", p.m_customData } };
+        System.IO.File.WriteAllText(System.IO.Path.Combine("characters", p.GetPlayerName() + ".json"), System.Text.Json.JsonSerializer.Serialize(profile));
+    }
+}
