@@ -19,7 +19,6 @@ public partial class Character
     public virtual bool IsRunning() { return GetVelocity().magnitude > 4f; }
     public float GetRadius() { return 0.5f; }
     public Vector3 GetEyePoint() { return transform.position + Vector3.up * 1.6f; }
-    public Vector3 GetCenterPoint() { return transform.position + Vector3.up * 0.9f; }
     public Vector3 GetTopPoint() { return transform.position + Vector3.up * 1.8f; }
     public bool IsFlying() { return m_flying; }
     public bool IsStaggering() { return Time.time < m_staggerUntil; }

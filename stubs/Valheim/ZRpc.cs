@@ -51,6 +51,7 @@ public partial class ZRpc
             else if (p is ZDOID) pkg.Write((ZDOID)p);
             else if (p is Vector3) pkg.Write((Vector3)p);
             else if (p is Quaternion) pkg.Write((Quaternion)p);
+            else if (p is UserInfo) ((UserInfo)p).Serialize(pkg);
             else throw new ArgumentException("ZRpc cannot send a " + (p == null ? "null" : p.GetType().Name));
         }
     }
@@ -69,6 +70,7 @@ public partial class ZRpc
         if (t == typeof(ZDOID)) return pkg.ReadZDOID();
         if (t == typeof(Vector3)) return pkg.ReadVector3();
         if (t == typeof(Quaternion)) return pkg.ReadQuaternion();
+        if (t == typeof(UserInfo)) return UserInfo.Deserialize(pkg);
         throw new ArgumentException("ZRpc cannot read a " + t.Name);
     }
 
