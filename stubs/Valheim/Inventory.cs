@@ -78,11 +78,12 @@ public partial class Inventory
         return new Vector2i(-1, -1);
     }
 
-    // Room for this many of the item: what its stacks here can still take plus the free cells.
+    // Room for this many of the item: what its stacks here can still take, or a free cell for the rest.
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
-        int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
+        if (GetEmptySlots() > 0) return true;
+        int room = 0;
         foreach (var it in m_inventory)
             if (it.m_shared.m_name == item.m_shared.m_name && it.m_quality == item.m_quality) room += Math.Max(0, it.m_shared.m_maxStackSize - it.m_stack);
         return room >= stack;
@@ -94,28 +95,23 @@ public partial class Inventory
         return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
-    /// <summary>Fills the stacks of the same item first, then takes the rest into the first empty cell.</summary>
+    /// <summary>Tops up the stacks of the same item first, then puts the rest (the item itself) into the first empty cell.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
-        if (item == null) return false;
-        if (!CanAddItem(item)) return false;
-        int left = item.m_stack;
+        if (item == null || m_inventory.Contains(item) || !CanAddItem(item)) return false;
         foreach (var it in m_inventory)
         {
-            if (left <= 0) break;
-            if (it == item || it.m_shared.m_name != item.m_shared.m_name || it.m_quality != item.m_quality) continue;
-            int take = Math.Min(left, it.m_shared.m_maxStackSize - it.m_stack);
-            if (take > 0) { it.m_stack += take; left -= take; }
+            if (item.m_stack <= 0) break;
+            if (it.m_shared.m_name != item.m_shared.m_name || it.m_quality != item.m_quality) continue;
+            int take = Math.Min(item.m_stack, it.m_shared.m_maxStackSize - it.m_stack);
+            if (take > 0) { it.m_stack += take; item.m_stack -= take; }
         }
-        while (left > 0)
+        if (item.m_stack > 0)
         {
-            Vector2i cell = FindEmptySlot(TopFirst(item));
+            Vector2i cell = FindEmptySlot(true);
             if (cell.x < 0) { Changed(); return false; }
-            var part = left == item.m_stack && !m_inventory.Contains(item) ? item : item.Clone();
-            part.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
-            part.m_gridPos = cell;
-            m_inventory.Add(part);
-            left -= part.m_stack;
+            item.m_gridPos = cell;
+            m_inventory.Add(item);
         }
         Changed();
         return true;
@@ -191,14 +187,8 @@ public partial class Inventory
         foreach (var it in fromInventory.GetAllItems().ToArray()) MoveItemToThis(fromInventory, it);
     }
 
-    // Equippable items go to the top rows, the rest from the bottom, as the game's player inventory does.
-    static bool TopFirst(ItemDrop.ItemData item) { return true; }
-
     public void Changed() { if (m_onChanged != null) m_onChanged(); }
-}
 
-public partial class Inventory
-{
     /// <summary>False when an item here may not pass through a portal (metals).</summary>
     public bool IsTeleportable()
     {
