@@ -13,7 +13,6 @@ public partial class Character
     Vector3 m_velocity, m_velocityPos;
     float m_velocityTime = -1f;
 
-    public float GetHealthPercentage() { return m_health > 0f ? m_currentHealth / m_health : 0f; }
     public virtual float GetStaminaPercentage() { return 1f; }
     public virtual bool InAttack() { return false; }
     public virtual bool IsRunning() { return GetVelocity().magnitude > 4f; }

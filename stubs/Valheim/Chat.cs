@@ -11,8 +11,9 @@ public partial class Chat : Terminal
     public readonly List<string> m_worldTexts = new List<string>();
     static readonly Dictionary<string, string> s_names = new Dictionary<string, string>();
 
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         instance = this;
         if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.Register<Vector3, int, UserInfo, string>("ChatMessage", RPC_ChatMessage);
     }
@@ -62,7 +63,7 @@ public partial class Chat : Terminal
     }
 }
 
-public partial class Terminal : MonoBehaviour
+public partial class Terminal
 {
     public void AddString(Splatform.PlatformUserID user, string text, Talker.Type type, bool timestamp = false)
     {

@@ -4,16 +4,6 @@ using UnityEngine;
 
 public partial class Humanoid
 {
-    [Serializable]
-    public partial class ItemSet
-    {
-        public string m_name = "";
-        public GameObject[] m_items = new GameObject[0];
-    }
-
-    public GameObject[] m_defaultItems = new GameObject[0];
-    public GameObject[] m_randomWeapon = new GameObject[0];
-    public ItemSet[] m_randomSets = new ItemSet[0];
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_ammoItem;
 

@@ -12,10 +12,6 @@ public partial class ItemDrop
             public string m_ammoType = "";
             public bool m_useDurability;
             public float m_maxDurability = 100f;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime = 1800f;
-            public float m_foodRegen;
         }
 
         public float GetMaxDurability() { return m_shared.m_maxDurability; }

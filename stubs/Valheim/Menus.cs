@@ -1,11 +1,5 @@
-// Stand-in for Valheim's inventory window opened by the game (Show), a container, and the text input box.
+// Stand-in for Valheim's text input box (and a container).
 using UnityEngine;
-
-public partial class InventoryGui
-{
-    public void Show(Container container, int activeGroup = 1) { m_visible = true; }
-    public void Hide() { m_visible = false; }
-}
 
 public partial class Container : MonoBehaviour { }
 

@@ -8,7 +8,7 @@ public partial class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
-    protected virtual void Awake() { instance = this; }
+    protected virtual void Awake() { instance = this; AddSceneItems(); }
     public GameObject GetItemPrefab(string name) { return m_items.Find(i => i != null && i.name == name); }
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash); }
 }

@@ -60,7 +60,7 @@ public partial interface Interactable
 public partial class EffectList
 {
     public GameObject[] m_effectPrefabs = new GameObject[0];
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID sourceZDO = default(ZDOID))
     {
         var made = new GameObject[m_effectPrefabs.Length];
         for (int i = 0; i < made.Length; i++) if (m_effectPrefabs[i] != null) made[i] = Object.Instantiate(m_effectPrefabs[i], basePos, baseRot);
