@@ -53,13 +53,14 @@ public static class World
     }
 
     /// <summary>Starts `host --dedicated --server PORT` in its own folder, after writing the given files there
-    /// (relative path -> text); returns the port once it listens.</summary>
+    /// (relative path -> text; a path ending in "/" is a folder); returns the port once it listens.</summary>
     public static int StartServer(Dictionary<string, string> files = null)
     {
         string dir = Path.Combine(Dir, "server" + servers.Count);
         Directory.CreateDirectory(dir);
         foreach (var f in files ?? new Dictionary<string, string>())
         {
+            if (f.Key.EndsWith("/")) { Directory.CreateDirectory(Path.Combine(dir, f.Key)); continue; }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, f.Key)));
             File.WriteAllText(Path.Combine(dir, f.Key), f.Value);
         }

@@ -337,7 +337,8 @@ namespace Rensatec.Obleno.TameTags
 
         static void Postfix(Growup __instance, object __state)
         {
-            if (__state == null || __instance == null) return;
+            // Only when the young one really grew up: the original then gave up its ZDO.
+            if (__state == null || __instance == null || __instance.GetComponent<ZNetView>().IsValid()) return;
             try
             {   // the grown stage is spawned as an unowned tame beside the young one
                 Vector3 pos = __instance.transform.position;

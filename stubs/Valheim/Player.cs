@@ -70,6 +70,7 @@ public partial class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateBowDraw(dt);
         UpdateInteract(dt);
+        UpdateControls();
         UpdateTeleport(dt);
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina) AddStamina(m_staminaRegen * dt);

@@ -13,6 +13,7 @@ internal static partial class Prefabs
             Grave(),
         };
         all.AddRange(Pets());
+        all.AddRange(Tames());
         return all;
     }
 }

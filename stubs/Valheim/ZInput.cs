@@ -15,8 +15,8 @@ public partial class ZInput
         { "Hide", KeyCode.R }, { "AutoRun", KeyCode.Q }
     };
 
-    static bool Held(string name) { KeyCode k; return heldButtons.Contains(name) || (keys.TryGetValue(name, out k) && Input.GetKey(k)); }
-    static bool Before(string name) { KeyCode k; return heldBefore.Contains(name) || (keys.TryGetValue(name, out k) && Input.before.Contains(k)); }
+    static bool Held(string name) { KeyCode k; return heldButtons.Contains(name) || PadHeld(name, Stubs.Pad.held) || (keys.TryGetValue(name, out k) && Input.GetKey(k)); }
+    static bool Before(string name) { KeyCode k; return heldBefore.Contains(name) || PadHeld(name, Stubs.Pad.before) || (keys.TryGetValue(name, out k) && Input.before.Contains(k)); }
 
     public static bool GetButton(string name) { return Held(name); }
     public static bool GetButtonDown(string name) { return Held(name) && !Before(name); }
