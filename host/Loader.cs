@@ -71,7 +71,7 @@ namespace Host
             new GameObject("_Game").AddComponent<Game>();
             if (dedicated) return;
             new GameObject("_Chat").AddComponent<Chat>();
-            var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>();
+            var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>(); gui.AddComponent<Hud>();
             new GameObject("_GameCamera").AddComponent<GameCamera>();
             SpawnPlayer(playerName, Vector3.zero);
         }

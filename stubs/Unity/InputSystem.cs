@@ -46,6 +46,7 @@ namespace UnityEngine.InputSystem
         /// <summary>Movement this frame (Stubs.Pad.MouseDelta) and the scroll wheel (Input.mouseScrollDelta, 120 a notch).</summary>
         public Vector2Control delta => new Vector2Control(() => Stubs.Pad.MouseDelta);
         public Vector2Control scroll => new Vector2Control(() => Input.mouseScrollDelta * 120f);
+        public Vector2Control position => new Vector2Control(() => new Vector2(Input.mousePosition.x, Input.mousePosition.y));
     }
 
     public class Gamepad : InputDevice

@@ -1,4 +1,5 @@
-// Stand-in for Unity's physics and animation: Rigidbody, box colliders that rays hit, Physics raycasts, Animator.
+// Stand-in for Unity's physics and animation: Rigidbody, box colliders that rays hit, a level ground, Physics raycasts,
+// line and overlap checks, Animator.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -43,6 +44,68 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // The ground: a level plane at height 0 on the "terrain" layer (the stand-in has no terrain mesh).
+        static bool HitGround(Vector3 origin, Vector3 d, float maxDistance, int layerMask, out RaycastHit hit)
+        {
+            hit = new RaycastHit();
+            if ((layerMask & (1 << LayerMask.NameToLayer("terrain"))) == 0 || d.y >= 0f || origin.y < 0f) return false;
+            float t = origin.y / -d.y;
+            if (t > maxDistance) return false;
+            hit = new RaycastHit { point = origin + d * t, distance = t, normal = Vector3.up };
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var one = new RaycastHit[1];
+            Vector3 d = direction.normalized;
+            bool box = RaycastNonAlloc(origin, d, one, maxDistance, layerMask, queryTriggerInteraction) > 0;
+            RaycastHit ground;
+            bool onGround = HitGround(origin, d, maxDistance, layerMask, out ground);
+            hitInfo = box && (!onGround || one[0].distance <= ground.distance) ? one[0] : ground;
+            return box || onGround;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            RaycastHit hit;
+            return Raycast(start, end - start, out hit, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        }
+
+        /// <summary>The live colliders on the mask whose box comes within radius of the point.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = new List<Collider>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!c.enabled || (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
+                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                Vector3 near = new Vector3(Mathf.Clamp(position.x, b.min.x, b.max.x), Mathf.Clamp(position.y, b.min.y, b.max.y), Mathf.Clamp(position.z, b.min.z, b.max.z));
+                if ((near - position).magnitude <= radius) found.Add(c);
+            }
+            return found.ToArray();
+        }
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Collider[] all = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
+            int n = Mathf.Min(all.Length, results.Length);
+            for (int i = 0; i < n; i++) results[i] = all[i];
+            return n;
+        }
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            return OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+        }
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            for (int i = 0; i <= 4; i++) if (CheckSphere(Vector3.Lerp(start, end, i / 4f), radius, layerMask, queryTriggerInteraction)) return true;
+            return false;
+        }
+
         /// <summary>Rays against the live box colliders, nearest first.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {

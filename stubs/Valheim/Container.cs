@@ -1,7 +1,7 @@
 // Stand-in for Valheim's Container: a chest's inventory, kept in its ZDO (items bytes), opened with E when access allows.
 using UnityEngine;
 
-public partial class Container : MonoBehaviour
+public partial class Container : MonoBehaviour, Interactable, Hoverable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -55,6 +55,8 @@ public partial class Container : MonoBehaviour
     }
 
     // Public chests open for all; a private one only for the player who built it (its creator on the ZDO).
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
     private bool CheckAccess(long playerID)
     {
         if (m_privacy == PrivacySetting.Public || m_nview == null || m_nview.GetZDO() == null) return true;

@@ -69,7 +69,7 @@ public partial class Player
 
 }
 
-public partial class Bed : MonoBehaviour
+public partial class Bed : MonoBehaviour, Interactable, Hoverable
 {
     private ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -77,6 +77,10 @@ public partial class Bed : MonoBehaviour
     public long GetOwner() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_owner) : 0L; }
     public string GetOwnerName() { return m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName) : ""; }
     public bool IsMine() { return Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID(); }
+
+    public string GetHoverName() { return "$piece_bed"; }
+    public string GetHoverText() { return GetOwner() == 0L ? "$piece_bed_unclaimed\n[E] $piece_bed_claim" : GetOwnerName() + "\n[E] $piece_bed_sleep"; }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
     /// <summary>E on a bed: an unclaimed bed becomes the player's; their own bed they lie down in.</summary>
     public bool Interact(Humanoid human, bool repeat, bool alt)

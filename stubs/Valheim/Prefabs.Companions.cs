@@ -6,7 +6,7 @@ internal static partial class Prefabs
 {
     static GameObject Grave()
     {
-        GameObject grave = Engine.Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
+        GameObject grave = Engine.Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container));
         grave.GetComponent<ZNetView>().m_persistent = true;
         Container box = grave.GetComponent<Container>();
         box.m_name = "$piece_tombstone";

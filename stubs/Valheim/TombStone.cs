@@ -1,7 +1,7 @@
 // Stand-in for Valheim's TombStone: a grave holding a dead one's items; E opens it, holding E takes all, an empty one goes.
 using UnityEngine;
 
-public partial class TombStone : MonoBehaviour
+public partial class TombStone : MonoBehaviour, Interactable, Hoverable
 {
     public string m_text = "$piece_tombstone";
     private ZNetView m_nview;
@@ -40,6 +40,8 @@ public partial class TombStone : MonoBehaviour
         into.MoveAll(from);
         return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
     // The owner removes an empty grave that nobody has open.
     private void UpdateDespawn()

@@ -1,0 +1,8 @@
+// Stand-in for Unity's ScriptableObject: a named data object outside the scene.
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
+    }
+}
