@@ -60,4 +60,16 @@ public class ControllerBridgeTests
         Assert.True(p.IsBlocking());
         Assert.Single(World.Log("Hunter Legacy: offhand attack"));
     }
+
+    [Fact]
+    public void NoChordWhileAWindowIsOpen()
+    {
+        var p = WithWristCrossbow();
+        Inputs.Tap(UnityEngine.KeyCode.Tab);
+        Pad.Hold("leftTrigger"); Engine.Frame();
+        Pad.Hold("buttonWest"); Engine.Run(0.3f);
+        Assert.True(InventoryGui.IsVisible());
+        Assert.True(p.IsBlocking());
+        Assert.Empty(World.Log("Hunter Legacy: offhand attack"));
+    }
 }

@@ -50,6 +50,17 @@ public class TameTagsTests
     }
 
     [Fact]
+    public void PetsAreLeftTo009()
+    {
+        World.Start();
+        var wolf = Spawn("Wolf", 5f);
+        Tame(wolf);
+        Assert.True(wolf.IsTamed());
+        Assert.Equal(0L, Zdo(wolf).GetLong("mtt_owner"));
+        Assert.Empty(World.Log("it is yours"));
+    }
+
+    [Fact]
     public void HoverTextShowsTheOwnerOrHowToClaim()
     {
         World.Start();
