@@ -18,6 +18,8 @@ public static class World
 {
     public static readonly string Dir = Path.Combine(Path.GetTempPath(), "obleno-tests-" + Process.GetCurrentProcess().Id);
     static readonly List<Process> servers = new List<Process>();
+    /// <summary>Each started server's folder by port (its output is in out.log there).</summary>
+    public static readonly Dictionary<int, string> ServerDirs = new Dictionary<int, string>();
 
     static World()
     {
@@ -65,6 +67,7 @@ public static class World
             File.WriteAllText(Path.Combine(dir, f.Key), f.Value);
         }
         int port = FreePort();
+        ServerDirs[port] = dir;
         var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Host.Loader).Assembly.Location + "\" --dedicated --server " + port)
         { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         var p = Process.Start(psi);

@@ -1,4 +1,5 @@
-// Stand-in for Valheim's Character damage: a hit takes its damage off health, and OnDeath runs when health reaches 0.
+// Stand-in for Valheim's Character damage: a hit takes its damage off health, and OnDeath runs when health reaches 0
+// (a boss's death sets its defeat key; a player's hit marks them on the boss's ZDO as an attacker).
 using UnityEngine;
 
 public partial class Character
@@ -10,12 +11,16 @@ public partial class Character
         if (hit == null || IsDead()) return;
         float damage = hit.GetTotalDamage();
         if (damage <= 0f) return;
+        var attacker = hit.GetAttacker() as Player;
+        var zdo = m_boss && attacker != null ? GetComponent<ZNetView>()?.GetZDO() : null;
+        if (zdo != null) zdo.Set(ZDOVars.s_attackers.ToString() + attacker.GetPlayerName(), true);
         m_currentHealth = Mathf.Max(0f, m_currentHealth - damage);
         if (IsDead()) OnDeath();
     }
 
     protected virtual void OnDeath()
     {
+        if (m_defeatSetGlobalKey.Length > 0 && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         var nview = GetComponent<ZNetView>();
         if (nview != null && nview.IsValid() && ZNetScene.instance != null) nview.Destroy();
         else Object.Destroy(gameObject);

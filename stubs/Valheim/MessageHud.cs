@@ -1,4 +1,5 @@
-// Stand-in for Valheim's MessageHud: the messages shown to the player, printed where the host shows them.
+// Stand-in for Valheim's MessageHud: the messages shown to the player (also by the routed "ShowMessage"), printed where
+// the host shows them.
 using Stubs;
 using UnityEngine;
 
@@ -7,7 +8,14 @@ public partial class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance;
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.Register<int, string>("ShowMessage", RPC_ShowMessage);
+    }
+
+    private void RPC_ShowMessage(long sender, int type, string text) { ShowMessage((MessageType)type, text); }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)

@@ -71,6 +71,7 @@ public partial class Player : Humanoid
         UpdateBowDraw(dt);
         UpdateInteract(dt);
         UpdateControls();
+        UpdatePlacement();
         UpdateTeleport(dt);
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina) AddStamina(m_staminaRegen * dt);

@@ -66,6 +66,7 @@ internal static partial class Prefabs
         skeleton.GetComponent<Humanoid>().m_defaultItems = new[] { mace };
         var eikthyr = Creature("Eikthyr", 500f, Character.Faction.Boss, 20f, typeof(Character), typeof(MonsterAI));
         eikthyr.GetComponent<Character>().m_boss = true;
+        eikthyr.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_eikthyr";
         var karve = Engine.Prefab("Karve", typeof(ZNetView), typeof(ZSyncTransform), typeof(Ship), typeof(BoxCollider));
         karve.GetComponent<BoxCollider>().size = new Vector3(3f, 1f, 8f);
         return new List<GameObject> { rawMeat, carrot, cooked, knife, mead, mace, wolf, boar, asksvin, cub, piggy, hare, greyling, skeleton, eikthyr, karve };

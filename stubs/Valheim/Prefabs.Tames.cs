@@ -11,7 +11,7 @@ internal static partial class Prefabs
         var lox = Creature("Lox", 1000f, Character.Faction.PlainsMonsters, 0f, typeof(Character), typeof(Tameable));
         var calf = Creature("LoxCalf", 200f, Character.Faction.PlainsMonsters, 0f, typeof(Character), typeof(Growup), typeof(Tameable));
         calf.GetComponent<Growup>().m_grownPrefab = lox;
-        var ward = Engine.Prefab("guard_stone", typeof(ZNetView), typeof(PrivateArea));
+        var ward = Engine.Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
         return new List<GameObject> { lox, calf, ward };
     }
 }

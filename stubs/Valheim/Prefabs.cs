@@ -14,6 +14,7 @@ internal static partial class Prefabs
         };
         all.AddRange(Pets());
         all.AddRange(Tames());
+        all.AddRange(Bosses());
         return all;
     }
 }

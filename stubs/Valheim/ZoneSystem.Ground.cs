@@ -9,7 +9,11 @@ public partial class ZoneSystem : MonoBehaviour
     /// <summary>Sea in the stand-in world: circles (x, z, radius) whose floor lies at 20.</summary>
     public readonly List<Vector3> m_sea = new List<Vector3>();
 
-    protected virtual void Awake() { instance = this; }
+    protected virtual void Awake()
+    {
+        instance = this;
+        if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.Register<string>("SetGlobalKey", RPC_SetGlobalKey);
+    }
 
     public float GetGroundHeight(Vector3 p)
     {
