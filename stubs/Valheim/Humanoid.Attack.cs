@@ -43,7 +43,7 @@ public partial class Humanoid
     }
 
     /// <summary>A blow met with a raised shield or weapon: blocked when there is stamina for it (half the damage).</summary>
-    protected bool BlockAttack(HitData hit, Character attacker)
+    protected override bool BlockAttack(HitData hit, Character attacker)
     {
         ItemDrop.ItemData shield = m_leftItem ?? m_rightItem;
         if (shield == null) return false;

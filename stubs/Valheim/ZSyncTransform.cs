@@ -10,7 +10,8 @@ public partial class ZSyncTransform : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO z = m_nview.GetZDO();
-        if (z.IsOwner()) { z.SetPosition(transform.position); z.SetRotation(transform.rotation); }
+        if (z.IsOwner()) OwnerSync();
         else { transform.position = z.GetPosition(); transform.rotation = z.GetRotation(); }
     }
+    void OwnerSync() { ZDO z = m_nview.GetZDO(); z.SetPosition(transform.position); z.SetRotation(transform.rotation); }
 }
