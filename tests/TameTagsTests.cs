@@ -136,7 +136,7 @@ public class TameTagsTests
     public void ServerFilesTheTamesOfClientsAndFollowsItsControlFile()
     {
         int port = World.StartServer(new Dictionary<string, string> { { ControlDir + "/", "" } });
-        string dir = Directory.GetDirectories(World.Dir, "server*").Single(d => Directory.Exists(Path.Combine(d, ControlDir)));
+        string dir = World.ServerDirs[port];
         string control = Path.Combine(dir, ControlDir + "tametags_control.json"), registry = Path.Combine(dir, ControlDir + "tametags_registry.json");
         var me = World.Start("127.0.0.1:" + port);
         Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 20f, true));

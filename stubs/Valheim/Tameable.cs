@@ -35,7 +35,7 @@ public partial class Tameable : MonoBehaviour, Interactable
         if (m_character == null) return "";
         string text = m_character.GetHoverName();
         if (IsTamed()) text += " ( $hud_tame )\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet";
-        return text;
+        return Localization.instance.Localize(text);
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
