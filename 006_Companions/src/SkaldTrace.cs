@@ -400,7 +400,7 @@ namespace Companions
             return _font;
         }
 
-        internal static TextMeshProUGUI Text(Transform parent, string s, float max, TextAlignmentOptions al, bool bold, float min = 11f)
+        internal static TextMeshProUGUI Text(Transform parent, string s, float max, TextAlignmentOptions al, bool bold = false, float min = 11f, bool wrap = true)
         {
             var go = new GameObject("T", typeof(RectTransform));
             go.transform.SetParent(parent, false);
@@ -412,7 +412,7 @@ namespace Companions
             t.enableAutoSizing = true; t.fontSizeMax = max; t.fontSizeMin = min; t.fontSize = max;
             if (bold) t.fontStyle = FontStyles.Bold;
             t.color = Color.white; t.alignment = al;
-            t.enableWordWrapping = true; t.overflowMode = TextOverflowModes.Truncate;
+            t.enableWordWrapping = wrap; t.overflowMode = TextOverflowModes.Truncate;
             // Labels do not take raycasts, so they never block hits on the selectables beneath
             // them.
             t.raycastTarget = false;

@@ -1,0 +1,100 @@
+using UnityEngine;
+
+namespace Companions
+{
+    /// <summary>
+    /// Her body's driver: follows her follow target, walks back to her patrol point (home), walks to a
+    /// point she was sent to, looks at things and stops. Jobs, drills and birds steer her through the
+    /// Skald* and *Point calls; while one of them moved her this frame, her own follow step rests.
+    /// </summary>
+    public class CompanionAI : BaseAI
+    {
+        internal const float WalkSpeed = 2f, RunSpeed = 7f, FollowDistance = 3f;
+
+        private GameObject _followTarget;
+        private Vector3? _patrolPoint;
+        private int _drivenFrame = -1;
+        private bool _crouch;
+
+        /// <summary>A point she was sent to (drills, orders); cleared when she gets there.</summary>
+        internal Vector3? PendingMoveTarget { get; private set; }
+
+        internal GameObject FollowTarget { get { return _followTarget; } }
+
+        internal void SetFollowTarget(GameObject go) { _followTarget = go; }
+        internal void SetPatrolPointAt(Vector3 pos) { _patrolPoint = pos; }
+        internal void SetMoveTarget(Vector3 pos) { PendingMoveTarget = pos; }
+        internal void CancelMoveTarget() { PendingMoveTarget = null; }
+        internal void SkaldCrouch(bool on) { _crouch = on; }
+        internal bool IsCrouching { get { return _crouch; } }
+
+        // Job and repair state belongs to the job controllers; a mode change drops what they kept here.
+        internal void CancelTombstoneRecovery() { GetComponent<ZNetView>()?.GetZDO()?.Set(CompanionSetup.TombstoneIdHash, 0L); }
+        internal void ResetRepairBuildState() { }
+        internal void ResetRestockState() { }
+
+        /// <summary>One step towards to; true once she is within stopDist.</summary>
+        internal bool MoveToPoint(float dt, Vector3 to, float stopDist, bool run)
+        {
+            _drivenFrame = Time.frameCount;
+            Vector3 d = to - transform.position;
+            float dist = d.magnitude;
+            if (dist <= stopDist) return true;
+            float step = Mathf.Min((run ? RunSpeed : WalkSpeed) * (_crouch ? 0.5f : 1f) * dt, dist - stopDist);
+            Vector3 flat = new Vector3(d.x, 0f, d.z);
+            if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+            transform.position += d / dist * step;
+            return dist - step <= stopDist;
+        }
+
+        internal bool SkaldMoveTo(float dt, Vector3 to, float stopDist, bool run) { return MoveToPoint(dt, to, stopDist, run); }
+
+        internal void StopMoving() { _drivenFrame = Time.frameCount; }
+        internal void SkaldStop() { StopMoving(); PendingMoveTarget = null; }
+
+        internal void LookAtPoint(Vector3 pos)
+        {
+            Vector3 flat = pos - transform.position; flat.y = 0f;
+            if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+        }
+        internal void SkaldLookAt(Vector3 pos) { _drivenFrame = Time.frameCount; LookAtPoint(pos); }
+
+        /// <summary>A quick side step away from something falling or swinging at pos along dir.</summary>
+        internal void EvadeFrom(Vector3 pos, Vector3 dir)
+        {
+            Vector3 side = Vector3.Cross(Vector3.up, dir.normalized);
+            if (Vector3.Dot(transform.position - pos, side) < 0f) side = -side;
+            SetMoveTarget(transform.position + side * 4f);
+        }
+
+        private void Update()
+        {
+            ZNetView nv = GetComponent<ZNetView>();
+            // Only the owner of her network object moves her; the others see her position come in.
+            if (nv != null && nv.GetZDO() != null && !nv.IsOwner()) return;
+            if (_drivenFrame == Time.frameCount) return;
+            float dt = Time.deltaTime;
+            if (PendingMoveTarget.HasValue)
+            {
+                if (MoveToPoint(dt, PendingMoveTarget.Value, 1f, Vector3.Distance(transform.position, PendingMoveTarget.Value) > 10f)) PendingMoveTarget = null;
+                return;
+            }
+            CompanionSetup c = GetComponent<CompanionSetup>();
+            // A follower whose owner came into the world after her finds him again.
+            if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
+            if (_followTarget != null)
+            {
+                float d = Vector3.Distance(transform.position, _followTarget.transform.position);
+                if (d > FollowDistance) MoveToPoint(dt, _followTarget.transform.position, FollowDistance, d > 10f);
+                return;
+            }
+            if (_patrolPoint.HasValue && c != null && c.GetStayHome())
+            {
+                float d = Vector3.Distance(transform.position, _patrolPoint.Value);
+                if (d > 2f) MoveToPoint(dt, _patrolPoint.Value, 2f, d > 10f);
+            }
+        }
+
+        private int Mode() { ZDO z = GetComponent<ZNetView>()?.GetZDO(); return z != null ? z.GetInt(CompanionSetup.ActionModeHash, 0) : 0; }
+    }
+}

@@ -1,0 +1,199 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Stubs;
+using UnityEngine;
+using Xunit;
+
+// 006 QuareTec: the Skald companion.
+public class CompanionsTests
+{
+    const string Guid = "rensatec.obleno.skald";
+
+    static string Read(string path)
+    {
+        using (var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var r = new StreamReader(s)) return r.ReadToEnd();
+    }
+
+    static GameObject Her() { return GameObject.Find("HC_Companion(Clone)"); }
+
+    static bool Shown(string part) { return World.Log("] " + part).Length > 0; }
+
+    /// <summary>A player in a fresh world presses J, names her in the companion window and creates her.</summary>
+    static GameObject NewCompanion(Player p, string name)
+    {
+        Inputs.Tap(KeyCode.J);
+        Assert.True(Gui.Shows("A new companion"));
+        Gui.Type(name);
+        Gui.Click("Create companion");
+        Engine.Frame();
+        return Her();
+    }
+
+    static void Press(string row) { Gui.Click(row); Engine.Frame(); Engine.Frame(); }
+
+    [Fact]
+    public void StartBindsMigratesTheOldConfigWithABackupAndWritesTheLogHeader()
+    {
+        int port = World.StartServer(new Dictionary<string, string>
+        {
+            { "BepInEx/config/" + Guid + ".cfg", "[Combat]\nSightRange = 120\nStaminaRetreatPct = 0.4\n\n[Controls]\nConfigPanelKey = F8\n" }
+        });
+        string dir = Path.Combine(World.Dir, "server0", "BepInEx");
+        string cfg = Read(Path.Combine(dir, "config", Guid + ".cfg"));
+        Assert.Contains("SightRange = 190", cfg);          // an old default moves to the new one
+        Assert.Contains("ConfigPanelKey = F9", cfg);
+        Assert.Contains("StaminaRetreatPct = 0.4", cfg);   // a value the admin typed stays
+        Assert.Contains("[Brain]", cfg);
+        string backup = Directory.GetFiles(Path.Combine(dir, "config", "_old")).Single();
+        Assert.Contains(".pre_schema4_", backup);
+        Assert.Contains("SightRange = 120", Read(backup));
+        Assert.Equal("4", Read(Path.Combine(dir, "plugins", "QuareTec", "skald_config_schema.txt")));
+        string log = Read(Directory.GetFiles(Path.Combine(dir, "plugins", "QuareTec", "logs"), "skald-*.log").Single());
+        Assert.Contains("=== QuareTec 0.11.33.4 log started", log);
+        Assert.Contains("--- session header ---", log);
+        Assert.Contains("[Combat] SightRange = 190", log);
+        Assert.Contains("[Upgrade] config Combat.SightRange: 120 -> 190", log);
+    }
+
+    [Fact]
+    public void JWithNoCompanionOpensTheWindowThatCreatesAnOwnedNamedFollower()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Freya");
+        Assert.NotNull(her);
+        Assert.Equal("Freya", her.GetComponent<Character>().m_name);
+        Assert.Contains(p.m_customData, kv => kv.Key.StartsWith("Skald_Companion_") && kv.Value == "Freya");
+        Assert.True(Shown("Freya joins you."));
+        Assert.False(Gui.Shows("A new companion"));
+
+        // She follows: the player walks 30 m away and she comes after him.
+        p.transform.position = new Vector3(0f, 0f, 30f);
+        Engine.Run(8f);
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+
+        // With her, J no longer opens the window.
+        Inputs.Tap(KeyCode.J);
+        Assert.False(Gui.Shows("A new companion"));
+    }
+
+    static void OpenOps()
+    {
+        Inputs.Hold(KeyCode.J);
+        Engine.Run(0.7f);
+        Inputs.Release(KeyCode.J);
+        Engine.Run(0.5f);
+        Assert.True(Gui.Shows("Companion Ops"));
+    }
+
+    [Fact]
+    public void JTapCallsHelpAndJHoldOpensTheOpsPanelWhoseRowsDoWhatTheySay()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Astrid");
+        her.transform.position = new Vector3(80f, 0f, 0f);
+        Inputs.Tap(KeyCode.J);
+        Assert.True(Shown("Astrid is coming - ready to fight!"));
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+
+        OpenOps();
+        Assert.True(Gui.Shows("Astrid"));
+        Press("Stay here");
+        Assert.True(Gui.Shows("Waiting here."));
+        p.transform.position = new Vector3(0f, 0f, 40f);
+        Engine.Run(3f);
+        Assert.True(Vector3.Distance(her.transform.position, p.transform.position) > 30f);
+        Press("Follow me");
+        Engine.Run(8f);
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+        Press("Stance: Balanced");
+        Assert.True(Gui.Shows("Stance: Passive"));
+        Press("Boss fights: come by itself - ON");
+        Assert.True(Gui.Shows("Boss fights: come by itself - OFF"));
+        Press("Boss fights: come by itself - OFF");
+        Press("Find my companion");
+        Assert.True(Gui.Shows("close enough to see"));
+        Press("Farm zones");
+        Assert.True(Gui.Shows("Farm zones - Astrid: 0 zone(s)"));
+        Press("Add a zone here");
+        Assert.True(Gui.Shows("Farm zones - Astrid: 1 zone(s)"));
+        Press("Done");
+
+        her.transform.position = new Vector3(50f, 0f, 0f);
+        OpenOps();
+        Press("Teleport to me");
+        Assert.True(Shown("Astrid is next to you."));
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+        OpenOps();
+        Assert.True(Gui.Shows("Teleport to me  (ready in 1:5"));
+        Press("Settings  (admin)");
+        Assert.True(Gui.Shows("Companion Settings (admin)"));
+        Press("Close");
+
+        // Release takes two presses; her items go into a grave and J starts over.
+        OpenOps();
+        Press("Release / start over...");
+        Assert.True(Gui.Shows("Press again within 5 s"));
+        Assert.NotNull(Her());
+        Press("Release / start over...");
+        Assert.Null(Her());
+        Assert.True(Shown("Astrid is gone."));
+        Assert.DoesNotContain(p.m_customData, kv => kv.Key.StartsWith("Skald_Companion_"));
+        Inputs.Tap(KeyCode.J);
+        Assert.True(Gui.Shows("A new companion"));
+    }
+
+    static void OpenWheel() { Inputs.Hold(KeyCode.E); Engine.Run(0.8f); Inputs.Release(KeyCode.E); Engine.Frame(); }
+
+    [Fact]
+    public void HoldingELookingAtHerOpensTheWheelAndItsEntries()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Sigrun");
+        Engine.Frame();
+        OpenWheel();
+        foreach (string entry in new[] { "Follow me", "Stay here", "Set home here", "ZZZ  Go to bed", "Job: Wood", "Knowledge", "Padawan", "Live your life", "Permissions" })
+            Assert.True(Gui.Shows(entry), entry);
+
+        Press("Set home here");
+        Assert.True(Shown("Sigrun lives here now"));
+        Assert.False(Gui.Shows("Knowledge"));
+
+        OpenWheel();
+        Press("Job: Wood");
+        Assert.True(Shown("Sigrun works: Wood."));
+
+        OpenWheel();
+        Press("Permissions");
+        Assert.True(Gui.Shows("Permissions - Sigrun"));
+    }
+
+    [Fact]
+    public void CallingHerByNameInChatWarpsHerOrSheWalksWithMetal()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Ragna");
+        her.transform.position = new Vector3(100f, 0f, 0f);
+        Host.Loader.Type("Ragna, come here");
+        Engine.Run(0.5f);
+        Assert.True(Shown("Ragna is coming."));
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+
+        // Metal can't travel by magic: she walks, and a second call within 10 s leaves it in a pile.
+        var ore = new ItemDrop.ItemData();
+        ore.m_shared.m_name = "Copper ore";
+        ore.m_shared.m_teleportable = false;
+        her.GetComponent<Humanoid>().GetInventory().AddItem(ore);
+        her.transform.position = new Vector3(100f, 0f, 0f);
+        Host.Loader.Type("@Ragna follow");
+        Engine.Run(1f);
+        Assert.True(Shown("Ragna carries Copper ore - that can't travel by magic, so Ragna is walking to you"));
+        float d = Vector3.Distance(her.transform.position, p.transform.position);
+        Assert.InRange(d, 80f, 99f);
+        Host.Loader.Type("Ragna come");
+        Engine.Run(1f);
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+        Assert.Equal(0, her.GetComponent<Humanoid>().GetInventory().NrOfItems());
+    }
+}
