@@ -43,12 +43,49 @@ namespace Companions
         private static readonly FieldInfo _chestItemField = AccessTools.Field(typeof(Humanoid), "m_chestItem");
         private static readonly FieldInfo _legItemField = AccessTools.Field(typeof(Humanoid), "m_legItem");
 
+        /// <summary>A fallen companion comes back beside her owner after this long (or sooner, revived at her grave).</summary>
+        internal const float ReturnSeconds = 300f;
+
         private ZNetView _nview;
 
         private void Awake()
         {
             _nview = GetComponent<ZNetView>();
             AllCompanions.Add(this);
+            Humanoid h = GetComponent<Humanoid>();
+            if (h != null) h.m_onDeath += OnDeath;
+        }
+
+        // She falls: her items go into her grave, which also carries what her return needs.
+        private void OnDeath()
+        {
+            ZDO z = Zdo();
+            if (z == null || !_nview.IsOwner()) return;
+            AllCompanions.Remove(this);
+            SyncEquipmentToInventory();
+            GameObject grave = DespawnWithTombstone();
+            ZDO gz = grave != null ? grave.GetComponent<ZNetView>().GetZDO() : null;
+            string name = z.GetString(NameHash, "Companion");
+            var d = new CompanionManager.RespawnData
+            {
+                PrefabName = Utils.GetPrefabName(gameObject), Name = name, AppearanceSerialized = z.GetString(AppearanceHash, ""),
+                OwnerId = z.GetString(OwnerHash, ""), ActionMode = z.GetInt(ActionModeHash, 0), ActionModeSchema = z.GetInt(ActionModeSchemaHash, 0),
+                Follow = GetFollow(), StayHome = GetStayHome(), AutoPickup = z.GetBool(AutoPickupHash, true), Wander = GetWander(),
+                IsCommandable = z.GetInt(IsCommandableHash, 1) != 0, FormationSlot = z.GetInt(FormationSlotHash, -1),
+                TombstoneId = gz != null ? gz.GetLong(TombstoneIdHash, 0L) : 0L, SkillsSerialized = z.GetString(CompanionSkills.SkillsHash, ""),
+                HasHomePos = HasHomePosition(), HomePos = GetHomePosition(), Soul = SkaldSoul.Pack(z), Timer = ReturnSeconds,
+            };
+            if (gz != null)
+            {
+                CompanionTombstoneResurrect.WriteRespawnData(gz, d.PrefabName, name, d.AppearanceSerialized, d.OwnerId, d.ActionMode, d.ActionModeSchema,
+                    d.Follow, d.StayHome, d.AutoPickup, d.Wander, d.IsCommandable, d.FormationSlot, d.SkillsSerialized, d.HasHomePos, d.HomePos, GetCombatStance());
+                grave.AddComponent<CompanionTombstoneResurrect>();
+                if (Minimap.instance != null) Minimap.instance.AddPin(grave.transform.position, Minimap.PinType.Death, name + " " + ModLocalization.Loc("hc_minimap_grave"), true, false);
+            }
+            CompanionManager.QueueRespawn(d);
+            Player owner = SkaldDirector.Owner(GetComponent<CompanionAI>());
+            if (owner != null) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " has fallen and comes back in " + Mathf.CeilToInt(ReturnSeconds / 60f) + " min.\nOr go to the grave and HOLD E for 7 s to revive them now."));
+            CompanionsPlugin.Log.LogInfo("[Death] " + name + " fell at " + transform.position.ToString("F0"));
         }
 
         private void Start()
@@ -155,19 +192,19 @@ namespace Companions
         }
 
         /// <summary>Her items go into a grave only her owner can open; the body is removed by the caller.</summary>
-        internal void DespawnWithTombstone()
+        internal GameObject DespawnWithTombstone()
         {
             ZDO z = Zdo();
             Humanoid h = GetComponent<Humanoid>();
             Inventory inv = h != null ? h.GetInventory() : null;
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player_tombstone") : null;
-            if (z == null || inv == null || prefab == null) { CompanionsPlugin.Log.LogWarning("[Grave] no grave made (nothing to put it in)"); return; }
+            if (z == null || inv == null || prefab == null) { CompanionsPlugin.Log.LogWarning("[Grave] no grave made (nothing to put it in)"); return null; }
             string name = z.GetString(NameHash, "Companion");
             GameObject grave = Instantiate(prefab, transform.position, transform.rotation);
             ZNetView gv = grave.GetComponent<ZNetView>();
             ZDO gz = gv != null ? gv.GetZDO() : null;
             Container box = grave.GetComponent<Container>();
-            if (gz == null || box == null) return;
+            if (gz == null || box == null) return grave;
             long id = System.Math.Abs((long)System.Guid.NewGuid().GetHashCode()) + 1L;
             gz.Set(TombstoneIdHash, id);
             gz.Set(GraveOwnerHash, z.GetString(OwnerHash, ""));
@@ -183,6 +220,7 @@ namespace Companions
             TombStone ts = grave.GetComponent<TombStone>();
             if (ts != null) ts.Setup(name, 0L);
             CompanionsPlugin.Log.LogInfo("[Grave] " + name + "'s grave holds " + moved + " item(s) at " + transform.position.ToString("F0"));
+            return grave;
         }
     }
 }
