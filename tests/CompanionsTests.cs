@@ -27,7 +27,7 @@ public class CompanionsTests
         Assert.True(Gui.Shows("A new companion"));
         Gui.Type(name);
         Gui.Click("Create companion");
-        Engine.Frame();
+        Engine.Run(0.1f);
         return Her();
     }
 

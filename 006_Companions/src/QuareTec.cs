@@ -251,6 +251,7 @@ namespace Companions
                 // A missing or unreadable schema file leaves have at 0, so every step is checked.
                 if (File.Exists(path)) int.TryParse(File.ReadAllText(path).Trim(), out have);
                 int want = have;
+                cfg.SaveOnConfigSet = false;   // the steps reach the file only after the backup below
                 foreach (Step st in Steps)
                 {
                     // Steps at or below the stored schema are done; with have = 2 only the schema
@@ -296,6 +297,7 @@ namespace Companions
                 }
             }
             catch (Exception e) { CompanionsPlugin.Log.LogWarning("[Upgrade] config migration failed: " + e.Message); }
+            finally { cfg.SaveOnConfigSet = true; }
         }
         // True / number equality without localization surprises ("0.15" vs "0,15")
         private static bool Same(string a, string b)
