@@ -195,5 +195,15 @@ public class CompanionsTests
         Engine.Run(1f);
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
         Assert.Equal(0, her.GetComponent<Humanoid>().GetInventory().NrOfItems());
+
+        // Fallen, she can't come: the call says when she returns.
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 1000f;
+        her.GetComponent<Character>().Damage(hit);
+        Engine.Run(0.5f);
+        Assert.True(Shown("Ragna fell."));
+        Host.Loader.Type("Ragna come");
+        Engine.Run(0.5f);
+        Assert.True(Shown("Ragna has fallen and comes back in 5 min."));
     }
 }

@@ -84,7 +84,7 @@ namespace Companions
             }
             CompanionManager.QueueRespawn(d);
             Player owner = SkaldDirector.Owner(GetComponent<CompanionAI>());
-            if (owner != null) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " has fallen and comes back in " + Mathf.CeilToInt(ReturnSeconds / 60f) + " min.\nOr go to the grave and HOLD E for 7 s to revive them now."));
+            if (owner != null) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " fell. Their items are in their grave, pinned on your map."));
             CompanionsPlugin.Log.LogInfo("[Death] " + name + " fell at " + transform.position.ToString("F0"));
         }
 
