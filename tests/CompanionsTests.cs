@@ -114,6 +114,8 @@ public class CompanionsTests
         Press("Boss fights: come by itself - OFF");
         Press("Find my companion");
         Assert.True(Gui.Shows("close enough to see"));
+        Press("Go to bed");
+        Assert.True(Shown("Astrid sleeps at night only."));
         Press("Farm zones");
         Assert.True(Gui.Shows("Farm zones - Astrid: 0 zone(s)"));
         Press("Add a zone here");

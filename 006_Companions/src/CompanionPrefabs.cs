@@ -18,9 +18,10 @@ namespace Companions
 
         private static readonly Type[] Parts =
         {
-            typeof(ZNetView), typeof(Humanoid), typeof(Container), typeof(CompanionSetup), typeof(CompanionAI),
+            // CompanionInteract before Container: E on her is hers (bag or wheel), not the bag's own.
+            typeof(ZNetView), typeof(CompanionInteract), typeof(Humanoid), typeof(Container), typeof(CompanionSetup), typeof(CompanionAI),
             typeof(CompanionStamina), typeof(CompanionSkills), typeof(CompanionFood), typeof(CompanionRestedBuff),
-            typeof(CompanionRest), typeof(CompanionCombatAI), typeof(CompanionTalk), typeof(CompanionInteract),
+            typeof(CompanionRest), typeof(CompanionCombatAI), typeof(CompanionTalk),
             typeof(HarvestController), typeof(HuntController), typeof(SmeltController), typeof(FarmController),
             typeof(FishController), typeof(CookController), typeof(HomesteadController), typeof(RepairController),
         };
