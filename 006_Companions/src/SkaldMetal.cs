@@ -133,7 +133,7 @@ namespace Companions
 
         private static void Pin(Vector3 pos, string label)
         {
-            if (Minimap.instance != null) SkaldUiExtras.MyPins.Add(Minimap.instance.AddPin(pos, Minimap.PinType.Icon3, label, false, false, 0L, default(Splatform.PlatformUserID)));
+            if (Minimap.instance != null) SkaldUiExtras.MyPins.Add(Minimap.instance.AddPin(pos, Minimap.PinType.Icon3, label, false, false));
         }
 
         /// <summary>Asks where she is, a few seconds from now (after a load screen).</summary>
