@@ -36,11 +36,11 @@ public class CompanionsTests
     [Fact]
     public void StartBindsMigratesTheOldConfigWithABackupAndWritesTheLogHeader()
     {
-        int port = World.StartServer(new Dictionary<string, string>
+        string dir = Path.Combine(World.Dir, "server" + Directory.GetDirectories(World.Dir, "server*").Length, "BepInEx");
+        World.StartServer(new Dictionary<string, string>
         {
             { "BepInEx/config/" + Guid + ".cfg", "[Combat]\nSightRange = 120\nStaminaRetreatPct = 0.4\n\n[Controls]\nConfigPanelKey = F8\n" }
         });
-        string dir = Path.Combine(World.Dir, "server0", "BepInEx");
         string cfg = Read(Path.Combine(dir, "config", Guid + ".cfg"));
         Assert.Contains("SightRange = 190", cfg);          // an old default moves to the new one
         Assert.Contains("ConfigPanelKey = F9", cfg);
