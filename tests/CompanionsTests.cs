@@ -112,6 +112,13 @@ public class CompanionsTests
         Press("Boss fights: come by itself - ON");
         Assert.True(Gui.Shows("Boss fights: come by itself - OFF"));
         Press("Boss fights: come by itself - OFF");
+        Press("All buttons");
+        Assert.True(Gui.Shows("hold E looking at her"));
+        Press("Back");
+        Press("My options");
+        Press("Hints when I look at my companion: Always");
+        Assert.True(Gui.Shows("Hints when I look at my companion: Off"));
+        Press("Back");
         Press("Find my companion");
         Assert.True(Gui.Shows("close enough to see"));
         Press("Go to bed");
@@ -121,6 +128,23 @@ public class CompanionsTests
         Press("Add a zone here");
         Assert.True(Gui.Shows("Farm zones - Astrid: 1 zone(s)"));
         Press("Done");
+
+        // A home (set on her wheel): the Ops panel shows its zone and sends her there.
+        OpenWheel(p, her);
+        Press("Set home here");
+        OpenOps();
+        Press("Show home zone");
+        Press("Larger (+5 m)");
+        Assert.True(Gui.Shows("radius 35 m"));
+        Press("Close");
+        OpenOps();
+        Press("Go home");
+        Assert.True(Gui.Shows("Heading home (Stay Home is on)."));
+        p.transform.position += new Vector3(0f, 0f, 30f);
+        Engine.Run(3f);
+        Assert.True(Vector3.Distance(her.transform.position, p.transform.position) > 25f);
+        Press("Follow me");
+        Press("Close");
 
         her.transform.position = new Vector3(50f, 0f, 0f);
         OpenOps();
@@ -146,7 +170,13 @@ public class CompanionsTests
         Assert.True(Gui.Shows("A new companion"));
     }
 
-    static void OpenWheel() { Inputs.Hold(KeyCode.E); Engine.Run(0.8f); Inputs.Release(KeyCode.E); Engine.Frame(); }
+    /// <summary>The player turns to her and holds E.</summary>
+    static void OpenWheel(Player p, GameObject her)
+    {
+        Vector3 to = her.transform.position - p.transform.position;
+        p.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+        Inputs.Hold(KeyCode.E); Engine.Run(0.8f); Inputs.Release(KeyCode.E); Engine.Frame();
+    }
 
     [Fact]
     public void HoldingELookingAtHerOpensTheWheelAndItsEntries()
@@ -154,7 +184,7 @@ public class CompanionsTests
         var p = World.Start();
         var her = NewCompanion(p, "Sigrun");
         Engine.Frame();
-        OpenWheel();
+        OpenWheel(p, her);
         foreach (string entry in new[] { "Follow me", "Stay here", "Set home here", "ZZZ  Go to bed", "Job: Wood", "Knowledge", "Padawan", "Live your life", "Permissions" })
             Assert.True(Gui.Shows(entry), entry);
 
@@ -162,11 +192,11 @@ public class CompanionsTests
         Assert.True(Shown("Sigrun lives here now"));
         Assert.False(Gui.Shows("Knowledge"));
 
-        OpenWheel();
+        OpenWheel(p, her);
         Press("Job: Wood");
         Assert.True(Shown("Sigrun works: Wood."));
 
-        OpenWheel();
+        OpenWheel(p, her);
         Press("Permissions");
         Assert.True(Gui.Shows("Permissions - Sigrun"));
     }
