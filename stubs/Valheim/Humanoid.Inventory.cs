@@ -49,6 +49,8 @@ public partial class Humanoid
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         if (item.m_dropPrefab == null && ZNetScene.instance != null) item.m_dropPrefab = ZNetScene.instance.GetPrefab(ZNetView.GetPrefabName(go));
         if (!m_inventory.AddItem(item)) return false;
+        Player player = this as Player;
+        if (player != null) player.AddKnownItem(item);
         ZNetView nview = go.GetComponent<ZNetView>();
         if (nview != null && nview.IsValid()) { nview.ClaimOwnership(); nview.Destroy(); }
         else Destroy(go);

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Player: its custom data (kept in its profile), eating, what it is doing (bed, riding, crouching,
-// running, intro, god/ghost/fly modes) and the creature it looks at.
+// running, intro, god/ghost/fly modes), the creature it looks at, and the materials and stations it knows.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -18,6 +18,19 @@ public partial class Player
     private readonly List<Food> m_foods = new List<Food>();
     private bool m_inBed, m_sleeping, m_godMode, m_ghostMode, m_debugFly;
     private Character m_hoveringCreature;
+    private HashSet<string> m_knownMaterial = new HashSet<string>();
+    private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+
+    /// <summary>A material the player has held: it counts as known from then on.</summary>
+    public void AddKnownItem(ItemDrop.ItemData item) { if (item != null) m_knownMaterial.Add(item.m_shared.m_name); }
+
+    /// <summary>A crafting station the player has been at, with the highest level seen.</summary>
+    public void AddKnownStation(CraftingStation station)
+    {
+        int have;
+        int level = station.GetLevel();
+        if (!m_knownStations.TryGetValue(station.m_name, out have) || level > have) m_knownStations[station.m_name] = level;
+    }
 
     public List<Food> GetFoods() { return m_foods; }
 

@@ -1,4 +1,5 @@
-// Stand-in for Valheim's crafting: Recipe (what an item costs, at which station) and the crafting stations.
+// Stand-in for Valheim's crafting: Recipe (what an item costs, at which station) and the crafting stations, which a player
+// near one comes to know.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -26,6 +27,14 @@ public partial class Recipe : ScriptableObject
 public partial class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
+    public float m_discoverRange = 4f;
     public int m_level = 1;
     public int GetLevel(bool checkExtensions = true) { return m_level; }
+
+    // The local player near it comes to know it.
+    private void Update()
+    {
+        Player p = Player.m_localPlayer;
+        if (p != null && Vector3.Distance(p.transform.position, transform.position) < m_discoverRange) p.AddKnownStation(this);
+    }
 }
