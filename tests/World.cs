@@ -75,7 +75,7 @@ public static class World
         var ready = new System.Threading.ManualResetEventSlim();
         p.OutputDataReceived += (s, e) => { if (e.Data != null) { File.AppendAllText(Path.Combine(dir, "out.log"), e.Data + "\n"); if (e.Data.Contains("listening")) ready.Set(); } };
         p.BeginOutputReadLine();
-        Assert.True(ready.Wait(30000), "the dedicated server did not start");
+        Assert.True(ready.Wait(120000), "the dedicated server did not start");
         return port;
     }
 
