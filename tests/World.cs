@@ -68,7 +68,8 @@ public static class World
         }
         int port = FreePort();
         ServerDirs[port] = dir;
-        var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Host.Loader).Assembly.Location + "\" --dedicated --server " + port)
+        // The server ends with this test run: the shell kills it once the run's end closes its standard input.
+        var psi = new ProcessStartInfo("sh", "-c \"dotnet '" + typeof(Host.Loader).Assembly.Location + "' --dedicated --server " + port + " & p=$!; cat >/dev/null; kill $p\"")
         { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         var p = Process.Start(psi);
         servers.Add(p);
