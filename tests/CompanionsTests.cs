@@ -16,12 +16,12 @@ public class CompanionsTests
         using (var r = new StreamReader(s)) return r.ReadToEnd();
     }
 
-    static GameObject Her() { return GameObject.Find("HC_Companion(Clone)"); }
+    internal static GameObject Her() { return GameObject.Find("HC_Companion(Clone)"); }
 
-    static bool Shown(string part) { return World.Log("] " + part).Length > 0; }
+    internal static bool Shown(string part) { return World.Log("] " + part).Length > 0; }
 
     /// <summary>A player in a fresh world presses J, names her in the companion window and creates her.</summary>
-    static GameObject NewCompanion(Player p, string name)
+    internal static GameObject NewCompanion(Player p, string name)
     {
         Inputs.Tap(KeyCode.J);
         Assert.True(Gui.Shows("A new companion"));
@@ -31,7 +31,7 @@ public class CompanionsTests
         return Her();
     }
 
-    static void Press(string row) { Gui.Click(row); Engine.Frame(); Engine.Frame(); }
+    internal static void Press(string row) { Gui.Click(row); Engine.Frame(); Engine.Frame(); }
 
     [Fact]
     public void StartBindsMigratesTheOldConfigWithABackupAndWritesTheLogHeader()
@@ -78,7 +78,7 @@ public class CompanionsTests
         Assert.False(Gui.Shows("A new companion"));
     }
 
-    static void OpenOps()
+    internal static void OpenOps()
     {
         Inputs.Hold(KeyCode.J);
         Engine.Run(0.7f);
@@ -171,7 +171,7 @@ public class CompanionsTests
     }
 
     /// <summary>The player turns to her and holds E.</summary>
-    static void OpenWheel(Player p, GameObject her)
+    internal static void OpenWheel(Player p, GameObject her)
     {
         Vector3 to = her.transform.position - p.transform.position;
         p.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));

@@ -37,6 +37,7 @@ namespace Companions
         internal bool MoveToPoint(float dt, Vector3 to, float stopDist, bool run)
         {
             _drivenFrame = Time.frameCount;
+            run = run && !Overweight();
             Vector3 d = to - transform.position;
             float dist = d.magnitude;
             if (dist <= stopDist) return true;
@@ -46,6 +47,16 @@ namespace Companions
             transform.position += d / dist * step;
             return dist - step <= stopDist;
         }
+
+        // Over her carry weight (worn belts raise it) she walks, as an overloaded player does, and says so now and then.
+        private bool Overweight()
+        {
+            Inventory inv = GetComponent<Humanoid>()?.GetInventory();
+            bool over = inv != null && inv.GetTotalWeight() > SkaldSlots.MaxFor(inv);
+            if (over && Time.time >= _nextOverweightLine) { _nextOverweightLine = Time.time + 60f; CompanionTalk.Bark(gameObject, "Overweight"); }
+            return over;
+        }
+        private float _nextOverweightLine;
 
         internal bool SkaldMoveTo(float dt, Vector3 to, float stopDist, bool run) { return MoveToPoint(dt, to, stopDist, run); }
 
@@ -72,6 +83,7 @@ namespace Companions
             ZNetView nv = GetComponent<ZNetView>();
             // Only the owner of her network object moves her; the others see her position come in.
             if (nv != null && nv.GetZDO() != null && !nv.IsOwner()) return;
+            SkaldSlots.Tick(GetComponent<Humanoid>());
             if (_drivenFrame == Time.frameCount) return;
             float dt = Time.deltaTime;
             if (PendingMoveTarget.HasValue)

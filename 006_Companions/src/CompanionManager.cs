@@ -25,10 +25,21 @@ namespace Companions
         private static readonly List<Pending> _pending = new List<Pending>();
         private static readonly HashSet<long> _resolved = new HashSet<long>();
         private static bool _running;
+        private static ZNet _world;
+
+        // A return waits in the world it was queued in; once that world is left, the player's save
+        // (SkaldReturnSave) keeps it for the next session there.
+        private static void LeftWorld()
+        {
+            if (_world == ZNet.instance) return;
+            _pending.Clear();
+            _world = ZNet.instance;
+        }
 
         internal static void QueueRespawn(RespawnData d)
         {
             if (d == null) return;
+            LeftWorld();
             _pending.RemoveAll(p => p.Data.OwnerId == d.OwnerId && p.Data.Name == d.Name);
             _pending.Add(new Pending { Data = d, DueAt = Time.time + d.Timer });
             SkaldReturnSave.Save(d);
@@ -38,6 +49,7 @@ namespace Companions
 
         internal static bool PendingFor(string ownerId, out float secondsLeft)
         {
+            LeftWorld();
             foreach (Pending p in _pending)
                 if (p.Data.OwnerId == ownerId) { secondsLeft = Mathf.Max(0f, p.DueAt - Time.time); return true; }
             secondsLeft = 0f;
@@ -60,6 +72,7 @@ namespace Companions
 
         internal static float GetRespawnRemaining(long tombstoneId)
         {
+            LeftWorld();
             foreach (Pending p in _pending)
                 if (p.Data.TombstoneId == tombstoneId) return Mathf.Max(0f, p.DueAt - Time.time);
             return 0f;
@@ -71,6 +84,7 @@ namespace Companions
             while (_pending.Count > 0)
             {
                 yield return new WaitForSeconds(1f);
+                LeftWorld();
                 foreach (Pending p in _pending.ToArray())
                     if (Time.time >= p.DueAt && Respawn(p.Data)) _pending.Remove(p);
             }
@@ -105,6 +119,7 @@ namespace Companions
             Character ch = go.GetComponent<Character>();
             if (ch != null) ch.m_name = d.Name;
             MarkTombstoneResolved(d.TombstoneId);
+            CompanionsPlugin.Instance.StartCoroutine(SkaldSlots.RestoreSoon(go));
             SkaldReturnSave.Clear("she returned");
             CompanionsPlugin.Log.LogInfo("[Return] " + d.Name + " is back beside " + owner.GetPlayerName());
             if (owner == Player.m_localPlayer) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(d.Name + " is back."));

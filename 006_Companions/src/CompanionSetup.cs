@@ -63,6 +63,7 @@ namespace Companions
             if (z == null || !_nview.IsOwner()) return;
             AllCompanions.Remove(this);
             SyncEquipmentToInventory();
+            SkaldSlots.KeepOnDeath(GetComponent<Humanoid>(), z.GetString(OwnerHash, ""));
             GameObject grave = DespawnWithTombstone();
             ZDO gz = grave != null ? grave.GetComponent<ZNetView>().GetZDO() : null;
             string name = z.GetString(NameHash, "Companion");
@@ -207,8 +208,12 @@ namespace Companions
             if (gz == null || box == null) return grave;
             long id = System.Math.Abs((long)System.Guid.NewGuid().GetHashCode()) + 1L;
             gz.Set(TombstoneIdHash, id);
-            gz.Set(GraveOwnerHash, z.GetString(OwnerHash, ""));
-            gz.Set(GraveOwnerNameHash, name);
+            string ownerId = z.GetString(OwnerHash, "");
+            Player owner = Player.GetAllPlayers().Find(p => p.GetPlayerID().ToString() == ownerId);
+            gz.Set(GraveOwnerHash, ownerId);
+            gz.Set(GraveOwnerNameHash, owner != null ? owner.GetPlayerName() : "");
+            gz.Set(SkaldPerms.PermsHash, z.GetString(SkaldPerms.PermsHash, ""));
+            gz.Set(AllowOthersHash, z.GetBool(AllowOthersHash, false));
             gz.Set(TombInvWidthHash, inv.GetWidth());
             gz.Set(TombInvHeightHash, inv.GetHeight());
             gz.Set(SkaldSoul.SoulHash, SkaldSoul.Pack(z));

@@ -238,7 +238,7 @@ namespace Companions {
         : winner == 0 ? "Draw - time is up" : "Duel stopped (" + why + ")";
       string gains = SkillGains();
       string line = string.Format("{0:0}:{1:00} | your damage {2:F0} (biggest {3:F0}), {4}'s {5:F0} (biggest {6:F0}) | blocks you {7}, {8} {9} | weapons you {10}, {11} {12} | skills {13}",
-        secs / 60f, secs % 60f, _dmgMe, _bigMe, n, _dmgHer, _bigHer, _blkMe, n, _blkHer, Join(_wMe), n, Join(_wHer), gains);
+        Mathf.Floor(secs / 60f), Mathf.Floor(secs % 60f), _dmgMe, _bigMe, n, _dmgHer, _bigHer, _blkMe, n, _blkHer, Join(_wMe), n, Join(_wHer), gains);
       Log((winner == 2 ? n.ToUpperInvariant() + " WINS" : winner == 1 ? "YOU WIN" : winner == 0 ? "DRAW" : "STOPPED") + " (" + why + ") " + line);
       Save(winner, secs, line);
       CardTitle = title;

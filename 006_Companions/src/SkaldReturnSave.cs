@@ -125,10 +125,11 @@ namespace Companions
                 if (p == null || key == null)
                 {
                     _checkAt = -1f;
+                    _world = "";
                     return;
                 }
 
-                // A new world starts its own 20 s wait.
+                // Each entry into a world starts its own 20 s wait.
                 var world = key;
                 // The key holds the world UID, so a changed key means a different world.
                 if (world != _world)

@@ -15,6 +15,7 @@ internal static partial class Prefabs
         all.AddRange(Pets());
         all.AddRange(Tames());
         all.AddRange(Bosses());
+        all.AddRange(Gear());
         return all;
     }
 }
