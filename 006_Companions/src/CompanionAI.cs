@@ -91,6 +91,9 @@ namespace Companions
                 if (MoveToPoint(dt, PendingMoveTarget.Value, 1f, Vector3.Distance(transform.position, PendingMoveTarget.Value) > 10f)) PendingMoveTarget = null;
                 return;
             }
+            CompanionCombatAI combat = GetComponent<CompanionCombatAI>();
+            if (Rescue(dt, combat != null && combat.IsEngaged)) return;
+            if ((combat != null && combat.Fight(this, dt)) || SkaldBirds.Drive(this, dt)) return;
             CompanionSetup c = GetComponent<CompanionSetup>();
             // A follower whose owner came into the world after her finds him again.
             if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
@@ -105,6 +108,21 @@ namespace Companions
                 float d = Vector3.Distance(transform.position, _patrolPoint.Value);
                 if (d > 2f) MoveToPoint(dt, _patrolPoint.Value, 2f, d > 10f);
             }
+        }
+
+        private float _rescueIn;
+
+        // Every half second while she follows: left behind on the other side of a dungeon's door, or
+        // stuck inside, she is brought to a clear spot beside her owner.
+        private bool Rescue(float dt, bool fighting)
+        {
+            if ((_rescueIn -= dt) > 0f || _followTarget == null) return false;
+            _rescueIn = 0.5f;
+            Vector3 owner = _followTarget.transform.position;
+            if (!SkaldDungeon.NeedsRescue(this, transform.position, owner, Vector3.Distance(transform.position, owner), fighting, 0.5f)) return false;
+            transform.position = SkaldDungeon.SafeSpot(_followTarget.transform, false);
+            SkaldStop();
+            return true;
         }
 
         private int Mode() { ZDO z = GetComponent<ZNetView>()?.GetZDO(); return z != null ? z.GetInt(CompanionSetup.ActionModeHash, 0) : 0; }

@@ -51,6 +51,7 @@ namespace Companions
                 Humanoid h = go.GetComponent<Humanoid>();
                 h.m_name = name == "HC_Companion" ? "Companion" : "Dverger";
                 h.m_health = 200f;
+                h.m_faction = Character.Faction.Players;   // she fights on her owner's side
                 go.GetComponent<Container>().m_name = "Companion";
                 _prefabs.Add(go);
             }
