@@ -150,4 +150,88 @@ public class CompanionsCombatTests
         Assert.True(World.Log("[Dungeon] she was left outside while the owner is inside").Length > 0);
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
     }
+
+    static GameObject Panel() { return GameObject.Find("HC_CompanionHudPanel"); }
+    static string[] PanelTexts() { return Panel().GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray(); }
+    static Sprite PanelIcon(string slot) { return Panel().GetComponentsInChildren<UnityEngine.UI.Image>().FirstOrDefault(i => i.gameObject.name == slot)?.sprite; }
+
+    [Fact]
+    public void HerPanelUnderTheMinimapShowsHerBarsMealsAndEffectsF7MovesItAndHerHintsShow()
+    {
+        var p = World.Start();
+        var her = CompanionsTests.NewCompanion(p, "Gerd");
+        Engine.Frame();
+        Assert.True(Panel().activeInHierarchy);
+        Assert.Contains("Gerd", PanelTexts());
+        Assert.Contains("Stamina  100 / 100", PanelTexts());
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 50f;
+        her.GetComponent<Character>().Damage(hit);
+        // A meal she ate (her food slot) and an effect on her show as their icons.
+        var icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 1f);
+        var meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData;
+        meat.m_shared.m_icons = new[] { icon };
+        her.GetComponent<ZNetView>().GetZDO().Set("HC_Food0", "CookedMeat|" + meat.m_shared.m_name + "|" + (ZNet.instance.GetTimeSeconds() + 600).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        her.GetComponent<Character>().GetSEMan().AddStatusEffect(new StatusEffect { name = "Wet", m_name = "$se_wet", m_icon = icon });
+        Engine.Frame();
+        Assert.Contains("Health  150 / 200", PanelTexts());
+        Assert.Same(icon, PanelIcon("FoodIcon_0"));
+        Assert.Same(icon, PanelIcon("SeIcon_0"));
+
+        // F7, a drag with the mouse, F7: the panel stays where it was put.
+        var rt = (RectTransform)Panel().transform;
+        Vector2 was = rt.anchoredPosition;
+        float savedX = PlayerPrefs.GetFloat("HC_HudPanelOffsetX", 0f);
+        Inputs.Tap(KeyCode.F7);
+        Assert.True(World.Log("Companion panel: drag it with the mouse").Length > 0);
+        Input.mousePosition = new Vector3(900f, 600f, 0f);
+        Inputs.Hold(KeyCode.Mouse0); Engine.Frame();
+        Input.mousePosition = new Vector3(800f, 400f, 0f); Engine.Frame();
+        Inputs.Release(KeyCode.Mouse0); Engine.Frame();
+        Inputs.Tap(KeyCode.F7);
+        Assert.Equal(was + new Vector2(-100f, -200f), rt.anchoredPosition);
+        Assert.Equal(savedX - 100f, PlayerPrefs.GetFloat("HC_HudPanelOffsetX", 0f));
+
+        // Looking at her: her name and the keys for now; with a fight on, how to order an attack.
+        Vector3 to = her.transform.position - p.transform.position;
+        p.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
+        Engine.Frame();
+        var hover = p.GetHoverObject().GetComponent<Hoverable>();
+        Assert.Contains("HELP", hover.GetHoverText());
+        Assert.DoesNotContain("attack that one", hover.GetHoverText());
+        Spawn("Greyling", p.transform.position + new Vector3(0f, 0f, 10f));
+        Engine.Run(0.5f);
+        Assert.Contains("attack that one", hover.GetHoverText());
+    }
+
+    [Fact]
+    public void HerBagOpensWithYoursFillsFromRowOneUnderTheDragGhostAndHerGravePinIsBlue()
+    {
+        var p = World.Start();
+        var her = CompanionsTests.NewCompanion(p, "Tora");
+        Engine.Frame();
+        Inputs.Tap(KeyCode.Tab);
+        Engine.Frame();
+        Assert.Same(her.GetComponent<Container>(), InventoryGui.instance.GetCurrentContainer());
+
+        // You pick up one of your items; meanwhile wood comes into her bag: row 1 first, its icon behind your ghost.
+        var stone = Item("Stone", ItemDrop.ItemData.ItemType.Material);
+        p.GetInventory().AddItem(stone);
+        Engine.Frame();
+        InventoryGui.instance.SetupDragItem(stone, p.GetInventory(), 1);
+        var wood = Item("Wood", ItemDrop.ItemData.ItemType.Material);
+        her.GetComponent<Humanoid>().GetInventory().AddItem(wood);
+        Engine.Frame();
+        Assert.Equal(0, wood.m_gridPos.x);
+        Assert.Equal(1, wood.m_gridPos.y);
+        Transform ghost = GameObject.Find("drag_item").transform;
+        Assert.Equal(ghost.parent.childCount - 1, ghost.GetSiblingIndex());
+
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 1000f;
+        her.GetComponent<Character>().Damage(hit);
+        Engine.Run(0.2f);
+        var pins = Minimap.instance.m_smallRoot.GetComponentsInChildren<UnityEngine.UI.Image>();
+        Assert.Contains(pins, i => i.color == new Color(0.25f, 0.6f, 1f, 1f));
+    }
 }

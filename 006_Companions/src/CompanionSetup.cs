@@ -81,7 +81,7 @@ namespace Companions
                 CompanionTombstoneResurrect.WriteRespawnData(gz, d.PrefabName, name, d.AppearanceSerialized, d.OwnerId, d.ActionMode, d.ActionModeSchema,
                     d.Follow, d.StayHome, d.AutoPickup, d.Wander, d.IsCommandable, d.FormationSlot, d.SkillsSerialized, d.HasHomePos, d.HomePos, GetCombatStance());
                 grave.AddComponent<CompanionTombstoneResurrect>();
-                if (Minimap.instance != null) Minimap.instance.AddPin(grave.transform.position, Minimap.PinType.Death, name + " " + ModLocalization.Loc("hc_minimap_grave"), true, false);
+                if (Minimap.instance != null) SkaldUiExtras.MyPins.Add(Minimap.instance.AddPin(grave.transform.position, Minimap.PinType.Death, name + " " + ModLocalization.Loc("hc_minimap_grave"), true, false));
             }
             CompanionManager.QueueRespawn(d);
             Player owner = SkaldDirector.Owner(GetComponent<CompanionAI>());
@@ -98,7 +98,7 @@ namespace Companions
             ApplyFollowMode(z != null ? z.GetInt(ActionModeHash, 0) : 0, true);
         }
 
-        private void OnDestroy() { AllCompanions.Remove(this); }
+        private void OnDestroy() { AllCompanions.Remove(this); SkaldUiExtras.HerBags.Remove(GetComponent<Container>()?.GetInventory()); }
 
         private ZDO Zdo() { return _nview != null ? _nview.GetZDO() : null; }
 

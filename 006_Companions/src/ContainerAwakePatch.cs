@@ -22,6 +22,7 @@ namespace Companions
         {
             if (__instance.GetComponent<CompanionSetup>() == null) return;
             Resize(__instance.GetInventory(), BagWidth, BagHeight);
+            SkaldUiExtras.HerBags.Add(__instance.GetInventory());
             Humanoid body = __instance.GetComponent<Humanoid>();
             if (body != null) _humanoidInvField?.SetValue(body, __instance.GetInventory());
         }

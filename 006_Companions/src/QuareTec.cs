@@ -199,6 +199,13 @@ namespace Companions
         }
     }
 
+    // Each drag step: the ghost back in front of what it is dragged over.
+    [HarmonyPatch(typeof(InventoryGui), "UpdateItemDrag")]
+    internal static class SkaldDragOnTopPatch
+    {
+        private static void Postfix(InventoryGui __instance) { SkaldUiExtras.DragOnTop(__instance); }
+    }
+
     // ---- SkaldUpgrade.cs - remembering the mod's config across schema changes ----
     // A DEFAULT that changed stays changed in your file forever - you only keep a value you TYPED.
     // So the steps below name the schemas whose default changed: a user still on the old

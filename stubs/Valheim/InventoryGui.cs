@@ -16,6 +16,7 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (Player.m_localPlayer == null) return;
         if (ZInput.GetButtonDown("Inventory")) { if (IsVisible()) Hide(); else Show(null); }
+        if (IsVisible()) UpdateGrids();
     }
 
     public void Show(Container container, int activeGroup = 1)
