@@ -193,6 +193,7 @@ public class CompanionsCombatTests
         Assert.Equal(savedX - 100f, PlayerPrefs.GetFloat("HC_HudPanelOffsetX", 0f));
 
         // Looking at her: her name and the keys for now; with a fight on, how to order an attack.
+        World.Config("rensatec.obleno.skald").Bind("UI", "QuickHints", "Always").Value = "Always";
         Vector3 to = her.transform.position - p.transform.position;
         p.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
         Engine.Frame();
