@@ -172,6 +172,7 @@ public class CompanionsDeathTests
         var her = NewCompanion(p, "Eir");
         var ch = her.GetComponent<Character>();
         float full = ch.GetHealth();
+        p.m_health = 10000f; p.SetHealth(10000f);       // she strikes back in the duel: you outlast her fists
         Host.Loader.Type("Eir, duel me");
         Engine.Run(0.5f);
         Assert.NotEmpty(World.Log("Duel! Eir vs you - 3..."));
