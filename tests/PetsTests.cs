@@ -11,9 +11,11 @@ public class PetsTests
     const string Dir = @"H:\GameServers\Control\Valheim\";
 
     // A fresh world, after a frame without one (the main menu), so the plugin registers its RPCs again; then the
-    // server's pet counts have come in.
+    // server's pet counts have come in. Before joining a server the player has a local world once, whose counts
+    // replace those of earlier tests' worlds (a server only counts the players it knows).
     static Player Start(string connect = null)
     {
+        if (connect != null) Start();
         Engine.Reset();
         Engine.Frame();
         var p = World.Start(connect);
@@ -44,7 +46,15 @@ public class PetsTests
         return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, Quaternion.identity).GetComponent<Character>();
     }
 
-    static void Face(Player p, Component c) { Vector3 d = c.transform.position - p.transform.position; d.y = 0f; p.transform.rotation = Quaternion.LookRotation(d); Engine.Frame(); }
+    // The player turns to the creature (stepping up to it if it is out of reach) and looks at it.
+    static void Face(Player p, Component c)
+    {
+        Vector3 d = c.transform.position - p.transform.position; d.y = 0f;
+        if (d.magnitude > 3f) p.transform.position = new Vector3(c.transform.position.x, p.transform.position.y, c.transform.position.z) - d.normalized * 2.5f;
+        p.transform.rotation = Quaternion.LookRotation(d);
+        Engine.Frame();
+        Assert.True(p.GetHoverObject() == c.gameObject, "looking at " + p.GetHoverObject());
+    }
 
     static ItemDrop.ItemData Give(Player p, string prefab, int stack)
     {
@@ -114,13 +124,13 @@ public class PetsTests
         Assert.Equal(2, Z(wolf).GetInt("mhc_mode"));
         Wheel("Stay / Guard here");
         Assert.Equal(0L, Z(wolf).GetLong("mhc_follow"));
-        p.transform.position = new Vector3(5f, 0f, 0f);
         Face(p, wolf);
+        Vector3 home = p.transform.position;
         Wheel("Set Home here");
-        wolf.transform.position = new Vector3(1f, 0f, 2f);
+        wolf.transform.position = home + new Vector3(20f, 0f, 2f);
         Face(p, wolf);
         Wheel("Go Home");
-        Assert.True(Vector3.Distance(wolf.transform.position, new Vector3(5f, 0.3f, 0f)) < 0.5f);
+        Assert.True(Vector3.Distance(wolf.transform.position, home + new Vector3(0f, 0.3f, 0f)) < 0.5f);
         Face(p, wolf);
         Wheel("Pet Wolf");
         Assert.True(Said("Wolf loves the attention."));
@@ -233,6 +243,11 @@ public class PetsTests
         Pick("item_rawmeat");
         Assert.Equal(20f + 104f * 0.25f, wolf.GetHealth(), 1);
         Assert.True(Said("Wolf eats - healed and fed."));
+        Give(p, "MeadPoisonResist", 1);
+        Inputs.Tap(KeyCode.H);
+        Pick("Give...");
+        Pick("item_meadpoisonresist");
+        Assert.True(wolf.GetSEMan().HaveStatusEffect("Potion_poisonresist".GetStableHashCode()));
 
         var hare = Spawn("Hare", new Vector3(-2f, 0f, 0f));
         Give(p, "Carrot", 3);
@@ -278,6 +293,45 @@ public class PetsTests
         Assert.True(Said("Butcher Knife 2 / 3"));
         Engine.Frame();
         Assert.True(wolf == null);
+    }
+
+    [Fact]
+    public void TheFourthKnockOutWithinTheHourKills()
+    {
+        var p = Start();
+        var wolf = MyPet(p);
+        Z(wolf).Set("mhc_downs", 3);
+        Z(wolf).Set("mhc_downsms", System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 62135596800000L);
+        var hit = new HitData { m_hitType = HitData.HitType.EnemyHit };
+        hit.m_damage.m_slash = 500f;
+        hit.SetAttacker(Spawn("Greyling", new Vector3(0f, 0f, 20f)));
+        wolf.Damage(hit);
+        Engine.Frame();
+        Assert.True(Said("Wolf was knocked out 4 times and died."));
+        Assert.True(wolf == null);
+    }
+
+    [Fact]
+    public void ThePadOpensTheWheelButNotOverTheInventory()
+    {
+        var p = Start();
+        var wolf = MyPet(p);
+        p.transform.rotation = Quaternion.LookRotation(Vector3.back);
+        Inputs.Tap(KeyCode.Tab);
+        Inputs.Tap(KeyCode.H);
+        Assert.False(Gui.Shows("Commanding"));
+        Inputs.Tap(KeyCode.Tab);
+        Pad.Hold("leftTrigger");
+        Pad.Tap("buttonNorth");
+        Pad.Release("leftTrigger");
+        Assert.True(Gui.Shows("Commanding: your pets nearby"));
+        Assert.True(Gui.Shows("Right stick to choose - A to pick - B to close"));
+        Pad.Tap("dpad/right");
+        Engine.Run(0.2f);
+        Pad.Tap("dpad/right");
+        Pad.Tap("buttonSouth");
+        Assert.Equal(1, Z(wolf).GetInt("mhc_mode"));
+        Assert.False(Gui.Shows("Commanding"));
     }
 
     [Fact]
@@ -361,7 +415,7 @@ public class PetsTests
         Assert.True(Vector3.Distance(wolf.transform.position, p.transform.position) < 4f);
         p.transform.position = ship.transform.position + Vector3.up * 0.5f;
         Assert.True(Engine.RunUntil(() => ship.GetComponent<Ship>().IsOnBoard(wolf.transform.position), 5f));
-        p.transform.position += new Vector3(4f, 0f, 0f);
+        p.transform.position = new Vector3(202.5f, 30f, wolf.transform.position.z);
         Face(p, wolf);
         Inputs.Tap(KeyCode.H);
         Pick("Go ashore");
@@ -413,6 +467,9 @@ public class PetsTests
         Engine.Run(1f);
         Assert.Equal(Vector3.zero, p.transform.position);
         Assert.False(p.TakeInput());
+        ZInput.Hold("JoyUse");
+        Assert.False(ZInput.GetButton("JoyUse"));
+        ZInput.Release("JoyUse");
         Inputs.Release(KeyCode.W);
         Inputs.Tap(KeyCode.H);
         Engine.Run(0.5f);
@@ -436,7 +493,8 @@ public class PetsTests
     [Fact]
     public void KnockedOutPetsComeBackThroughTheServerAfter90Seconds()
     {
-        int port = World.StartServer();
+        int port = World.StartServer(new Dictionary<string, string> { { Dir + "/readme.txt", "" } });
+        string pending = Path.Combine(World.ServerDirs[port], Dir + "companions_pending.txt");
         var p = Start("127.0.0.1:" + port);
         Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 20f, true));
         var wolf = MyPet(p);
@@ -449,28 +507,37 @@ public class PetsTests
         Assert.True(Said("Wolf is knocked out (1 / 3) - it comes back to you in 90 s, healed."));
         Engine.Run(0.1f);
         Assert.True(wolf == null);
+        Assert.True(Engine.RunUntil(() => File.Exists(pending) && File.ReadAllText(pending).StartsWith(p.GetPlayerID() + "|"), 10f, true));
         Assert.True(Engine.RunUntil(() => Said("Wolf is back - healed and ready."), 120f, true));
+        Assert.Equal("", File.ReadAllText(pending));
         var back = PetsOf(p, "Wolf").Single();
         Assert.Equal(1, Z(back).GetInt("mhc_downs"));
         Assert.Equal(80f, back.GetHealth());
     }
 
     [Fact]
-    public void ServerKeepsRegistryStatusControlAndThePackCheck()
+    public void ServerChecksThePackSendsLoggedOutFollowersHomeAndKeepsItsFiles()
     {
-        int port = World.StartServer(new Dictionary<string, string> { { Dir + "/readme.txt", "" } });
+        int port = World.StartServer(new Dictionary<string, string>
+        {
+            { Dir + "/readme.txt", "" },
+            { Dir + "companions_require.txt", "on" },
+            { Dir + "companions_versions.txt", "mod|LanmeNex|Companions|0.3.24|0.3.24|1|\n" },
+        });
+        string files = Path.Combine(World.ServerDirs[port], Dir);
         var p = Start("127.0.0.1:" + port);
         Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 20f, true));
         var wolf = MyPet(p);
+        Z(wolf).Set("mhc_home", new Vector3(40f, 0f, 40f));
         Face(p, wolf);
         Inputs.Tap(KeyCode.E);
-        ZDOID id = Z(wolf).m_uid;
-        Engine.RunUntil(() => false, 2f, true);
-        string serverDir = World.ServerDirs[port];
-        File.WriteAllText(Path.Combine(serverDir, Dir + "companions_control.json"), "{\"zdoid\":\"" + id.UserID + ":" + id.ID + "\",\"send_home\":true}");
-        string registry = Path.Combine(serverDir, Dir + "companions_registry.json"), status = Path.Combine(serverDir, Dir + "companions_status.json");
-        Assert.True(Engine.RunUntil(() => File.Exists(registry) && File.ReadAllText(registry).Contains("\"owner\":\"Tester\"") && File.ReadAllText(registry).Contains("home/staying"), 30f, true));
-        Assert.True(Engine.RunUntil(() => File.Exists(status) && File.ReadAllText(status).Contains("\"players\":\"Tester OK; "), 45f, true));
-        Assert.Contains("\"pets_owned\":1", File.ReadAllText(status));
+        Assert.True(Engine.RunUntil(() => File.Exists(files + "companions_status.json")
+            && File.ReadAllText(files + "companions_status.json").Contains("Tester MUST UPDATE Companions 0.3.23 has a known issue -> 0.3.24"), 45f, true));
+        Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() == null, 60f, true));
+        Assert.True(Said("You must update your Obleno mods: Companions 0.3.23 has a known issue -> 0.3.24."));
+        Engine.RunUntil(() => false, 6f, true);
+        File.WriteAllText(files + "companions_control.json", "{\"rescan\":true}");
+        Assert.True(Engine.RunUntil(() => File.Exists(files + "companions_registry.json")
+            && File.ReadAllText(files + "companions_registry.json").Contains("\"owner\":\"Tester\",\"owner_id\":" + p.GetPlayerID() + ",\"state\":\"home/staying\",\"mode\":\"follow + attack\",\"x\":40,\"z\":40"), 20f, true));
     }
 }
