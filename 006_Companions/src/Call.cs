@@ -198,7 +198,7 @@ namespace Companions
             return moved;
         }
 
-        internal static void OnCall(long sender, string owner, Vector3 pos)
+        internal static void OnCall(long sender, string owner, Vector3 pos, bool anyway)
         {
             try
             {
@@ -206,7 +206,7 @@ namespace Companions
                 // The asker must be the player named in the call - a peer may not call somebody
                 // else's companion.
                 if (sender != ZDOMan.GetSessionID() && !SkaldRecall.SenderIs(sender, owner)) return;
-                ServerCall(owner, pos, "request from peer " + sender, false, sender);
+                ServerCall(owner, pos, "request from peer " + sender, anyway, sender);
             }
             catch (Exception e) { CompanionsPlugin.Log.LogError($"[Call] server call failed: {e.Message}"); }
         }

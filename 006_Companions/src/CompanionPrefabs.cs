@@ -24,6 +24,7 @@ namespace Companions
             typeof(CompanionRest), typeof(CompanionCombatAI), typeof(CompanionTalk),
             typeof(HarvestController), typeof(HuntController), typeof(SmeltController), typeof(FarmController),
             typeof(FishController), typeof(CookController), typeof(HomesteadController), typeof(RepairController),
+            typeof(ZSyncTransform), typeof(ZSyncAnimation),
         };
 
         [HarmonyPostfix]

@@ -163,7 +163,7 @@ namespace Companions
             if (srv != null) ZRoutedRpc.instance.InvokeRoutedRPC(srv.m_uid, RpcAsk, owner);
         }
 
-        private static void Register()
+        internal static void Register()
         {
             if (ZRoutedRpc.instance == null || _registered == ZRoutedRpc.instance) return;
             _registered = ZRoutedRpc.instance;

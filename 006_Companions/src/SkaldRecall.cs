@@ -30,12 +30,15 @@ namespace Companions
                 _registered = false;
                 return;
             }
+            // Every server answers where her companion is (SkaldMetal's find).
+            if (ZNet.instance != null && ZNet.instance.IsServer()) SkaldMetal.Register();
             // A dedicated server never registers these handlers in this method.
             if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;
             if (!_registered)
             {
                 ZRoutedRpc.instance.Register<string, Vector3>(Rpc, OnRecall);
-                ZRoutedRpc.instance.Register<string, Vector3>("Skald_Call", SkaldCall.OnCall);
+                ZRoutedRpc.instance.Register<string, Vector3>("Skald_Call", (s, o, p) => SkaldCall.OnCall(s, o, p, false));
+                ZRoutedRpc.instance.Register<string, Vector3>("Skald_CallAnyway", (s, o, p) => SkaldCall.OnCall(s, o, p, true));
                 _registered = true;
             }
         }

@@ -38,7 +38,12 @@ namespace Companions
                 _asked = false;
                 _admin = false;
             }
-            // The host never asks.
+            // The host never asks; the server answers.
+            if (!_registered && ZNet.instance.IsServer())
+            {
+                ZRoutedRpc.instance.Register(RpcAsk, OnAsk);
+                _registered = true;
+            }
             if (ZNet.instance.IsServer()) return;
             if (!_registered)
             {
@@ -54,6 +59,15 @@ namespace Companions
                 ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, RpcAsk, Array.Empty<object>());
                 CompanionsPlugin.Log.LogInfo("[Rules] asked the server who may change companion settings");
             }
+        }
+
+        // Server: a player on the server's admin list may change companion settings.
+        private static void OnAsk(long sender)
+        {
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            bool admin = peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcAnswer, admin);
+            CompanionsPlugin.Log.LogInfo("[Rules] told " + (peer != null ? peer.m_playerName : sender.ToString()) + (admin ? ": admin" : ": not an admin"));
         }
 
         private static void OnAnswer(long sender, bool admin)

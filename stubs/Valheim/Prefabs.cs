@@ -11,6 +11,7 @@ internal static partial class Prefabs
         {
             Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController)),
             Grave(),
+            Ore(),
         };
         all.AddRange(Pets());
         all.AddRange(Tames());

@@ -163,6 +163,8 @@ public partial class ZDOMan
     internal readonly List<ZDO> m_arrived = new List<ZDO>();
     private uint m_nextUid = 1;
     private float m_sendTimer;
+    /// <summary>How far around a player the server sends objects (the zones loaded around it).</summary>
+    public static float ActiveArea = 1000f;
 
     // What a peer has of each ZDO (owner and data revisions), and the ZDOs it still has to be told are gone.
     private sealed class PeerSync
@@ -239,6 +241,8 @@ public partial class ZDOMan
             foreach (ZDO zdo in m_objectsByID.Values)
             {
                 long known;
+                // A player's game gets only the objects in its area (as zones load around it), and its own.
+                if (!kv.Key.m_server && zdo.GetOwner() != kv.Key.m_uid && Vector3.Distance(zdo.GetPosition(), kv.Key.m_refPos) > ActiveArea) continue;
                 if (!kv.Value.m_known.TryGetValue(zdo.m_uid, out known) || known != ZDO.Revisions(zdo.OwnerRevision, zdo.DataRevision)) changed.Add(zdo);
             }
             if (changed.Count == 0 && kv.Value.m_destroyed.Count == 0) continue;

@@ -184,7 +184,8 @@ public partial class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer()
     {
         if (m_isServer) return null;
-        foreach (ZNetPeer peer in m_peers) if (peer.m_server) return peer;
+        // Until the handshake, the server is not there yet (the game enters the world only after it).
+        foreach (ZNetPeer peer in m_peers) if (peer.m_server && peer.IsReady()) return peer;
         return null;
     }
 

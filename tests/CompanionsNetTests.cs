@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using Stubs;
+using UnityEngine;
+using Xunit;
+using static CompanionsTests;
+
+// 006 QuareTec over the network: a player joined to a dedicated server (QuareTecGate and QuareTecRecall on it).
+public class CompanionsNetTests
+{
+    static bool Wait(Func<bool> cond, float seconds = 20f) { return Engine.RunUntil(cond, seconds, true); }
+    static void Pause(float seconds) { Engine.RunUntil(() => false, seconds, true); }
+
+    /// <summary>The player's platform id, as the server's admin list holds it.</summary>
+    static string Id(string name) { return (76561197960265728L + (uint)name.GetStableHashCode()).ToString(); }
+
+    /// <summary>Joins the server (with the profile of an earlier session) and waits for its gate's answer.</summary>
+    static Player Join(int port, Dictionary<string, string> profile = null)
+    {
+        var p = World.Start("127.0.0.1:" + port);
+        foreach (var kv in profile ?? new Dictionary<string, string>()) p.m_customData[kv.Key] = kv.Value;
+        Assert.True(Wait(() => Shown("[Gate] companions")));
+        return p;
+    }
+
+    /// <summary>A first session: she is made and left 3000 m away, out of the area the server sends; returns the profile.</summary>
+    static Dictionary<string, string> LeaveHerFarAway(int port, string name, Action<GameObject> before = null)
+    {
+        var p = Join(port);
+        var her = NewCompanion(p, name);
+        before?.Invoke(her);
+        her.transform.position = new Vector3(3000f, 0f, 0f);
+        Pause(1f);
+        return new Dictionary<string, string>(p.m_customData);
+    }
+
+    [Fact]
+    public void AJoinedPlayerFindsHerThroughTheServerAndCallsHerFromAfar()
+    {
+        int port = World.StartServer(new Dictionary<string, string> { { "adminlist.txt", Id("Tester") + "\n" } });
+        var profile = LeaveHerFarAway(port, "Freya", her =>
+        {
+            OpenOps();
+            Assert.True(Gui.Shows("Settings  (admin)"));   // the server's answer: this player is on its admin list
+            Press("Stay here");
+        });
+
+        var p = Join(port, profile);
+        Assert.True(Shown("[Gate] companions ON"));
+        Pause(5f);
+        Assert.Null(Her());   // she stays where she was told: the recall after logging in leaves her
+        OpenOps();
+        Press("Find my companion");
+        Assert.True(Wait(() => Gui.Shows(" m east - pinned on your map")));
+        Assert.True(Shown("[Find] the server says Freya is at"));
+
+        Host.Loader.Type("Freya, come here");
+        Assert.True(Wait(() => Shown("Freya is here.")));
+        Assert.InRange(Vector3.Distance(Her().transform.position, p.transform.position), 0f, 4f);
+    }
+
+    [Fact]
+    public void AfterLoggingInTheServerBringsHerAndThePlayersGameTakesHerBack()
+    {
+        int port = World.StartServer();
+        var profile = LeaveHerFarAway(port, "Sigrun");
+        var p = Join(port, profile);
+        Assert.True(Wait(() => Her() != null));
+        Assert.InRange(Vector3.Distance(Her().transform.position, p.transform.position), 0f, 4f);
+        Assert.True(Wait(() => Shown("[OwnerPC] another player's game (peer 0) was running her - your PC took her back")));
+        Assert.True(Her().GetComponent<ZNetView>().IsOwner());
+        // The rules: not on the server's admin list, so the settings stay closed.
+        OpenOps();
+        Assert.True(Gui.Shows("Settings - admins only"));
+    }
+
+    [Fact]
+    public void MetalKeepsHerAwayUntilTheSecondCallLeavesItInAPile()
+    {
+        int port = World.StartServer();
+        var profile = LeaveHerFarAway(port, "Ragna", her =>
+        {
+            var ore = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>().m_itemData.Clone();
+            ore.m_stack = 10;
+            her.GetComponent<Humanoid>().GetInventory().AddItem(ore);
+        });
+
+        var p = Join(port, profile);
+        Assert.True(Wait(() => Shown("Ragna carries")));
+        Assert.Null(Her());
+        Host.Loader.Type("Ragna come");
+        Assert.True(Wait(() => Shown("Ragna is here.")));
+        Assert.True(Shown("Ragna left 1 item(s) in a pile"));
+        Assert.Equal(0, Her().GetComponent<Humanoid>().GetInventory().NrOfItems());
+    }
+
+    [Fact]
+    public void AServerWhoseGateIsOffKeepsCompanionsAway()
+    {
+        int port = World.StartServer(new Dictionary<string, string> { { "BepInEx/config/quaretec.gate.cfg", "[Gate]\nCompanionsOn = false\n" } });
+        Join(port);
+        Assert.True(Shown("[Gate] companions OFF - the admin switched companions off on this server"));
+        Inputs.Tap(KeyCode.J);
+        Assert.False(Gui.Shows("A new companion"));
+        Assert.True(Shown("Companions are switched off on this server."));
+    }
+}
