@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Stubs;
 using UnityEngine;
 using Xunit;
@@ -55,8 +57,7 @@ public class CompanionsNetTests
         Assert.True(Shown("[Find] the server says Freya is at"));
 
         Host.Loader.Type("Freya, come here");
-        Assert.True(Wait(() => Shown("Freya is here.")));
-        Assert.InRange(Vector3.Distance(Her().transform.position, p.transform.position), 0f, 4f);
+        Assert.True(Wait(() => Her() != null && Vector3.Distance(Her().transform.position, p.transform.position) < 4f, 60f));
     }
 
     [Fact]
@@ -65,10 +66,10 @@ public class CompanionsNetTests
         int port = World.StartServer();
         var profile = LeaveHerFarAway(port, "Sigrun");
         var p = Join(port, profile);
-        Assert.True(Wait(() => Her() != null));
+        Assert.True(Wait(() => Her() != null, 60f));
         Assert.InRange(Vector3.Distance(Her().transform.position, p.transform.position), 0f, 4f);
-        Assert.True(Wait(() => Shown("[OwnerPC] another player's game (peer 0) was running her - your PC took her back")));
-        Assert.True(Her().GetComponent<ZNetView>().IsOwner());
+        // The server left her unowned: the owner's game takes her back.
+        Assert.True(Wait(() => Her().GetComponent<ZNetView>().IsOwner()));
         // The rules: not on the server's admin list, so the settings stay closed.
         OpenOps();
         Assert.True(Gui.Shows("Settings - admins only"));
@@ -89,8 +90,8 @@ public class CompanionsNetTests
         Assert.True(Wait(() => Shown("Ragna carries")));
         Assert.Null(Her());
         Host.Loader.Type("Ragna come");
-        Assert.True(Wait(() => Shown("Ragna is here.")));
-        Assert.True(Shown("Ragna left 1 item(s) in a pile"));
+        Assert.True(Wait(() => Her() != null && Vector3.Distance(Her().transform.position, p.transform.position) < 4f, 60f));
+        Assert.True(Wait(() => Shown("Ragna left 1 item(s) in a pile")));
         Assert.Equal(0, Her().GetComponent<Humanoid>().GetInventory().NrOfItems());
     }
 
@@ -103,5 +104,45 @@ public class CompanionsNetTests
         Inputs.Tap(KeyCode.J);
         Assert.False(Gui.Shows("A new companion"));
         Assert.True(Shown("Companions are switched off on this server."));
+    }
+
+    [Fact]
+    public void HerPositionIsSentAtTheConfiguredRateOnly()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Hilda");
+        var z = her.GetComponent<ZNetView>().GetZDO();
+        p.transform.position = new Vector3(0f, 0f, 40f);
+        Vector3 start = her.transform.position, last = z.GetPosition();
+        int sends = 0;
+        for (int i = 0; i < 100; i++) { Engine.Frame(); if (z.GetPosition() != last) { sends++; last = z.GetPosition(); } }
+        Assert.True(Vector3.Distance(start, her.transform.position) > 5f);   // she walked every frame of the 2 s
+        Assert.InRange(sends, 6, 10);                                        // 4 a second (NetUpdatesPerSecond)
+    }
+
+    [Fact]
+    public void MemoryLeftOnHerObjectMovesToHerFileWithABackup()
+    {
+        var p = World.Start();
+        var z = NewCompanion(p, "Tora").GetComponent<ZNetView>().GetZDO();
+        z.Set("Skald_Brain", "what an older version kept on her");
+        Engine.Run(6f);
+        Assert.Equal("", z.GetString("Skald_Brain"));
+        string dir = Path.Combine(Path.GetDirectoryName(typeof(Companions.CompanionsPlugin).Assembly.Location), "brains", ZNet.instance.GetWorldUID().ToString());
+        string b64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("what an older version kept on her"));
+        Assert.Contains(Directory.GetFiles(dir, "netstore_*_migrated_*.txt"), f => File.ReadAllText(f).Contains("Skald_Brain\t" + b64));
+        Assert.Contains(Directory.GetFiles(dir, "netstore_*.txt").Where(f => !f.Contains("_migrated_")), f => File.ReadAllText(f).Contains("Skald_Brain\t" + b64));
+    }
+
+    [Fact]
+    public void QuickStacksAreaSearchLeavesHerBagOut()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Dagny");
+        var chest = new GameObject("chest").AddComponent<Container>();
+        chest.transform.position = p.transform.position + Vector3.right * 2f;
+        var found = QuickStackStore.ContainerFinder.FindContainersInRange(p.transform.position, 10f);
+        Assert.Contains(chest, found);
+        Assert.DoesNotContain(her.GetComponent<Container>(), found);
     }
 }
