@@ -25,18 +25,19 @@ public static class World
     {
         Directory.CreateDirectory(Dir);
         Directory.SetCurrentDirectory(Dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);   // the user's own files (006's voice app folder)
         Inputs.Output = null;
         Host.Loader.LoadPlugins(false);
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { foreach (var p in servers) try { p.Kill(true); } catch { } };
     }
 
     /// <summary>A new scene: a server with the local player (or a client of connect), frames run once.</summary>
-    public static Player Start(string connect = null)
+    public static Player Start(string connect = null, int port = 0)
     {
         Engine.Reset();
         ZInput.heldButtons.Clear();
         lock (Inputs.Lines) Inputs.Lines.Clear();
-        Host.Loader.StartWorld(false, 0, connect);
+        Host.Loader.StartWorld(false, port, connect);
         Engine.Frame();
         return Player.m_localPlayer;
     }
@@ -58,7 +59,7 @@ public static class World
     /// (relative path -> text; a path ending in "/" is a folder); returns the port once it listens.</summary>
     public static int StartServer(Dictionary<string, string> files = null)
     {
-        string dir = Path.Combine(Dir, "server" + servers.Count);
+        string dir = Path.Combine(Dir, "server" + ServerDirs.Count);
         Directory.CreateDirectory(dir);
         foreach (var f in files ?? new Dictionary<string, string>())
         {
@@ -69,15 +70,32 @@ public static class World
         int port = FreePort();
         ServerDirs[port] = dir;
         // The server ends with this test run: the shell kills it once the run's end closes its standard input.
-        var psi = new ProcessStartInfo("sh", "-c \"dotnet '" + typeof(Host.Loader).Assembly.Location + "' --dedicated --server " + port + " & p=$!; cat >/dev/null; kill $p\"")
+        Launch(dir, "sh", "-c \"dotnet '" + typeof(Host.Loader).Assembly.Location + "' --dedicated --server " + port + " & p=$!; cat >/dev/null; kill $p\"", "listening");
+        return port;
+    }
+
+    /// <summary>Another player's game, `host --connect 127.0.0.1:PORT --name NAME`, in its own folder; what is
+    /// written to its input is what that player types (the game ends when its input closes).</summary>
+    public static Process StartClient(int port, string name)
+    {
+        string dir = Path.Combine(Dir, "client" + (servers.Count - ServerDirs.Count));
+        Directory.CreateDirectory(dir);
+        var p = Launch(dir, "dotnet", "\"" + typeof(Host.Loader).Assembly.Location + "\" --connect 127.0.0.1:" + port + " --name " + name, "connected to the server", true);
+        Assert.True(Engine.RunUntil(() => Player.GetAllPlayers().Any(x => x.GetPlayerName() == name), 30f, true), name + " is not in the world");
+        return p;
+    }
+
+    static Process Launch(string dir, string file, string args, string readyLine, bool runFrames = false)
+    {
+        var psi = new ProcessStartInfo(file, args)
         { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         var p = Process.Start(psi);
         servers.Add(p);
         var ready = new System.Threading.ManualResetEventSlim();
-        p.OutputDataReceived += (s, e) => { if (e.Data != null) { File.AppendAllText(Path.Combine(dir, "out.log"), e.Data + "\n"); if (e.Data.Contains("listening")) ready.Set(); } };
+        p.OutputDataReceived += (s, e) => { if (e.Data != null) { File.AppendAllText(Path.Combine(dir, "out.log"), e.Data + "\n"); if (e.Data.Contains(readyLine)) ready.Set(); } };
         p.BeginOutputReadLine();
-        Assert.True(ready.Wait(120000), "the dedicated server did not start");
-        return port;
+        Assert.True(runFrames ? Engine.RunUntil(() => ready.IsSet, 120f, true) : ready.Wait(120000), "host " + args + " did not start");
+        return p;
     }
 
     public static ItemDrop.ItemData Bow(string prefab, float drain)

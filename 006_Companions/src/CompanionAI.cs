@@ -99,6 +99,8 @@ namespace Companions
             if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
             if (_followTarget != null)
             {
+                // asked to sneak (SkaldIntents), she follows at a crouch until that minute is over
+                _crouch = Time.time < SkaldIntents.SneakUntil;
                 float d = Vector3.Distance(transform.position, _followTarget.transform.position);
                 if (d > FollowDistance) MoveToPoint(dt, _followTarget.transform.position, FollowDistance, d > 10f);
                 return;

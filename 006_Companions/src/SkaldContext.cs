@@ -69,6 +69,19 @@ namespace Companions
             if (c == null) return "";
             string s = EnvMan.IsNight() ? "It is night." : "It is day.";
             if (owner != null) s += " Your owner is " + Vector3.Distance(c.transform.position, owner.transform.position).ToString("F0") + " m from you.";
+            // who and what is around her, nearest first
+            var seen = new List<KeyValuePair<float, string>>();
+            foreach (Character ch in Character.GetAllCharacters())
+            {
+                if (ch == null || ch.gameObject == c.gameObject || ch == owner || ch.IsDead()) continue;
+                float d = Vector3.Distance(c.transform.position, ch.transform.position);
+                Player pl = ch as Player;
+                if (d <= 40f) seen.Add(new KeyValuePair<float, string>(d, (pl != null ? pl.GetPlayerName() : StarsShort(ch) + ch.m_name.Replace("$enemy_", "")) + " " + d.ToString("F0") + " m away"));
+            }
+            seen.Sort((a, b) => a.Key.CompareTo(b.Key));
+            var names = new List<string>();
+            for (int i = 0; i < seen.Count && i < 8; i++) names.Add(seen[i].Value);
+            s += names.Count > 0 ? " You see: " + string.Join(", ", names.ToArray()) + "." : " You see nobody around you.";
             return s;
         }
     }

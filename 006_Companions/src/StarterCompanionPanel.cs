@@ -49,6 +49,7 @@ namespace Companions
             ZDO z = go.GetComponent<ZNetView>().GetZDO();
             z.Set(CompanionSetup.NameHash, name);
             z.Set(CompanionSetup.OwnerHash, p.GetPlayerID().ToString());
+            z.Set(CompanionSetup.GraveOwnerNameHash, p.GetPlayerName());   // her owner's name, for whoever she turns away
             z.Set(CompanionSetup.FollowHash, true);
             z.Set(CompanionSetup.ActionModeHash, 0);
             go.GetComponent<Character>().m_name = name;

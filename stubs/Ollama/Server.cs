@@ -23,8 +23,8 @@ namespace Stubs
         public string Url { get { return "http://127.0.0.1:" + Port + "/api/generate"; } }
         /// <summary>Each request's prompt and reply, as a line (the command prints them).</summary>
         public Action<string> Log = s => { };
-        /// <summary>The prompts received, in order.</summary>
-        public readonly List<string> Prompts = new List<string>();
+        /// <summary>The prompts and their system texts received, in order (not the empty ones that only load the model).</summary>
+        public readonly List<string> Prompts = new List<string>(), Systems = new List<string>();
 
         /// <summary>Starts listening on 127.0.0.1:port (0 = a free port).</summary>
         public static Ollama Start(int port)
@@ -100,7 +100,7 @@ namespace Stubs
             string system = Str(req, "system"), prompt = Str(req, "prompt");
             // an empty prompt only loads the model
             string reply = prompt.Length == 0 ? "" : Answer(system, prompt);
-            lock (Prompts) Prompts.Add(prompt);
+            if (prompt.Length > 0) lock (Prompts) { Prompts.Add(prompt); Systems.Add(system); }
             Log("[ollama] " + model + " <- \"" + prompt.Replace("\n", " / ") + "\" -> \"" + reply + "\"");
             long ns = (DateTime.UtcNow - started).Ticks * 100;
             return Json(new Dictionary<string, object> {
@@ -113,13 +113,14 @@ namespace Stubs
             + "have has can could would will this that there here they them with for from about into just tell say said").Split(' '));
         static readonly HashSet<string> s_toMe = new HashSet<string>("to with around near for at of behind from about after before by beside".Split(' '));
 
-        /// <summary>The question is the prompt's last line that is not a [note]; the facts are the notes and the sentences
+        /// <summary>The question is the prompt's last line that is not a [note]; the facts are the notes after it and the sentences
         /// of the system text after "Current situation:". The best-matching note and fact, in the first person.</summary>
         static string Answer(string system, string prompt)
         {
             var lines = prompt.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
-            var notes = lines.Where(l => l.StartsWith("[")).Select(l => l.Trim('[', ']')).ToList();
-            string question = lines.LastOrDefault(l => !l.StartsWith("[")) ?? "";
+            int q = lines.FindLastIndex(l => !l.StartsWith("["));
+            string question = q >= 0 ? lines[q] : "";
+            var notes = lines.Skip(q + 1).Select(l => l.Trim('[', ']')).ToList();
             int colon = question.IndexOf(": ", StringComparison.Ordinal);
             if (colon > 0 && colon < 30) question = question.Substring(colon + 2);
             var asked = new HashSet<string>(Words(question).Where(w => !s_stop.Contains(w)));
@@ -145,7 +146,8 @@ namespace Stubs
 
         static List<string> Sentences(string text)
         {
-            return Regex.Split(text, @"(?<=[.!?])\s+|\n").Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            // a log line's [tag] and a list's dash are not part of what it says
+            return Regex.Split(text, @"(?<=[.!?])\s+|\n").Select(s => Regex.Replace(s, @"^(\[[^\]]*\]\s*|-\s+)+", "").Trim()).Where(s => s.Length > 0).ToList();
         }
 
         static List<string> Words(string text)

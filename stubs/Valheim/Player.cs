@@ -32,15 +32,16 @@ public partial class Player : Humanoid
 
     public static List<Player> GetAllPlayers() { return s_players; }
     public override bool IsPlayer() { return true; }
-    public string GetPlayerName() { return m_playerName; }
-    public long GetPlayerID() { return m_playerID; }
+    // Another player's body knows them by what its ZDO carries.
+    public string GetPlayerName() { ZNetView nv = GetComponent<ZNetView>(); return m_playerName.Length == 0 && nv != null && nv.IsValid() ? nv.GetZDO().GetString(ZDOVars.s_playerName, "") : m_playerName; }
+    public long GetPlayerID() { ZNetView nv = GetComponent<ZNetView>(); return m_playerID == 0 && nv != null && nv.IsValid() ? nv.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : m_playerID; }
     public void SetLocalPlayer() { m_localPlayer = this; }
     /// <summary>The stand-in's way to name a player (the game reads it from the profile).</summary>
     public void SetPlayerID(long playerID, string name)
     {
         m_playerID = playerID; m_playerName = name; m_name = name;
         ZNetView nv = GetComponent<ZNetView>();
-        if (nv != null && nv.IsValid()) nv.GetZDO().Set(ZDOVars.s_playerID, playerID);
+        if (nv != null && nv.IsValid()) { nv.GetZDO().Set(ZDOVars.s_playerID, playerID); nv.GetZDO().Set(ZDOVars.s_playerName, name); }
     }
     public Skills GetSkills() { return m_skills; }
     public override float GetSkillFactor(Skills.SkillType skill) { return m_skills.GetSkillFactor(skill); }

@@ -290,6 +290,7 @@ public static partial class ZDOVars
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_sleeping = "sleeping".GetStableHashCode();
