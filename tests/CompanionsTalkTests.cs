@@ -71,6 +71,13 @@ public class CompanionsTalkTests
         Assert.Equal("Freya: Let's train! I'll work on what I'm weakest at.", Say("Freya, train", "Freya"));
     }
 
+    /// <summary>Frames run fast, paused in real time every 5 s of game time: her looks for Ollama take real time.</summary>
+    static bool Until(System.Func<bool> cond, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += 5f) if (Engine.RunUntil(cond, 5f) || Engine.RunUntil(cond, 0.1f, true)) return true;
+        return false;
+    }
+
     [Fact]
     public void AQuestionGoesToOllamaAndHerAnswerShowsInChat()
     {
@@ -86,7 +93,7 @@ public class CompanionsTalkTests
         {
             Set("Brain", "Url", ollama.Url);
             // She looks for Ollama again within two minutes.
-            Assert.True(Engine.RunUntil(() => World.Log("[Brain] Ollama found on this PC - AI chat ON").Length > 0, 150f), "Ollama not found");
+            Assert.True(Until(() => World.Log("[Brain] Ollama found on this PC - AI chat ON").Length > 0, 200f), "Ollama not found");
 
             // A storm: she says something by herself.
             EnvMan.instance.SetForceEnvironment("ThunderStorm");
@@ -146,6 +153,7 @@ public class CompanionsTalkTests
             Vector3 was = her.transform.position;
             Engine.Run(1f);
             Assert.InRange(Vector3.Distance(was, her.transform.position), 0.5f, 4f);
+            Say("Hilde, stop sneaking", "Hilde");   // the minute would outlast this test
 
             // "Attack that": the boar the player looks at.
             var boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), p.transform.position + new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<Character>();
@@ -210,23 +218,39 @@ public class CompanionsTalkTests
     }
 
     [Fact]
-    public void HerBagOpensOnlyForThoseSheLetsIn()
+    public void HerBagAndGraveOpenOnlyForThoseSheLetsIn()
     {
-        var p = World.Start();
+        var p = World.Start("127.0.0.1:" + World.StartServer());   // joined to a server: no host, whom no lock keeps out
+        Assert.True(Engine.RunUntil(() => World.Log("[Gate] companions").Length > 0, 20f, true));
         var her = NewCompanion("Runa");
         var guest = Host.Loader.SpawnPlayer("Guest", new Vector3(5f, 0f, 0f));
         TapE(guest, her, Vector3.forward);
         Assert.NotEmpty(World.Log("[Center] Runa's bag is for Tester only."));
         Assert.False(InventoryGui.IsVisible());
 
-        // Her owner lets Guest into her bag on the Permissions panel.
+        // Her owner lets Guest into her bag and her grave on the Permissions panel.
         TapE(p, her, Vector3.right);
         InventoryGui.instance.Hide();
         Inputs.Hold(KeyCode.E); Engine.Run(0.8f); Inputs.Release(KeyCode.E); Engine.Frame();
         Gui.Click("Permissions"); Engine.Frame(); Engine.Frame();
-        Pad("JoyDPadDown"); Pad("JoyButtonA");
+        Pad("JoyDPadDown"); Pad("JoyButtonA"); Pad("JoyDPadRight"); Pad("JoyButtonA");
         Assert.True(Gui.Press("Save & Close"));
         TapE(guest, her, Vector3.forward);
         Assert.True(InventoryGui.IsVisible());
+        InventoryGui.instance.Hide();
+
+        // She falls: her grave keeps out Eirik, whom nobody asked, and opens for Guest.
+        var eirik = Host.Loader.SpawnPlayer("Eirik", new Vector3(-5f, 0f, 0f));
+        her.GetComponent<Humanoid>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>().m_itemData.Clone());
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 1000f;
+        her.GetComponent<Character>().Damage(hit);
+        Engine.Run(0.5f);
+        var grave = Object.FindObjectOfType<TombStone>().gameObject;
+        TapE(eirik, grave, new Vector3(1f, 0f, 1f).normalized);   // from beside Guest
+        Assert.NotEmpty(World.Log("[Center] This grave belongs to Tester's companion."));
+        Assert.False(InventoryGui.IsVisible());
+        TapE(guest, grave, Vector3.forward);
+        Assert.Same(grave.GetComponent<Container>(), InventoryGui.instance.GetCurrentContainer());
     }
 }

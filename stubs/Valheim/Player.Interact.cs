@@ -36,7 +36,8 @@ public partial class Player
 
     public void Interact(GameObject go, bool hold, bool alt)
     {
-        foreach (Interactable i in go.GetComponents<Interactable>()) if (i.Interact(this, hold, alt)) return;
+        Interactable i = go.GetComponentInParent<Interactable>();   // the first one only, as in the game
+        if (i != null) i.Interact(this, hold, alt);
     }
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
