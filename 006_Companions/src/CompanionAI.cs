@@ -5,7 +5,7 @@ namespace Companions
     /// <summary>
     /// Her body's driver: follows her follow target, walks back to her patrol point (home), walks to a
     /// point she was sent to, looks at things and stops. Jobs, drills and birds steer her through the
-    /// Skald* and *Point calls; while one of them moved her this frame, her own follow step rests.
+    /// Skald* and *Point calls; while one of them moved her this frame or the last, her own follow step rests.
     /// </summary>
     public class CompanionAI : BaseAI
     {
@@ -84,7 +84,7 @@ namespace Companions
             // Only the owner of her network object moves her; the others see her position come in.
             if (nv != null && nv.GetZDO() != null && !nv.IsOwner()) return;
             SkaldSlots.Tick(GetComponent<Humanoid>());
-            if (_drivenFrame == Time.frameCount) return;
+            if (_drivenFrame >= Time.frameCount - 1) return;   // her jobs may run after her in the frame
             float dt = Time.deltaTime;
             if (PendingMoveTarget.HasValue)
             {

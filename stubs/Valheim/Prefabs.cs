@@ -17,6 +17,7 @@ internal static partial class Prefabs
         all.AddRange(Tames());
         all.AddRange(Bosses());
         all.AddRange(Gear());
+        all.AddRange(Work(all));
         return all;
     }
 }
