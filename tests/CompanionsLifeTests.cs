@@ -60,4 +60,48 @@ public class CompanionsLifeTests
         Assert.Equal(5, Bag(her, "wood"));
         Assert.Equal(0, Bag(her, "necktail"));
     }
+
+    [Fact]
+    public void LiveYourLifeChoosesHerJobBuildsHerKitchenCreditsTheTimeAwayAndRestsAtNight()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Sigrid");
+        Give(her, "AxeStone", 1);
+        Give(her, "Raspberry", 5);
+        Give(her, "Wood", 10);
+        Give(her, "Stone", 10);
+        foreach (float x in new[] { 6f, 9f, 12f }) Spawn("Beech1", x, 6f);
+        Spawn("piece_chest_wood", -3f, -3f);
+        OpenWheel(p, her);
+        Press("Set home here");
+        OpenWheel(p, her);
+        Press("Live your life");
+        Assert.True(Gui.Press("off"));
+        Engine.Frame();
+        Assert.True(Gui.Shows("ON"));
+        Gui.Press("Close");
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: Going for wood."), 10f));
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: I built a campfire at home."), 10f));
+
+        // The player is away three hours: she did that time's work.
+        Engine.Run(35f);
+        ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 3 * 3600);
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: While you were away (3h 0m) I chopped"), 10f));
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: I built a cooking station at home."), 70f));
+
+        // Nightfall: she rests at home.
+        double t = ZNet.instance.GetTimeSeconds();
+        ZNet.instance.SetNetTime((System.Math.Floor(t / 1200.0) + 1.0) * 1200.0 + 600.0);
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: It's getting dark - I'll rest at home."), 10f));
+    }
+
+    [Fact]
+    public void IdleTimeWithHerOwnerNearBringsADrillThatRaisesHerSkill()
+    {
+        var p = World.Start();
+        NewCompanion(p, "Tyra");
+        Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra starts").Length > 0, 90f));
+        Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra stopped").Length > 0, 40f));
+        Assert.DoesNotContain("skill +0.00 level", World.Log("[Practice] Tyra stopped")[0]);
+    }
 }

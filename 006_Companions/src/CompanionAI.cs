@@ -37,6 +37,11 @@ namespace Companions
         internal bool MoveToPoint(float dt, Vector3 to, float stopDist, bool run)
         {
             _drivenFrame = Time.frameCount;
+            return Step(dt, to, stopDist, run);
+        }
+
+        private bool Step(float dt, Vector3 to, float stopDist, bool run)
+        {
             run = run && !Overweight();
             Vector3 d = to - transform.position;
             float dist = d.magnitude;
@@ -88,7 +93,7 @@ namespace Companions
             float dt = Time.deltaTime;
             if (PendingMoveTarget.HasValue)
             {
-                if (MoveToPoint(dt, PendingMoveTarget.Value, 1f, Vector3.Distance(transform.position, PendingMoveTarget.Value) > 10f)) PendingMoveTarget = null;
+                if (Step(dt, PendingMoveTarget.Value, 1f, Vector3.Distance(transform.position, PendingMoveTarget.Value) > 10f)) PendingMoveTarget = null;
                 return;
             }
             CompanionCombatAI combat = GetComponent<CompanionCombatAI>();
@@ -102,13 +107,13 @@ namespace Companions
                 // asked to sneak (SkaldIntents), she follows at a crouch until that minute is over
                 _crouch = Time.time < SkaldIntents.SneakUntil;
                 float d = Vector3.Distance(transform.position, _followTarget.transform.position);
-                if (d > FollowDistance) MoveToPoint(dt, _followTarget.transform.position, FollowDistance, d > 10f);
+                if (d > FollowDistance) Step(dt, _followTarget.transform.position, FollowDistance, d > 10f);
                 return;
             }
             if (_patrolPoint.HasValue && c != null && c.GetStayHome())
             {
                 float d = Vector3.Distance(transform.position, _patrolPoint.Value);
-                if (d > 2f) MoveToPoint(dt, _patrolPoint.Value, 2f, d > 10f);
+                if (d > 2f) Step(dt, _patrolPoint.Value, 2f, d > 10f);
             }
         }
 

@@ -47,6 +47,27 @@ namespace Companions
             Write(d);
         }
 
+        private Vector3 _last;
+        private float _moved, _tick;
+
+        /// <summary>Doing the thing raises its skill, as her jump raises Jump: every 2 s she spends swimming, sneaking
+        /// along or running adds 0.5 to that skill.</summary>
+        private void Update()
+        {
+            ZNetView nv = GetComponent<ZNetView>();
+            if (nv == null || nv.GetZDO() == null || !nv.IsOwner()) return;
+            _moved += Vector3.Distance(transform.position, _last);
+            _last = transform.position;
+            _tick += Time.deltaTime;
+            if (_tick < 2f) return;
+            float speed = _moved / _tick;
+            _tick = _moved = 0f;
+            CompanionAI ai = GetComponent<CompanionAI>();
+            if (GetComponent<Character>().IsSwimming()) RaiseSkill(Skills.SkillType.Swim, 0.5f);
+            else if (ai != null && ai.IsCrouching && speed > 0.5f) RaiseSkill(Skills.SkillType.Sneak, 0.5f);
+            else if (speed > CompanionAI.WalkSpeed + 0.5f && speed < CompanionAI.RunSpeed + 1f) RaiseSkill(Skills.SkillType.Run, 0.5f);
+        }
+
         /// <summary>Her best skills, at most max of them: "Swords 12, Bows 5".</summary>
         internal string Summary(int max)
         {
