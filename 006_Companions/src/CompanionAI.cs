@@ -98,7 +98,8 @@ namespace Companions
             }
             CompanionCombatAI combat = GetComponent<CompanionCombatAI>();
             if (Rescue(dt, combat != null && combat.IsEngaged)) return;
-            if ((combat != null && combat.Fight(this, dt)) || SkaldBirds.Drive(this, dt)) return;
+            int was = _drivenFrame;   // her fight and her birds steer her from here: they don't rest her next frame
+            if ((combat != null && combat.Fight(this, dt)) || SkaldBirds.Drive(this, dt)) { _drivenFrame = was; return; }
             CompanionSetup c = GetComponent<CompanionSetup>();
             // A follower whose owner came into the world after her finds him again.
             if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
