@@ -145,4 +145,20 @@ public class CompanionsNetTests
         Assert.Contains(chest, found);
         Assert.DoesNotContain(her.GetComponent<Container>(), found);
     }
+
+    [Fact]
+    public void TheServersRelayCollectsHerLogAndAnOlderVersionIsWarnedOf()
+    {
+        int port = World.StartServer(new Dictionary<string, string> { { "BepInEx/config/quaretec.relay.cfg", "[Relay]\nCollectLogs = true\n" } });
+        var p = Join(port);
+        Assert.True(Wait(() => Shown("[Relay] this server collects companion logs")));
+        NewCompanion(p, "Ylva");
+        string log = Path.Combine(World.ServerDirs[port], "BepInEx", "QuareTecLogs", "Tester.log");
+        Assert.True(Wait(() => File.Exists(log) && File.ReadAllText(log).Contains("Ylva"), 30f));
+
+        // Another player's game announces an older version through the server.
+        ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Skald_Version", "0.10.0.0", "Bjorn");
+        Assert.True(Wait(() => Shown("[Version] MISMATCH: Bjorn runs QuareTec 0.10.0.0")));
+        Assert.NotEmpty(World.Log("QuareTec version mismatch"));
+    }
 }
