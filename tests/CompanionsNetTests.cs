@@ -58,6 +58,7 @@ public class CompanionsNetTests
 
         Host.Loader.Type("Freya, come here");
         Assert.True(Wait(() => Her() != null && Vector3.Distance(Her().transform.position, p.transform.position) < 4f, 60f));
+        Assert.True(Wait(() => Shown("[Call] Freya arrived after")));
     }
 
     [Fact]
@@ -150,6 +151,8 @@ public class CompanionsNetTests
     public void TheServersRelayCollectsHerLogAndAnOlderVersionIsWarnedOf()
     {
         int port = World.StartServer(new Dictionary<string, string> { { "BepInEx/config/quaretec.relay.cfg", "[Relay]\nCollectLogs = true\n" } });
+        Engine.Reset();
+        Engine.Frame();   // the main menu: a frame with no world (the version check registers again after it)
         var p = Join(port);
         Assert.True(Wait(() => Shown("[Relay] this server collects companion logs")));
         NewCompanion(p, "Ylva");
