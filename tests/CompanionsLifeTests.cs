@@ -18,6 +18,15 @@ public class CompanionsLifeTests
 
     static int Bag(GameObject her, string item) { return her.GetComponent<Humanoid>().GetInventory().CountItems("$item_" + item); }
 
+    /// <summary>The player builds the piece 2 m in front of him.</summary>
+    static void Build(Player p, string piece)
+    {
+        p.SetBuildPiece(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+        Engine.Frame();
+        Inputs.Tap(KeyCode.Mouse0);
+        p.SetBuildPiece(null);
+    }
+
     /// <summary>The player walks up to her and picks a job on her wheel.</summary>
     static void Order(Player p, GameObject her, string job)
     {
@@ -71,7 +80,7 @@ public class CompanionsLifeTests
         Give(her, "Wood", 10);
         Give(her, "Stone", 10);
         foreach (float x in new[] { 6f, 9f, 12f }) Spawn("Beech1", x, 6f);
-        Spawn("piece_chest_wood", -3f, -3f);
+        Build(p, "piece_chest_wood");
         OpenWheel(p, her);
         Press("Set home here");
         OpenWheel(p, her);
@@ -87,6 +96,7 @@ public class CompanionsLifeTests
         Engine.Run(35f);
         ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 3 * 3600);
         Assert.True(Engine.RunUntil(() => Shown("Sigrid: While you were away (3h 0m) I chopped"), 10f));
+        Assert.NotEmpty(World.Log("wood - it's in my chest at home."));
         Assert.True(Engine.RunUntil(() => Shown("Sigrid: I built a cooking station at home."), 70f));
 
         // Nightfall: she rests at home.
@@ -103,5 +113,68 @@ public class CompanionsLifeTests
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra starts").Length > 0, 90f));
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra stopped").Length > 0, 40f));
         Assert.DoesNotContain("skill +0.00 level", World.Log("[Practice] Tyra stopped")[0]);
+    }
+
+    [Fact]
+    public void PadawanLearnsYourFightsMealsPickupsAndPlantingsHerBrainDrivesYouTeachHerAllAndHerNextSelfStartsOver()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Ylva");
+        var cfg = World.Config("rensatec.obleno.skald");
+        cfg.Bind("Mind", "DriveMinSamples", 500).Value = 20;
+        cfg.Bind("Mind", "DriveMinAccuracy", 0.6f).Value = 0f;
+        OpenWheel(p, her);
+        Press("Padawan");
+        Assert.True(Gui.Press("off"));
+        Assert.True(Gui.Press("Brain may drive fights: off"));
+        Gui.Press("Close");
+
+        var food = ZNetScene.instance.GetPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData.Clone();
+        p.GetInventory().AddItem(food);
+        Assert.True(p.EatFood(food));
+        foreach (string item in new[] { "Wood", "Stone" }) Assert.True(p.Pickup(Spawn(item, 1f, 1f)));
+        Build(p, "sapling_carrot");
+
+        // You fight a greyling beside her: her brain learns from your moments, then drives her own fight.
+        p.m_faction = Character.Faction.Players;   // as the game's player prefab has it
+        p.m_health = 10000f; p.SetHealth(10000f);
+        p.transform.rotation = Quaternion.identity;
+        var grey = Spawn("Greyling", p.transform.position.x, p.transform.position.z + 1.2f).GetComponent<Character>();
+        grey.m_health = 10000f; grey.SetHealth(10000f);
+        Assert.True(Engine.RunUntil(() => { p.StartAttack(grey, false); return World.Log("[Mind] DRIVING vs").Length > 0; }, 90f));
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 20000f;
+        hit.SetAttacker(p);
+        grey.Damage(hit);
+        Assert.True(Shown("[Learn] good fight vs"));
+
+        OpenWheel(p, her);
+        Press("Knowledge");
+        Press("Teach what I know");
+        Press("Teach what I know");
+        Assert.True(Gui.Shows("1 of 1 recipes"));
+        Press("Close (B)");
+        OpenWheel(p, her);
+        Press("Padawan");
+        foreach (string learned in new[] { "Greyling: 1 fights, melee", "Favourite foods: raspberries", "farm 1", "DRIVING the fights" })
+            Assert.True(Gui.Shows(learned), learned);
+        Gui.Press("Close");
+        string diary = System.IO.Path.Combine(System.AppContext.BaseDirectory, "brains", ZNet.instance.GetWorldUID().ToString(), "diary_" + p.GetPlayerID() + ".jsonl");
+        Assert.Contains("Tester taught me what they know: ", System.IO.File.ReadAllText(diary));
+
+        // Released, she takes her learning with her: the next companion starts over.
+        OpenOps();
+        Press("Release / start over...");
+        Press("Release / start over...");
+        var next = NewCompanion(p, "Embla");
+        p.transform.position += new Vector3(0f, 0f, -10f);   // away from her grave, and she follows
+        Engine.Run(5f);
+        OpenWheel(p, next);
+        Press("Padawan");
+        Assert.True(Gui.Shows("Nothing learned yet."));
+        Assert.True(Gui.Shows("learned from 0 moments"));
+        Gui.Press("Close");
+        cfg.Bind("Mind", "DriveMinSamples", 500).Value = 500;
+        cfg.Bind("Mind", "DriveMinAccuracy", 0.6f).Value = 0.6f;
     }
 }

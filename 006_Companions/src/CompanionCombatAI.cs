@@ -14,7 +14,8 @@ namespace Companions
 
         // An ordered target ("attack that one") holds until it is down.
         private bool _ordered;
-        private float _drawFrom = -1f;
+        private float _drawFrom = -1f, _attackAt = -99f;
+        private bool _special;
 
         internal void Engage(Character target) { TargetCreature = target; _ordered = target != null; }
         internal void Disengage() { TargetCreature = null; _ordered = false; }
@@ -63,9 +64,13 @@ namespace Companions
                 return true;
             }
             float reach = cur != null ? cur.m_shared.m_attack.m_attackRange : 1.5f;
+            // Her brain (SkaldMind), once it may drive, picks the move: attack, special, block, back off or hold.
+            int move = SkaldMind.Companion(this, h, h, t, _attackAt, _special);
+            if (move == 3) { ai.MoveToPoint(dt, transform.position + (transform.position - t.transform.position).normalized * 3f, 0f, true); return true; }
+            if (move == 2 || move == 4) { ai.StopMoving(); ai.LookAtPoint(t.transform.position); return true; }
             if (!ai.MoveToPoint(dt, t.transform.position, reach, true)) return true;
             ai.LookAtPoint(t.transform.position);
-            h.StartAttack(t, false);
+            if (h.StartAttack(t, move == 1)) { _attackAt = Time.time; _special = move == 1; }
             return true;
         }
 

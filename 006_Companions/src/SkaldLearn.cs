@@ -200,6 +200,9 @@ namespace Companions
                 _sessionStart[id] = new[] { SkaldNetStore.Get(z, DataHash), SkaldNetStore.Get(z, SkaldMind.BrainHash), SkaldNetStore.Get(z, SkaldMind.BanditHash) };
         }
 
+        /// <summary>A released companion's session start is not the next one's.</summary>
+        internal static void Released(ZDO z) { _sessionStart.Remove(Uid(z)); SkaldNetStore.Forget(z); }
+
         /// <summary>Forget everything THIS companion learned this session - restore how he was when you joined.</summary>
         internal static string ForgetSession(ZDO z)
         {

@@ -190,6 +190,9 @@ namespace Companions
             }
         }
 
+        /// <summary>Drops her store unsaved: a released companion's fields go with her archived file, not to the next one.</summary>
+        internal static void Forget(ZDO z) { _stores.Remove(SkaldSoul.FileId(z)); }
+
         internal static string Get(ZDO z, string key) { return Get(z, key.GetStableHashCode()); }
         internal static void Set(ZDO z, string key, string value) { Set(z, key.GetStableHashCode(), value); }
 

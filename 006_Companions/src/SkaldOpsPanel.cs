@@ -179,6 +179,7 @@ namespace Companions
             SkaldMemory.Archive(z);
             c.PrepareForDespawn();
             c.DespawnWithTombstone();
+            SkaldLearn.Released(z);
             SkaldNewCompanion.OnDespawned(name);
             Humanoid gone = c.GetComponent<Humanoid>();
             if (gone != null) gone.m_onDeath = null;

@@ -126,7 +126,7 @@ namespace Companions
                 _nextState = now + 0.25f;
                 foreach (var c in CompanionSetup.AllCompanions)
                 {
-                    if (!Own(c, out var z)) continue;
+                    if (c == null || !Own(c, out var z)) continue;
                     // Migrate runs before the snapshot, so the first "now tracking" line already
                     // shows the reset values.
                     Migrate(c, z);
@@ -163,7 +163,7 @@ namespace Companions
                 var beat = new StringBuilder($"[Heartbeat] log={SkaldLog.Level?.Value} skald={CompanionsPlugin.PluginVersion}");
                 foreach (var c in CompanionSetup.AllCompanions)
                 {
-                    if (!Own(c, out var z)) continue;
+                    if (c == null || !Own(c, out var z)) continue;
                     n++;
                     float dist = Vector3.Distance(c.transform.position, p.transform.position);
                     beat.Append($"\n    {z.GetString(CompanionSetup.NameHash, "Companion")} {dist:F0} m away | {Vitals(c)} | ")

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ObjectDB: the scene's item prefabs, and an item prefab by its name's hash.
+// Stand-in for Valheim's ObjectDB: the scene's item prefabs and their recipes, and an item prefab by its name's hash.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,6 +9,7 @@ public partial class ObjectDB : MonoBehaviour
     {
         if (ZNetScene.instance != null)
             foreach (var p in ZNetScene.instance.m_prefabs) if (p != null && p.GetComponent<ItemDrop>() != null) m_items.Add(p);
+        m_recipes.AddRange(Prefabs.Recipes(this));
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }

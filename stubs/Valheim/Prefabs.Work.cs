@@ -1,5 +1,6 @@
 // Stand-in for the game's prefabs that 006's jobs use by name: tools, materials and foods, a tree and its log, rocks,
-// a berry bush, a carrot crop, a deer, a fish, a smelter, and the fire pit, cooking station and chest a home is built of.
+// a berry bush, a carrot crop and its sapling, a deer, a fish, a smelter, and the fire pit, cooking station and chest a home is built of;
+// the stone axe's recipe.
 using System;
 using System.Collections.Generic;
 using Stubs;
@@ -56,6 +57,17 @@ internal static partial class Prefabs
 
     static Piece.Requirement Cost(GameObject item, int amount) { return new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount }; }
 
+    // The recipes ObjectDB holds: a stone axe, made by hand of wood and stone.
+    internal static List<Recipe> Recipes(ObjectDB db)
+    {
+        GameObject axe = db.GetItemPrefab("AxeStone");
+        if (axe == null) return new List<Recipe>();
+        var r = ScriptableObject.CreateInstance<Recipe>();
+        r.m_item = axe.GetComponent<ItemDrop>();
+        r.m_resources = new[] { Cost(db.GetItemPrefab("Wood"), 5), Cost(db.GetItemPrefab("Stone"), 4) };
+        return new List<Recipe> { r };
+    }
+
     static List<GameObject> Work(List<GameObject> made)
     {
         var wood = Loose("Wood", "$item_wood");
@@ -89,6 +101,8 @@ internal static partial class Prefabs
         bush.GetComponent<Pickable>().m_amount = 2;
         var crop = Thing("Pickable_Carrot", typeof(Pickable));
         crop.GetComponent<Pickable>().m_itemPrefab = made.Find(g => g.name == "Carrot");
+        var sapling = Built("sapling_carrot", "$piece_sapling_carrot");
+        sapling.AddComponent<Plant>().m_grownPrefabs = new[] { crop };
         var deer = Creature("Deer", 20f, Character.Faction.AnimalsVeg, 0f, typeof(Character), typeof(AnimalAI), typeof(CharacterDrop));
         deer.GetComponent<CharacterDrop>().m_drops = Drops(made.Find(g => g.name == "RawMeat"), 2, 2);
 
@@ -105,6 +119,6 @@ internal static partial class Prefabs
         var chest = Built("piece_chest_wood", "$piece_chestwood", Cost(wood, 10));
         chest.AddComponent<Container>().m_name = "$piece_chestwood";
 
-        return new List<GameObject> { wood, stone, copper, coal, berries, fish, neck, grilled, axe, pick, rod, log, tree, rock, copperRock, bush, crop, deer, smelter, firepit, station, chest };
+        return new List<GameObject> { wood, stone, copper, coal, berries, fish, neck, grilled, axe, pick, rod, log, tree, rock, copperRock, bush, crop, sapling, deer, smelter, firepit, station, chest };
     }
 }
