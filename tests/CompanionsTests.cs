@@ -196,9 +196,18 @@ public class CompanionsTests
         Press("Job: Wood");
         Assert.True(Shown("Sigrun works: Wood."));
 
-        OpenWheel(p, her);
-        Press("Permissions");
-        Assert.True(Gui.Shows("Permissions - Sigrun"));
+        // The windows only the wheel opens; Esc closes each.
+        foreach (var w in new[] { new[] { "Knowledge", "What Sigrun knows" }, new[] { "Padawan", "Padawan mode - Sigrun learns from you" },
+            new[] { "Live your life", "Live Your Life - Sigrun works on their own" }, new[] { "Permissions", "Permissions - Sigrun" } })
+        {
+            OpenWheel(p, her);
+            Press(w[0]);
+            Assert.True(Gui.Shows(w[1]), w[1]);
+            Inputs.Tap(KeyCode.Escape);
+            Engine.Run(0.5f);
+            Assert.False(Gui.Shows(w[1]), w[1]);
+            Inputs.Tap(KeyCode.Escape);   // and the game menu that Esc opened too
+        }
     }
 
     [Fact]
