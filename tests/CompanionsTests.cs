@@ -123,6 +123,14 @@ public class CompanionsTests
         Assert.True(Gui.Shows("close enough to see"));
         Press("Go to bed");
         Assert.True(Shown("Astrid sleeps at night only."));
+        // At night she walks to the nearest bed and sleeps there, till "Wake up".
+        new GameObject("bed").AddComponent<Bed>().transform.position = her.transform.position + Vector3.right * 5f;
+        ZNet.instance.SetNetTime((System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0) + 1.0) * 1200.0 + 600.0);
+        Press("Go to bed");
+        Assert.True(Engine.RunUntil(() => Gui.Shows("Wake up"), 10f));
+        Press("Wake up");
+        Assert.True(Gui.Shows("Awake."));
+        Assert.False(Gui.Shows("Wake up"));
         Press("Farm zones");
         Assert.True(Gui.Shows("Farm zones - Astrid: 0 zone(s)"));
         Press("Add a zone here");
