@@ -89,8 +89,7 @@ public class CompanionsDeathTests
         Zdo(her).Set("Skald_LearnFlags", 9);
         Bag(her).AddItem(Item("Flint", ItemDrop.ItemData.ItemType.Material));
         Hit(her, null, 1000f);
-        Engine.Run(301f);
-        Assert.True(Shown("Gudrun is back."));
+        Assert.True(Engine.RunUntil(() => Shown("Gudrun is back."), 301f));
         her = Her();
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
         Assert.Equal(9, Zdo(her).GetInt("Skald_LearnFlags"));
