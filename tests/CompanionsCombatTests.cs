@@ -98,6 +98,9 @@ public class CompanionsCombatTests
         var p = World.Start();
         var her = CompanionsTests.NewCompanion(p, "Hild");
         var bow = Arm(her, true);
+        // No idle bow drill instead (an earlier test's player may have stood idle on this spot).
+        var practice = World.Config("rensatec.obleno.skald").Bind("Practice", "Practice", true);
+        practice.Value = false;
         var bird = new GameObject("Seagal");
         bird.AddComponent<RandomFlyingBird>();
         bird.AddComponent<Destructible>().m_health = 1000f;
@@ -116,6 +119,7 @@ public class CompanionsCombatTests
         string aimed = World.Log("[Birds] arrow aimed at the seagull").Single();
         float lead = float.Parse(System.Text.RegularExpressions.Regex.Match(aimed, @"lead ([\d.]+) m").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(lead, 0.5f, 5f);
+        practice.Value = true;
     }
 
     [Fact]

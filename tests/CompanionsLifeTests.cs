@@ -1,3 +1,4 @@
+using System.Linq;
 using Stubs;
 using UnityEngine;
 using Xunit;
@@ -111,8 +112,9 @@ public class CompanionsLifeTests
         var p = World.Start();
         NewCompanion(p, "Tyra");
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra starts").Length > 0, 90f));
-        Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra stopped").Length > 0, 40f));
-        Assert.DoesNotContain("skill +0.00 level", World.Log("[Practice] Tyra stopped")[0]);
+        // A rest may come first (it works no skill); the first drill that works one raises it.
+        Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra stopped").Any(l => !l.Contains("stopped Rest")), 200f));
+        Assert.DoesNotContain("skill +0.00 level", World.Log("[Practice] Tyra stopped").First(l => !l.Contains("stopped Rest")));
     }
 
     [Fact]
