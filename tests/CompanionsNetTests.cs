@@ -124,7 +124,7 @@ public class CompanionsNetTests
     [Fact]
     public void MemoryLeftOnHerObjectMovesToHerFileWithABackup()
     {
-        var p = World.Start();
+        var p = World.Start(name: "Ingrid");   // her store is new in this run: its backup is made once a run
         var z = NewCompanion(p, "Tora").GetComponent<ZNetView>().GetZDO();
         z.Set("Skald_Brain", "what an older version kept on her");
         Engine.Run(6f);

@@ -32,12 +32,12 @@ public static class World
     }
 
     /// <summary>A new scene: a server with the local player (or a client of connect), frames run once.</summary>
-    public static Player Start(string connect = null, int port = 0)
+    public static Player Start(string connect = null, int port = 0, string name = "Tester")
     {
         Engine.Reset();
         ZInput.heldButtons.Clear();
         lock (Inputs.Lines) Inputs.Lines.Clear();
-        Host.Loader.StartWorld(false, port, connect);
+        Host.Loader.StartWorld(false, port, connect, name);
         Engine.Frame();
         return Player.m_localPlayer;
     }
