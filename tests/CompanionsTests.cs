@@ -23,6 +23,8 @@ public class CompanionsTests
     /// <summary>A player in a fresh world presses J, names her in the companion window and creates her.</summary>
     internal static GameObject NewCompanion(Player p, string name)
     {
+        // He has just come in: not yet settled on this spot for her idle practice (an earlier test's player may have been).
+        p.transform.position += Vector3.forward * 10f; Engine.Frame(); p.transform.position -= Vector3.forward * 10f;
         Inputs.Tap(KeyCode.J);
         Assert.True(Gui.Shows("A new companion"));
         Gui.Type(name);
