@@ -36,9 +36,8 @@ namespace Companions
                 _biteAt = 0f;
                 if (Time.time < _nextScan) return;
                 _nextScan = Time.time + 1f;
-                bool rod = false;
-                foreach (var it in h.GetInventory().GetAllItems()) if (it.m_shared.m_name.ToLowerInvariant().Contains("fishingrod")) rod = true;
-                _fish = rod ? SkaldWork.Nearest<Fish>(GetComponent<CompanionSetup>(), f => true) : null;
+                var c = GetComponent<CompanionSetup>();
+                _fish = SkaldLife.MissingTool(c, 9) == null ? SkaldWork.Nearest<Fish>(c, f => true) : null;
                 return;
             }
             if (!SkaldWork.Walk(GetComponent<CompanionAI>(), Time.deltaTime, _fish.transform.position, Cast)) return;

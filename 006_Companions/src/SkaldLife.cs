@@ -45,7 +45,7 @@ namespace Companions
         }
 
         /// <summary>Which tool a mode needs but it isn't carrying (null = it has it).</summary>
-        private static string MissingTool(CompanionSetup c, int mode)
+        internal static string MissingTool(CompanionSetup c, int mode)
         {
             Inventory inv = c.GetComponent<Humanoid>()?.GetInventory();
             // With no inventory, every tool counts as carried, so no job is blocked.

@@ -35,17 +35,13 @@ namespace Companions
             return false;
         }
 
-        private ItemDrop.ItemData Ore(Smelter s, Inventory inv)
+        /// <summary>An ore in her bag that this smelter takes, and the name of its prefab (null when she has none).</summary>
+        private static string Ore(Smelter s, Inventory inv, out ItemDrop.ItemData ore)
         {
             foreach (var it in inv.GetAllItems())
                 foreach (var c in s.m_conversion)
-                    if (c.m_from != null && it.m_shared.m_name == c.m_from.m_itemData.m_shared.m_name) return it;
-            return null;
-        }
-
-        private static string FromName(Smelter s, ItemDrop.ItemData it)
-        {
-            foreach (var c in s.m_conversion) if (c.m_from != null && it.m_shared.m_name == c.m_from.m_itemData.m_shared.m_name) return c.m_from.gameObject.name;
+                    if (c.m_from != null && it.m_shared.m_name == c.m_from.m_itemData.m_shared.m_name) { ore = it; return c.m_from.gameObject.name; }
+            ore = null;
             return null;
         }
 
@@ -66,9 +62,8 @@ namespace Companions
             Inventory inv = h.GetInventory();
             ZNetView nv = _smelter.GetComponent<ZNetView>();
             int ore = 0, fuel = 0;
-            for (ItemDrop.ItemData it; (int)_queue.Invoke(_smelter, null) + ore < _smelter.m_maxOre && (it = Ore(_smelter, inv)) != null; ore++)
+            for (string name; (int)_queue.Invoke(_smelter, null) + ore < _smelter.m_maxOre && (name = Ore(_smelter, inv, out ItemDrop.ItemData it)) != null; ore++)
             {
-                string name = FromName(_smelter, it);
                 inv.RemoveItem(it, 1);
                 nv.InvokeRPC("RPC_AddOre", name);
             }
