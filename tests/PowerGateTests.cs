@@ -135,6 +135,20 @@ public class PowerGateTests
     }
 
     [Fact]
+    public void AGrantByHisSteamIdAndOneForEveryoneUnderHisNameBothWork()
+    {
+        string steam = (string)AccessTools.Method(typeof(ZNet), "HostName").Invoke(null, null);
+        var p = Join(Server(Folder("both"), "", new Dictionary<string, string> { { "powergate_seed.tsv", "eikthyr\t" + steam + "\tTester\ngdking\t\tTester\n" } }));
+        Assert.True(Wait(() => World.Log("the server sent your earned bosses").Length > 0));
+
+        Use(p, "BossStone_Eikthyr");
+        Assert.Equal("GP_Eikthyr", Power(p));
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<ItemStand>()[0].gameObject);
+        Use(p, "BossStone_TheElder");
+        Assert.Equal("GP_TheElder", Power(p));
+    }
+
+    [Fact]
     public void AClientWithoutTheModIsRemindedThenDisconnectedAt80Seconds()
     {
         string dir = Folder("nomod");

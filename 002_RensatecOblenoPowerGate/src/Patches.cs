@@ -58,12 +58,12 @@ namespace Rensatec.Obleno.PowerGate
                             // Skips lines with no tab and lines with an empty character name. For
                             // example, "Ragnar\tA, B," gives key "Ragnar" with set {A, B}.
                             if (tab <= 0) continue;
-                            var set = new HashSet<string>();
+                            // Character names compare case-insensitively, and a repeated name
+                            // (a line by steam id and one for everyone) merges its lines' sets.
+                            HashSet<string> set;
+                            if (!map.TryGetValue(line.Substring(0, tab), out set)) map[line.Substring(0, tab)] = set = new HashSet<string>();
                             foreach (string k in line.Substring(tab + 1).Split(','))
                                 if (k.Trim().Length > 0) set.Add(k.Trim());
-                            // Character names compare case-insensitively, and a repeated name
-                            // keeps only its last line.
-                            map[line.Substring(0, tab)] = set;
                         }
                         // Mine is assigned only after the whole blob has parsed, so a throw leaves
                         // it as it was, which is null after Awake, and nothing is blocked.
