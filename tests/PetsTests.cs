@@ -153,8 +153,9 @@ public class PetsTests
         var wolf = MyPet(p);
         var friend = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(3f, 0f, 3f), Quaternion.identity).GetComponent<Player>();
         friend.SetPlayerID(777L, "Friend");
-        Z(wolf).Set("mhc_offer", 777L);
-        Z(wolf).Set("mhc_offername", "Tester");
+        Face(p, wolf);
+        Wheel("Give Wolf to a player");
+        Assert.True(Said("Wolf offered to Friend"));
         friend.SetLocalPlayer();
         friend.transform.rotation = Quaternion.LookRotation(Vector3.back);
         Engine.Frame();

@@ -513,6 +513,7 @@ namespace Rensatec.LanmeNex
             // Board shows only while the player stands on a ship.
             if (me.GetStandingOnShip() != null) items.Add(new Item { Text = "Board this boat", Cmd = 8 });
             items.Add(new Item { Text = "Go ashore", Cmd = 9 });
+            if (aimed != null) items.Add(new Item { Text = "Give " + CompanionsPlugin.PetName(aimed) + " to a player", Cmd = 10 });
             if (aimed != null) items.Add(new Item { Text = "Release " + CompanionsPlugin.PetName(aimed) + "...", Cmd = 12 });
             // someone gave you a pet
             foreach (Character pet in CompanionsPlugin.MyPets())
@@ -703,7 +704,7 @@ namespace Rensatec.LanmeNex
                     if (!CompanionsPlugin.IsPet(pet, out z) || z.GetLong("mhc_follow", 0L) != me.GetPlayerID()) continue;
                     ZNetView zn = pet.GetComponent<ZNetView>();
                     if (!zn.IsOwner()) zn.ClaimOwnership();
-                    if (z.GetInt("mhc_mode", 0) == 2) z.Set("mhc_mode", 0); // passive becomes attack
+                    if (z.GetInt("mhc_mode", 0) == 2) z.Set("mhc_mode", 0); // passive becomes defend
                     PetBrain pb = pet.GetComponent<PetBrain>();
                     if (pb != null) pb.AttackTarget(foe);
                 }
