@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Console window (until the console stand-in lands it is never opened).
+// Stand-in for Valheim's Console window: open while a player or test has set it visible (Terminal.cs).
 public partial class Console
 {
     public static Console instance;
