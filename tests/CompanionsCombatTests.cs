@@ -155,6 +155,19 @@ public class CompanionsCombatTests
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
     }
 
+    [Fact]
+    public void WhenYouTeleportSheComesAlongAndRemembersTheCrossing()
+    {
+        var p = World.Start();
+        var her = CompanionsTests.NewCompanion(p, "Hild");
+        Engine.Run(5f);   // past the recall after logging in
+        Assert.True(p.TeleportTo(new Vector3(700f, 0f, 0f), Quaternion.identity, true));
+        Engine.Run(8f);
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+        string diary = System.IO.Path.Combine(System.AppContext.BaseDirectory, "brains", ZNet.instance.GetWorldUID().ToString(), "diary_" + p.GetPlayerID() + ".jsonl");
+        Assert.Contains("\"k\":\"place\",\"x\":\"I came through a portal with Tester.\"", System.IO.File.ReadAllText(diary));
+    }
+
     static GameObject Panel() { return GameObject.Find("HC_CompanionHudPanel"); }
     static string[] PanelTexts() { return Panel().GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray(); }
     static Sprite PanelIcon(string slot) { return Panel().GetComponentsInChildren<UnityEngine.UI.Image>().FirstOrDefault(i => i.gameObject.name == slot)?.sprite; }
