@@ -21,7 +21,7 @@ namespace Companions
 
         internal void Show()
         {
-            if (!SkaldRules.IsAdmin) { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Companion Settings are for admins only on this server."); return; }
+            if (!SkaldRules.GateSettings()) return;
             _open = true;
             CompanionsPlugin.Log.LogInfo("[Config] settings opened");
         }
