@@ -127,8 +127,10 @@ namespace Companions
             if ((_rescueIn -= dt) > 0f || _followTarget == null) return false;
             _rescueIn = 0.5f;
             Vector3 owner = _followTarget.transform.position;
-            if (!SkaldDungeon.NeedsRescue(this, transform.position, owner, Vector3.Distance(transform.position, owner), fighting, 0.5f)) return false;
+            float dist = Vector3.Distance(transform.position, owner);
+            if (!SkaldDungeon.NeedsRescue(this, transform.position, owner, dist, fighting, 0.5f)) return false;
             transform.position = SkaldDungeon.SafeSpot(_followTarget.transform, false);
+            CompanionsPlugin.Log.LogInfo($"[Brain] rescue from {dist:F0} m away to a clear spot beside my owner");
             SkaldStop();
             return true;
         }
