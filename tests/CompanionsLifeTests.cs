@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Stubs;
 using UnityEngine;
 using Xunit;
@@ -104,6 +106,27 @@ public class CompanionsLifeTests
         double t = ZNet.instance.GetTimeSeconds();
         ZNet.instance.SetNetTime((System.Math.Floor(t / 1200.0) + 1.0) * 1200.0 + 600.0);
         Assert.True(Engine.RunUntil(() => Shown("Sigrid: It's getting dark - I'll rest at home."), 10f));
+    }
+
+    [Fact]
+    public void AJobSetAsideAsUsedUpIsLearnedOverItsOwnRun()
+    {
+        var p = World.Start();
+        var her = NewCompanion(p, "Runa");
+        Give(her, "AxeStone", 1);
+        Give(her, "Raspberry", 5);
+        Spawn("Beech1", 6f, 6f);
+        OpenWheel(p, her);
+        Press("Live your life");
+        Assert.True(Gui.Press("off"));
+        Gui.Press("Close");
+        Assert.True(Engine.RunUntil(() => Shown("Runa: Going for wood."), 10f));
+        float start = Time.time;
+        Assert.True(Engine.RunUntil(() => World.Log("[Mind] job mode1:").Length > 0, 180f));
+        // Learned when the tree was gone for 30 s and the job set aside: over the minutes it ran.
+        string over = Regex.Match(World.Log("[Mind] job mode1:")[0], @"over ([\d.]+) min").Groups[1].Value;
+        Assert.InRange(float.Parse(over, CultureInfo.InvariantCulture), (Time.time - start) / 60f - 0.1f, (Time.time - start) / 60f + 0.1f);
+        Assert.NotEmpty(World.Log("[Life] Wood: nothing found for 30 s"));
     }
 
     [Fact]

@@ -251,9 +251,6 @@ namespace Companions
                     st.UsedUntil[cur] = now + 300f;
                     CompanionsPlugin.Log.LogInfo("[Life] " + NameOf(cur) + ": nothing found for 30 s - trying something else (back to it in 5 min)");
                     st.IdleSince = -1f;
-                    // A far-past start time clears the one-minute hold below, so a new job can be
-                    // chosen this tick.
-                    st.Since = -999f;                          // pick a new job now
                 }
             }
 
@@ -347,8 +344,8 @@ namespace Companions
             // Already on the best job: only the status text is refreshed.
             if (pick == cur && cur == st.Mode) { SetStatus(z, NameOf(cur) + (bestWhy.Length > 0 ? " - " + bestWhy : "")); return; }
             // Stick with the current job about a minute to let it gather a little - unless she's hungry
-            // and the current job doesn't bring food.
-            if (cur == st.Mode && cur != 0 && now - st.Since < 60f)
+            // and the current job doesn't bring food - or it was just set aside, so a new job is chosen this tick.
+            if (cur == st.Mode && cur != 0 && now - st.Since < 60f && !(st.UsedUntil.TryGetValue(cur, out float aside) && now < aside))
             {
                 // The hold returns without updating the status text.
                 if (!hungry || IsFood(cur)) return;
