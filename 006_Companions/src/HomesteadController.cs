@@ -2,9 +2,8 @@ using UnityEngine;
 
 namespace Companions
 {
-    /// <summary>Building and keeping her home (Live your life). The job itself runs in Update; it is gated by SkaldDirectorGate while she must leave the water.</summary>
+    /// <summary>The home worker on her body (Live your life), named by SkaldDirectorGate: her home is built by SkaldHome, run from SkaldLife.Tick, so this has no frame loop for the gate to pause.</summary>
     public class HomesteadController : MonoBehaviour
     {
-        private void Update() { }
     }
 }

@@ -2,9 +2,8 @@ using UnityEngine;
 
 namespace Companions
 {
-    /// <summary>Repairing her gear at a workbench. The job itself runs in Update; it is gated by SkaldDirectorGate while she must leave the water.</summary>
+    /// <summary>The repair worker on her body, named by SkaldDirectorGate: nothing in the mod repairs her gear, so this has no frame loop for the gate to pause.</summary>
     public class RepairController : MonoBehaviour
     {
-        private void Update() { }
     }
 }

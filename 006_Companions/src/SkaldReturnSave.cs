@@ -144,7 +144,7 @@ namespace Companions
                     return;
                 }
 
-                // Nothing kept: no more checks until the world changes.
+                // Nothing kept: no more checks until the next entry into a world.
                 if (!p.m_customData.TryGetValue(key, out var v))
                 {
                     _checkAt = -1f;

@@ -163,7 +163,7 @@ namespace Companions
                 var beat = new StringBuilder($"[Heartbeat] log={SkaldLog.Level?.Value} skald={CompanionsPlugin.PluginVersion}");
                 foreach (var c in CompanionSetup.AllCompanions)
                 {
-                    if (c == null || !Own(c, out var z)) continue;
+                    if (!Own(c, out var z)) continue;
                     n++;
                     float dist = Vector3.Distance(c.transform.position, p.transform.position);
                     beat.Append($"\n    {z.GetString(CompanionSetup.NameHash, "Companion")} {dist:F0} m away | {Vitals(c)} | ")
