@@ -80,7 +80,7 @@ namespace Host
         {
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
             var player = go.GetComponent<Player>();
-            player.SetPlayerID(Math.Abs((long)name.GetHashCode()) + 1, name);
+            Game.instance.LoadPlayerProfile(player, name);
             player.SetLocalPlayer();
             player.OnSpawned(false);
             return player;

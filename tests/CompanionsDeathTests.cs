@@ -127,16 +127,14 @@ public class CompanionsDeathTests
         Zdo(her).Set("Skald_LearnFlags", 7);
         Hit(her, null, 1000f);
         Engine.Run(1f);
-        // The player logs out to the menu; ten minutes later the game reads the profile back and enters the world.
-        var profile = new Dictionary<string, string>(p.m_customData);
+        // The player logs out to the menu and comes back: the game reads his profile back (its return kept ten minutes ago).
         Engine.Reset();
         Engine.Frame();
-        string key = profile.Keys.Single(k => k.StartsWith("Skald_Return_"));
-        string[] f = profile[key].Split('|');
+        p = World.Start(keepSaves: true);
+        string key = p.m_customData.Keys.Single(k => k.StartsWith("Skald_Return_"));
+        string[] f = p.m_customData[key].Split('|');
         f[20] = DateTime.UtcNow.AddMinutes(-10).Ticks.ToString();
-        profile[key] = string.Join("|", f);
-        p = World.Start();
-        foreach (var kv in profile) p.m_customData[kv.Key] = kv.Value;
+        p.m_customData[key] = string.Join("|", f);
         Engine.Run(60f);
         Assert.True(Shown("Runa is coming back in 5 s."));
         Assert.True(Shown("Runa is back."));

@@ -16,38 +16,36 @@ public class CompanionsNetTests
     /// <summary>The player's platform id, as the server's admin list holds it.</summary>
     static string Id(string name) { return (76561197960265728L + (uint)name.GetStableHashCode()).ToString(); }
 
-    /// <summary>Joins the server (with the profile of an earlier session) and waits for its gate's answer.</summary>
-    static Player Join(int port, Dictionary<string, string> profile = null)
+    /// <summary>Joins the server (again: as the character of the earlier session) and waits for its gate's answer.</summary>
+    static Player Join(int port, bool again = false)
     {
-        var p = World.Start("127.0.0.1:" + port);
-        foreach (var kv in profile ?? new Dictionary<string, string>()) p.m_customData[kv.Key] = kv.Value;
+        var p = World.Start("127.0.0.1:" + port, keepSaves: again);
         Assert.True(Wait(() => Shown("[Gate] companions")));
         return p;
     }
 
-    /// <summary>A first session: she is made and left 3000 m away, out of the area the server sends; returns the profile.</summary>
-    static Dictionary<string, string> LeaveHerFarAway(int port, string name, Action<GameObject> before = null)
+    /// <summary>A first session: she is made and left 3000 m away, out of the area the server sends.</summary>
+    static void LeaveHerFarAway(int port, string name, Action<GameObject> before = null)
     {
         var p = Join(port);
         var her = NewCompanion(p, name);
         before?.Invoke(her);
         her.transform.position = new Vector3(3000f, 0f, 0f);
         Pause(1f);
-        return new Dictionary<string, string>(p.m_customData);
     }
 
     [Fact]
     public void AJoinedPlayerFindsHerThroughTheServerAndCallsHerFromAfar()
     {
         int port = World.StartServer(new Dictionary<string, string> { { "adminlist.txt", Id("Tester") + "\n" } });
-        var profile = LeaveHerFarAway(port, "Freya", her =>
+        LeaveHerFarAway(port, "Freya", her =>
         {
             OpenOps();
             Assert.True(Gui.Shows("Settings  (admin)"));   // the server's answer: this player is on its admin list
             Press("Stay here");
         });
 
-        var p = Join(port, profile);
+        var p = Join(port, true);
         Assert.True(Shown("[Gate] companions ON"));
         Pause(5f);
         Assert.Null(Her());   // she stays where she was told: the recall after logging in leaves her
@@ -65,8 +63,8 @@ public class CompanionsNetTests
     public void AfterLoggingInTheServerBringsHerAndThePlayersGameTakesHerBack()
     {
         int port = World.StartServer();
-        var profile = LeaveHerFarAway(port, "Sigrun");
-        var p = Join(port, profile);
+        LeaveHerFarAway(port, "Sigrun");
+        var p = Join(port, true);
         Assert.True(Wait(() => Her() != null, 60f));
         Assert.InRange(Vector3.Distance(Her().transform.position, p.transform.position), 0f, 4f);
         // The server left her unowned: the owner's game takes her back.
@@ -80,14 +78,14 @@ public class CompanionsNetTests
     public void MetalKeepsHerAwayUntilTheSecondCallLeavesItInAPile()
     {
         int port = World.StartServer();
-        var profile = LeaveHerFarAway(port, "Ragna", her =>
+        LeaveHerFarAway(port, "Ragna", her =>
         {
             var ore = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>().m_itemData.Clone();
             ore.m_stack = 10;
             her.GetComponent<Humanoid>().GetInventory().AddItem(ore);
         });
 
-        var p = Join(port, profile);
+        var p = Join(port, true);
         Assert.True(Wait(() => Shown("Ragna carries")));
         Assert.Null(Her());
         Host.Loader.Type("Ragna come");

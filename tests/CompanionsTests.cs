@@ -75,9 +75,15 @@ public class CompanionsTests
         Engine.Run(8f);
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
 
-        // With her, J no longer opens the window.
+        // With her, J no longer opens the window; nor in his next session, where he is the same character and J calls her.
         Inputs.Tap(KeyCode.J);
         Assert.False(Gui.Shows("A new companion"));
+        long id = p.GetPlayerID();
+        p = World.Start(keepSaves: true);
+        Assert.Equal(id, p.GetPlayerID());
+        Inputs.Tap(KeyCode.J);
+        Assert.False(Gui.Shows("A new companion"));
+        Assert.True(Shown("Freya is coming - ready to fight!"));
     }
 
     internal static void OpenOps()

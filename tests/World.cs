@@ -31,10 +31,12 @@ public static class World
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { foreach (var p in servers) try { p.Kill(true); } catch { } };
     }
 
-    /// <summary>A new scene: a server with the local player (or a client of connect), frames run once.</summary>
-    public static Player Start(string connect = null, int port = 0, string name = "Tester")
+    /// <summary>A new scene: a server with the local player (or a client of connect), frames run once; a
+    /// new character and world, unless the last session's saves are kept.</summary>
+    public static Player Start(string connect = null, int port = 0, string name = "Tester", bool keepSaves = false)
     {
         Engine.Reset();
+        if (!keepSaves) foreach (var saves in new[] { "characters", "worlds_local" }) if (Directory.Exists(saves)) Directory.Delete(saves, true);
         ZInput.heldButtons.Clear();
         lock (Inputs.Lines) Inputs.Lines.Clear();
         Host.Loader.StartWorld(false, port, connect, name);

@@ -1,5 +1,6 @@
-// Stand-in for Valheim's Player: its custom data (kept in its profile), eating, what it is doing (bed, riding, crouching,
-// running, intro, god/ghost/fly modes), the creature it looks at, and the materials and stations it knows.
+// Stand-in for Valheim's Player: its custom data (kept in its profile, which Game loads when it spawns and saves when
+// it leaves the world), eating, what it is doing (bed, riding, crouching, running, intro, god/ghost/fly modes), the
+// creature it looks at, and the materials and stations it knows.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -111,7 +112,19 @@ public partial class Game : MonoBehaviour
 {
     public static Game instance;
     private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    // Leaving the world (logging out or quitting) saves the player's profile.
+    private void OnDestroy() { SavePlayerProfile(true, true); if (instance == this) instance = null; }
+
+    /// <summary>The spawning player gets its character's profile from characters/&lt;name&gt;.json: its id (made once, at
+    /// random, when the character is new) and its custom data.</summary>
+    public void LoadPlayerProfile(Player p, string name)
+    {
+        string file = System.IO.Path.Combine("characters", name + ".json");
+        if (!System.IO.File.Exists(file)) { p.SetPlayerID(System.Random.Shared.NextInt64(1L, long.MaxValue), name); return; }
+        var profile = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(file)).RootElement;
+        p.SetPlayerID(profile.GetProperty("id").GetInt64(), name);
+        p.m_customData = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(profile.GetProperty("customData"));
+    }
 
     /// <summary>Writes the local player's profile (name, id, custom data) to characters/&lt;name&gt;.json.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logout = false)

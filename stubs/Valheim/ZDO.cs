@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZDO, ZDOID, ZDOMan and ZDOVars (the networked world objects and their syncing).
+// Stand-in for Valheim's ZDO, ZDOID, ZDOMan and ZDOVars (the networked world objects, their syncing and the world file).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -227,6 +227,32 @@ public partial class ZDOMan
             if (zdo.GetOwner() != peer.m_uid) continue;
             if (zdo.m_uid == peer.m_characterID) DestroyZDO(zdo);
             else zdo.SetOwner(s_sessionID);
+        }
+    }
+
+    // The server's world file: its persistent objects, saved when it leaves the world and read back when it starts
+    // (then the server owns them, as it does a left player's).
+    internal void SaveWorld(string file)
+    {
+        ZPackage pkg = new ZPackage();
+        List<ZDO> kept = new List<ZDO>(m_objectsByID.Values).FindAll(z => z.Persistent);
+        pkg.Write(kept.Count);
+        foreach (ZDO zdo in kept) zdo.Serialize(pkg);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+        System.IO.File.WriteAllBytes(file, pkg.GetArray());
+    }
+
+    internal void LoadWorld(string file)
+    {
+        if (!System.IO.File.Exists(file)) return;
+        ZPackage pkg = new ZPackage(System.IO.File.ReadAllBytes(file));
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            ZDO zdo = new ZDO(pkg.ReadZDOID(), Vector3.zero);
+            zdo.Deserialize(pkg, true);
+            zdo.SetOwner(s_sessionID);
+            m_objectsByID[zdo.m_uid] = zdo;
+            m_arrived.Add(zdo);
         }
     }
 

@@ -32,6 +32,7 @@ public partial class ZNet : MonoBehaviour
         if (m_isServer)
         {
             m_worldUID = Math.Abs((long)NetConfig.World.GetStableHashCode());
+            ZDOMan.instance.LoadWorld(WorldFile());
             if (NetConfig.Port > 0) StartListening(NetConfig.Port);
         }
         else StartConnecting(NetConfig.Connect);
@@ -43,6 +44,7 @@ public partial class ZNet : MonoBehaviour
         m_peers.Clear();
         if (m_listener != null) m_listener.Stop();
         m_listener = null;
+        if (m_isServer && instance == this) ZDOMan.instance.SaveWorld(WorldFile());
         if (instance == this) { instance = null; ZDOMan.instance = null; ZRoutedRpc.instance = null; }
     }
 
@@ -81,6 +83,8 @@ public partial class ZNet : MonoBehaviour
             }
         }) { IsBackground = true, Name = "ZNet connect" }.Start();
     }
+
+    private static string WorldFile() { return Path.Combine("worlds_local", NetConfig.World + ".db"); }
 
     // The player's platform id (a Steam-style number of this player's name).
     private static string HostName()
