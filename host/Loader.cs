@@ -73,7 +73,15 @@ namespace Host
             new GameObject("_Chat").AddComponent<Chat>();
             var gui = new GameObject("_GUI"); gui.AddComponent<MessageHud>(); gui.AddComponent<Menu>(); gui.AddComponent<InventoryGui>(); gui.AddComponent<Minimap>(); gui.AddComponent<Hud>();
             new GameObject("_GameCamera").AddComponent<GameCamera>();
-            SpawnPlayer(playerName, Vector3.zero);
+            if (connect == null) SpawnPlayer(playerName, Vector3.zero);
+            else Game.instance.StartCoroutine(SpawnWhenJoined(playerName));
+        }
+
+        // A client's player spawns once its connection to the server is made, as in the game.
+        static System.Collections.IEnumerator SpawnWhenJoined(string name)
+        {
+            yield return new WaitUntil(() => ZNet.instance.GetServerPeer() != null);
+            SpawnPlayer(name, Vector3.zero);
         }
 
         public static Player SpawnPlayer(string name, Vector3 position)

@@ -156,6 +156,9 @@ public class CompanionsNetTests
         NewCompanion(p, "Ylva");
         string log = Path.Combine(World.ServerDirs[port], "BepInEx", "QuareTecLogs", "Tester.log");
         Assert.True(Wait(() => File.Exists(log) && File.ReadAllText(log).Contains("Ylva"), 30f));
+        // Another player joins: his game announces its version once he is in the world.
+        World.StartClient(port, "Bjorn");
+        Assert.True(Wait(() => Shown("[Version] Bjorn runs Skald 0.11.33.4 - same as you")));
 
         // Another player's game announces an older version through the server.
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Skald_Version", "0.10.0.0", "Bjorn");

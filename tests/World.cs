@@ -31,7 +31,7 @@ public static class World
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { foreach (var p in servers) try { p.Kill(true); } catch { } };
     }
 
-    /// <summary>A new scene: a server with the local player (or a client of connect), frames run once; a
+    /// <summary>A new scene: a server with the local player (or a client of connect, once joined), frames run once; a
     /// new character and world, unless the last session's saves are kept.</summary>
     public static Player Start(string connect = null, int port = 0, string name = "Tester", bool keepSaves = false)
     {
@@ -41,6 +41,7 @@ public static class World
         lock (Inputs.Lines) Inputs.Lines.Clear();
         Host.Loader.StartWorld(false, port, connect, name);
         Engine.Frame();
+        if (connect != null) Assert.True(Engine.RunUntil(() => Player.m_localPlayer != null, 30f, true), "the player did not join " + connect);
         return Player.m_localPlayer;
     }
 
