@@ -22,7 +22,7 @@ public class CompanionsLifeTests
     static int Bag(GameObject her, string item) { return her.GetComponent<Humanoid>().GetInventory().CountItems("$item_" + item); }
 
     /// <summary>The player builds the piece 2 m in front of him.</summary>
-    static void Build(Player p, string piece)
+    internal static void Build(Player p, string piece)
     {
         p.SetBuildPiece(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
         Engine.Frame();

@@ -155,9 +155,9 @@ public class TameTagsTests
         Assert.Contains("\"owner\":\"tester\",\"owner_id\":" + me.GetPlayerID(), Entry(reg, Zdo(assigned).m_uid));
 
         // rescan: an unowned tame inside a player's ward gets that player as the suggested owner
-        var ward = Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), new Vector3(500f, 0f, 0f), Quaternion.identity);
-        Zdo(ward.transform).Set(ZDOVars.s_creator, me.GetPlayerID());
-        Zdo(ward.transform).Set(ZDOVars.s_creatorName, "Tester");
+        me.transform.position = new Vector3(500f, 0f, -2f);
+        CompanionsLifeTests.Build(me, "guard_stone");   // his ward, 2 m ahead of him
+        me.transform.position = Vector3.zero;
         var unowned = Spawn("Lox", 510f);
         Tame(unowned);
         Engine.RunUntil(() => false, 1f, true);

@@ -49,5 +49,7 @@ public partial class Player
     {
         GameObject go = Instantiate(piece.gameObject, pos, rot);
         go.GetComponent<Piece>().SetCreator(GetPlayerID());
+        PrivateArea ward = go.GetComponent<PrivateArea>();
+        if (ward != null) ward.Setup(GetPlayerName());
     }
 }

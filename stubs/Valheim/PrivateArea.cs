@@ -1,4 +1,4 @@
-// Stand-in for Valheim's PrivateArea (the ward): inside its radius only its builder has access.
+// Stand-in for Valheim's PrivateArea (the ward): it keeps its builder's name; inside its radius only its builder has access.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -14,6 +14,9 @@ public partial class PrivateArea : MonoBehaviour
     }
 
     private void OnDestroy() { m_allAreas.Remove(this); }
+
+    /// <summary>Placed: the ward keeps its builder's name.</summary>
+    public void Setup(string name) { GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, name); }
 
     private bool IsInside(Vector3 point, float radius)
     {
