@@ -64,6 +64,12 @@ public class CompanionsCombatTests
         var near = Spawn("Greyling", her.transform.position + new Vector3(3f, 0f, 0f));
         Assert.True(Engine.RunUntil(() => near.IsDead(), 10f));
         Assert.Equal("Sword", h.GetCurrentWeapon().m_shared.m_name);
+
+        // After the sword fight her bow takes both hands again: the next far one is shot.
+        int shots = World.Log("swing with Bow").Length;
+        far = Spawn("Greyling", her.transform.position + new Vector3(0f, 0f, 25f));
+        Assert.True(Engine.RunUntil(() => far.IsDead(), 20f));
+        Assert.True(World.Log("swing with Bow").Length > shots);
     }
 
     [Fact]

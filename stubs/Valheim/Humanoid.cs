@@ -13,12 +13,23 @@ public partial class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return false;
+        if (IsItemEquiped(item)) return true;
         var t = item.m_shared.m_itemType;
-        if (t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.Shield || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) m_leftItem = item;
-        else if (EquipWorn(item)) { }
-        else m_rightItem = item;
+        bool left = t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.Shield || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
+        if (!EquipWorn(item))
+        {
+            // A bow or a two-handed weapon takes both hands: it frees them, and a one-handed item frees them of it.
+            if (BothHands(item) || BothHands(m_rightItem) || BothHands(m_leftItem)) { UnequipItem(m_rightItem); UnequipItem(m_leftItem); }
+            if (left) m_leftItem = item; else m_rightItem = item;
+        }
         item.m_equipped = true;
         return true;
+    }
+
+    static bool BothHands(ItemDrop.ItemData item)
+    {
+        var t = item != null ? item.m_shared.m_itemType : ItemDrop.ItemData.ItemType.None;
+        return t == ItemDrop.ItemData.ItemType.Bow || t == ItemDrop.ItemData.ItemType.TwoHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
