@@ -133,11 +133,15 @@ public class CompanionsLifeTests
     public void IdleTimeWithHerOwnerNearBringsADrillThatRaisesHerSkill()
     {
         var p = World.Start();
-        NewCompanion(p, "Tyra");
+        var her = NewCompanion(p, "Tyra");
+        // You swing your fists a few times and stand before her: she drills hers, and her blows never land on you.
+        for (int i = 0; i < 3; i++) { p.StartAttack(null, false); Engine.Run(1f); }
+        p.transform.position = her.transform.position + her.transform.forward;
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra starts").Length > 0, 90f));
         // A rest may come first (it works no skill); the first drill that works one raises it.
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Tyra stopped").Any(l => !l.Contains("stopped Rest")), 200f));
         Assert.DoesNotContain("skill +0.00 level", World.Log("[Practice] Tyra stopped").First(l => !l.Contains("stopped Rest")));
+        Assert.Equal(p.GetMaxHealth(), p.GetHealth());
     }
 
     [Fact]

@@ -15,7 +15,8 @@ public partial class Attack
     internal Humanoid m_character;
     internal ItemDrop.ItemData m_weapon;
 
-    // The nearest living character, other than the attacker, within reach and angle in front (the given target first).
+    // The nearest living character, other than the attacker, within reach and angle in front (the given target first);
+    // a non-player's blow lands on its enemies only.
     internal Character Strike(Character target)
     {
         Transform t = m_character.transform;
@@ -24,7 +25,7 @@ public partial class Attack
         float bestDist = float.MaxValue;
         foreach (Character c in Character.GetAllCharacters())
         {
-            if (c == null || c == m_character || c.IsDead() || !InReach(t, c)) continue;
+            if (c == null || c == m_character || c.IsDead() || !InReach(t, c) || (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, c))) continue;
             float d = Vector3.Distance(t.position, c.transform.position);
             if (d < bestDist) { bestDist = d; best = c; }
         }
