@@ -425,16 +425,21 @@ public class PetsTests
     }
 
     [Fact]
-    public void PetsComeAlongAfterATeleport()
+    public void PetsComeAlongAfterATeleportThroughTheServerAndFollowOn()
     {
-        var p = Start();
+        int port = World.StartServer();
+        var p = Start("127.0.0.1:" + port);
+        Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 20f, true));
         var wolf = MyPet(p);
         Face(p, wolf);
         Inputs.Tap(KeyCode.E);
         Assert.True(p.TeleportTo(new Vector3(500f, 0f, 500f), Quaternion.identity, true));
-        Engine.Run(5f);
+        Engine.RunUntil(() => false, 5f, true);
         Assert.Equal(new Vector3(500f, 0f, 500f), p.transform.position);
         Assert.True(Vector3.Distance(wolf.transform.position, p.transform.position) < 4f);
+        // The server's recall leaves it unowned: this player's game, near it, takes it up, and it follows on.
+        p.transform.position += new Vector3(30f, 0f, 0f);
+        Assert.True(Engine.RunUntil(() => Vector3.Distance(wolf.transform.position, p.transform.position) < 4f, 10f, true));
     }
 
     [Fact]

@@ -217,7 +217,7 @@ public partial class ZDOMan
         peer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
     }
 
-    // The server keeps the world of a player who left: it takes over their objects; their character goes.
+    // The server keeps the world of a player who left: their objects are left without an owner; their character goes.
     internal void RemovePeer(ZNetPeer peer)
     {
         m_peers.Remove(peer);
@@ -226,12 +226,12 @@ public partial class ZDOMan
         {
             if (zdo.GetOwner() != peer.m_uid) continue;
             if (zdo.m_uid == peer.m_characterID) DestroyZDO(zdo);
-            else zdo.SetOwner(s_sessionID);
+            else zdo.SetOwner(0L);
         }
     }
 
     // The server's world file: its persistent objects, saved when it leaves the world and read back when it starts
-    // (then the server owns them, as it does a left player's).
+    // (without an owner, as a left player's are, till a player near them takes them up).
     internal void SaveWorld(string file)
     {
         ZPackage pkg = new ZPackage();
@@ -250,17 +250,31 @@ public partial class ZDOMan
         {
             ZDO zdo = new ZDO(pkg.ReadZDOID(), Vector3.zero);
             zdo.Deserialize(pkg, true);
-            zdo.SetOwner(s_sessionID);
+            zdo.SetOwner(0L);
             m_objectsByID[zdo.m_uid] = zdo;
             m_arrived.Add(zdo);
         }
     }
 
-    // Sends each peer the ZDOs that changed since it last had them (20 times a second).
+    // An object without an owner is taken by the game of the nearest player in whose area it lies (the host's own too).
+    private void TakeUp(ZDO zdo)
+    {
+        long best = 0L;
+        float dist = ActiveArea;
+        if (Player.m_localPlayer != null && Vector3.Distance(zdo.GetPosition(), Player.m_localPlayer.transform.position) <= dist)
+        { best = s_sessionID; dist = Vector3.Distance(zdo.GetPosition(), Player.m_localPlayer.transform.position); }
+        foreach (ZNetPeer peer in m_peers.Keys)
+            if (peer.IsReady() && Vector3.Distance(zdo.GetPosition(), peer.m_refPos) < dist) { best = peer.m_uid; dist = Vector3.Distance(zdo.GetPosition(), peer.m_refPos); }
+        if (best != 0L) zdo.SetOwner(best);
+    }
+
+    // Sends each peer the ZDOs that changed since it last had them (20 times a second); the server first hands out
+    // the objects without an owner.
     internal void Update(float dt)
     {
         if ((m_sendTimer += dt) < 0.05f) return;
         m_sendTimer = 0f;
+        if (ZNet.instance.IsServer()) foreach (ZDO zdo in m_objectsByID.Values) if (zdo.GetOwner() == 0L) TakeUp(zdo);
         foreach (KeyValuePair<ZNetPeer, PeerSync> kv in m_peers)
         {
             List<ZDO> changed = new List<ZDO>();
