@@ -15,7 +15,7 @@ namespace Companions
         // An ordered target ("attack that one") holds until it is down.
         private bool _ordered;
         private float _drawFrom = -1f, _attackAt = -99f;
-        private bool _special;
+        private bool _special, _winded;
 
         internal void Engage(Character target) { TargetCreature = target; _ordered = target != null; }
         internal void Disengage() { TargetCreature = null; _ordered = false; }
@@ -36,6 +36,14 @@ namespace Companions
             }
             TargetCreature = t;
             if (t == null) return false;
+            // Below StaminaRetreatPct of her stamina she backs off at a walk (so it comes back), and fights again from StaminaRecoverPct.
+            CompanionStamina st = GetComponent<CompanionStamina>();
+            if (st != null && _winded != st.Stamina < st.MaxStamina * (_winded ? ModConfig.StaminaRecoverPct.Value : ModConfig.StaminaRetreatPct.Value))
+            {
+                _winded = !_winded;
+                CompanionsPlugin.Log.LogInfo("[Combat] " + SkaldSight.Name(c) + (_winded ? " backs off to get her breath" : " fights again") + " (stamina " + st.Stamina.ToString("F0") + ")");
+            }
+            if (_winded) { ai.MoveToPoint(dt, transform.position + Vector3.ProjectOnPlane(transform.position - t.transform.position, Vector3.up).normalized * 3f, 0f, false); return true; }
 
             // The weapon that fits: never swapped in the middle of an attack.
             if (!h.InAttack())
