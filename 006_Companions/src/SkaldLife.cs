@@ -177,8 +177,7 @@ namespace Companions
             Inventory inv = c.GetComponent<Humanoid>()?.GetInventory();
             if (inv != null)
                 foreach (ItemDrop.ItemData it in inv.GetAllItems())
-                    if (it?.m_shared != null && (it.m_shared.m_food > 0f || it.m_shared.m_foodStamina > 0f) && it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
-                        return false;
+                    if (CompanionFood.IsFood(it)) return false;
             return true;
         }
 

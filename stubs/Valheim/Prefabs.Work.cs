@@ -77,11 +77,13 @@ internal static partial class Prefabs
         var coal = Loose("Coal", "$item_coal");
         var berries = Loose("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable);
         berries.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 7f;
+        berries.GetComponent<ItemDrop>().m_itemData.m_shared.m_foodBurnTime = 600f;
         var fish = Loose("Fish1", "$item_fish1");
         fish.AddComponent<Fish>();
         var neck = Loose("NeckTail", "$item_necktail");
         var grilled = Loose("NeckTailGrilled", "$item_necktailgrilled", ItemDrop.ItemData.ItemType.Consumable);
         grilled.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = 25f;
+        grilled.GetComponent<ItemDrop>().m_itemData.m_shared.m_foodBurnTime = 1200f;
         var axe = Tool("AxeStone", "$item_axe_stone", Skills.SkillType.Axes, 20f, 0f);
         var pick = Tool("PickaxeAntler", "$item_pickaxe_antler", Skills.SkillType.Pickaxes, 0f, 20f);
         var rod = Tool("FishingRod", "$item_fishingrod", Skills.SkillType.Fishing, 0f, 0f);
