@@ -2,7 +2,8 @@ using UnityEngine;
 
 namespace Companions
 {
-    /// <summary>Her night's rest: the Go to bed order walks her to the nearest bed (60 m) at night, where she sleeps till morning.</summary>
+    /// <summary>Her night's rest: the Go to bed order walks her to the nearest bed (60 m) at night, where she sleeps till morning
+    /// and wakes rested.</summary>
     public class CompanionRest : MonoBehaviour
     {
         internal const float BedRange = 60f;
@@ -41,7 +42,7 @@ namespace Companions
 
         private void Update()
         {
-            if (IsResting && !EnvMan.IsNight()) { CancelDirected(); CompanionsPlugin.Log.LogInfo("[Rest] morning - awake"); return; }
+            if (IsResting && !EnvMan.IsNight()) { CancelDirected(); CompanionsPlugin.Log.LogInfo("[Rest] morning - awake"); GetComponent<CompanionRestedBuff>()?.Slept(); return; }
             if (!IsNavigating || _bed == null) return;
             if (Vector3.Distance(transform.position, _bed.transform.position) < 2f) { IsNavigating = false; IsResting = true; }
         }

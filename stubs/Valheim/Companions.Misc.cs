@@ -31,6 +31,7 @@ public partial class Localization
 public partial class SEMan
 {
     public static readonly int s_statusEffectEncumbered = "Encumbered".GetStableHashCode();
+    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int worldLevel = -1)
     {

@@ -17,6 +17,7 @@ public partial class ObjectDB : MonoBehaviour
             StatusEffect se = i.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect;
             if (se != null && !m_StatusEffects.Contains(se)) m_StatusEffects.Add(se);
         }
+        m_StatusEffects.Add(new StatusEffect { name = "Rested", m_name = "$se_rested" });
     }
     public GameObject GetItemPrefab(string name) { return m_items.Find(i => i != null && i.name == name); }
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash); }
