@@ -89,6 +89,11 @@ namespace Companions
             // Only the owner of her network object moves her; the others see her position come in.
             if (nv != null && nv.GetZDO() != null && !nv.IsOwner()) return;
             SkaldSlots.Tick(GetComponent<Humanoid>());
+            // Her Director: Survive while she must leave the water, and then she makes for the nearest dry ground.
+            string why;
+            bool leave = SkaldDirector.ShouldLeaveWater(this, Time.deltaTime, out why);
+            SkaldDirector.Set(this, leave ? SkaldDirector.Mode.Survive : SkaldDirector.Mode.Normal, why ?? "no need to leave the water");
+            if (leave) { Vector3? dry = DryGround(); if (dry.HasValue) Step(Time.deltaTime, dry.Value, 0f, true); return; }
             if (_drivenFrame >= Time.frameCount - 1) return;   // her jobs may run after her in the frame
             float dt = Time.deltaTime;
             if (PendingMoveTarget.HasValue)
@@ -116,6 +121,18 @@ namespace Companions
                 float d = Vector3.Distance(transform.position, _patrolPoint.Value);
                 if (d > 2f) Step(dt, _patrolPoint.Value, 2f, d > 10f);
             }
+        }
+
+        // The nearest dry ground (SkaldDirector.IsWet): rings of 16 points every 4 m, out to 60 m.
+        private Vector3? DryGround()
+        {
+            for (float r = 4f; r <= 60f; r += 4f)
+                for (int i = 0; i < 16; i++)
+                {
+                    Vector3 q = transform.position + Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward * r;
+                    if (!SkaldDirector.IsWet(q)) return q;
+                }
+            return null;
         }
 
         private float _rescueIn;

@@ -5,13 +5,14 @@ using UnityEngine;
 
 namespace Stubs
 {
-    /// <summary>The stand-in's sea: its surface and bed heights (metres) over the whole world; dry while the surface
-    /// is at or below the bed (as in a new world).</summary>
+    /// <summary>The stand-in's sea: its surface and bed heights (metres) over the whole world, or within a radius of the
+    /// world's centre (land beyond); dry while the surface is at or below the bed (as in a new world).</summary>
     public static class Sea
     {
-        public static float Level = -10000f, Bed = -10000f;
-        public static void Flood(float level, float bed) { Level = level; Bed = bed; }
+        public static float Level = -10000f, Bed = -10000f, Radius;
+        public static void Flood(float level, float bed, float radius = float.PositiveInfinity) { Level = level; Bed = bed; Radius = radius; }
         public static void Dry() { Level = Bed = -10000f; }
+        public static bool Covers(Vector3 p) { return Level > Bed && new Vector2(p.x, p.z).magnitude <= Radius; }
     }
 }
 
@@ -37,7 +38,7 @@ public partial class Character
         Walk(dt);
         Vector3 pos = transform.position;
         m_liquidLevel = Sea.Level;
-        bool inWater = Sea.Level > Sea.Bed && pos.y < Sea.Level && !IsDead();
+        bool inWater = Sea.Covers(pos) && pos.y < Sea.Level && !IsDead();
         m_swimming = inWater && Sea.Level - Sea.Bed > m_swimDepth;
         if (!inWater) return;
         if (m_swimming)

@@ -1,4 +1,5 @@
-// Stand-in for Valheim's ZoneSystem terrain: dry land at height 32 over the water level 30, but where a test puts sea.
+// Stand-in for Valheim's ZoneSystem terrain: dry land at height 32 over the water level 30, but where a test puts sea
+// (here, or the bed of Stubs.Sea where it floods).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +18,7 @@ public partial class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p)
     {
+        if (Stubs.Sea.Covers(p)) return Stubs.Sea.Bed;
         foreach (Vector3 s in m_sea)
             if (new Vector2(p.x - s.x, p.z - s.y).magnitude <= s.z) return 20f;
         return 32f;
