@@ -174,6 +174,19 @@ public class CompanionsCombatTests
         Assert.Contains("\"k\":\"place\",\"x\":\"I came through a portal with Tester.\"", System.IO.File.ReadAllText(diary));
     }
 
+    [Fact]
+    public void SwimmingBesideYouTillHerSwimBarIsSpentSheLeavesTheWaterForDryGround()
+    {
+        var p = World.Start();
+        var her = CompanionsTests.NewCompanion(p, "Runa");
+        // A bay 30 m round, you in its middle.
+        Sea.Flood(30f, 20f, 30f);
+        Assert.True(Engine.RunUntil(() => World.Log("[Brain] Normal -> Survive: swim bar at 0 %").Length > 0, 60f));
+        Assert.True(her.GetComponent<Character>().IsSwimming());
+        Assert.True(Engine.RunUntil(() => !her.GetComponent<Character>().IsSwimming(), 10f));
+        Assert.True(Vector3.Distance(her.transform.position, Vector3.zero) > 30f);
+    }
+
     static GameObject Panel() { return GameObject.Find("HC_CompanionHudPanel"); }
     static string[] PanelTexts() { return Panel().GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray(); }
     static Sprite PanelIcon(string slot) { return Panel().GetComponentsInChildren<UnityEngine.UI.Image>().FirstOrDefault(i => i.gameObject.name == slot)?.sprite; }
@@ -186,19 +199,20 @@ public class CompanionsCombatTests
         Engine.Frame();
         Assert.True(Panel().activeInHierarchy);
         Assert.Contains("Gerd", PanelTexts());
-        Assert.Contains("Stamina  100 / 100", PanelTexts());
         var hit = new HitData();
         hit.m_damage.m_blunt = 50f;
         her.GetComponent<Character>().Damage(hit);
-        // A meal she ate (her food slot) and an effect on her show as their icons.
+        // A meal she ate from her bag (one of two: never the same food twice) and an effect on her show as their icons.
         var icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 1f);
-        var meat = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData;
-        meat.m_shared.m_icons = new[] { icon };
-        her.GetComponent<ZNetView>().GetZDO().Set("HC_Food0", "CookedMeat|" + meat.m_shared.m_name + "|" + (ZNet.instance.GetTimeSeconds() + 600).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var meat = ObjectDB.instance.GetItemPrefab("CookedMeat");
+        meat.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { icon };
+        Inventory bag = her.GetComponent<Humanoid>().GetInventory();
+        bag.AddItem(meat, 2);
         her.GetComponent<Character>().GetSEMan().AddStatusEffect(new StatusEffect { name = "Wet", m_name = "$se_wet", m_icon = icon });
-        Engine.Frame();
+        Engine.Run(1f);
         Assert.Contains("Health  150 / 200", PanelTexts());
         Assert.Same(icon, PanelIcon("FoodIcon_0"));
+        Assert.Equal(1, bag.CountItems("$item_cookedmeat"));
         Assert.Same(icon, PanelIcon("SeIcon_0"));
 
         // F7, a drag with the mouse, F7: the panel stays where it was put.
@@ -223,9 +237,32 @@ public class CompanionsCombatTests
         var hover = p.GetHoverObject().GetComponent<Hoverable>();
         Assert.Contains("HELP", hover.GetHoverText());
         Assert.DoesNotContain("attack that one", hover.GetHoverText());
-        Spawn("Greyling", p.transform.position + new Vector3(0f, 0f, 10f));
+        Arm(her, false);
+        var retreat = World.Config("rensatec.obleno.skald").Bind("Combat", "StaminaRetreatPct", 0.25f);
+        var recover = World.Config("rensatec.obleno.skald").Bind("Combat", "StaminaRecoverPct", 0.6f);
+        retreat.Value = 0.9f; recover.Value = 0.95f;
+        var grey = Spawn("Greyling", p.transform.position + new Vector3(0f, 0f, 10f));
         Engine.Run(0.5f);
         Assert.Contains("attack that one", hover.GetHoverText());
+
+        // She ran to it and fought it with her sword: her stamina is below its max; below 90 % she backed off, from 95 % fought again.
+        Assert.True(Engine.RunUntil(() => grey.IsDead(), 20f));
+        Assert.Contains(PanelTexts(), t => t.StartsWith("Stamina  ") && !t.StartsWith("Stamina  100"));
+        Assert.NotEmpty(World.Log("Gerd backs off to get her breath"));
+        Assert.NotEmpty(World.Log("Gerd fights again"));
+        retreat.Value = 0.25f; recover.Value = 0.6f;
+
+        // A night in a bed: she wakes rested, with the game's rested effect on her panel.
+        ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested).m_icon = icon;
+        new GameObject("bed").AddComponent<Bed>().transform.position = her.transform.position + Vector3.right * 5f;
+        double day = System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0) + 1.0;
+        ZNet.instance.SetNetTime(day * 1200.0 + 600.0);
+        CompanionsTests.OpenOps();
+        CompanionsTests.Press("Go to bed");
+        Assert.True(Engine.RunUntil(() => Gui.Shows("ASLEEP"), 10f));
+        ZNet.instance.SetNetTime((day + 1.0) * 1200.0);
+        Engine.Run(0.1f);
+        Assert.Same(icon, PanelIcon("RestedIcon"));
     }
 
     [Fact]
