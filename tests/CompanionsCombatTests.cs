@@ -65,7 +65,8 @@ public class CompanionsCombatTests
         Assert.True(Engine.RunUntil(() => near.IsDead(), 10f));
         Assert.Equal("Sword", h.GetCurrentWeapon().m_shared.m_name);
 
-        // After the sword fight her bow takes both hands again: the next far one is shot.
+        // After the sword fight (and her breath back) her bow takes both hands again: the next far one is shot.
+        Engine.Run(15f);
         int shots = World.Log("swing with Bow").Length;
         far = Spawn("Greyling", her.transform.position + new Vector3(0f, 0f, 25f));
         Assert.True(Engine.RunUntil(() => far.IsDead(), 20f));
