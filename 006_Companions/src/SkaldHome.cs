@@ -167,8 +167,7 @@ namespace Companions
             {
                 ItemDrop.ItemData food = null;
                 foreach (var it in inv.GetAllItems())
-                    if (it != null && it.m_shared != null && it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable &&
-                        (it.m_shared.m_food > 0f || it.m_shared.m_foodStamina > 0f)) { food = it; break; }
+                    if (CompanionFood.IsFood(it)) { food = it; break; }
                 if (food == null) break;
                 inv.RemoveItem(food, 1); ate++;
             }
