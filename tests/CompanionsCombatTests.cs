@@ -186,6 +186,15 @@ public class CompanionsCombatTests
         Assert.True(her.GetComponent<Character>().IsSwimming());
         Assert.True(Engine.RunUntil(() => !her.GetComponent<Character>().IsSwimming(), 10f));
         Assert.True(Vector3.Distance(her.transform.position, Vector3.zero) > 30f);
+        // You swim on near the shore: she stays out, where she came ashore, till her swim bar is back over the 15 % that sent her out.
+        Vector3 shore = her.transform.position;
+        p.transform.position = shore * 0.85f;
+        Engine.Run(2f);
+        Assert.False(her.GetComponent<Character>().IsSwimming());
+        Assert.Empty(World.Log("[Brain] Survive -> Normal"));
+        Assert.InRange(Vector3.Distance(her.transform.position, shore), 0f, 1f);
+        Assert.True(Engine.RunUntil(() => World.Log("[Brain] Survive -> Normal").Length > 0, 5f));
+        Assert.Contains("swim bar 15/100", World.Log("[Brain] Survive -> Normal")[0]);
     }
 
     static GameObject Panel() { return GameObject.Find("HC_CompanionHudPanel"); }

@@ -89,11 +89,11 @@ namespace Companions
             // Only the owner of her network object moves her; the others see her position come in.
             if (nv != null && nv.GetZDO() != null && !nv.IsOwner()) return;
             SkaldSlots.Tick(GetComponent<Humanoid>());
-            // Her Director: Survive while she must leave the water, and then she makes for the nearest dry ground.
+            // Her Director: Survive while she must leave the water or stay out of it; in the water she makes for the nearest dry ground.
             string why;
             bool leave = SkaldDirector.ShouldLeaveWater(this, Time.deltaTime, out why);
             SkaldDirector.Set(this, leave ? SkaldDirector.Mode.Survive : SkaldDirector.Mode.Normal, why ?? "no need to leave the water");
-            if (leave) { Vector3? dry = DryGround(); if (dry.HasValue) Step(Time.deltaTime, dry.Value, 0f, true); return; }
+            if (leave) { Vector3? dry = SkaldDirector.IsWet(transform.position) ? DryGround() : null; if (dry.HasValue) Step(Time.deltaTime, dry.Value, 0f, true); return; }
             if (_drivenFrame >= Time.frameCount - 1) return;   // her jobs may run after her in the frame
             float dt = Time.deltaTime;
             if (PendingMoveTarget.HasValue)

@@ -26,6 +26,7 @@ namespace Companions
             public Mode Mode;
             public float Since;
             public float JobSwimTime;
+            public float Limit;     // the swim bar limit that sent her out
             public string Reason = "";
         }
 
@@ -139,6 +140,8 @@ namespace Companions
             if (ch == null || !ch.IsSwimming())
             {
                 sinfo.JobSwimTime = 0f;
+                // Out in Survive, she stays out till her swim bar is back over the limit that sent her out.
+                if (sinfo.Mode == Mode.Survive && stam != null && stam.SwimFrac <= sinfo.Limit) { reason = sinfo.Reason; return true; }
                 return false;
             }
 
@@ -172,6 +175,7 @@ namespace Companions
             {
                 reason = $"swim bar at {stam.SwimFrac * 100f:F0} % (limit {limit * 100f:F0} %"
                        + (ownerSwims ? ", owner is swimming" : "") + ")";
+                sinfo.Limit = limit;
                 return true;
             }
             // This is the fallback when the bar is fully spent. With MaxStamina 100, it needs
