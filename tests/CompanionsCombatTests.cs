@@ -267,6 +267,8 @@ public class CompanionsCombatTests
         new GameObject("bed").AddComponent<Bed>().transform.position = her.transform.position + Vector3.right * 5f;
         double day = System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0) + 1.0;
         ZNet.instance.SetNetTime(day * 1200.0 + 600.0);
+        // Sent to bed while she drills beside you (the drill stops for it), she walks on to the bed.
+        Assert.True(Engine.RunUntil(() => World.Log("[Practice] Gerd starts").Length > 0, 90f));
         CompanionsTests.OpenOps();
         CompanionsTests.Press("Go to bed");
         Assert.True(Engine.RunUntil(() => Gui.Shows("ASLEEP"), 10f));

@@ -45,6 +45,8 @@ namespace Companions
             if (IsResting && !EnvMan.IsNight()) { CancelDirected(); CompanionsPlugin.Log.LogInfo("[Rest] morning - awake"); GetComponent<CompanionRestedBuff>()?.Slept(); return; }
             if (!IsNavigating || _bed == null) return;
             if (Vector3.Distance(transform.position, _bed.transform.position) < 2f) { IsNavigating = false; IsResting = true; }
+            // on her way she keeps walking to the bed (a drill that stops for her rest cancels her move target)
+            else if (GetComponent<CompanionAI>() is CompanionAI ai && !ai.PendingMoveTarget.HasValue) ai.SetMoveTarget(_bed.transform.position);
         }
     }
 }
