@@ -546,4 +546,24 @@ public class PetsTests
         Assert.True(Engine.RunUntil(() => File.Exists(files + "companions_registry.json")
             && File.ReadAllText(files + "companions_registry.json").Contains("\"owner\":\"Tester\",\"owner_id\":" + p.GetPlayerID() + ",\"state\":\"home/staying\",\"mode\":\"follow + attack\",\"x\":40,\"z\":40"), 20f, true));
     }
+
+    [Fact]
+    public void AFollowerGoesHomeAtItsOwnersLogoutThoughAnotherPlayerStandsNearIt()
+    {
+        int port = World.StartServer(new Dictionary<string, string> { { Dir + "/readme.txt", "" } });
+        string files = Path.Combine(World.ServerDirs[port], Dir);
+        var p = Start("127.0.0.1:" + port);
+        var wolf = MyPet(p);
+        Z(wolf).Set("mhc_home", new Vector3(40f, 0f, 40f));
+        Face(p, wolf);
+        Inputs.Tap(KeyCode.E);
+        long id = p.GetPlayerID();
+        World.StartClient(port, "Oskar");
+        Engine.RunUntil(() => false, 6f, true);   // the server's logout watch has seen him (every 5 s)
+        World.Start();   // Tester logs out; Oskar's game, beside the wolf, takes it over from the server
+        Assert.True(Engine.RunUntil(() => File.ReadAllText(World.ServerDirs[port] + "/out.log").Contains("1 pet(s) sent home (logout)"), 20f, true));
+        Engine.RunUntil(() => false, 3f, true);
+        File.WriteAllText(files + "companions_control.json", "{\"rescan\":true}");
+        Assert.True(Engine.RunUntil(() => File.ReadAllText(files + "companions_registry.json").Contains("\"owner_id\":" + id + ",\"state\":\"home/staying\",\"mode\":\"follow + attack\",\"x\":40,\"z\":40"), 20f, true));
+    }
 }

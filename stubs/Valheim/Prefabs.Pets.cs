@@ -12,6 +12,7 @@ internal static partial class Prefabs
         var types = new List<Type> { typeof(ZNetView), typeof(ZSyncTransform), typeof(Rigidbody) };
         types.AddRange(extra);
         GameObject go = Engine.Prefab(name, types.ToArray());
+        go.GetComponent<ZNetView>().m_persistent = true;   // creatures stay in the world's save
         Character c = go.GetComponent<Character>();
         c.m_name = name.Replace('_', ' ');
         c.m_health = health;

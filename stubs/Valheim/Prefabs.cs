@@ -9,7 +9,7 @@ internal static partial class Prefabs
     {
         var all = new List<GameObject>
         {
-            Engine.Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController)),
+            Engine.Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Skills), typeof(Player), typeof(PlayerController)),
             Grave(),
             Ore(),
         };
