@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Stubs;
 
@@ -28,8 +29,12 @@ namespace Host
             bool inputOpen = true;
             var reader = new Thread(() => { string l; while ((l = System.Console.In.ReadLine()) != null) lines.Enqueue(l); inputOpen = false; }) { IsBackground = true };
             reader.Start();
+            // Ctrl+C, or SIGTERM from a service manager, ends the loop the way a player's session ends (which saves the world).
+            bool stopped = false;
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stopped = true; });
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stopped = true; });
             // Frames at 50 a second; a server keeps running when its input closes, a player's session ends with it.
-            while (inputOpen || dedicated || port > 0 || !lines.IsEmpty)
+            while (!stopped && (inputOpen || dedicated || port > 0 || !lines.IsEmpty))
             {
                 var start = DateTime.UtcNow;
                 string line;
