@@ -186,7 +186,8 @@ public class CompanionsCombatTests
         Assert.True(her.GetComponent<Character>().IsSwimming());
         Assert.True(Engine.RunUntil(() => !her.GetComponent<Character>().IsSwimming(), 10f));
         Assert.True(Vector3.Distance(her.transform.position, Vector3.zero) > 30f);
-        // You swim on near the shore: she stays out, where she came ashore, till her swim bar is back over the 15 % that sent her out.
+        // You swim on near the shore: she stays out, where she came ashore, till her swim bar is back over the 15 % that sent her out
+        // and her stamina back to half of her max + 1; then she swims out to you and is not sent out again at once.
         Vector3 shore = her.transform.position;
         p.transform.position = shore * 0.85f;
         Engine.Run(2f);
@@ -194,7 +195,9 @@ public class CompanionsCombatTests
         Assert.Empty(World.Log("[Brain] Survive -> Normal"));
         Assert.InRange(Vector3.Distance(her.transform.position, shore), 0f, 1f);
         Assert.True(Engine.RunUntil(() => World.Log("[Brain] Survive -> Normal").Length > 0, 5f));
-        Assert.Contains("swim bar 15/100", World.Log("[Brain] Survive -> Normal")[0]);
+        Assert.Contains("stam 51/100", World.Log("[Brain] Survive -> Normal")[0]);
+        Engine.Run(1f);
+        Assert.Single(World.Log("[Brain] Normal -> Survive"));
     }
 
     static GameObject Panel() { return GameObject.Find("HC_CompanionHudPanel"); }

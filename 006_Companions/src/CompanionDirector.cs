@@ -140,8 +140,9 @@ namespace Companions
             if (ch == null || !ch.IsSwimming())
             {
                 sinfo.JobSwimTime = 0f;
-                // Out in Survive, she stays out till her swim bar is back over the limit that sent her out.
-                if (sinfo.Mode == Mode.Survive && stam != null && stam.SwimFrac <= sinfo.Limit) { reason = sinfo.Reason; return true; }
+                // Out in Survive, she stays out till her swim bar is back over the limit that sent her out and her stamina is
+                // back to half of her max + 1 (the rule below), so she can swim on.
+                if (sinfo.Mode == Mode.Survive && stam != null && (stam.SwimFrac <= sinfo.Limit || stam.Stamina < stam.MaxStamina * 0.5f + 1f)) { reason = sinfo.Reason; return true; }
                 return false;
             }
 
