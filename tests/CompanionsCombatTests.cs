@@ -267,14 +267,25 @@ public class CompanionsCombatTests
 
         // A night in a bed: she wakes rested, with the game's rested effect on her panel.
         ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested).m_icon = icon;
-        new GameObject("bed").AddComponent<Bed>().transform.position = her.transform.position + Vector3.right * 5f;
+        var bed = new GameObject("bed").AddComponent<Bed>().transform;
+        bed.position = her.transform.position + Vector3.right * 5f;
         double day = System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0) + 1.0;
         ZNet.instance.SetNetTime(day * 1200.0 + 600.0);
-        // Sent to bed while she drills beside you (the drill stops for it), she walks on to the bed.
+        // Sent to bed by chat (AI chat on) while she drills beside you (the drill stops for it), she walks on to the bed: the order is done.
         Assert.True(Engine.RunUntil(() => World.Log("[Practice] Gerd starts").Length > 0, 90f));
         CompanionsTests.OpenOps();
-        CompanionsTests.Press("Go to bed");
+        World.Config("rensatec.obleno.skald").Bind("Brain", "Url", "").Value = "http://127.0.0.1:" + World.FreePort() + "/api/generate";
+        var mode = World.Config("rensatec.obleno.skald").Bind("Brain", "Mode", "Auto");
+        mode.Value = "On";
+        Host.Loader.Type("Gerd, time for bed");
+        Assert.True(Engine.RunUntil(() => World.Log("[Intent] Gerd").Length > 0, 1f));
+        mode.Value = "Auto";
+        Assert.Contains("-> ACTION STARTED: ", World.Log("[Intent] Gerd")[0]);
         Assert.True(Engine.RunUntil(() => Gui.Shows("ASLEEP"), 10f));
+        // Asleep, she stays in her bed when you walk off.
+        p.transform.position = bed.position + Vector3.forward * 12f;
+        Engine.Run(3f);
+        Assert.InRange(Vector3.Distance(her.transform.position, bed.position), 0f, 2f);
         ZNet.instance.SetNetTime((day + 1.0) * 1200.0);
         Engine.Run(0.1f);
         Assert.Same(icon, PanelIcon("RestedIcon"));

@@ -108,6 +108,8 @@ namespace Companions
             CompanionSetup c = GetComponent<CompanionSetup>();
             // A follower whose owner came into the world after her finds him again.
             if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
+            // asleep, she stays in her bed till morning or till an order wakes her (SkaldOrders.Wake)
+            if (GetComponent<CompanionRest>() is CompanionRest rest && rest.IsResting) return;
             if (_followTarget != null)
             {
                 // asked to sneak (SkaldIntents), she follows at a crouch until that minute is over

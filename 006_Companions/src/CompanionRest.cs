@@ -30,7 +30,7 @@ namespace Companions
             IsResting = false;
             GetComponent<CompanionAI>()?.SetMoveTarget(best.transform.position);
             CompanionsPlugin.Log.LogInfo("[Rest] " + name + " goes to bed " + bestDist.ToString("F0") + " m away");
-            return name + " goes to bed (" + bestDist.ToString("F0") + " m).";
+            return "Going to bed (" + bestDist.ToString("F0") + " m).";
         }
 
         internal void CancelDirected()
