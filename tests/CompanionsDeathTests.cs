@@ -88,11 +88,15 @@ public class CompanionsDeathTests
         var her = NewCompanion(p, "Gudrun");
         Zdo(her).Set("Skald_LearnFlags", 9);
         Bag(her).AddItem(Item("Flint", ItemDrop.ItemData.ItemType.Material));
+        her.transform.position = new Vector3(10f, 0f, 0f);
         Hit(her, null, 1000f);
         Assert.True(Engine.RunUntil(() => Shown("Gudrun is back."), 301f));
         her = Her();
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
         Assert.Equal(9, Zdo(her).GetInt("Skald_LearnFlags"));
+        // His next session, after the game restarted (what it held in memory is gone).
+        ((HashSet<long>)typeof(Companions.CompanionsPlugin).Assembly.GetType("Companions.CompanionManager").GetField("_resolved", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Clear();
+        p = World.Start(keepSaves: true);
 
         // Her items wait in the grave, which no longer revives; emptied, holding E removes it.
         Assert.DoesNotContain("Revive", Grave().GetHoverText());

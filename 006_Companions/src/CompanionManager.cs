@@ -61,12 +61,19 @@ namespace Companions
             if (_pending.RemoveAll(p => p.Data.OwnerId == ownerId) > 0) CompanionsPlugin.Log.LogInfo("[Return] timed return cancelled for owner " + ownerId);
         }
 
-        internal static bool IsTombstoneResolved(long id) { return id != 0L && _resolved.Contains(id); }
+        // A resolved grave is noted in the player's save for this world too, so it stays resolved in his later sessions
+        // (her timed return comes beside him, where her grave may not be loaded to be cleared as a revive clears it).
+        private static string Key() { return ZNet.instance != null ? "Skald_ResolvedGraves_" + ZNet.instance.GetWorldUID() : null; }
+
+        private static string Noted(Player me) { string s; return me != null && Key() != null && me.m_customData.TryGetValue(Key(), out s) ? s : "|"; }
+
+        internal static bool IsTombstoneResolved(long id) { return id != 0L && (_resolved.Contains(id) || Noted(Player.m_localPlayer).Contains("|" + id + "|")); }
 
         internal static void MarkTombstoneResolved(long id)
         {
             if (id == 0L) return;
             _resolved.Add(id);
+            if (Player.m_localPlayer != null && Key() != null) Player.m_localPlayer.m_customData[Key()] = Noted(Player.m_localPlayer) + id + "|";
             _pending.RemoveAll(p => p.Data.TombstoneId == id);
         }
 
