@@ -503,22 +503,29 @@ public class PetsTests
         string pending = Path.Combine(World.ServerDirs[port], Dir + "companions_pending.txt");
         var p = Start("127.0.0.1:" + port);
         Assert.True(Engine.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 20f, true));
+        var boar = MyPet(p, "Boar");
+        p.transform.position = new Vector3(50f, 0f, 0f);   // out of its sight, one of his wolves follows him
         var wolf = MyPet(p);
+        Face(p, wolf);
+        Inputs.Tap(KeyCode.E);
         Engine.RunUntil(() => false, 2f, true);
         var greyling = Spawn("Greyling", new Vector3(0f, 0f, 20f));
         var hit = new HitData { m_hitType = HitData.HitType.EnemyHit };
         hit.m_damage.m_slash = 500f;
         hit.SetAttacker(greyling);
-        wolf.Damage(hit);
-        Assert.True(Said("Wolf is knocked out (1 / 3) - it comes back to you in 90 s, healed."));
+        boar.Damage(hit);
+        Assert.True(Said("Boar is knocked out (1 / 3) - it comes back to you in 90 s, healed."));
         Engine.Run(0.1f);
-        Assert.True(wolf == null);
+        Assert.True(boar == null);
         Assert.True(Engine.RunUntil(() => File.Exists(pending) && File.ReadAllText(pending).StartsWith(p.GetPlayerID() + "|"), 10f, true));
-        Assert.True(Engine.RunUntil(() => Said("Wolf is back - healed and ready."), 120f, true));
+        // It comes back wild beside his wolf and is tamed half a second later, before the wolf's first bite.
+        Assert.True(Engine.RunUntil(() => Said("Boar is back - healed and ready."), 120f, true));
         Assert.Equal("", File.ReadAllText(pending));
-        var back = PetsOf(p, "Wolf").Single();
+        var back = PetsOf(p, "Boar").Single();
         Assert.Equal(1, Z(back).GetInt("mhc_downs"));
-        Assert.Equal(80f, back.GetHealth());
+        Engine.RunUntil(() => false, 3f, true);
+        Assert.True(back != null && back.IsTamed());
+        Assert.Equal(10f, back.GetHealth());
     }
 
     [Fact]

@@ -56,7 +56,8 @@ public partial class MonsterAI : BaseAI
     public void SetFollowTarget(GameObject go) { m_follow = go; }
     public GameObject GetFollowTarget() { return m_follow; }
 
-    // The owner's creature looks for the nearest enemy in view, walks to it and bites; else follows or wanders home.
+    // The owner's creature looks for the nearest enemy in view, walks to it and bites (first one attack interval after it
+    // picked it, as an attack takes its time); else follows or wanders home.
     protected virtual void Update()
     {
         if (m_character == null || m_character.IsDead() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
@@ -69,7 +70,7 @@ public partial class MonsterAI : BaseAI
                 float d = Vector3.Distance(c.transform.position, transform.position);
                 if (d < best && !c.IsDead() && IsEnemy(m_character, c)) { best = d; m_targetCreature = c; }
             }
-            if (m_targetCreature != null) SetAlerted(true);
+            if (m_targetCreature != null) { SetAlerted(true); m_nextAttack = Time.time + m_attackInterval; }
         }
         if (m_targetCreature != null)
         {
