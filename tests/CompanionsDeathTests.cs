@@ -135,6 +135,7 @@ public class CompanionsDeathTests
         Engine.Reset();
         Engine.Frame();
         p = World.Start(keepSaves: true);
+        Assert.Contains(Pins(), pin => pin.m_type == Minimap.PinType.Death && pin.m_name == "Runa (grave)" && pin.m_pos == Grave().transform.position);
         string key = p.m_customData.Keys.Single(k => k.StartsWith("Skald_Return_"));
         string[] f = p.m_customData[key].Split('|');
         f[20] = DateTime.UtcNow.AddMinutes(-10).Ticks.ToString();

@@ -19,7 +19,7 @@ public partial class Minimap
         public UnityEngine.UI.Image m_iconElement;
     }
 
-    private readonly List<PinData> m_pins = new List<PinData>();
+    internal readonly List<PinData> m_pins = new List<PinData>();
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default(Splatform.PlatformUserID))
     {

@@ -2,6 +2,7 @@
 // it leaves the world), eating, what it is doing (bed, riding, crouching, running, intro, god/ghost/fly modes), the
 // creature it looks at, and the materials and stations it knows.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public partial class Player
@@ -116,7 +117,7 @@ public partial class Game : MonoBehaviour
     private void OnDestroy() { SavePlayerProfile(true, true); if (instance == this) instance = null; }
 
     /// <summary>The spawning player gets its character's profile from characters/&lt;name&gt;.json: its id (made once, at
-    /// random, when the character is new) and its custom data.</summary>
+    /// random, when the character is new), its custom data and its saved map pins, added back to the map.</summary>
     public void LoadPlayerProfile(Player p, string name)
     {
         string file = System.IO.Path.Combine("characters", name + ".json");
@@ -124,15 +125,19 @@ public partial class Game : MonoBehaviour
         var profile = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(file)).RootElement;
         p.SetPlayerID(profile.GetProperty("id").GetInt64(), name);
         p.m_customData = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(profile.GetProperty("customData"));
+        foreach (var pin in profile.GetProperty("pins").EnumerateArray())
+            Minimap.instance.AddPin(new Vector3(pin.GetProperty("x").GetSingle(), pin.GetProperty("y").GetSingle(), pin.GetProperty("z").GetSingle()),
+                (Minimap.PinType)pin.GetProperty("type").GetInt32(), pin.GetProperty("name").GetString(), true, false);
     }
 
-    /// <summary>Writes the local player's profile (name, id, custom data) to characters/&lt;name&gt;.json.</summary>
+    /// <summary>Writes the local player's profile (name, id, custom data, the map's pins marked save) to characters/&lt;name&gt;.json.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logout = false)
     {
         Player p = Player.m_localPlayer;
         if (p == null) return;
         System.IO.Directory.CreateDirectory("characters");
-        var profile = new Dictionary<string, object> { { "name", p.GetPlayerName() }, { "id", p.GetPlayerID() }, { "customData", p.m_customData } };
+        var pins = Minimap.instance.m_pins.Where(pin => pin.m_save).Select(pin => new { name = pin.m_name, type = (int)pin.m_type, x = pin.m_pos.x, y = pin.m_pos.y, z = pin.m_pos.z });
+        var profile = new Dictionary<string, object> { { "name", p.GetPlayerName() }, { "id", p.GetPlayerID() }, { "customData", p.m_customData }, { "pins", pins } };
         System.IO.File.WriteAllText(System.IO.Path.Combine("characters", p.GetPlayerName() + ".json"), System.Text.Json.JsonSerializer.Serialize(profile));
     }
 }
