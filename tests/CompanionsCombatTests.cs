@@ -168,8 +168,18 @@ public class CompanionsCombatTests
         var p = World.Start();
         var her = CompanionsTests.NewCompanion(p, "Hild");
         Engine.Run(5f);   // past the recall after logging in
+        // Asleep in a bed at night, she comes along awake and follows you when you walk on.
+        new GameObject("bed").AddComponent<Bed>().transform.position = her.transform.position + Vector3.right * 5f;
+        ZNet.instance.SetNetTime((System.Math.Floor(ZNet.instance.GetTimeSeconds() / 1200.0) + 1.0) * 1200.0 + 600.0);
+        CompanionsTests.OpenOps();
+        CompanionsTests.Press("Go to bed");
+        Assert.True(Engine.RunUntil(() => Gui.Shows("ASLEEP"), 10f));
         Assert.True(p.TeleportTo(new Vector3(700f, 0f, 0f), Quaternion.identity, true));
         Engine.Run(8f);
+        Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
+        Assert.False(Gui.Shows("ASLEEP"));
+        p.transform.position += Vector3.forward * 12f;
+        Engine.Run(5f);
         Assert.InRange(Vector3.Distance(her.transform.position, p.transform.position), 0f, 4f);
         string diary = System.IO.Path.Combine(System.AppContext.BaseDirectory, "brains", ZNet.instance.GetWorldUID().ToString(), "diary_" + p.GetPlayerID() + ".jsonl");
         Assert.Contains("\"k\":\"place\",\"x\":\"I came through a portal with Tester.\"", System.IO.File.ReadAllText(diary));

@@ -77,6 +77,7 @@ namespace Companions
                     {
                         // Ownership is claimed first so this client may move the companion.
                         if (!view.IsOwner()) view.ClaimOwnership();
+                        SkaldOrders.Wake(companion, "recall");
                         PortalPatches.WarpCompanion(zdo.m_uid, pos);
                         brought++;
                     }
