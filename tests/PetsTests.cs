@@ -171,6 +171,15 @@ public class PetsTests
     {
         var p = Start();
         var wolf = MyPet(p);
+        // A Defend Me pet goes for the foe it is told to attack, though that foe is after nobody.
+        Face(p, wolf);
+        Wheel("Defend Me");
+        var foe = Spawn("Greyling", p.transform.position + new Vector3(-8f, 0f, 0f));
+        foe.GetComponent<MonsterAI>().enabled = false;
+        p.transform.rotation = Quaternion.LookRotation(foe.transform.position - p.transform.position - Vector3.up * 0.6f);
+        Engine.Frame();
+        Wheel("Attack my target");
+        Assert.True(Engine.RunUntil(() => foe.IsDead(), 10f));
         p.transform.rotation = Quaternion.LookRotation(Vector3.right);
         var hare = MyPet(p, "Hare");
         Face(p, wolf);

@@ -49,6 +49,7 @@ public partial class MonsterAI : BaseAI
     public float m_attackDamage = 10f;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     protected Character m_targetCreature;
+    Character m_picked;
     GameObject m_follow;
     float m_nextAttack;
 
@@ -61,14 +62,15 @@ public partial class MonsterAI : BaseAI
     protected virtual void Update()
     {
         if (m_character == null || m_character.IsDead() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature))) m_targetCreature = null;
+        // A target handed to it is kept till it dies; one it picked itself is dropped once it is no enemy.
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || (m_targetCreature == m_picked && !IsEnemy(m_character, m_targetCreature)))) m_targetCreature = null;
         if (m_targetCreature == null)
         {
             float best = m_viewRange;
             foreach (Character c in Character.GetAllCharacters())
             {
                 float d = Vector3.Distance(c.transform.position, transform.position);
-                if (d < best && !c.IsDead() && IsEnemy(m_character, c)) { best = d; m_targetCreature = c; }
+                if (d < best && !c.IsDead() && IsEnemy(m_character, c)) { best = d; m_targetCreature = m_picked = c; }
             }
             if (m_targetCreature != null) { SetAlerted(true); m_nextAttack = Time.time + m_attackInterval; }
         }

@@ -125,7 +125,8 @@ public partial class Game : MonoBehaviour
         var profile = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(file)).RootElement;
         p.SetPlayerID(profile.GetProperty("id").GetInt64(), name);
         p.m_customData = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(profile.GetProperty("customData"));
-        foreach (var pin in profile.GetProperty("pins").EnumerateArray())
+        // A profile saved before pins were kept has none.
+        if (profile.TryGetProperty("pins", out var pins)) foreach (var pin in pins.EnumerateArray())
             Minimap.instance.AddPin(new Vector3(pin.GetProperty("x").GetSingle(), pin.GetProperty("y").GetSingle(), pin.GetProperty("z").GetSingle()),
                 (Minimap.PinType)pin.GetProperty("type").GetInt32(), pin.GetProperty("name").GetString(), true, false);
     }
