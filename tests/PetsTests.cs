@@ -303,6 +303,17 @@ public class PetsTests
         Assert.True(Said("Butcher Knife 2 / 3"));
         Engine.Frame();
         Assert.True(wolf == null);
+
+        // A third hit that leaves it standing puts nothing down: a later death is a knock-out.
+        wolf = MyPet(p);
+        for (int i = 1; i <= 4; i++)
+        {
+            hit = new HitData { m_hitType = i < 4 ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+            hit.m_damage.m_slash = i < 4 ? 1f : 500f;
+            hit.SetAttacker(i < 4 ? p : greyling);
+            wolf.Damage(hit);
+        }
+        Assert.True(Said("Wolf is knocked out (1 / 3)"));
     }
 
     [Fact]
@@ -468,6 +479,12 @@ public class PetsTests
         Assert.Equal(p.GetPlayerID(), Z(cub).GetLong("mhc_owner"));
         Inputs.Tap(KeyCode.E);
         Assert.True(Said("Young pets stay home until they grow up."));
+        // An unowned tame beside the cub is not taken for its grown self while the cub is still young.
+        var stray = Spawn("Wolf", cub.transform.position + Vector3.right);
+        stray.SetTamed(true);
+        Engine.Run(2f);
+        Assert.Equal(0L, Z(stray).GetLong("mhc_owner"));
+        Object.Destroy(stray.gameObject);
         Engine.Run(61f);
         Assert.True(cub == null);
         Assert.Equal(2, PetsOf(p, "Wolf").Count);

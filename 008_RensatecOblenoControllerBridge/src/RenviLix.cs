@@ -267,9 +267,12 @@ namespace Rensatec.Obleno.ControllerBridge
                         bool held = kind == 0 ? ZInput.GetButtonDown(c.Press.Value)
                                   : kind == 1 ? ZInput.GetButton(c.Press.Value)
                                   :             ZInput.GetButtonUp(c.Press.Value);
+                        // HunterOffhand arms the direct start on the press, as after a block drop,
+                        // and leaves the action query unchanged.
+                        if (held && c.Mode.Value == "HunterOffhand") { if (kind == 0) HunterDirect.Armed = true; }
                         // This only ever turns a false into true; a vanilla true for the action is
                         // never cleared here.
-                        if (held && !result)
+                        else if (held && !result)
                         {
                             result = true;
                             if (kind == 0 && BridgePlugin.DebugLog.Value)

@@ -519,6 +519,11 @@ namespace Rensatec.LanmeNex {
                 return false;
             } catch (Exception e) { Server.ErrOnce("RPC_Damage", e); return true; }
         }
+        // A knife hit that left the pet alive puts nothing down: a later death is a knock-out again.
+        static void Postfix(Character __instance) {
+            ZDO z;
+            if (CompanionsPlugin.IsPet(__instance, out z) && z.GetBool("mhc_butcher", false) && !__instance.IsDead()) z.Set("mhc_butcher", false);
+        }
         // Butcher's Knife - matched by its prefab, with the item name as a fallback.
         internal static bool IsButcher(Humanoid h) {
             try {

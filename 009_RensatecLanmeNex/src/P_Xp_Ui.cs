@@ -81,8 +81,8 @@ namespace Rensatec.LanmeNex
             if (!hits.TryGetValue(key, out ws))
             {
                 ws = new Dictionary<ZDOID, float>();
+                if (hits.Count >= 400) { hits.Clear(); }        // a cap, so nothing leaks; the new entry stays
                 hits[key] = ws;
-                if (hits.Count > 400) { hits.Clear(); }         // a cap, so nothing leaks
             }
             // A later hit by the same pet only refreshes its time.
             ws[pn.GetZDO().m_uid] = Time.time;

@@ -272,7 +272,8 @@ namespace Rensatec.LanmeNex
 
         private static void Postfix(Growup __instance, object __state)
         {
-            if (__state == null || __instance == null) return;
+            // Only when the young one really grew up: the original then gave up its ZDO.
+            if (__state == null || __instance == null || __instance.GetComponent<ZNetView>().IsValid()) return;
             try
             {
                 Vector3 pos = __instance.transform.position;
