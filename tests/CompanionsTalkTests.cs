@@ -157,6 +157,8 @@ public class CompanionsTalkTests
 
             // "Attack that": the boar the player looks at.
             var boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), p.transform.position + new Vector3(0f, 0f, 10f), Quaternion.identity).GetComponent<Character>();
+            Say("Hilde, never mind, forget it", "Hilde");   // a dismissal holds "get it", and is no order
+            Assert.DoesNotContain("you are attacking", ollama.Prompts.Last());
             Assert.StartsWith("Hilde: ACTION STARTED: I am attacking the Boar 10 m away.", Say("Hilde, attack that", "Hilde"));
             Assert.True(Engine.RunUntil(() => boar.IsDead(), 20f), "the boar lives");
         }

@@ -319,9 +319,12 @@ namespace Companions
                 fs.Seek(_offset, System.IO.SeekOrigin.Begin);
                 byte[] buf = new byte[size - _offset];
                 int n = fs.Read(buf, 0, buf.Length);
+                // Only whole lines are taken: a line the voice app is still writing ends after the
+                // last '\n' read.
+                n = Array.LastIndexOf(buf, (byte)'\n', Math.Max(n - 1, 0)) + 1;
                 chunk = System.Text.Encoding.UTF8.GetString(buf, 0, n);
-                // Advance only by the bytes actually read, not to size, so anything short of size
-                // is picked up on a later tick.
+                // Advance only by the bytes taken, not to size, so anything short of size (a line
+                // still being written too) is picked up on a later tick.
                 _offset += n;
             }
             foreach (string line in chunk.Split('\n'))
@@ -345,7 +348,7 @@ namespace Companions
             if (name.Length == 0) name = "Companion";
             // The chat handler always gets a line starting with her name, e.g. "wait here" becomes
             // "Freya, wait here".
-            string line2 = text.StartsWith(name, StringComparison.OrdinalIgnoreCase) ? text : name + ", " + text;
+            string line2 = text.StartsWith(name, StringComparison.OrdinalIgnoreCase) && (text.Length == name.Length || !char.IsLetterOrDigit(text[name.Length])) ? text : name + ", " + text;
             // Pass it on as if the player had said it in chat.
             SkaldBrain.OnChatLine(ZDOMan.GetSessionID(), me.transform.position, Talker.Type.Normal,
                 UserInfo.GetLocalUser(), line2);

@@ -128,7 +128,7 @@ namespace Companions
                 // becomes ": hi" after Substring(7), then "hi" after TrimStart.
                 if (msg.StartsWith("@c ", StringComparison.OrdinalIgnoreCase)) body = msg.Substring(3).Trim();
                 else if (msg.StartsWith("@" + cname, StringComparison.OrdinalIgnoreCase)) body = msg.Substring(cname.Length + 1).TrimStart(',', ':', ' ');
-                else if (msg.StartsWith(cname, StringComparison.OrdinalIgnoreCase)) body = msg.Substring(cname.Length).TrimStart(',', ':', ' ', '!');
+                else if (msg.StartsWith(cname, StringComparison.OrdinalIgnoreCase) && (msg.Length == cname.Length || !char.IsLetterOrDigit(msg[cname.Length]))) body = msg.Substring(cname.Length).TrimStart(',', ':', ' ', '!');
                 // [0.11.14] within her conversation window the name is optional: you are still talking with her
                 if (body == null && speaker == me && SkaldConvo.Open) { body = msg; CompanionsPlugin.Log.LogInfo("[Convo] no name needed - you are talking with her"); }
                 if (body != null)

@@ -5,14 +5,16 @@ namespace Companions {
 internal static class SkaldHints {
   private const string Key = "Skald_HintUses";
   private static System.Collections.Generic.Dictionary<string, int> _uses;
+  private static Player _usesOf;
 
   /// <summary>
-  /// Loaded once, from the local player's custom data, as "name=count;" pairs. Malformed parts are
-  /// skipped. The cache stays even if there was no player at the first call.
+  /// Loaded once per local player, from its custom data, as "name=count;" pairs. Malformed parts are
+  /// skipped. Another character, or the first player after a call with none, loads its own.
   /// </summary>
   private static System.Collections.Generic.Dictionary<string, int> Uses() {
-    if (_uses != null)
+    if (_uses != null && _usesOf == Player.m_localPlayer)
       return _uses;
+    _usesOf = Player.m_localPlayer;
     _uses = new System.Collections.Generic.Dictionary<string, int>();
     try {
       Player p = Player.m_localPlayer;

@@ -75,7 +75,8 @@ namespace Companions
                 }
 
                 // --- attack what YOU are looking at (only with the enemy inside ~40 m) ---
-                if (Any(s, "attack that", "attack it", "kill it", "kill that", "get it", "get that", "shoot it", "shoot that", "attack him", "attack the"))
+                // The leading space keeps "forget it" or "skill that" from matching.
+                if (Any(s, " attack that", " attack it", " kill it", " kill that", " get it", " get that", " shoot it", " shoot that", " attack him", " attack the"))
                 {
                     var t = Target(speaker, c.GetComponent<Character>());
                     var ai = c.GetComponent<CompanionCombatAI>();
