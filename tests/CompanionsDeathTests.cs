@@ -248,6 +248,10 @@ public class CompanionsDeathTests
         Assert.Equal(new[] { "$item_beltstrength", "$item_wishbone" }, Bag(her).GetAllItems().Where(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility && i.m_equipped).Select(i => i.m_shared.m_name).OrderBy(n => n));
         Assert.Equal("$item_arrowfire", her.GetComponent<Humanoid>().GetAmmoItem().m_shared.m_name);
         Assert.InRange(Chase(p, her), 5f, 8f);      // the belt carries the iron: she runs
+        // The belt she wears as an extra, put in her real belt slot, keeps its effect.
+        her.GetComponent<Humanoid>().EquipItem(Bag(her).GetAllItems().First(i => i.m_shared.m_name == "$item_beltstrength" && i.m_equipped));
+        Engine.Run(2.5f);
+        Assert.True(her.GetComponent<Character>().GetSEMan().HaveStatusEffect("BeltStrength".GetStableHashCode()));
 
         // She falls: what she wore stays out of the grave and is hers again when she is revived.
         Hit(her, null, 1000f);

@@ -138,8 +138,10 @@ public class CompanionsTalkTests
             Set("Brain", "Mode", "On");
             Say("Hilde, how good are your skills with a bow?", "Hilde");
             Assert.Contains("[(your REAL skill levels - use these numbers, never guess: ", ollama.Prompts.Last());
+            Say("Hilde, practise sneaking for me", "Hilde");
             Say("Hilde, practise jumping for me", "Hilde");
             Assert.True(World.Log("[Practice] Hilde starts Jump").Length > 0);
+            Assert.True(World.Log("[Practice] Hilde stopped Sneak").Length > 0);   // the drill she was at ends first
             Assert.Contains("[ACTION STARTED: you are practising Jump for 45 s.]", ollama.Prompts.Last());
             Say("Hilde, stop practising", "Hilde");
             Assert.Contains("[ACTION STARTED: you stopped practising.]", ollama.Prompts.Last());

@@ -379,7 +379,7 @@ namespace Companions
             }
 
             // The grave is empty: remove it.
-            if (_nview != null && _nview.IsOwner()) { var sc = ZNetScene.instance; if (sc != null) sc.Destroy(gameObject); }
+            if (_nview != null && _nview.IsValid()) { _nview.ClaimOwnership(); var sc = ZNetScene.instance; if (sc != null) sc.Destroy(gameObject); }
             else GameObject.Destroy(gameObject);
             // Destroy networked so remote clients stop seeing the husk too
         }

@@ -190,7 +190,8 @@ namespace Companions
                     }
                 }
 
-                if (Alive(_scanHit))
+                // The scan may have run from another companion's place: the bird must be in her own reach.
+                if (Alive(_scanHit) && Vector3.Distance(p, _scanHit.transform.position) < 35f)
                 {
                     Take(c, id, _scanHit, "Hunt job");
                     return _scanHit;

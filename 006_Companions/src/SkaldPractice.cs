@@ -326,8 +326,8 @@ namespace Companions
         internal static void Force(CompanionSetup c, string act, float secs)
         {
             // Names are unique, so at most one drill begins. An unknown name does nothing. Rest
-            // can be forced.
-            for (int i = 0; i < N; i++) if (string.Equals(Names[i], act, StringComparison.OrdinalIgnoreCase)) Begin(c, (Act)i, secs, "bench");
+            // can be forced. A drill already running is finished first.
+            for (int i = 0; i < N; i++) if (string.Equals(Names[i], act, StringComparison.OrdinalIgnoreCase)) { Stop("bench"); Begin(c, (Act)i, secs, "bench"); }
         }
 
         private static void Begin(CompanionSetup c, Act a, float secs, string why)

@@ -159,14 +159,15 @@ namespace Companions
         }
 
         /// <summary>
-        /// Removes the marker and its effect. m_equipped stays as it is on the real slot's item.
+        /// Removes the marker and its effect. m_equipped stays as it is on the real slot's item, and
+        /// the effect stays while the real slot's item gives it.
         /// </summary>
         private static void Unwear(Humanoid h, ItemDrop.ItemData it)
         {
             it.m_customData.Remove(WornKey);
             if (!ReferenceEquals(it, fUtil(h))) it.m_equipped = false; // the real utility slot belongs to vanilla unequip logic
             SEMan se = h.GetSEMan();
-            if (se != null && it.m_shared.m_equipStatusEffect != null)
+            if (se != null && it.m_shared.m_equipStatusEffect != null && it.m_shared.m_equipStatusEffect != fUtil(h)?.m_shared.m_equipStatusEffect)
                 se.RemoveStatusEffect(it.m_shared.m_equipStatusEffect.NameHash(), false);
             CompanionsPlugin.Log.LogInfo("[Slots] took off " + it.m_shared.m_name.Replace("$item_", "") + " (extra utility slot)");
         }
@@ -222,6 +223,7 @@ namespace Companions
                 // Merges with a bag not yet returned, so items from an earlier death are not
                 // overwritten.
                 if (p.m_customData.TryGetValue(key, out string got) && got.Length > 0) Load(bag, got);
+                int kept = 0;
                 foreach (ItemDrop.ItemData it in worn)
                 {
                     // The copy is stored unworn. WearExtras decides again on the new body.
@@ -232,6 +234,7 @@ namespace Companions
                     {
                         // The original is removed only once the copy is in the bag.
                         h.GetInventory().RemoveItem(it);
+                        kept++;
                     }
                 }
                 ZPackage pkg = new ZPackage();
@@ -239,8 +242,8 @@ namespace Companions
                 p.m_customData[key] = Convert.ToBase64String(pkg.GetArray());
                 // Saves the profile now, so the kept items are on disk before a quit.
                 Game.instance?.SavePlayerProfile(false, false);
-                CompanionsPlugin.Log.LogInfo($"[Slots] {worn.Count} worn item(s) kept with her soul - not in the grave");
-                return worn.Count;
+                CompanionsPlugin.Log.LogInfo($"[Slots] {kept} worn item(s) kept with her soul - not in the grave");
+                return kept;
             }
             catch (Exception e)
             {
