@@ -84,8 +84,10 @@ public class CompanionsLifeTests
         Give(her, "Stone", 10);
         foreach (float x in new[] { 6f, 9f, 12f }) Spawn("Beech1", x, 6f);
         Build(p, "piece_chest_wood");
+        Spawn("piece_groundtorch_wood", her.transform.position.x + 2f, her.transform.position.z - 2f);   // a torch is no fire pit
         OpenWheel(p, her);
         Press("Set home here");
+        Vector3 home = her.transform.position;
         OpenWheel(p, her);
         Press("Live your life");
         Assert.True(Gui.Press("off"));
@@ -106,6 +108,16 @@ public class CompanionsLifeTests
         double t = ZNet.instance.GetTimeSeconds();
         ZNet.instance.SetNetTime((System.Math.Floor(t / 1200.0) + 1.0) * 1200.0 + 600.0);
         Assert.True(Engine.RunUntil(() => Shown("Sigrid: It's getting dark - I'll rest at home."), 10f));
+
+        // Without the chest, and the spots nearer home taken, she builds her own on the 8 m ring: once.
+        Object.Destroy(Object.FindObjectsOfType<Container>().First(c => c.GetComponent<Piece>() != null).gameObject);
+        var taken = new GameObject("taken") { layer = LayerMask.NameToLayer("piece") };
+        taken.AddComponent<BoxCollider>().size = new Vector3(13f, 2f, 13f);
+        taken.transform.position = home;
+        Give(her, "Wood", 20);
+        Assert.True(Engine.RunUntil(() => Shown("Sigrid: I built a chest at home."), 70f));
+        Engine.Run(65f);
+        Assert.Single(World.Log("[Home] built a chestwood"));
     }
 
     [Fact]

@@ -49,11 +49,14 @@ namespace Companions
             //     every 30 s, never a per-tick delta) ---
             double lastLife = z.GetLong(SeenHash, 0L) / 1000.0;
             // Only gaps over 120 s count as being away. The time is re-saved every 30 s while he
-            // is seen, so ordinary play never gets near that limit.
-            if (lastLife > 0.0 && (now - lastLife) > 120.0)
+            // is seen, so ordinary play never gets near that limit; sleeping does (the night's hours
+            // are skipped), so a gap while the player is in bed is no absence (SkaldLife ticks only
+            // with a local player).
+            bool slept = Player.m_localPlayer.InBed() || Player.m_localPlayer.IsSleeping();
+            if (lastLife > 0.0 && (now - lastLife) > 120.0 && !slept)
                 CatchUp(c, z, now - lastLife, z.GetInt(SeenJobHash, 0));
-            // Saves when nothing is saved yet, right after a catch-up (so the same gap is never
-            // credited twice), on this id's first tick, or when the 30 s timer is due.
+            // Saves when nothing is saved yet, right after a catch-up or a night slept (so the
+            // same gap is never credited), on this id's first tick, or when the 30 s timer is due.
             if (lastLife <= 0.0 || (now - lastLife) > 120.0 || !_nextSeenWrite.TryGetValue(id, out float swr) || Time.time >= swr)
             {
                 _nextSeenWrite[id] = Time.time + 30f;
@@ -259,15 +262,22 @@ namespace Companions
         }
 
         /// <summary>
-        /// Returns the nearest one strictly closer than r, or null if there is none.
+        /// Distance on the flat: FindSpot places a piece by its distance across the ground, at any
+        /// height, so the checks for what is already built measure it that way too.
         /// </summary>
-        static T Near<T>(Vector3 at, float r) where T : Component
+        static float Flat(Vector3 a, Vector3 b) { a.y = b.y; return Vector3.Distance(a, b); }
+
+        /// <summary>
+        /// Returns the nearest one strictly closer than r on the flat, or null if there is none.
+        /// Given a piece name, only that piece counts (a torch is a Fireplace too, but no fire pit).
+        /// </summary>
+        static T Near<T>(Vector3 at, float r, string pieceName = null) where T : Component
         {
             T best = null; float bd = r;
             foreach (var f in SkaldCache.All<T>(5.0f))
             {
-                if (f == null) continue;
-                float d = Vector3.Distance(f.transform.position, at);
+                if (f == null || (pieceName != null && f.GetComponent<Piece>()?.m_name != pieceName)) continue;
+                float d = Flat(f.transform.position, at);
                 if (d < bd) { bd = d; best = f; }
             }
             return best;
@@ -289,7 +299,7 @@ namespace Companions
                 if (ch != null && !ch.IsPlayer() && !ch.IsTamed() && !ch.IsDead() && BaseAI.IsEnemy(me, ch) && Vector3.Distance(ch.transform.position, home) < 25f)
                     return;
 
-            var firepit = Near<Fireplace>(home, 8f);
+            var firepit = Near<Fireplace>(home, 8f, "$piece_firepit");
             if (firepit == null) { Build(c, z, "$piece_firepit", null); return; }
             // Prefers a station right at the fire pit, and otherwise accepts any station within 8
             // m of home.
@@ -299,10 +309,11 @@ namespace Companions
             // rotation.
             if (kitchen == null) { Build(c, z, "$piece_cookingstation", firepit.transform); return; }
             var chestHere = false;
-            // Unlike HomeChests, this ignores access rules, so anyone's chest within 8 m counts.
+            // Unlike HomeChests, this ignores access rules, so anyone's chest within its 12 m
+            // counts, his own too, which FindSpot may put on its outer ring at 8 m.
             foreach (var ch in SkaldCache.All<Container>(5.0f))   // anyone's chest close gives him one already
             {
-                if (ch != null && ch.GetComponent<Piece>() != null && Vector3.Distance(ch.transform.position, home) < 8f) { chestHere = true; break; }
+                if (ch != null && ch.GetComponent<Piece>() != null && Flat(ch.transform.position, home) < 12f) { chestHere = true; break; }
             }
             if (!chestHere) Build(c, z, "$piece_chestwood", null);
         }

@@ -1,6 +1,6 @@
 // Stand-in for the game's prefabs that 006's jobs use by name: tools, materials and foods, a tree and its log, rocks,
-// a berry bush, a carrot crop and its sapling, a deer, a fish, a smelter, and the fire pit, cooking station and chest a home is built of;
-// the stone axe's recipe.
+// a berry bush, a carrot crop and its sapling, a deer, a fish, a smelter, the fire pit, cooking station and chest a home is built of,
+// and a standing torch (a fire, but no fire pit); the stone axe's recipe.
 using System;
 using System.Collections.Generic;
 using Stubs;
@@ -115,12 +115,14 @@ internal static partial class Prefabs
         s.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
         var firepit = Built("fire_pit", "$piece_firepit", Cost(stone, 5), Cost(wood, 2));
         firepit.AddComponent<Fireplace>().m_fuelItem = wood.GetComponent<ItemDrop>();
+        var torch = Built("piece_groundtorch_wood", "$piece_groundtorchwood", Cost(wood, 2));
+        torch.AddComponent<Fireplace>().m_name = "$piece_groundtorchwood";
         var station = Built("piece_cookingstation", "$piece_cookingstation", Cost(wood, 2));
         CookingStation cs = station.AddComponent<CookingStation>();
         cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = neck.GetComponent<ItemDrop>(), m_to = grilled.GetComponent<ItemDrop>(), m_cookTime = 5f });
         var chest = Built("piece_chest_wood", "$piece_chestwood", Cost(wood, 10));
         chest.AddComponent<Container>().m_name = "$piece_chestwood";
 
-        return new List<GameObject> { wood, stone, copper, coal, berries, fish, neck, grilled, axe, pick, rod, log, tree, rock, copperRock, bush, crop, sapling, deer, smelter, firepit, station, chest };
+        return new List<GameObject> { wood, stone, copper, coal, berries, fish, neck, grilled, axe, pick, rod, log, tree, rock, copperRock, bush, crop, sapling, deer, smelter, firepit, torch, station, chest };
     }
 }
