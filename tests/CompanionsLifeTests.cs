@@ -203,10 +203,15 @@ public class CompanionsLifeTests
         string diary = System.IO.Path.Combine(System.AppContext.BaseDirectory, "brains", ZNet.instance.GetWorldUID().ToString(), "diary_" + p.GetPlayerID() + ".jsonl");
         Assert.Contains("Tester taught me what they know: ", System.IO.File.ReadAllText(diary));
 
-        // Released, she takes her learning with her: the next companion starts over.
+        // Released, she takes her learning with her: the next companion starts over. Another owner's companion here, whose id
+        // begins with hers, keeps her diary.
+        string other = diary.Replace("diary_" + p.GetPlayerID(), "diary_" + p.GetPlayerID() + "7");
+        System.IO.File.WriteAllText(other, "");
         OpenOps();
         Press("Release / start over...");
         Press("Release / start over...");
+        Assert.True(System.IO.File.Exists(other));
+        Assert.False(System.IO.File.Exists(diary));
         var next = NewCompanion(p, "Embla");
         p.transform.position += new Vector3(0f, 0f, -10f);   // away from her grave, and she follows
         Engine.Run(5f);

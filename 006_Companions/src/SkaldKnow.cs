@@ -146,7 +146,7 @@ namespace Companions
             // The station count covers only newly added names. Raised levels of stations already
             // known are not counted.
             string msg = string.Format("{0} taught me what they know: {1} materials, {2} stations, {3} recipes.", me.GetPlayerName(), d.Mat.Count-mat0, d.Sta.Count-sta0, rec);
-            Newest(d, "you taught me "+rec+" recipes");
+            Newest(d, "you taught me "+rec+" recipes"); d.Dirty=true;
             SkaldMemory.Add(z, "learned", msg);
             Save(z, d);
             CompanionsPlugin.Log.LogInfo("[Know] "+msg);

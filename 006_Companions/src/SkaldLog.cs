@@ -205,14 +205,14 @@ namespace Companions
             if (_instance == null) return "";
             lock (_instance._lock)
             {
+                // Clearing lets any line be written again at once.
+                if (_instance._seen.Count > 2000) _instance._seen.Clear();  // keep from growing
                 // Returns an empty string when nothing was skipped.
                 if (_instance._suppressed.Count == 0) return "";
                 int lines = 0; string mostLine = null; int mostRepeat = 0;
                 foreach (var kv in _instance._suppressed) { lines += kv.Value; if (kv.Value > mostRepeat) { mostRepeat = kv.Value; mostLine = kv.Key; } }
                 int kinds = _instance._suppressed.Count;
                 _instance._suppressed.Clear();
-                // Clearing lets any line be written again at once.
-                if (_instance._seen.Count > 2000) _instance._seen.Clear();  // keep from growing
                 // When counts tie, the first line found is reported. The line is cut to 90
                 // characters.
                 return "\n    repeats not written (last 60 s): " + lines + " lines of " + kinds + " kinds, most: \"" + (mostLine.Length > 90 ? mostLine.Substring(0, 90) : mostLine) + "\" x" + mostRepeat;

@@ -718,12 +718,14 @@ namespace Companions
                 string _released = System.IO.Path.Combine(path, "_released");
                 System.IO.Directory.CreateDirectory(_released);
                 string when = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                // The file id sits after an underscore in the name, so both diary files of this
-                // companion match. The time suffix keeps repeated archives from clashing.
+                // The file id sits after an underscore in the name and ends at a '_' or '.', so both
+                // diary files of this companion match, and not another's whose id only begins with hers.
+                // The time suffix keeps repeated archives from clashing.
                 foreach (string fn in System.IO.Directory.GetFiles(path, "*_" + SkaldSoul.FileId(z) + "*"))
-                    System.IO.File.Move(fn, System.IO.Path.Combine(_released,
-                        System.IO.Path.GetFileNameWithoutExtension(fn) + "_released_" + when +
-                        System.IO.Path.GetExtension(fn)));
+                    if (Regex.IsMatch(System.IO.Path.GetFileName(fn), "_" + SkaldSoul.FileId(z) + "[._]"))
+                        System.IO.File.Move(fn, System.IO.Path.Combine(_released,
+                            System.IO.Path.GetFileNameWithoutExtension(fn) + "_released_" + when +
+                            System.IO.Path.GetExtension(fn)));
                 // The cached diary is dropped, so a later Open reads whatever is left on disk.
                 _diaries.Remove(SkaldSoul.FileId(z));
                 CompanionsPlugin.Log.LogInfo("[Memory] companion despawned - her diary, brain history and snapshots moved to " + _released);

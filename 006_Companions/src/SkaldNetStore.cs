@@ -16,7 +16,8 @@ namespace Companions
     {
         /// <summary>
         /// One store per companion file id. V is keyed by stable hash. Dirty marks unsaved changes,
-        /// and Backed means the one-time backup was already attempted in this session.
+        /// Backed means the one-time backup was already attempted in this session, and Unbacked
+        /// that it failed.
         /// </summary>
         private sealed class Store
         {
@@ -24,6 +25,7 @@ namespace Companions
             public string File;
             public bool Dirty;
             public bool Backed;
+            public bool Unbacked;
             public readonly Dictionary<int, string> V = new Dictionary<int, string>();
         }
 
@@ -123,7 +125,7 @@ namespace Companions
 
         /// <summary>Moves any of these fields still on the object into the store. The first
         /// time, everything on the object is backed up to a separate file; if that fails,
-        /// nothing moves. Only the owner clears the object's copy.</summary>
+        /// nothing moves in this session. Only the owner clears the object's copy.</summary>
         private static void Pull(ZDO z, Store s)
         {
             StringBuilder moved = null;
@@ -133,6 +135,11 @@ namespace Companions
                 if (v.Length == 0)
                 {
                     continue;
+                }
+
+                if (s.Unbacked)
+                {
+                    return;
                 }
 
                 // The backup is written once per store per session, when the first non-empty field
@@ -159,6 +166,7 @@ namespace Companions
                     {
                         CompanionsPlugin.Log.LogError("Anomaly Detected - [NetStore] backup before moving failed: "
                             + e.Message + " - nothing moved");
+                        s.Unbacked = true;
                         return;
                     }
                 }

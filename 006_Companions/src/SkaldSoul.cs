@@ -54,8 +54,9 @@ namespace Companions
         }
 
         /// <summary>
-        /// Renames her files from the old id to the owner id. When the target exists, the contents
-        /// are appended and the source gets a .merged suffix.
+        /// Renames her files from the old id to the owner id (an id that only begins with the old
+        /// one is another's). When the target exists, the contents are appended (a soul file, one
+        /// payload, keeps the owner's) and the source gets a .merged suffix.
         /// </summary>
         private static void Migrate(ZDO z, long oldId, long owner)
         {
@@ -67,8 +68,9 @@ namespace Companions
                 foreach (string f in System.IO.Directory.GetFiles(dir, "*_" + oldId + "*"))
                 {
                     string name = System.IO.Path.GetFileName(f);
+                    if (!System.Text.RegularExpressions.Regex.IsMatch(name, "_" + oldId + "[._]")) continue;
                     string dst = System.IO.Path.Combine(dir, name.Replace("_" + oldId, "_" + owner));
-                    if (System.IO.File.Exists(dst)) { System.IO.File.AppendAllText(dst, System.IO.File.ReadAllText(f)); System.IO.File.Move(f, f + ".merged"); }
+                    if (System.IO.File.Exists(dst)) { if (!name.StartsWith("soul_")) System.IO.File.AppendAllText(dst, System.IO.File.ReadAllText(f)); System.IO.File.Move(f, f + ".merged"); }
                     else System.IO.File.Move(f, dst);
                     CompanionsPlugin.Log.LogInfo("[Soul] memory file " + name + " now belongs to her one owner file " + System.IO.Path.GetFileName(dst));
                 }
