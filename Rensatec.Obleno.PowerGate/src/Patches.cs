@@ -10,8 +10,6 @@ namespace Rensatec.Obleno.PowerGate
     [HarmonyPatch]
     internal static class NetPatches
     {
-        static Action<ZRpc, ZPackage> c;
-
         // Static state must be wiped when the server (re)starts.
         [HarmonyPatch(typeof(ZNet), "Awake"), HarmonyPostfix]
         static void NetAwake() { PowerGatePlugin.Mine = null; }

@@ -79,7 +79,7 @@ namespace Rensatec.Obleno.PowerGate
             { "fader", "Fader" }
         };
 
-        internal static PowerGatePlugin I;
+        internal static PowerGatePlugin Instance;
         internal static ManualLogSource Log;
         internal static ConfigEntry<string> Dir;
         internal static ConfigEntry<float> RangeM;
@@ -117,7 +117,7 @@ namespace Rensatec.Obleno.PowerGate
 
         private void Awake()
         {
-            I = this;
+            Instance = this;
             Log = Logger;
             Dir = Config.Bind("PowerGate", "Folder", @"H:\GameServers\Control\Valheim\powergate",
                                 "Where the ledger files live.");
