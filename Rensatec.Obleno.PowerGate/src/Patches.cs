@@ -26,13 +26,13 @@ namespace Rensatec.Obleno.PowerGate
                     // The handlers below run later, so they capture this peer to know who sent the
                     // call.
                     ZNetPeer captured = peer;
-                    peer.m_rpc.Register<string>("RalneRio_Hello", (rpc, ver) =>
+                    peer.m_rpc.Register<string>(PowerGatePlugin.RpcHello, (rpc, ver) =>
                     {
                         PowerGatePlugin.Hello[captured.m_uid] = ver ?? "?";
                         PowerGatePlugin.Log.LogInfo("PowerGate: " + captured.m_playerName + " has the Power Gate mod " + (ver ?? "?") + ".");
                     });
                     // a client reports a power it blocked - logging only
-                    peer.m_rpc.Register<string>("RalneRio_Blocked", (rpc, boss) =>
+                    peer.m_rpc.Register<string>(PowerGatePlugin.RpcBlocked, (rpc, boss) =>
                     {
                         PowerGatePlugin.Blocked(captured.m_playerName, PowerGatePlugin.Steam(captured), boss ?? "?");
                     });
@@ -41,7 +41,7 @@ namespace Rensatec.Obleno.PowerGate
                 }
 
                 // client: receive the per-character list for this account
-                peer.m_rpc.Register<ZPackage>("RalneRio_Grants", new Action<ZRpc, ZPackage>((rpc, pkg) =>
+                peer.m_rpc.Register<ZPackage>(PowerGatePlugin.RpcGrants, (rpc, pkg) =>
                 {
                     try
                     {
@@ -67,14 +67,14 @@ namespace Rensatec.Obleno.PowerGate
                         // it as it was, which is null after Awake, and nothing is blocked.
                         PowerGatePlugin.Mine = map;
                         // confirm we got it, so the server knows this account is protected
-                        rpc.Invoke("RalneRio_Hello", new object[] { "0.2.3" });
+                        rpc.Invoke(PowerGatePlugin.RpcHello, new object[] { PowerGatePlugin.Version });
                         PowerGatePlugin.Log.LogInfo("Power Gate: the server sent your earned bosses (" + map.Count + " character(s) on this account).");
                     }
                     catch (Exception ex)
                     {
                         PowerGatePlugin.Log.LogWarning("Power Gate: could not read the server's list (" + ex.Message + ") - nothing is blocked.");
                     }
-                }));
+                });
             }
             catch (Exception ex) { PowerGatePlugin.Log.LogError("PowerGate connection hook failed: " + ex); }
         }
@@ -142,7 +142,7 @@ namespace Rensatec.Obleno.PowerGate
                 try
                 {
                     ZNetPeer sp = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-                    if (sp != null && sp.m_rpc != null) sp.m_rpc.Invoke("RalneRio_Blocked", new object[] { boss });
+                    if (sp != null && sp.m_rpc != null) sp.m_rpc.Invoke(PowerGatePlugin.RpcBlocked, new object[] { boss });
                 }
                 catch { }
                 // Returning false skips the original method, so the power is not granted.
