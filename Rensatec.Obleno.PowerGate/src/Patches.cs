@@ -98,8 +98,8 @@ namespace Rensatec.Obleno.PowerGate
     [HarmonyPatch(typeof(ItemStand), "DelayedPowerActivation")]
     internal static class StonePatch
     {
-        static FieldInfo fGP;       // m_guardianPower (which power the stone grants)
-        static FieldInfo fPower;    // m_guardianPower on Player (the one already taken)
+        static FieldInfo fStonePower;   // m_guardianPower (which power the stone grants)
+        static FieldInfo fPlayerPower;  // m_guardianPower on Player (the one already taken)
 
         static bool Prefix(ItemStand __instance, object[] __args)
         {
@@ -116,8 +116,8 @@ namespace Rensatec.Obleno.PowerGate
                 // Only the local player is judged; anyone else at the stone passes.
                 if (p == null || p != Player.m_localPlayer) return true;
 
-                if (fGP == null) fGP = AccessTools.Field(typeof(ItemStand), "m_guardianPower");
-                StatusEffect gp = fGP != null ? fGP.GetValue(__instance) as StatusEffect : null;
+                if (fStonePower == null) fStonePower = AccessTools.Field(typeof(ItemStand), "m_guardianPower");
+                StatusEffect gp = fStonePower != null ? fStonePower.GetValue(__instance) as StatusEffect : null;
                 if (gp == null) return true;
 
                 string boss;
@@ -125,8 +125,8 @@ namespace Rensatec.Obleno.PowerGate
                 if (!PowerGatePlugin.PowerToBoss.TryGetValue(gp.name, out boss)) return true;
 
                 // switching TO the power they already have
-                if (fPower == null) fPower = AccessTools.Field(typeof(Player), "m_guardianPower");
-                string cur = fPower != null ? fPower.GetValue(p) as string : "";
+                if (fPlayerPower == null) fPlayerPower = AccessTools.Field(typeof(Player), "m_guardianPower");
+                string cur = fPlayerPower != null ? fPlayerPower.GetValue(p) as string : "";
                 // Retaking the power already held is always allowed.
                 if (cur == gp.name) return true;
 
