@@ -171,15 +171,15 @@ namespace Rensatec.Obleno.PowerGate
 
                 bool changed = false;
                 DateTime m;
-                m = Mtime(F("powergate_seed.tsv")); if (m != seedTime) { seedTime = m; Seed = ReadLedger(F("powergate_seed.tsv"), 0, "seed"); changed = true; }
-                m = Mtime(F("powergate_overrides.tsv")); if (m != overTime) { overTime = m; Overrides = ReadOverrides(); changed = true; }
+                m = Mtime(FilePath("powergate_seed.tsv")); if (m != seedTime) { seedTime = m; Seed = ReadLedger(FilePath("powergate_seed.tsv"), 0, "seed"); changed = true; }
+                m = Mtime(FilePath("powergate_overrides.tsv")); if (m != overTime) { overTime = m; Overrides = ReadOverrides(); changed = true; }
                 if (changed) { WriteGrants(); SendAll(); }
                 if (now >= nextStatus) { nextStatus = now + 60f; WriteStatus(); }
             }
             catch (Exception e) { Logger.LogError("PowerGate tick failed: " + e); LastError = e.Message; nextPoll = Time.realtimeSinceStartup + 60.0f; }
         }
 
-        internal static string F(string name) { return Path.Combine(Dir.Value, name); }
+        internal static string FilePath(string name) { return Path.Combine(Dir.Value, name); }
         private static DateTime Mtime(string p) { try { return File.Exists(p) ? File.GetLastWriteTimeUtc(p) : DateTime.MinValue; } catch { return DateTime.MinValue; } }
 
         internal static string Key(string steam, string name) { return (steam ?? "") + "|" + (name ?? ""); }
@@ -208,7 +208,7 @@ namespace Rensatec.Obleno.PowerGate
         private static List<string[]> ReadOverrides()
         {
             var d = new List<string[]>();
-            string path = F("powergate_overrides.tsv");
+            string path = FilePath("powergate_overrides.tsv");
             if (!File.Exists(path)) return d;
             foreach (var line in File.ReadAllLines(path))
             {
@@ -220,7 +220,7 @@ namespace Rensatec.Obleno.PowerGate
             return d;
         }
 
-        private static void LoadEarned() { Earned = ReadLedger(F("powergate_earned.tsv"), 1, "earned"); }
+        private static void LoadEarned() { Earned = ReadLedger(FilePath("powergate_earned.tsv"), 1, "earned"); }
         private static int CountEarned() { int n = 0; foreach (var kv in Earned) n += kv.Value.Count; return n; }
 
         // ------------------------------------------------------------------
@@ -255,11 +255,11 @@ namespace Rensatec.Obleno.PowerGate
                 bool got = near || (hit && CreditAttackers.Value);
                 string how = hit && near ? "hit + in range" : hit ? "hit it" : near ? "within " + RangeM.Value + " m" : "too far, never hit";
                 if (report.Length > 0) report.Append(",");
-                report.Append("{\"name\":\"").Append(J(who)).Append("\",\"steam\":\"").Append(J(st))
+                report.Append("{\"name\":\"").Append(JsonEscape(who)).Append("\",\"steam\":\"").Append(JsonEscape(st))
                       .Append("\",\"dist\":").Append(Mathf.RoundToInt(dist))
                       .Append(",\"hit\":").Append(hit ? "true" : "false")
                       .Append(",\"credited\":").Append(got ? "true" : "false")
-                      .Append(",\"how\":\"").Append(J(how)).Append("\"}");
+                      .Append(",\"how\":\"").Append(JsonEscape(how)).Append("\"}");
                 if (!got) continue;
                 credited.Add(who);
                 // Each character is credited once per boss; new credits are appended to the ledger.
@@ -268,13 +268,13 @@ namespace Rensatec.Obleno.PowerGate
                 if (!Earned[k].ContainsKey(boss))
                 {
                     Earned[k][boss] = "earned"; CreditsGiven++;
-                    File.AppendAllText(F("powergate_earned.tsv"),
+                    File.AppendAllText(FilePath("powergate_earned.tsv"),
                         Stamp() + "\t" + boss + "\t" + st + "\t" + who + "\t" + how + "\t" + Mathf.RoundToInt(dist) + "\r\n");
                 }
             }
             LastKill = Stamp() + " " + boss + " - credited: " + (credited.Count > 0 ? string.Join(", ", credited.ToArray()) : "nobody");
-            File.AppendAllText(F("powergate_kills.jsonl"),
-                "{\"t\":\"" + Stamp() + "\",\"boss\":\"" + boss + "\",\"owner\":\"" + J(killer != null ? killer.m_playerName : "")
+            File.AppendAllText(FilePath("powergate_kills.jsonl"),
+                "{\"t\":\"" + Stamp() + "\",\"boss\":\"" + boss + "\",\"owner\":\"" + JsonEscape(killer != null ? killer.m_playerName : "")
                 + "\",\"center\":\"" + centreKind + "\",\"x\":" + Mathf.RoundToInt(c.x) + ",\"z\":" + Mathf.RoundToInt(c.z)
                 + ",\"range\":" + RangeM.Value + ",\"players\":[" + report + "]}\n");
             Log.LogInfo("Boss " + boss + " died (" + centreKind + "). " + LastKill);
@@ -360,16 +360,16 @@ namespace Rensatec.Obleno.PowerGate
                 {
                     if (kv.Value.Count == 0) continue;
                     if (!first) j.Append(","); first = false;
-                    j.Append("\"").Append(J(kv.Key)).Append("\":{");
+                    j.Append("\"").Append(JsonEscape(kv.Key)).Append("\":{");
                     bool f2 = true;
                     foreach (var g in kv.Value) { if (!f2) j.Append(","); f2 = false; j.Append("\"").Append(g.Key).Append("\":\"").Append(g.Value).Append("\""); }
                     j.Append("}");
                 }
                 j.Append("}}");
-                string tmp = F("powergate_grants.json.tmp");
+                string tmp = FilePath("powergate_grants.json.tmp");
                 File.WriteAllText(tmp, j.ToString());
-                if (File.Exists(F("powergate_grants.json"))) File.Delete(F("powergate_grants.json"));
-                File.Move(tmp, F("powergate_grants.json"));
+                if (File.Exists(FilePath("powergate_grants.json"))) File.Delete(FilePath("powergate_grants.json"));
+                File.Move(tmp, FilePath("powergate_grants.json"));
             }
             catch (Exception e) { Log.LogError("PowerGate could not write the grants file: " + e.Message); LastError = e.Message; }
         }
@@ -378,13 +378,13 @@ namespace Rensatec.Obleno.PowerGate
         {
             try
             {
-                File.WriteAllText(F("powergate_status.json"),
+                File.WriteAllText(FilePath("powergate_status.json"),
                     "{\"unix\":" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + ",\"version\":\"" + Version + "\""
                     + ",\"mode\":\"enforce\",\"require_client_mod\":" + (RequireClientMod.Value ? "true" : "false")
                     + ",\"players_with_mod\":" + Hello.Count
                     + ",\"range_m\":" + RangeM.Value + ",\"attackers_count\":" + (CreditAttackers.Value ? "true" : "false")
                     + ",\"kills_seen\":" + KillsSeen + ",\"credits_given\":" + CreditsGiven
-                    + ",\"earned_on_file\":" + CountEarned()+ ",\"last_kill\":\"" + J(LastKill) + "\",\"last_error\":\"" + J(LastError) + "\"}");
+                    + ",\"earned_on_file\":" + CountEarned()+ ",\"last_kill\":\"" + JsonEscape(LastKill) + "\",\"last_error\":\"" + JsonEscape(LastError) + "\"}");
             }
             catch (Exception e) { Log.LogError("PowerGate status write failed: " + e.Message); }
         }
@@ -463,8 +463,8 @@ namespace Rensatec.Obleno.PowerGate
                     if (now - first >= 80f)
                     {
                         Log.LogInfo("PowerGate: " + p.m_playerName + " has no Power Gate mod - disconnected (RequireClientMod).");
-                        File.AppendAllText(F("powergate_kills.jsonl"),
-                            "{\"t\":\"" + Stamp() + "\",\"boss\":\"-\",\"event\":\"no_mod_disconnect\",\"name\":\"" + J(p.m_playerName) + "\",\"steam\":\"" + J(Steam(p)) + "\"}\n");
+                        File.AppendAllText(FilePath("powergate_kills.jsonl"),
+                            "{\"t\":\"" + Stamp() + "\",\"boss\":\"-\",\"event\":\"no_mod_disconnect\",\"name\":\"" + JsonEscape(p.m_playerName) + "\",\"steam\":\"" + JsonEscape(Steam(p)) + "\"}\n");
                         if (mDisconnect == null) mDisconnect = AccessTools.Method(typeof(ZNet), "Disconnect", new Type[] { typeof(ZNetPeer) });
                         if (mDisconnect != null) mDisconnect.Invoke(ZNet.instance, new object[] { p });
                         else Log.LogError("PowerGate: ZNet.Disconnect not found - cannot remove " + p.m_playerName + " (game update?).");
@@ -490,15 +490,15 @@ namespace Rensatec.Obleno.PowerGate
         {
             try
             {
-                File.AppendAllText(F("powergate_kills.jsonl"),
-                    "{\"t\":\"" + Stamp() + "\",\"boss\":\"" + J(boss) + "\",\"event\":\"blocked_at_stone\",\"name\":\"" + J(who) + "\",\"steam\":\"" + J(steam) + "\"}\n");
+                File.AppendAllText(FilePath("powergate_kills.jsonl"),
+                    "{\"t\":\"" + Stamp() + "\",\"boss\":\"" + JsonEscape(boss) + "\",\"event\":\"blocked_at_stone\",\"name\":\"" + JsonEscape(who) + "\",\"steam\":\"" + JsonEscape(steam) + "\"}\n");
                 Log.LogInfo("PowerGate: blocked " + who + " taking the " + boss + " power (not earned).");
             }
             catch (Exception e) { Log.LogWarning("PowerGate block log: " + e.Message); }
         }
 
         internal static string Stamp() { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"); }
-        internal static string J(string s) { if (s == null) return ""; return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ").Replace("\t", " "); }
+        internal static string JsonEscape(string s) { if (s == null) return ""; return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ").Replace("\t", " "); }
     }
 
     // ---------------------------------------------------------------------
