@@ -315,10 +315,10 @@ namespace Rensatec.Obleno.ControllerBridge
     internal static class SetControlsPatch
     {
         /// <summary>
-        /// 800 is Harmony's Priority.First, so this prefix runs before normal-priority prefixes and
-        /// they see block already cleared.
+        /// Priority.First runs this prefix before normal-priority prefixes, so they see block
+        /// already cleared.
         /// </summary>
-        [HarmonyPrefix, HarmonyPriority(800)]
+        [HarmonyPrefix, HarmonyPriority(Priority.First)]
         private static void Prefix(Player __instance, ref bool block, ref bool blockHold)
         {
             try
