@@ -81,14 +81,14 @@ namespace Rensatec.Obleno.ControllerBridge
                 ZInput zi = ZInput.instance;
                 if (zi != null)
                 {
-                    ZInput.ButtonDef bd = zi.GetButtonDef(action);
-                    ZInput.ButtonDef dd = zi.GetButtonDef(pressButton);
-                    if (bd != null && dd != null)
+                    ZInput.ButtonDef actionDef = zi.GetButtonDef(action);
+                    ZInput.ButtonDef pressDef = zi.GetButtonDef(pressButton);
+                    if (actionDef != null && pressDef != null)
                     {
-                        string a = bd.GetActionPath(true), d = dd.GetActionPath(true);
+                        string actionPath = actionDef.GetActionPath(true), pressPath = pressDef.GetActionPath(true);
                         // An empty path never counts as a match, so two unbound actions are not
                         // treated as the same button.
-                        same = !string.IsNullOrEmpty(a) && a == d;
+                        same = !string.IsNullOrEmpty(actionPath) && actionPath == pressPath;
                     }
                 }
             }
