@@ -54,9 +54,7 @@ namespace Rensatec.PelroRen
         internal static float LevelFactor()
         {
             if (LowFrac >= 0.8f)  return 2f;
-            // Returns 1.5 through BarPerSkillPoint, so changing that constant also changes this
-            // tier.
-            if (LowFrac >= 0.6f)  return BarPerSkillPoint;
+            if (LowFrac >= 0.6f)  return 1.5f;
             if (LowFrac >= 0.4f)  return 1f;
             if (LowFrac >= 0.2f)  return 0.7f;
             if (LowFrac >  0.0f)  return 0.5f;
