@@ -133,9 +133,9 @@ namespace Rensatec.Obleno.TameTags
                 {
                     ZDO t = ZDOMan.instance.GetZDO(id);
                     // only unowned, not released tames of kind 1 get a suggestion
-                    if (t == null || t.GetLong("mtt_owner", 0L) != 0L) continue;
+                    if (t == null || t.GetLong(TameTagsPlugin.K_Owner, 0L) != 0L) continue;
                     if (TameTagsPlugin.KindByPrefab(t.GetPrefab()) != 1) continue;
-                    if (t.GetBool("mtt_released", false)) continue;
+                    if (t.GetBool(TameTagsPlugin.K_Released, false)) continue;
                     Vector3 tp = t.GetPosition();
                     // a ward the tame stands in wins; otherwise the nearest ward within 100 m
                     string onOwner = ""; string near = ""; long nearId = 0; long ownId = 0; bool several = false;
@@ -218,10 +218,10 @@ namespace Rensatec.Obleno.TameTags
                 // The ZDO is taken for this session while the owner fields are written, then
                 // ownership is given up.
                 z.SetOwner(ZDOMan.GetSessionID());
-                z.Set("mtt_owner", pid);
-                z.Set("mtt_ownername", pname);
+                z.Set(TameTagsPlugin.K_Owner, pid);
+                z.Set(TameTagsPlugin.K_OwnerName, pname);
                 // Assigning an owner clears the released flag, so the tame stops being claimable.
-                z.Set("mtt_released", false);
+                z.Set(TameTagsPlugin.K_Released, false);
                 z.SetOwner(0L);
                 reg[z.m_uid] = true;
                 suggest.Remove(z.m_uid);
@@ -254,7 +254,7 @@ namespace Rensatec.Obleno.TameTags
             try
             {
                 StringBuilder sb = new StringBuilder();
-                sb.Append("{\"time\":\"").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).Append("\",\"v\":\"").Append("0.1.0").Append("\",\"tames\":[\n");
+                sb.Append("{\"time\":\"").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).Append("\",\"v\":\"").Append(TameTagsPlugin.Version).Append("\",\"tames\":[\n");
                 bool first = true;
                 foreach (ZDOID id in new List<ZDOID>(reg.Keys))
                 {
@@ -266,11 +266,11 @@ namespace Rensatec.Obleno.TameTags
                     if (kind == 0) { reg.Remove(id); continue; }
                     GameObject pf = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
                     Vector3 pos = z.GetPosition();
-                    long owner = z.GetLong("mtt_owner", 0L);
+                    long owner = z.GetLong(TameTagsPlugin.K_Owner, 0L);
                     // A tame is claimable only when it is unowned and either young (kind 2) or
                     // released.
-                    bool claimable = owner == 0 && (kind == 2 || z.GetBool("mtt_released", false));
-                    sb.Append(first ? "" : ",\n").Append("{\"zdoid\":\"").Append(id.UserID).Append(":").Append(id.ID).Append("\",\"species\":\"").Append(pf != null ? Clean(pf.name) : "?").Append("\",\"name\":\"").Append(Clean(z.GetString(ZDOVars.s_tamedName, ""))).Append("\",\"owner\":\"").Append(Clean(z.GetString("mtt_ownername", ""))).Append("\",\"owner_id\":").Append(owner).Append(",\"young\":").Append(kind == 2 ? "true" : "false").Append(",\"claimable\":").Append(claimable ? "true" : "false").Append(",\"x\":").Append(Mathf.RoundToInt(pos.x)).Append(",\"z\":").Append(Mathf.RoundToInt(pos.z));
+                    bool claimable = owner == 0 && (kind == 2 || z.GetBool(TameTagsPlugin.K_Released, false));
+                    sb.Append(first ? "" : ",\n").Append("{\"zdoid\":\"").Append(id.UserID).Append(":").Append(id.ID).Append("\",\"species\":\"").Append(pf != null ? Clean(pf.name) : "?").Append("\",\"name\":\"").Append(Clean(z.GetString(ZDOVars.s_tamedName, ""))).Append("\",\"owner\":\"").Append(Clean(z.GetString(TameTagsPlugin.K_OwnerName, ""))).Append("\",\"owner_id\":").Append(owner).Append(",\"young\":").Append(kind == 2 ? "true" : "false").Append(",\"claimable\":").Append(claimable ? "true" : "false").Append(",\"x\":").Append(Mathf.RoundToInt(pos.x)).Append(",\"z\":").Append(Mathf.RoundToInt(pos.z));
                     string[] sug;
                     if (owner == 0 && suggest.TryGetValue(id, out sug)) sb.Append(",\"suggest\":\"").Append(Clean(sug[0])).Append("\",\"suggest_id\":\"").Append(sug[1]).Append("\",\"suggest_why\":\"").Append(Clean(sug[2])).Append("\"");
                     sb.Append("}");
