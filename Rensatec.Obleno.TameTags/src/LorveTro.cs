@@ -329,8 +329,8 @@ namespace Rensatec.Obleno.TameTags
                 long own = z.GetLong(TameTagsPlugin.K_Owner, 0L);
                 // An unowned young stage is passed on as "released" because a grown tame (kind 1)
                 // is claimable only while flagged released.
-                __state = own != 0L ? (object)new KeyValuePair<long, string>(own, z.GetString(TameTagsPlugin.K_OwnerName, ""))
-                                    : (object)"released";
+                __state = own != 0L ? new KeyValuePair<long, string>(own, z.GetString(TameTagsPlugin.K_OwnerName, ""))
+                                    : "released";
             }
             catch { }
         }

@@ -78,7 +78,7 @@ namespace Rensatec.Obleno.TameTags
             if (!rpcDone)
             {
                 rpcDone = true;
-                ZRoutedRpc.instance.Register<ZDOID>("mtt_reg", (Action<long, ZDOID>)RPC_Reg);
+                ZRoutedRpc.instance.Register<ZDOID>("mtt_reg", RPC_Reg);
                 TameTagsPlugin.Log.LogInfo("LorveTro server side ready.");
             }
             if (!HasDir()) return;
