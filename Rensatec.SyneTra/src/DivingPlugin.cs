@@ -77,7 +77,7 @@ namespace Rensatec.SyneTra
             catch (Exception e) { Err("swim api", e); }
         }
 
-        private static void SetSub(bool v)
+        private static void SetSubmerged(bool v)
         {
             try { if (apiSubmerged != null) apiSubmerged.Invoke(null, new object[] { v }); } catch { }
         }
@@ -98,7 +98,7 @@ namespace Rensatec.SyneTra
                 {
                     // Clears the submerged flag on death or with no player so the swim add-on is
                     // not left thinking the player is underwater.
-                    if (submerged) { submerged = false; SetSub(false); }
+                    if (submerged) { submerged = false; SetSubmerged(false); }
                     return;
                 }
 
@@ -164,7 +164,7 @@ namespace Rensatec.SyneTra
                 if (diving != submerged)
                 {
                     submerged = diving;
-                    SetSub(diving);
+                    SetSubmerged(diving);
                 }
 
                 // ---- breath (only down deep; surfaces are plenty of air) ----
