@@ -28,13 +28,13 @@ namespace Companions
             return ZNet.instance != null ? "Skald_Return_" + ZNet.instance.GetWorldUID() : null;
         }
 
-        private static string E(string s)
+        private static string Encode(string s)
         {
             // Base64 keeps free text from containing the '|' field separator.
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? ""));
         }
 
-        private static string D(string s)
+        private static string Decode(string s)
         {
             try
             {
@@ -48,14 +48,14 @@ namespace Companions
             }
         }
 
-        private static string F(float f)
+        private static string FormatFloat(float f)
         {
             // Round-trip format in the invariant culture, so the value parses back exactly
             // whatever the locale's decimal mark is.
             return f.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        private static float PF(string s)
+        private static float ParseFloat(string s)
         {
             float v;
             // An unreadable number becomes 0.
@@ -79,13 +79,13 @@ namespace Companions
                 // field is the UTC time of saving, used to count down the timer while away.
                 var f = new[]
                 {
-                    E(d.PrefabName), E(d.Name), E(d.AppearanceSerialized), E(d.OwnerId),
+                    Encode(d.PrefabName), Encode(d.Name), Encode(d.AppearanceSerialized), Encode(d.OwnerId),
                     d.ActionMode.ToString(), d.ActionModeSchema.ToString(),
                     d.Follow ? "1" : "0", d.StayHome ? "1" : "0", d.AutoPickup ? "1" : "0",
                     d.Wander ? "1" : "0", d.IsCommandable ? "1" : "0", d.FormationSlot.ToString(),
-                    d.TombstoneId.ToString(), E(d.SkillsSerialized), F(d.Timer),
-                    d.HasHomePos ? "1" : "0", F(d.HomePos.x), F(d.HomePos.y), F(d.HomePos.z),
-                    E(d.Soul), DateTime.UtcNow.Ticks.ToString()
+                    d.TombstoneId.ToString(), Encode(d.SkillsSerialized), FormatFloat(d.Timer),
+                    d.HasHomePos ? "1" : "0", FormatFloat(d.HomePos.x), FormatFloat(d.HomePos.y), FormatFloat(d.HomePos.z),
+                    Encode(d.Soul), DateTime.UtcNow.Ticks.ToString()
                 };
                 // Overwrites any earlier return kept for this world.
                 p.m_customData[key] = string.Join("|", f);
@@ -196,10 +196,10 @@ namespace Companions
 
                 var d = new CompanionManager.RespawnData
                 {
-                    PrefabName = D(f[0]),
-                    Name = D(f[1]),
-                    AppearanceSerialized = D(f[2]),
-                    OwnerId = D(f[3]),
+                    PrefabName = Decode(f[0]),
+                    Name = Decode(f[1]),
+                    AppearanceSerialized = Decode(f[2]),
+                    OwnerId = Decode(f[3]),
                     ActionMode = int.Parse(f[4]),
                     ActionModeSchema = int.Parse(f[5]),
                     Follow = f[6] == "1",
@@ -209,16 +209,16 @@ namespace Companions
                     IsCommandable = f[10] == "1",
                     FormationSlot = int.Parse(f[11]),
                     TombstoneId = long.Parse(f[12]),
-                    SkillsSerialized = D(f[13]),
+                    SkillsSerialized = Decode(f[13]),
                     HasHomePos = f[15] == "1",
-                    HomePos = new Vector3(PF(f[16]), PF(f[17]), PF(f[18])),
-                    Soul = D(f[19])
+                    HomePos = new Vector3(ParseFloat(f[16]), ParseFloat(f[17]), ParseFloat(f[18])),
+                    Soul = Decode(f[19])
                 };
                 // Wall-clock seconds since saving, including time spent logged out.
                 var elapsed = (DateTime.UtcNow - new DateTime(long.Parse(f[20]), DateTimeKind.Utc)).TotalSeconds;
                 // E.g. a 300 s timer saved 120 s ago leaves 180 s; a timer that ran out while away
                 // still waits 5 s.
-                d.Timer = Mathf.Max(5f, PF(f[14]) - (float)elapsed);
+                d.Timer = Mathf.Max(5f, ParseFloat(f[14]) - (float)elapsed);
                 _checkAt = -1f;
 
                 CompanionsPlugin.Log.LogWarning("[Return] " + d.Name
