@@ -66,7 +66,7 @@ namespace Companions
         private readonly List<KeyValuePair<string, Action>> _items = new List<KeyValuePair<string, Action>>();
         private bool _btnPage;
         private bool _myPage;
-        private GUIStyle _h, _t, _b, _bs, _credit;
+        private GUIStyle _titleStyle, _textStyle, _buttonStyle, _selectedStyle, _credit;
         private void Build(Player p, CompanionSetup c)
         {
             _items.Clear();
@@ -80,18 +80,18 @@ namespace Companions
             if (c != null)
             {
                 // Captured when the row is built and may be null, so each use goes through ?.
-                ZDO z0 = c.GetComponent<ZNetView>()?.GetZDO();
+                ZDO zdo = c.GetComponent<ZNetView>()?.GetZDO();
                 _items.Add(new KeyValuePair<string, Action>("Follow me", delegate { Own(c); SkaldOrders.Wake(c, "Ops: follow");
-                    SkaldLife.OwnerTookOver(c, z0, "Ops: follow");
+                    SkaldLife.OwnerTookOver(c, zdo, "Ops: follow");
                     // An action mode of 0 is what Status treats as no special mode.
-                    z0?.Set(CompanionSetup.ActionModeHash, 0, false);
+                    zdo?.Set(CompanionSetup.ActionModeHash, 0, false);
                     c.SetStayHome(false); c.SetFollow(true); c.ApplyFollowMode(0, false); _msg = "Following you."; }));
                 _items.Add(new KeyValuePair<string, Action>("Stay here", delegate { Own(c); SkaldOrders.Wake(c, "Ops: stay");
-                    SkaldLife.OwnerTookOver(c, z0, "Ops: stay");
-                    z0?.Set(CompanionSetup.ActionModeHash, 0, false);
+                    SkaldLife.OwnerTookOver(c, zdo, "Ops: stay");
+                    zdo?.Set(CompanionSetup.ActionModeHash, 0, false);
                     c.SetFollow(false); _msg = "Waiting here."; }));
                 if (c.HasHomePosition())
-                    _items.Add(new KeyValuePair<string, Action>("Go home", delegate { Own(c); SkaldOrders.Wake(c, "Ops: home"); z0?.Set(CompanionSetup.ActionModeHash, 0, false); c.SetFollow(false); c.SetStayHome(true); _msg = "Heading home (Stay Home is on)."; }));
+                    _items.Add(new KeyValuePair<string, Action>("Go home", delegate { Own(c); SkaldOrders.Wake(c, "Ops: home"); zdo?.Set(CompanionSetup.ActionModeHash, 0, false); c.SetFollow(false); c.SetStayHome(true); _msg = "Heading home (Stay Home is on)."; }));
                 CompanionRest rs = c.GetComponent<CompanionRest>();
                 if (rs != null && (rs.IsResting || rs.IsNavigating))
                     _items.Add(new KeyValuePair<string, Action>("Wake up", delegate { Own(c); _msg = SkaldOrders.Wake(c, "Ops: wake") ? "Awake." : "Already awake."; }));
@@ -159,8 +159,8 @@ namespace Companions
         private void ReleaseAny(Player p, CompanionSetup c)
         {
             if (c == null) { Release(p); return; }
-            ZNetView zz = c.GetComponent<ZNetView>();
-            ZDO z = zz?.GetZDO();
+            ZNetView view = c.GetComponent<ZNetView>();
+            ZDO z = view?.GetZDO();
             // A companion with no ZDO is treated the same as one owned by someone else.
             if (z == null || !SkaldPerms.IsOwner(z, p)) { _msg = "Only the owner can release this companion."; return; }
             string name = SkaldSight.Name(c);
@@ -187,7 +187,7 @@ namespace Companions
             Close();
             // Unity defers Destroy to the end of the frame, so this line still runs after Close
             // removed the panel's GameObject.
-            if (zz != null) zz.Destroy();
+            if (view != null) view.Destroy();
         }
 
         private void Release(Player p)
@@ -202,14 +202,14 @@ namespace Companions
             // The key includes the world UID, so each world keeps its own lost-companion entry in
             // the player's custom data.
             string lostKey = ZNet.instance != null ? "Skald_Companion_" + ZNet.instance.GetWorldUID() : null;
-            string tmp;
-            if (lostKey == null || !p.m_customData.TryGetValue(lostKey, out tmp)) { _msg = "Nothing to release."; return; }
+            string lostName;
+            if (lostKey == null || !p.m_customData.TryGetValue(lostKey, out lostName)) { _msg = "Nothing to release."; return; }
             p.m_customData.Remove(lostKey);
             CompanionManager.CancelFor(p.GetPlayerID().ToString());
             // Save the profile so the removal of the lost-companion entry is written to disk.
             Game.instance?.SavePlayerProfile(false, false);
-            CompanionsPlugin.Log.LogWarning("[NewCompanion] Player released lost companion \"" + tmp + "\" from the Ops panel (memory, brain and knowledge carry over)");
-            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(tmp + " has been released.\nPress J to create a new companion - your new companion keeps the memories, brain and knowledge."));
+            CompanionsPlugin.Log.LogWarning("[NewCompanion] Player released lost companion \"" + lostName + "\" from the Ops panel (memory, brain and knowledge carry over)");
+            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(lostName + " has been released.\nPress J to create a new companion - your new companion keeps the memories, brain and knowledge."));
             Close();
         }
         private float _findAt = -1f;
@@ -264,18 +264,18 @@ namespace Companions
             }
 
             // Choose with the controller's stick / D-pad or the arrow keys.
-            float vy2 = 0f;
+            float vertical = 0f;
             Gamepad gp = Pad();
             if (gp != null)
             {
                 // Stick up is positive y, but up must move toward index 0, so y is negated. The
                 // D-pad overrides the stick.
-                try { vy2 = -gp.leftStick.ReadValue().y; if (gp.dpad.down.isPressed) vy2 = 1f; else if (gp.dpad.up.isPressed) vy2 = -1f; }
+                try { vertical = -gp.leftStick.ReadValue().y; if (gp.dpad.down.isPressed) vertical = 1f; else if (gp.dpad.up.isPressed) vertical = -1f; }
                 catch (Exception) { }
             }
             // Arrow keys override the controller when both are used.
-            if (Input.GetKey(KeyCode.DownArrow)) vy2 = 1f; else if (Input.GetKey(KeyCode.UpArrow)) vy2 = -1f;
-            if (Mathf.Abs(vy2) > 0.5f)
+            if (Input.GetKey(KeyCode.DownArrow)) vertical = 1f; else if (Input.GetKey(KeyCode.UpArrow)) vertical = -1f;
+            if (Mathf.Abs(vertical) > 0.5f)
             {
                 // The first frame past half deflection moves at once. While held, it then moves
                 // every 0.22 s. Letting go resets _repeat to 0, so the next push moves
@@ -284,8 +284,8 @@ namespace Companions
                 {
                     // My options always has four rows (MyLines). The +4 keeps the result
                     // non-negative: row 0 moving up gives (0 - 1 + 4) % 4 = 3.
-                    if (_myPage) _mySel = (_mySel + (vy2 > 0 ? 1 : -1) + 4) % 4;
-                    else _sel += vy2 > 0 ? 1 : -1;
+                    if (_myPage) _mySel = (_mySel + (vertical > 0 ? 1 : -1) + 4) % 4;
+                    else _sel += vertical > 0 ? 1 : -1;
                     _repeat = 0.22f;
                 }
                 _repeat -= Time.unscaledDeltaTime;
@@ -367,9 +367,9 @@ namespace Companions
         {
             if (c == null)
             {
-                string n0 = SkaldCall.StoredName();
-                if (n0.Length == 0) return "You have no companion in this world - press J to make one.";
-                return n0 + " is far away (not loaded near you). HELP calls them to you.";
+                string storedName = SkaldCall.StoredName();
+                if (storedName.Length == 0) return "You have no companion in this world - press J to make one.";
+                return storedName + " is far away (not loaded near you). HELP calls them to you.";
             }
             ZDO z = c.GetComponent<ZNetView>()?.GetZDO();
             Character ch = c.GetComponent<Character>();
@@ -422,18 +422,18 @@ namespace Companions
             if (p == null) return;
             // GUI.skin can only be read inside OnGUI, so the styles are built lazily on the first
             // call and then reused.
-            if (_h == null)
+            if (_titleStyle == null)
             {
-                _h = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold };
-                _h.normal.textColor = new Color(1f, 0.85f, 0.40f);
-                _t = new GUIStyle(GUI.skin.label) { fontSize = 16, wordWrap = true, richText = true };
-                _t.normal.textColor = Color.white;
-                _b = new GUIStyle(GUI.skin.button) { fontSize = 17, alignment = TextAnchor.MiddleLeft };
-                _b.normal.textColor = Color.white;
-                _b.richText = true; // the admin-only Settings line is greyed with a colour tag
-                _bs = new GUIStyle(_b);
-                _bs.normal.textColor = new Color(1f, 0.85f, 0.40f);
-                _bs.fontStyle = FontStyle.Bold;
+                _titleStyle = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold };
+                _titleStyle.normal.textColor = new Color(1f, 0.85f, 0.40f);
+                _textStyle = new GUIStyle(GUI.skin.label) { fontSize = 16, wordWrap = true, richText = true };
+                _textStyle.normal.textColor = Color.white;
+                _buttonStyle = new GUIStyle(GUI.skin.button) { fontSize = 17, alignment = TextAnchor.MiddleLeft };
+                _buttonStyle.normal.textColor = Color.white;
+                _buttonStyle.richText = true; // the admin-only Settings line is greyed with a colour tag
+                _selectedStyle = new GUIStyle(_buttonStyle);
+                _selectedStyle.normal.textColor = new Color(1f, 0.85f, 0.40f);
+                _selectedStyle.fontStyle = FontStyle.Bold;
                 _credit = new GUIStyle(GUI.skin.label) { fontSize = 12, fontStyle = FontStyle.Italic, alignment = TextAnchor.UpperRight };
                 _credit.normal.textColor = new Color(0.85f, 0.65f, 0.25f, 0.9f);
             }
@@ -449,19 +449,19 @@ namespace Companions
             float w = Mathf.Min(620f, Screen.width - 40f);
             float rowH = 34f;
             // Main page height example: 10 items give 210 + 10 × 38 + 40 = 630 px.
-            float hh = _myPage ? 360f
+            float height = _myPage ? 360f
                 : _btnPage ? Mathf.Min(Screen.height - 40f, 700f)
                 : 210f + _items.Count * (rowH + 4f) + 40f;
             // Centred horizontally and vertically, with the top kept at least 20 px from the
             // screen edge.
-            Rect r = new Rect((Screen.width - w) / 2f, Mathf.Max(20f, (Screen.height - hh) / 2f), w, hh);
-            Color oc = GUI.color;
+            Rect r = new Rect((Screen.width - w) / 2f, Mathf.Max(20f, (Screen.height - height) / 2f), w, height);
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.85f, 0.65f, 0.25f, 1f);
             GUI.DrawTexture(new Rect(r.x - 2f, r.y - 2f, r.width + 4f, r.height + 4f), Texture2D.whiteTexture);
             GUI.color = new Color(0.06f, 0.07f, 0.09f, 0.97f);
             GUI.DrawTexture(r, Texture2D.whiteTexture);
-            GUI.color = oc;
-            GUI.Label(new Rect(r.x + 16f, r.y + 10f, w - 32f, 28f), "Companion Ops", _h);
+            GUI.color = oldColor;
+            GUI.Label(new Rect(r.x + 16f, r.y + 10f, w - 32f, 28f), "Companion Ops", _titleStyle);
             GUI.Label(new Rect(r.xMax - 340f, r.y + 14f, 324f, 20f), "QuareTec · crafted by Rowan Hale", _credit);
 
             if (_myPage)
@@ -471,30 +471,30 @@ namespace Companions
                 {
                     bool on = i == _mySel;
                     // A mouse click both selects the row and applies it.
-                    if (GUI.Button(new Rect(r.x + 16f, r.y + 50f + i * 42f, w - 32f, 36f), (on ? "▶ " : "   ") + rows[i], on ? _bs : _b)) { _mySel = i; MyToggle(); }
+                    if (GUI.Button(new Rect(r.x + 16f, r.y + 50f + i * 42f, w - 32f, 36f), (on ? "▶ " : "   ") + rows[i], on ? _selectedStyle : _buttonStyle)) { _mySel = i; MyToggle(); }
                 }
                 GUI.Label(new Rect(r.x + 16f, r.y + 60f + rows.Length * 42f, w - 32f, 60f),
-                    "Up / down = choose   A / Enter = change   B / Esc = close" + (SkaldRules.IsAdmin ? "" : "\nEverything else is set by the server admins."), _t);
+                    "Up / down = choose   A / Enter = change   B / Esc = close" + (SkaldRules.IsAdmin ? "" : "\nEverything else is set by the server admins."), _textStyle);
                 return;
             }
 
             if (_btnPage)
             {
-                GUI.Label(new Rect(r.x + 16f, r.y + 42f, w - 32f, hh - 100f), SkaldHints.FullList(), _t);
-                if (GUI.Button(new Rect(r.x + 16f, r.yMax - 50f, w - 32f, 34f), "Back  (A / Enter)", _bs)) _btnPage = false;
+                GUI.Label(new Rect(r.x + 16f, r.y + 42f, w - 32f, height - 100f), SkaldHints.FullList(), _textStyle);
+                if (GUI.Button(new Rect(r.x + 16f, r.yMax - 50f, w - 32f, 34f), "Back  (A / Enter)", _selectedStyle)) _btnPage = false;
                 return;
             }
 
-            GUI.Label(new Rect(r.x + 16f, r.y + 42f, w - 32f, 140f), Status(p, c), _t);
+            GUI.Label(new Rect(r.x + 16f, r.y + 42f, w - 32f, 140f), Status(p, c), _textStyle);
             float y = r.y + 186f;
             for (int i = 0; i < _items.Count; i++)
             {
                 bool on = i == _sel;
                 // A mouse click both selects the row and runs it.
-                if (GUI.Button(new Rect(r.x + 16f, y, w - 32f, rowH), (on ? "▶ " : "   ") + _items[i].Key, on ? _bs : _b)) { _sel = i; Run(_items[i]); }
+                if (GUI.Button(new Rect(r.x + 16f, y, w - 32f, rowH), (on ? "▶ " : "   ") + _items[i].Key, on ? _selectedStyle : _buttonStyle)) { _sel = i; Run(_items[i]); }
                 y += rowH + 4f;
             }
-            GUI.Label(new Rect(r.x + 16f, y + 2f, w - 32f, 36f), _msg.Length > 0 ? _msg : "D-pad / stick or arrows = choose   A / Enter = press   B / Esc = close", _t);
+            GUI.Label(new Rect(r.x + 16f, y + 2f, w - 32f, 36f), _msg.Length > 0 ? _msg : "D-pad / stick or arrows = choose   A / Enter = press   B / Esc = close", _textStyle);
         }
     }
 
