@@ -27,9 +27,9 @@ namespace Companions
             "BeltStrength", "BeltYmir_TW", "InfusedBeltStrength",
         };
 
-        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> fUtil =
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> _utilityItem =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_utilityItem");
-        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> fAmmo =
+        private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> _ammoItem =
             AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_ammoItem");
 
         internal static bool IsWorn(ItemDrop.ItemData it) => it != null && it.m_customData != null && it.m_customData.ContainsKey(WornKey);
@@ -59,16 +59,16 @@ namespace Companions
             float v = CompanionTierData.MaxCarryWeight;
             if (inv == null) return v;
             if (ReferenceEquals(inv, _cacheInv) && Time.frameCount == _cacheFrame) return _cacheMax;
-            float bonus = 0f, metal = 0f;
+            float bonus = 0f, halfWeight = 0f;
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
                 if (it != null && (it.m_equipped || IsWorn(it)))
                 {
                     bonus += CarryBonus(it);
                     // Adding half the weight back means worn gear costs only half its weight
                     // against the limit.
-                    metal += it.GetWeight() * 0.5f;
+                    halfWeight += it.GetWeight() * 0.5f;
                 }
-            _cacheInv = inv; _cacheFrame = Time.frameCount; _cacheMax = v + bonus + metal;
+            _cacheInv = inv; _cacheFrame = Time.frameCount; _cacheMax = v + bonus + halfWeight;
             return _cacheMax;
         }
 
@@ -101,7 +101,7 @@ namespace Companions
             Inventory inv = h.GetInventory();
             if (inv == null) return;
             SEMan se = h.GetSEMan();
-            ItemDrop.ItemData util = fUtil(h);
+            ItemDrop.ItemData util = _utilityItem(h);
             // The real slot's item is counted first, so no extra can duplicate its prefab or its
             // one-belt family.
             bool haveOneBelt = util != null && OneBelt.Contains(Prefab(util));
@@ -151,9 +151,9 @@ namespace Companions
                     it.m_equipped = true;
                     // The effect is added only when missing, so the 2-second tick does not add it
                     // again.
-                    StatusEffect se2 = it.m_shared.m_equipStatusEffect;
-                    if (se != null && se2 != null && !se.HaveStatusEffect(se2.NameHash()))
-                        se.AddStatusEffect(se2, false, 0, 0f, -1);
+                    StatusEffect effect = it.m_shared.m_equipStatusEffect;
+                    if (se != null && effect != null && !se.HaveStatusEffect(effect.NameHash()))
+                        se.AddStatusEffect(effect, false, 0, 0f, -1);
                 }
             }
         }
@@ -165,9 +165,9 @@ namespace Companions
         private static void Unwear(Humanoid h, ItemDrop.ItemData it)
         {
             it.m_customData.Remove(WornKey);
-            if (!ReferenceEquals(it, fUtil(h))) it.m_equipped = false; // the real utility slot belongs to vanilla unequip logic
+            if (!ReferenceEquals(it, _utilityItem(h))) it.m_equipped = false; // the real utility slot belongs to vanilla unequip logic
             SEMan se = h.GetSEMan();
-            if (se != null && it.m_shared.m_equipStatusEffect != null && it.m_shared.m_equipStatusEffect != fUtil(h)?.m_shared.m_equipStatusEffect)
+            if (se != null && it.m_shared.m_equipStatusEffect != null && it.m_shared.m_equipStatusEffect != _utilityItem(h)?.m_shared.m_equipStatusEffect)
                 se.RemoveStatusEffect(it.m_shared.m_equipStatusEffect.NameHash(), false);
             CompanionsPlugin.Log.LogInfo("[Slots] took off " + it.m_shared.m_name.Replace("$item_", "") + " (extra utility slot)");
         }
@@ -181,7 +181,7 @@ namespace Companions
         {
             ItemDrop.ItemData w = h.GetCurrentWeapon();
             if (w == null || string.IsNullOrEmpty(w.m_shared.m_ammoType)) return;
-            ItemDrop.ItemData cur = fAmmo(h);
+            ItemDrop.ItemData cur = _ammoItem(h);
             Inventory inv = h.GetInventory();
             if (cur != null && cur.m_stack > 0 && inv.ContainsItem(cur) && cur.m_shared.m_ammoType == w.m_shared.m_ammoType) return;
             ItemDrop.ItemData best = null;
