@@ -35,8 +35,8 @@ namespace Companions
         /// Next allowed send time per instance id, one map for transform sends and one for
         /// animation sends, so each is limited on its own.
         /// </summary>
-        private static readonly Dictionary<int, float> _nextT = new Dictionary<int, float>();
-        private static readonly Dictionary<int, float> _nextA = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> _nextTransform = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> _nextAnimation = new Dictionary<int, float>();
 
         /// <summary>The named string fields that are measured in the log.</summary>
         private static readonly string[] StringKeys =
@@ -109,8 +109,8 @@ namespace Companions
             return true;
         }
 
-        internal static bool DueTransform(Component c) { return Due(_nextT, c); }
-        internal static bool DueAnimation(Component c) { return Due(_nextA, c); }
+        internal static bool DueTransform(Component c) { return Due(_nextTransform, c); }
+        internal static bool DueAnimation(Component c) { return Due(_nextAnimation, c); }
 
         /// <summary>Once a minute: logs the size of the owner's companion's network object.</summary>
         internal static void Tick()
