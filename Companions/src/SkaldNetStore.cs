@@ -15,7 +15,7 @@ namespace Companions
     internal static class SkaldNetStore
     {
         /// <summary>
-        /// One store per companion file id. V is keyed by stable hash. Dirty marks unsaved changes,
+        /// One store per companion file id. Values is keyed by stable hash. Dirty marks unsaved changes,
         /// Backed means the one-time backup was already attempted in this session, and Unbacked
         /// that it failed.
         /// </summary>
@@ -26,7 +26,7 @@ namespace Companions
             public bool Dirty;
             public bool Backed;
             public bool Unbacked;
-            public readonly Dictionary<int, string> V = new Dictionary<int, string>();
+            public readonly Dictionary<int, string> Values = new Dictionary<int, string>();
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Companions
                             {
                                 // A bad Base64 value throws out of the loop; the lines read before
                                 // it stay in the store.
-                                s.V[kv.Key] = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(t + 1)));
+                                s.Values[kv.Key] = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(t + 1)));
                             }
                         }
                     }
@@ -173,9 +173,9 @@ namespace Companions
 
                 string mine;
                 // The file's value wins; the object's value only fills a missing or empty entry.
-                if (!s.V.TryGetValue(kv.Key, out mine) || mine.Length == 0)
+                if (!s.Values.TryGetValue(kv.Key, out mine) || mine.Length == 0)
                 {
-                    s.V[kv.Key] = v;
+                    s.Values[kv.Key] = v;
                     s.Dirty = true;
                 }
 
@@ -222,7 +222,7 @@ namespace Companions
                 Pull(z, s);
                 string v;
                 // A field never set reads as empty.
-                return s.V.TryGetValue(hash, out v) ? v : "";
+                return s.Values.TryGetValue(hash, out v) ? v : "";
             }
             catch (Exception e)
             {
@@ -246,12 +246,12 @@ namespace Companions
                 // Null is kept as an empty string.
                 value = value ?? "";
                 string cur;
-                if (s.V.TryGetValue(hash, out cur) && cur == value)
+                if (s.Values.TryGetValue(hash, out cur) && cur == value)
                 {
                     return;   // rewriting the same thing would mark it every time, costing a save for nothing
                 }
 
-                s.V[hash] = value;
+                s.Values[hash] = value;
                 s.Dirty = true;
             }
             catch (Exception e)
@@ -268,7 +268,7 @@ namespace Companions
                 foreach (var kv in Keys)
                 {
                     string v;
-                    if (s.V.TryGetValue(kv.Key, out v))
+                    if (s.Values.TryGetValue(kv.Key, out v))
                     {
                         b.Append(kv.Value).Append('\t')
                             .Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(v))).Append('\n');
@@ -360,7 +360,7 @@ namespace Companions
         /// <summary>
         /// Counts characters, not bytes, of the fields still on the object.
         /// </summary>
-        internal static int BigBytes(ZDO z)
+        internal static int CharsOnObject(ZDO z)
         {
             var n = 0;
             if (z == null)
