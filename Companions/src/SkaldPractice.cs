@@ -23,10 +23,10 @@ namespace Companions
         internal enum Act { None = -1, Rest = 0, Run = 1, Jump = 2, Sneak = 3, Swim = 4, Weapon = 5, Bow = 6, Block = 7 }
         private const int N = 8;
         /// <summary>
-        /// Only one drill runs at a time across all companions. _c is the companion doing it.
+        /// Only one drill runs at a time across all companions. _drillCompanion is the companion doing it.
         /// </summary>
         internal static Act Current = Act.None;
-        private static CompanionSetup _c;
+        private static CompanionSetup _drillCompanion;
         private static float _until, _startProg, _startAt, _nextStep, _nextTry;
         private static float _anchorSince;
         private static float _blockTimer;
@@ -294,10 +294,10 @@ namespace Companions
         private static void Finish(string why)
         {
             Act a = Current;
-            CompanionSetup c = _c;
+            CompanionSetup c = _drillCompanion;
             // State is cleared first so that a Stop from inside this method, or a later Tick, sees
             // no drill. With a null companion, Training is false and the wait is 60 s.
-            Current = Act.None; _c = null;
+            Current = Act.None; _drillCompanion = null;
             _nextTry = Time.time + (Training(c) ? 2f : 60f);
             if (c == null) return;
             CompanionAI ai = c.GetComponent<CompanionAI>();
@@ -333,7 +333,7 @@ namespace Companions
         private static void Begin(CompanionSetup c, Act a, float secs, string why)
         {
             Player p = Player.m_localPlayer;
-            Current = a; _c = c; _startAt = Time.time; _until = Time.time + secs; _nextStep = 0f; _shots = 0; _blockTimer = 0f; _drillItem = null;
+            Current = a; _drillCompanion = c; _startAt = Time.time; _until = Time.time + secs; _nextStep = 0f; _shots = 0; _blockTimer = 0f; _drillItem = null;
             _drillSkill = SkillOf(c, a);
             // Weapon and Bow replace the skill from SkillOf with that of the chosen item. A Bow
             // drill with no usable bow keeps Bows and a null item, and Step then only waits.
@@ -361,11 +361,11 @@ namespace Companions
                 if (Vector3.Distance(p.transform.position, _anchor) > 6f) { _anchor = p.transform.position; _anchorSince = Time.time; }
                 if (Current != Act.None)
                 {
-                    if (_c == null) { Current = Act.None; return; }
-                    string stop = Blocked(_c, p);
+                    if (_drillCompanion == null) { Current = Act.None; return; }
+                    string stop = Blocked(_drillCompanion, p);
                     if (stop != null) { Finish(stop); return; }
                     if (Time.time > _until) { Finish("time up"); return; }
-                    Step(_c, p, dt);
+                    Step(_drillCompanion, p, dt);
                     return;
                 }
                 if (Time.time < _nextTry) return;
@@ -490,8 +490,8 @@ namespace Companions
                     }
                     if (me.InAttack()) { _nextStep = Time.time + 0.3f; break; }
                     // a flat shot at the ground ahead, fired without the bow draw
-                    Vector3 range = me.transform.forward; range.y = 0f;
-                    Vector3 aim = me.transform.position + range.normalized * UnityEngine.Random.Range(12f, 16f);
+                    Vector3 ahead = me.transform.forward; ahead.y = 0f;
+                    Vector3 aim = me.transform.position + ahead.normalized * UnityEngine.Random.Range(12f, 16f);
                     if (ZoneSystem.instance != null) aim.y = ZoneSystem.instance.GetGroundHeight(aim);
                     me.SetLookDir((aim - me.GetEyePoint()).normalized, 0f);
                     Attack a = _drillItem.m_shared.m_attack;
