@@ -306,12 +306,12 @@ namespace Companions
         {
             // Only a fireplace within 4 m of the station counts, and not one she could not reach lately. The nearest
             // one wins.
-            Fireplace best = null; float d0 = 4f;
+            Fireplace best = null; float bestDist = 4f;
             foreach (var f in SkaldCache.All<Fireplace>(5f))
             {
                 if (f == null || Skipped(f)) continue;
                 float d = Vector3.Distance(f.transform.position, cs.transform.position);
-                if (d < d0) { d0 = d; best = f; }
+                if (d < bestDist) { bestDist = d; best = f; }
             }
             return best;
         }
