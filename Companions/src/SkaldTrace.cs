@@ -587,15 +587,15 @@ namespace Companions
     /// </summary>
     internal sealed class SkaldPointer : MonoBehaviour
     {
-        private static SkaldPointer _i;
+        private static SkaldPointer _instance;
         internal static void Ensure()
         {
-            if (_i != null) return;
+            if (_instance != null) return;
             var go = new GameObject("Skald_Pointer");
             // The object survives scene loads. If it is destroyed anyway, Unity's null check in
             // Ensure makes a new one.
             UnityEngine.Object.DontDestroyOnLoad(go);
-            _i = go.AddComponent<SkaldPointer>();
+            _instance = go.AddComponent<SkaldPointer>();
         }
 
         /// <summary>
