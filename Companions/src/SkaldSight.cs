@@ -77,7 +77,7 @@ namespace Companions
                     if (t == null || t == me || t.IsDead() || t.IsPlayer() || t.IsTamed()) continue;
                     if (t.GetComponent<CompanionSetup>() != null) continue;
                     if (!BaseAI.IsEnemy(me, t)) continue;
-                    string pref = ((UnityEngine.Object)t.gameObject).name;
+                    string pref = t.gameObject.name;
                     // These are prefix matches, so every prefab whose name starts with these words
                     // is skipped too.
                     if (pref.StartsWith("Deer") || pref.StartsWith("Hare") || pref.StartsWith("Chicken")) continue;
@@ -104,7 +104,7 @@ namespace Companions
                 _last[id] = best;
                 if (best != null)
                 {
-                    int tid = ((UnityEngine.Object)best).GetInstanceID();
+                    int tid = best.GetInstanceID();
                     int prev;
                     // A sighting is logged only when the pick differs from the last one logged.
                     // Losing the same target and finding it again is not logged twice.

@@ -55,7 +55,7 @@ namespace Companions
             var ai = c.GetComponent<CompanionAI>();
             var harvest = c.GetComponent<HarvestController>();
             var rest = c.GetComponent<CompanionRest>();
-            int mode = z.GetInt(CompanionSetup.ActionModeHash, (int)CompanionActionMode.Follow);
+            int mode = z.GetInt(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
             string job = "mode" + mode;
             // The job reads like "mode0/harvest-moving/resting", so the command and the current
             // activity change independently.
