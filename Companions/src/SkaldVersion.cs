@@ -37,7 +37,7 @@ namespace Companions
             try
             {
                 // Target 0 sends the announcement to every peer.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, new object[] { "0.11.33.4", Player.m_localPlayer?.GetPlayerName() ?? "?" });
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, new object[] { CompanionsPlugin.PluginVersion, Player.m_localPlayer?.GetPlayerName() ?? "?" });
             }
             catch (Exception ex)
             {
@@ -52,7 +52,7 @@ namespace Companions
                 // Players are told apart by name, so a peer with the same name as the local player
                 // is ignored.
                 if (Player.m_localPlayer == null || who == Player.m_localPlayer.GetPlayerName()) return;
-                if (version == "0.11.33.4")
+                if (version == CompanionsPlugin.PluginVersion)
                 {
                     CompanionsPlugin.Log.LogInfo("[Version] " + who + " runs Skald " + version + " - same as you");
                     return;
@@ -61,8 +61,8 @@ namespace Companions
                 // player see this version. _warned limits each side to one reply per pair.
                 if (_warned.Add(who + version))
                 {
-                    CompanionsPlugin.Log.LogError("[Version] MISMATCH: " + who + " runs QuareTec " + version + ", you run 0.11.33.4 - companions may behave differently near each other. Update from the Obleno pack.");
-                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, SkaldWrap.W("QuareTec version mismatch: " + who + " has " + version + ", you have 0.11.33.4.\nUpdate from the Obleno pack."), 0, null, false);
+                    CompanionsPlugin.Log.LogError("[Version] MISMATCH: " + who + " runs QuareTec " + version + ", you run " + CompanionsPlugin.PluginVersion + " - companions may behave differently near each other. Update from the Obleno pack.");
+                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, SkaldWrap.W("QuareTec version mismatch: " + who + " has " + version + ", you have " + CompanionsPlugin.PluginVersion + ".\nUpdate from the Obleno pack."), 0, null, false);
                     Announce();
                 }
             }
