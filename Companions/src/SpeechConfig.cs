@@ -82,8 +82,7 @@ namespace Companions
             try
             {
                 // The output is pretty-printed so people can edit it by hand.
-                string json = JsonUtility.ToJson(_instance, true);
-                File.WriteAllText(path, json);
+                File.WriteAllText(path, JsonUtility.ToJson(_instance, true));
                 CompanionsPlugin.Log.LogInfo("[Speech] Created default " + path);
             }
             catch (System.Exception ex)
