@@ -79,7 +79,7 @@ namespace Companions
                             PortalPatches.WarpCompanion(zz.m_uid, me);
                         }
                         CompanionsPlugin.Log.LogInfo($"[Call] {why}: {nm0} was loaded {d0:F0} m away - following you now");
-                        p.Message(MessageHud.MessageType.Center, SkaldWrap.W(nm0 + " is coming."));
+                        p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(nm0 + " is coming."));
                         return;
                 }
                 // Not loaded: use the name stored on the player for this world.
@@ -90,11 +90,11 @@ namespace Companions
                 {
                     CompanionsPlugin.Log.LogInfo($"[Call] {why}: {nm} has fallen - returns in {fall:F0} s (or hold E at her grave)");
                     // The delay is rounded up to whole minutes, e.g. 61 s shows as 2 min.
-                    p.Message(MessageHud.MessageType.Center, SkaldWrap.W(nm + " has fallen and comes back in " + Mathf.CeilToInt(fall / 60f) +
+                    p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(nm + " has fallen and comes back in " + Mathf.CeilToInt(fall / 60f) +
                         " min.\nOr go to the grave and HOLD E for 7 s to revive them now."));
                     return;
                 }
-                p.Message(MessageHud.MessageType.Center, SkaldWrap.W("Calling " + nm + "..."));
+                p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Calling " + nm + "..."));
                 string me2 = p.GetPlayerID().ToString();
                 bool anyway0 = SkaldMetal.CallAnywayArmed;
                 if (anyway0) SkaldMetal.RefusedAt = -99f;         // consume the call-anyway consent
@@ -142,13 +142,13 @@ namespace Companions
                     comp.SetStayHome(false); comp.SetFollow(true);
                     comp.ApplyFollowMode(0, false);
                     CompanionsPlugin.Log.LogInfo($"[Call] {name} arrived after {t:F0} s");
-                    p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " is here."));
+                    p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " is here."));
                     CompanionTalk.Bark(comp.gameObject, "called");
                     yield break;
                 }
             }
             CompanionsPlugin.Log.LogWarning($"[Call] {name} did not arrive within 20 s");
-            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " did not come.\nHold J -> Find my companion to see where they are.\nIf they died and their grave is gone: Hold J -> Release / start over."));
+            p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " did not come.\nHold J -> Find my companion to see where they are.\nIf they died and their grave is gone: Hold J -> Release / start over."));
         }
 
         // Runs on the server and works on companions anywhere in the world.
@@ -340,7 +340,7 @@ namespace Companions
         private static void Heard(Player me, string text)
         {
             CompanionsPlugin.Log.LogInfo("[Voice] heard: \"" + text + "\"");
-            me.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W("You (voice): " + text));
+            me.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap("You (voice): " + text));
             CompanionSetup comp = SkaldCall.LoadedOwn(me);
             if (comp == null) CompanionsPlugin.Log.LogInfo("[Voice] your companion is not loaded near you - only \"come here\" can reach her from far away");
             else if (Vector3.Distance(comp.transform.position, me.transform.position) > 40f) CompanionsPlugin.Log.LogInfo("[Voice] she is more than 40 m away - she only hears you within 40 m");

@@ -41,7 +41,7 @@ namespace Companions
             CompanionsPlugin.Log.LogError("[Guard] Anomaly Detected - QuareTec " + part + " failed 5 times in a minute and switched itself OFF for this session (last error: " + e.GetType().Name + ": " + e.Message + "). The rest keeps running. Send this log.\n" + e.StackTrace);
             var l = Player.m_localPlayer;
             if (l != null) l.Message(MessageHud.MessageType.TopLeft,
-                SkaldWrap.W("Companion: '" + part + "' had repeated errors and was switched off for this session (see the companion log)."), 0, null);
+                SkaldWrap.Wrap("Companion: '" + part + "' had repeated errors and was switched off for this session (see the companion log)."), 0, null);
         }
 
         // run one piece of optional work and survive its failure

@@ -44,7 +44,7 @@ namespace Companions
             if (z == null || p == null || InventoryGui.instance == null) return;
             if ((SkaldPerms.For(z, p) & SkaldPerm.Inventory) == 0)
             {
-                p.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldSight.Name(c) + "'s bag is for " + SkaldPerms.OwnerName(z) + " only."));
+                p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldSight.Name(c) + "'s bag is for " + SkaldPerms.OwnerName(z) + " only."));
                 return;
             }
             InventoryGui.instance.Show(bag, 1);

@@ -129,7 +129,7 @@ namespace Companions
             CompanionsPlugin.Instance.StartCoroutine(SkaldSlots.RestoreSoon(go));
             SkaldReturnSave.Clear("she returned");
             CompanionsPlugin.Log.LogInfo("[Return] " + d.Name + " is back beside " + owner.GetPlayerName());
-            if (owner == Player.m_localPlayer) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(d.Name + " is back."));
+            if (owner == Player.m_localPlayer) owner.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(d.Name + " is back."));
             return true;
         }
     }

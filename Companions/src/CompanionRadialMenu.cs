@@ -24,7 +24,7 @@ namespace Companions
             ZDO z = c.GetComponent<ZNetView>()?.GetZDO();
             if (z == null || (!SkaldPerms.IsOwner(z, p) && (SkaldPerms.For(z, p) & SkaldPerm.Commands) == 0))
             {
-                p.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldSight.Name(c) + " takes orders from " + SkaldPerms.OwnerName(z) + " only."));
+                p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldSight.Name(c) + " takes orders from " + SkaldPerms.OwnerName(z) + " only."));
                 return;
             }
             if (Instance == null)
@@ -77,7 +77,7 @@ namespace Companions
 
         private static void Tell(Player p, CompanionSetup c, string what)
         {
-            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldSight.Name(c) + " " + what));
+            p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldSight.Name(c) + " " + what));
             CompanionTalk.Bark(c.gameObject, "action");
         }
 

@@ -85,7 +85,7 @@ namespace Companions
             }
             CompanionManager.QueueRespawn(d);
             Player owner = SkaldDirector.Owner(GetComponent<CompanionAI>());
-            if (owner != null) owner.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " fell. Their items are in their grave, pinned on your map."));
+            if (owner != null) owner.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " fell. Their items are in their grave, pinned on your map."));
             CompanionsPlugin.Log.LogInfo("[Death] " + name + " fell at " + transform.position.ToString("F0"));
         }
 

@@ -102,7 +102,7 @@ namespace Companions
                 _pendingTap = false;
                 CancelHold();
                 CompanionsPlugin.Log.LogInfo($"[Graves] Empty companion grave removed by hand");
-                pp.Message(MessageHud.MessageType.Center, SkaldWrap.W("Grave removed."));
+                pp.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Grave removed."));
                 SkaldGraves.RemoveGrave(GetComponent<TombStone>());
                 return;
             }

@@ -26,7 +26,7 @@ namespace Companions
         {
             if (_i == null || c == null) return;
             _i._c = c;
-            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.W("Farm zones: Left Alt + " + SkaldHints.Order + " (or the button) adds a zone where you stand."));
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Farm zones: Left Alt + " + SkaldHints.Order + " (or the button) adds a zone where you stand."));
         }
 
         internal static List<Vector4> Zones(ZDO z)

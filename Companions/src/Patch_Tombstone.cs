@@ -187,7 +187,7 @@ namespace Companions
                     && Vector3.Distance(local.transform.position, __instance.transform.position) < 30f)
                 {
                     // The text states 60 s and must stay in step with EmptyGraveSeconds.
-                    local.Message(MessageHud.MessageType.Center, SkaldWrap.W("The grave is empty - it disappears in 60 s."), 0, null, false);
+                    local.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("The grave is empty - it disappears in 60 s."), 0, null, false);
                 }
                 return false;
             }

@@ -331,7 +331,7 @@ namespace Companions
             {
                 CompanionsPlugin.Log.LogWarning("[Brain] chat send failed (" + e.Message + ") - showing top-left instead");
                 // If sending fails, only the local player sees the reply.
-                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W(name + ": " + reply));
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap(name + ": " + reply));
             }
         }
 
@@ -426,7 +426,7 @@ namespace Companions
                 if (req.result != UnityWebRequest.Result.Success)
                 {
                     CompanionsPlugin.Log.LogWarning("[Brain] no answer after " + sw.ElapsedMilliseconds + " ms: " + req.error + " (is Ollama running? model " + Model.Value + ")");
-                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W(name + " can't think right now (brain offline)."));
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap(name + " can't think right now (brain offline)."));
                     // yield break inside the try still runs the finally block, which disposes the
                     // request and clears _busy.
                     yield break;

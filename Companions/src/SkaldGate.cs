@@ -73,7 +73,7 @@ internal static class SkaldGate {
     Set(on, msg ?? "");
     if (wasOn != on && Player.m_localPlayer != null && SkaldNewCompanion.HasOne(Player.m_localPlayer))
       Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-        SkaldWrap.W(on ? "Companions are switched ON on this server.\nTap J to call your companion."
+        SkaldWrap.Wrap(on ? "Companions are switched ON on this server.\nTap J to call your companion."
                        : "Companions are switched OFF on this server.\nYour companion goes home and waits - nothing is lost."));
   }
 
@@ -104,7 +104,7 @@ internal static class SkaldGate {
     }
     if (tell && Player.m_localPlayer != null)
       Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-        SkaldWrap.W(Known ? "Companions are switched off on this server." : "Checking whether companions are allowed here..."));
+        SkaldWrap.Wrap(Known ? "Companions are switched off on this server." : "Checking whether companions are allowed here..."));
     CompanionsPlugin.Log.LogInfo("[Gate] blocked " + what + " - " + (Known ? Why : "no answer from the server yet"));
     return false;
   }

@@ -63,7 +63,7 @@ internal static class SkaldGraves {
       msg += "\n" + keptFull + " still hold items - empty them first (hold E on the grave to take all).";
     if (admin)
       msg += "\n(Admin: all companion graves near you were checked.)";
-    p.Message(MessageHud.MessageType.Center, SkaldWrap.W(msg));
+    p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(msg));
     CompanionsPlugin.Log.LogInfo($"[Graves] Cleanup by {p.GetPlayerName()} admin={admin}: removed={removed} keptWithItems={keptFull}");
   }
 }
@@ -95,7 +95,7 @@ internal static class SkaldGraveLockPatch {
       return true;
     // The owner's name, as recorded on the grave.
     string ownerName = __instance.GetComponent<ZNetView>()?.GetZDO()?.GetString(SkaldGraves.GraveOwnerNameHash, "") ?? "";
-    p.Message(MessageHud.MessageType.Center, SkaldWrap.W("This grave belongs to " + (ownerName.Length > 0 ? ownerName : "another player") + "'s companion."));
+    p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("This grave belongs to " + (ownerName.Length > 0 ? ownerName : "another player") + "'s companion."));
     __result = false;
     return false;
   }

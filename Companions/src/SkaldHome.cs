@@ -185,7 +185,7 @@ namespace Companions
             CompanionsPlugin.Log.LogInfo($"[Home] catch-up: away {gap / 60.0:F0} min (counted {hours:F1} h), job mode{job}, made {made}x {item ?? "-"} ({where}), ate {ate}");
             // With nothing made and nothing eaten, the report goes only to the log.
             if (made > 0 || ate > 0)
-                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W(nm + ": " + msg));
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap(nm + ": " + msg));
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace Companions
             }
             string cname = z.GetString(CompanionSetup.NameHash, "");
             CompanionsPlugin.Log.LogInfo($"[Home] built a {pieceLabel} at {spot:F1} (owner {owner} is the creator)");
-            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W((cname.Length > 0 ? cname + ": " : "") + "I built a " + Localization.instance.Localize(piece.m_name).ToLowerInvariant() + " at home."));
+            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((cname.Length > 0 ? cname + ": " : "") + "I built a " + Localization.instance.Localize(piece.m_name).ToLowerInvariant() + " at home."));
         }
 
         /// A free, dry, reasonably flat spot near home (at most 30 raycasts - keep it bounded).

@@ -93,7 +93,7 @@ namespace Companions
             if (on && c == SkaldLearn.Cat.On && (f & (int)(SkaldLearn.Cat.Combat | SkaldLearn.Cat.Food | SkaldLearn.Cat.Gathering | SkaldLearn.Cat.Farming | SkaldLearn.Cat.Building)) == 0)
             {
                 f |= (int)(SkaldLearn.Cat.Combat | SkaldLearn.Cat.Food | SkaldLearn.Cat.Gathering | SkaldLearn.Cat.Farming);   // ticking the master box switches the others on, and tells you
-                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W("Learning: Combat, Food, Gathering and Farming switched on too."));
+                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap("Learning: Combat, Food, Gathering and Farming switched on too."));
             }
             z.Set(SkaldLearn.FlagsHash, f);
             CompanionsPlugin.Log.LogInfo("[Learn] switch " + c + " " + (on ? "ON" : "off") + " (flags " + f + ")");
@@ -234,11 +234,11 @@ namespace Companions
 
             TextMeshProUGUI r;
             MakeButton("Forget this session", -345f, -828f, 250f, new Color(0.45f, 0.3f, 0.1f, 1f),
-                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldLearn.ForgetSession(_zdo))); RefreshSummary(); }, out r);
+                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldLearn.ForgetSession(_zdo))); RefreshSummary(); }, out r);
             MakeButton("Reset learning", -100f, -828f, 210f, new Color(0.5f, 0.15f, 0.1f, 1f),
-                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldLearn.Reset(_zdo))); RefreshSummary(); }, out r);
+                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldLearn.Reset(_zdo))); RefreshSummary(); }, out r);
             MakeButton("Rebuild brain from history", 165f, -828f, 290f, new Color(0.2f, 0.35f, 0.5f, 1f),
-                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.W(SkaldMind.RebuildNow(_zdo))); RefreshSummary(); }, out r);
+                () => { Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(SkaldMind.RebuildNow(_zdo))); RefreshSummary(); }, out r);
             MakeButton("Close", 390f, -828f, 140f, new Color(0.35f, 0.2f, 0.1f, 1f), Close, out r);
 
             CompanionsPlugin.Log.LogInfo("[Learn] panel opened, flags " + (int)SkaldLearn.Flags(_zdo));

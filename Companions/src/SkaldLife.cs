@@ -147,7 +147,7 @@ namespace Companions
             SkaldHome.ForgetSeen(z);
             _states.Remove(z.m_uid.ID);
             CompanionsPlugin.Log.LogInfo("[Life] OFF - you gave an order (" + what + ")");
-            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W("Live Your Life is off - doing what you said."));
+            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap("Live Your Life is off - doing what you said."));
         }
 
         internal static string JobList(int mask)
@@ -334,7 +334,7 @@ namespace Companions
                     string need = string.Join(" and a ", new HashSet<string>(missing));
                     string mine = z.GetString(CompanionSetup.NameHash, "");
                     CompanionsPlugin.Log.LogInfo("[Life] can't work - needs a " + need + " | all: " + breakdown.ToString().Trim());
-                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W((mine.Length > 0 ? mine + ": " : "") + "I need a " + need + " for the jobs you gave me."));
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((mine.Length > 0 ? mine + ": " : "") + "I need a " + need + " for the jobs you gave me."));
                 }
                 if (cur != 0) Switch(c, z, st, 0, "every ticked job is used up for now", "Nothing left to do nearby - I'll rest a while.");
                 SetStatus(z, "resting (jobs used up)");
@@ -414,7 +414,7 @@ namespace Companions
             if (!string.IsNullOrEmpty(line))
             {
                 string mine = z.GetString(CompanionSetup.NameHash, "");
-                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W((mine.Length > 0 ? mine + ": " : "") + line));
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((mine.Length > 0 ? mine + ": " : "") + line));
             }
         }
 

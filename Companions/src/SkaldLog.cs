@@ -115,7 +115,7 @@ namespace Companions
             if (_reloadPending)
             {
                 _reloadPending = false;
-                try { SkaldLogLevel before = Level.Value; _cfg.Reload(); if (Level.Value != before) Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.W("Companion log: " + Level.Value)); } catch (Exception) {}
+                try { SkaldLogLevel before = Level.Value; _cfg.Reload(); if (Level.Value != before) Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap("Companion log: " + Level.Value)); } catch (Exception) {}
             }
             // Real time, so it still flushes once a second while the game is paused.
             if (_instance != null && Time.realtimeSinceStartup >= _instance._nextFlush) { _instance._nextFlush = Time.realtimeSinceStartup + 1f; _instance.Flush(); }

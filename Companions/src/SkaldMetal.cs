@@ -81,7 +81,7 @@ namespace Companions
         internal static void Tell(string msg, bool refusal)
         {
             if (refusal) RefusedAt = Time.time;
-            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.W(msg));
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(msg));
             CompanionsPlugin.Log.LogInfo("[Metal] " + msg.Replace("\n", " "));
         }
 

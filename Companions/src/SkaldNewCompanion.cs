@@ -82,7 +82,7 @@ namespace Companions
             }
 
             p.Message(MessageHud.MessageType.Center,
-                SkaldWrap.W(name + " is gone. Anything they carried is in their grave - only you can open it.\n" +
+                SkaldWrap.Wrap(name + " is gone. Anything they carried is in their grave - only you can open it.\n" +
                     "Press J to create a new companion (a new companion starts with no skills)."));
             CompanionsPlugin.Log.LogInfo("[NewCompanion] \"" + name + "\" despawned - J now opens the companion window");
         }

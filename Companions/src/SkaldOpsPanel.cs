@@ -209,7 +209,7 @@ namespace Companions
             // Save the profile so the removal of the lost-companion entry is written to disk.
             Game.instance?.SavePlayerProfile(false, false);
             CompanionsPlugin.Log.LogWarning("[NewCompanion] Player released lost companion \"" + lostName + "\" from the Ops panel (memory, brain and knowledge carry over)");
-            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(lostName + " has been released.\nPress J to create a new companion - your new companion keeps the memories, brain and knowledge."));
+            p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(lostName + " has been released.\nPress J to create a new companion - your new companion keeps the memories, brain and knowledge."));
             Close();
         }
         private float _findAt = -1f;

@@ -242,7 +242,7 @@ namespace Companions
         if (dist > 15f) PortalPatches.WarpCompanion(zdo.m_uid, here);
         CompanionsPlugin.Log.LogInfo(string.Format("[Help] {0}: {1} {2:F0} m away - awake, Stay Home off, following, fight mode for {3:F0} s",
           why, name, dist, HelpSeconds) + (dist > 15f ? " (brought next to you)" : ""));
-        p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " is coming - ready to fight!"));
+        p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " is coming - ready to fight!"));
         CompanionTalk.Bark(c.gameObject, "called");
         // The stuck check runs only when she was not warped, since a warped companion is already
         // next to the player.
@@ -289,14 +289,14 @@ namespace Companions
       {
         if (p == null || !SkaldGate.Check("teleport", true)) return false;   // suspended world
         CompanionSetup c = SkaldCall.LoadedOwn(p);
-        if (c == null) { p.Message(MessageHud.MessageType.Center, SkaldWrap.W("Your companion is not nearby - use HELP to call them.")); return false; }
+        if (c == null) { p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Your companion is not nearby - use HELP to call them.")); return false; }
         ZNetView view = c.GetComponent<ZNetView>();
         ZDO zdo = view.GetZDO();
         string name = zdo.GetString(CompanionSetup.NameHash, "Your companion");
         float left = TeleportLeft();
         if (left > 0f)
         {
-          p.Message(MessageHud.MessageType.Center, SkaldWrap.W("Teleport ready in " + Clock(left) + "."));
+          p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Teleport ready in " + Clock(left) + "."));
           CompanionsPlugin.Log.LogInfo(string.Format("[Help] teleport refused ({0}): cooldown {1:F0} s", why, left));
           return false;
         }
@@ -306,7 +306,7 @@ namespace Companions
         // The bag is checked before the cooldown is touched, so a refusal costs nothing.
         if (bag != null && bag.GetInventory() != null && !bag.GetInventory().IsTeleportable())
         {
-          p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " carries metal or other items that cannot go through a portal - no teleport."));
+          p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " carries metal or other items that cannot go through a portal - no teleport."));
           CompanionsPlugin.Log.LogInfo("[Help] teleport refused (" + why + "): portal-blocked items in her bag");
           return false;
         }
@@ -318,7 +318,7 @@ namespace Companions
         _nextTeleport = Time.time + TeleportCooldown;
         CompanionsPlugin.Log.LogInfo(string.Format("[Help] teleported ({0}) from {1:F0} to {2:F0}, cooldown {3:F0} s",
           why, from, p.transform.position, TeleportCooldown));
-        p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " is next to you."));
+        p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " is next to you."));
         return true;
       }
       catch (Exception ex)

@@ -282,7 +282,7 @@ namespace Companions
                 CompanionsPlugin.Log.LogInfo("[Perms] saved: " + (parts.Count > 0 ? string.Join("; ", parts) : "owner only"));
                 var pl = Player.m_localPlayer;
                 if (pl != null) pl.Message(MessageHud.MessageType.Center,
-                    SkaldWrap.W(parts.Count > 0 ? "Permissions saved:\n" + string.Join("\n", parts) : "Permissions saved: only you."));
+                    SkaldWrap.Wrap(parts.Count > 0 ? "Permissions saved:\n" + string.Join("\n", parts) : "Permissions saved: only you."));
             }
             // Instance is cleared first so IsOpen turns false at once, while Destroy takes effect
             // at the end of the frame.

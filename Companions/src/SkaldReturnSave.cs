@@ -226,7 +226,7 @@ namespace Companions
                     + d.Timer.ToString("F0") + " s");
                 CompanionManager.QueueRespawn(d);
                 p.Message(MessageHud.MessageType.Center,
-                    SkaldWrap.W(d.Name + " is coming back in " + Mathf.CeilToInt(d.Timer) + " s."));
+                    SkaldWrap.Wrap(d.Name + " is coming back in " + Mathf.CeilToInt(d.Timer) + " s."));
             }
             catch (Exception e)
             {

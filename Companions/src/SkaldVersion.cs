@@ -62,7 +62,7 @@ namespace Companions
                 if (_warned.Add(who + version))
                 {
                     CompanionsPlugin.Log.LogError("[Version] MISMATCH: " + who + " runs QuareTec " + version + ", you run " + CompanionsPlugin.PluginVersion + " - companions may behave differently near each other. Update from the Obleno pack.");
-                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, SkaldWrap.W("QuareTec version mismatch: " + who + " has " + version + ", you have " + CompanionsPlugin.PluginVersion + ".\nUpdate from the Obleno pack."), 0, null, false);
+                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("QuareTec version mismatch: " + who + " has " + version + ", you have " + CompanionsPlugin.PluginVersion + ".\nUpdate from the Obleno pack."), 0, null, false);
                     Announce();
                 }
             }

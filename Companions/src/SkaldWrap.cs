@@ -8,7 +8,7 @@ namespace Companions
         internal const int MaxChars = 50;
         internal const int MaxLines = 6;
 
-        internal static string W(string text)
+        internal static string Wrap(string text)
         {
             // Null or empty text is returned unchanged.
             if (string.IsNullOrEmpty(text)) return text;

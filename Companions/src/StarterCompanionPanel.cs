@@ -58,7 +58,7 @@ namespace Companions
             SkaldNewCompanion.MarkHasCompanion(name);
             Game.instance?.SavePlayerProfile(false, false);
             CompanionsPlugin.Log.LogInfo("[NewCompanion] \"" + name + "\" created for " + p.GetPlayerName() + " at " + at.ToString("F0"));
-            p.Message(MessageHud.MessageType.Center, SkaldWrap.W(name + " joins you.\nTap J = HELP, hold J = Ops panel, hold E looking at " + name + " = the companion wheel."));
+            p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " joins you.\nTap J = HELP, hold J = Ops panel, hold E looking at " + name + " = the companion wheel."));
             CompanionTalk.Bark(go, "follow");
             Close();
         }
