@@ -46,13 +46,13 @@ namespace Companions
         }
 
         // A button, from ZInput or straight from the controller.
-        private static bool Btn(string zin, Func<Gamepad, UnityEngine.InputSystem.Controls.ButtonControl> pick)
+        private static bool Btn(string button, Func<Gamepad, UnityEngine.InputSystem.Controls.ButtonControl> pick)
         {
-            bool z = false;
+            bool pressed = false;
             // An exception from either source counts as "not pressed".
-            try { z = ZInput.GetButtonDown(zin); }
+            try { pressed = ZInput.GetButtonDown(button); }
             catch (Exception) { }
-            if (z) return true;
+            if (pressed) return true;
             Gamepad g = Pad();
             try { return g != null && pick(g).wasPressedThisFrame; }
             catch (Exception) { return false; }
