@@ -9,7 +9,7 @@ using System.Text;
 using UnityEngine;
 namespace Companions
 {
-    // v0.8.0 Sprint 1 - the small brain of the companion.
+    // The small brain of the companion.
     //
     // A tiny neural network (15 numbers in -> 16 hidden -> 5 actions out), learning your style in a fight:
     // when Padawan says Combat, 4 times a second the current situation and what you did about it (swung, used
@@ -282,14 +282,14 @@ namespace Companions
             x[11] = Mathf.Clamp(foes / 5f, 0f, 1f);
             // size vs you, in log space, squashed into -1..1
             x[12] = Mathf.Clamp(Mathf.Log(Mathf.Max(1f, enemy.GetMaxHealth()) / Mathf.Max(1f, me.GetMaxHealth())) / 3f, -1f, 1f);
-            // v0.8.4 #4: tempo - seconds since this character last attacked, up to 5 s
+            // tempo - seconds since this character last attacked, up to 5 s
             int my = me.GetInstanceID();
             // Features also records attack times as a side effect. The tempo input is only right
             // if this runs on every sampled tick. A character never seen attacking reads 1, as if
             // long ago.
             if (me.InAttack()) _lastAtk[my] = Time.time;
             x[13] = _lastAtk.TryGetValue(my, out float last) ? Mathf.Clamp01((Time.time - last) / 5f) : 1f;
-            // v0.8.6 #5: a constant input
+            // a constant input
             x[14] = 1f;
         }
 
@@ -346,7 +346,7 @@ namespace Companions
             // reaction to what you saw. The current features wait for the next tick.
             var px = _prevX; _prevX = x;
             if (px == null) return;
-            // Balanced teaching (v0.8.4): most of your fight is "hold" (keeping range). Keep only a share
+            // Balanced teaching: most of your fight is "hold" (keeping range). Keep only a share
             // of it so the brain learns a real decision instead of copying the distance.
             if (label == Hold && UnityEngine.Random.value > HoldKeep) return;
             var net = For(z);
@@ -411,7 +411,7 @@ namespace Companions
             catch (Exception e) { CompanionsPlugin.Log.LogWarning("[Mind] snapshot failed: " + e.Message); }
         }
 
-        // v0.8.2: every fight moment is RECORDED: one line per moment in a per-world, per-companion file,
+        // Every fight moment is RECORDED: one line per moment in a per-world, per-companion file,
         // already in the right form to retrain on (time, enemy, what you did, 15 feature values).
         // Retraining is a job you ask for (a button on the Brain line), never something this file does on its own.
         private static readonly Dictionary<long, StringBuilder> _pending = new Dictionary<long, StringBuilder>();
@@ -597,7 +597,7 @@ namespace Companions
 
         internal static int Companion(Component self, Character me, Humanoid hum, Character enemy, float lastAttackAt, bool lastWasSpecial)
         {
-            // v0.8.6 #4: everything below is wrapped so a brain bug falls back to the
+            // Everything below is wrapped so a brain bug falls back to the
             // companion's own rule instead of freezing the fight.
             try
             {
@@ -657,7 +657,7 @@ namespace Companions
             return $"Brain: learned from {n.Samples} moments of your fights, agrees with you {n.Accuracy() * 100:F0}%, fair score {n.Balanced() * 100:F0}% ({n.PerMove()}) - {mode}. " + BanditSummary(z);
         }
 
-        // ===== v0.8.4 Sprint 2: the value function behind the training room score ===================
+        // ===== The value function behind the training room score ===================
         // Per work mode the companion keeps a measured average of items delivered per minute. When a job
         // ends, what she brought home is weighed against the minutes she spent. A job under half a minute,
         // or mode 0, teaches nothing.
@@ -715,7 +715,7 @@ namespace Companions
                 {
                     // Only built containers within 12 m of home count, and only those she may use.
                     if (cont == null || cont.GetComponent<Piece>() == null || Vector3.Distance(cont.transform.position, home) > 12f) continue;
-                    // 5.4.2: a chest locked to somebody else is not hers to count
+                    // A chest locked to somebody else is not hers to count
                     if (!SkaldChestRule.CanUse(cont, c)) continue;
                     Inventory ci = cont.GetInventory();
                     if (ci == null) continue;
