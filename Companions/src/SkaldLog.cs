@@ -54,9 +54,9 @@ namespace Companions
                 // Names hold a sortable timestamp, so descending order is newest first. The
                 // running total includes each file, so once it passes 100 MB that file and all
                 // older ones go. Example: 40, 40, 30 MB deletes the third.
-                foreach (string f in System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "skald-*.log"), f => f)) { try { long sz = new FileInfo(f).Length; folderSize += sz; if (folderSize > MaxFolderBytes) File.Delete(f); } catch (Exception) {} }
+                foreach (string f in System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "skald-*.log"), f => f)) { try { folderSize += new FileInfo(f).Length; if (folderSize > MaxFolderBytes) File.Delete(f); } catch (Exception) {} }
                 // old log cleanup - the 9 newest stay
-                foreach (string f in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "skald-*.log"), (Func<string, string>)((string f) => { return f; })), 9)) try { File.Delete(f); } catch (Exception) {}
+                foreach (string f in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(Directory.GetFiles(dir, "skald-*.log"), (string f) => { return f; }), 9)) try { File.Delete(f); } catch (Exception) {}
                 _instance = new SkaldLog();
                 // Second precision. A second launch within the same second reuses the name, and
                 // FileMode.Create empties it.
@@ -91,14 +91,14 @@ namespace Companions
             try
             {
                 sb.Append("\nloaded mods (").Append(BepInEx.Bootstrap.Chainloader.PluginInfos.Count).Append("):");
-                foreach (var kv in System.Linq.Enumerable.OrderBy(BepInEx.Bootstrap.Chainloader.PluginInfos, (System.Func<System.Collections.Generic.KeyValuePair<string, BepInEx.PluginInfo>, string>)((k) => { return k.Value.Metadata.Name; })))
+                foreach (var kv in System.Linq.Enumerable.OrderBy(BepInEx.Bootstrap.Chainloader.PluginInfos, (k) => { return k.Value.Metadata.Name; }))
                     sb.Append("\n  ").Append(kv.Value.Metadata.Name).Append(' ').Append(kv.Value.Metadata.Version).Append("  (").Append(kv.Key).Append(')');
             }
             catch (Exception e) { sb.Append("\n  (mod list failed: ").Append(e.Message).Append(')'); }
             try
             {
                 sb.Append("\nsettings:");
-                foreach (var kv in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(_cfg.Keys, (System.Func<ConfigDefinition, string>)((d) => { return d.Section; })), (System.Func<ConfigDefinition, string>)((d) => { return d.Key; })))
+                foreach (var kv in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(_cfg.Keys, (d) => { return d.Section; }), (d) => { return d.Key; }))
                     sb.Append("\n  [").Append(kv.Section).Append("] ").Append(kv.Key).Append(" = ").Append(_cfg[kv].BoxedValue);
             }
             catch (Exception e) { sb.Append("\n  (settings failed: ").Append(e.Message).Append(')'); }

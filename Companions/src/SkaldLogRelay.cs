@@ -51,7 +51,7 @@ namespace Companions
             // A new ZNet instance means a new session, so relaying stays off until the host
             // switches it on again.
             if (_znet != ZNet.instance) { _znet = ZNet.instance; _registered = false; _on = false; }
-            if (!_registered) { ZRoutedRpc.instance.Register<bool>(RpcOn, (System.Action<long, bool>)OnRelay); _registered = true; }
+            if (!_registered) { ZRoutedRpc.instance.Register<bool>(RpcOn, OnRelay); _registered = true; }
             if (!_on || Time.realtimeSinceStartup < _next) return;
             // Sends every 2 s while more than 300 lines wait, otherwise every 5 s.
             _next = Time.realtimeSinceStartup + (_q.Count > 300 ? 2f : 5f);
