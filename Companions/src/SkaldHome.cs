@@ -119,10 +119,10 @@ namespace Companions
             switch (job)
             {
                 case 1: // chop - wood into chests
-                    if (HasTool(inv, 7)) { item = "Wood"; perHour = 60f * (1f + Skill(c, Skills.SkillType.WoodCutting)); verb = "chopped"; }
+                    if (HasTool(inv, (int)Skills.SkillType.Axes)) { item = "Wood"; perHour = 60f * (1f + Skill(c, Skills.SkillType.WoodCutting)); verb = "chopped"; }
                     break;
                 case 2: // mine - stone into chests
-                    if (HasTool(inv, 12)) { item = "Stone"; perHour = 50f * (1f + Skill(c, Skills.SkillType.Pickaxes)); verb = "mined"; }
+                    if (HasTool(inv, (int)Skills.SkillType.Pickaxes)) { item = "Stone"; perHour = 50f * (1f + Skill(c, Skills.SkillType.Pickaxes)); verb = "mined"; }
                     break;
                 case 5: // forage - what they forage, steadily
                 {

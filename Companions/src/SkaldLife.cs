@@ -126,7 +126,7 @@ namespace Companions
             }
             else
             {
-                SkaldCommands.SetMode(c, z, 0);
+                SkaldCommands.SetMode(c, z, CompanionActionMode.Follow);
                 c.SetStayHome(false);
                 c.SetFollow(true);
                 z.Set(StatusHash, "");

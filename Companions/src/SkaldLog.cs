@@ -64,7 +64,7 @@ namespace Companions
                 // ReadWrite sharing lets the file be opened while it is written. UTF-8 is written
                 // without a byte order mark.
                 _instance._w = new StreamWriter(new FileStream(_instance._path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite), new System.Text.UTF8Encoding(false));
-                _instance.WriteRaw("=== QuareTec " + "0.11.33.4" + " log started " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " level=" + Level.Value + " ===");
+                _instance.WriteRaw("=== QuareTec " + CompanionsPlugin.PluginVersion + " log started " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " level=" + Level.Value + " ===");
                 // Registered only after the writer exists, so no event hits a null writer path.
                 BepInEx.Logging.Logger.Listeners.Add(_instance);
                 // change - once the setting is changed it is recorded
@@ -86,7 +86,7 @@ namespace Companions
             if (_instance == null) return;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("--- session header ---");
-            sb.Append("\nSkald: ").Append("0.11.33.4").Append("   game: ").Append(Application.version).Append("   unity: ").Append(Application.unityVersion);
+            sb.Append("\nSkald: ").Append(CompanionsPlugin.PluginVersion).Append("   game: ").Append(Application.version).Append("   unity: ").Append(Application.unityVersion);
             sb.Append("\nlog file: ").Append(_instance._path);
             try
             {

@@ -60,8 +60,8 @@ namespace Companions
             // Imbalance fix: your fights are mostly "hold" (keeping distance), which let the brain ace Hold
             // while never learning to decide. Two counters plus per-action pull-up keep the decisions alive.
             public readonly float[] ClassFreq = { 0.2f, 0.2f, 0.2f, 0.2f, 0.2f };  // share of recent moments per label
-            public readonly float[] ClsSeen = new float[5];  // lifetime this-class moments (decayed)
-            public readonly float[] ClsHit = new float[5];   // lifetime times the brain was right in that class
+            public readonly float[] ClsSeen = new float[Out];  // lifetime this-class moments (decayed)
+            public readonly float[] ClsHit = new float[Out];   // lifetime times the brain was right in that class
 
             public static Net Fresh()
             {
