@@ -364,7 +364,7 @@ namespace Companions
                 // At most one retreat sample per fight. It needs 1.5 s since the last hit, a gap
                 // at least 3 m wider than at that hit, and stamina below 80 %.
                 if (f.RetreatStam < 0f && f.Hits > 0 && Time.time - f.LastHitTime > 1.5f
-                    && dist < FullTrustFights && dist - distAtHit > 3f
+                    && dist < 20f && dist - distAtHit > 3f
                     && me.GetStaminaPercentage() < 0.8f)                  // you opened the gap after your hit, and you're tired
                     f.RetreatStam = me.GetStaminaPercentage();            // retreat learns: only after you've tagged it
             }
@@ -532,7 +532,7 @@ namespace Companions
             Profile p = Load(z);
             float total = 0f;
             foreach (int v in p.Gather.Values) total += v;
-            if (total < FullTrustFights) return r;
+            if (total < 20f) return r;
             foreach (var kv in p.Gather) r[kv.Key] = kv.Value / total;
             return r;
         }
