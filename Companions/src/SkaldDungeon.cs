@@ -101,28 +101,28 @@ internal static class SkaldDungeon {
   }
 
   /// <summary>If she is on the other side of a portal, far behind inside, or cannot walk any closer to the owner inside for 4 s, bring her over.</summary>
-  private class St { public Vector3 Last; public float T; public float Cool; }
+  private class State { public Vector3 Last; public float StuckFor; public float Cool; }
   /// <summary>
   /// Keyed by instance ID. This holds the last reference position, the stuck timer and the cooldown
   /// per companion.
   /// </summary>
-  private static readonly Dictionary<int, St> _st = new Dictionary<int, St>();
+  private static readonly Dictionary<int, State> _states = new Dictionary<int, State>();
 
   internal static bool NeedsRescue(Component ai, Vector3 me, Vector3 owner, float dist, bool fighting, float dt) {
     int id = ai.GetInstanceID();
-    St s;
-    if (!_st.TryGetValue(id, out s))
-      _st[id] = s = new St { Last = me };
+    State s;
+    if (!_states.TryGetValue(id, out s))
+      _states[id] = s = new State { Last = me };
     // For 3 s after a rescue, her position is only tracked and the stuck timer stays at zero.
     if (s.Cool > 0f) {
       s.Cool -= dt;
       s.Last = me;
-      s.T = 0f;
+      s.StuckFor = 0f;
       return false;
     }
     // Right after a landing or an owner teleport, wait before reading "stuck".
     if (Time.time - LandedAt < 5f || Time.time - LastOwnerTeleport < 3f) {
-      s.T = 0f;
+      s.StuckFor = 0f;
       s.Last = me;
       return false;
     }
@@ -138,7 +138,7 @@ internal static class SkaldDungeon {
     // If neither is inside, she is fighting, or she is within 5 m, she is not stuck, so the timer
     // restarts.
     if (!(inH || inO) || fighting || dist < 5f) {
-      s.T = 0f;
+      s.StuckFor = 0f;
       s.Last = me;
       return false;
     }
@@ -150,13 +150,13 @@ internal static class SkaldDungeon {
     // Only a move of over 1.5 m from the reference point counts as progress. Creeping less than
     // that for 4 s still counts as stuck.
     if (Vector3.Distance(me, s.Last) > 1.5f) {
-      s.T = 0f;
+      s.StuckFor = 0f;
       s.Last = me;
       return false;
     }
     // With dt = 0.5, the ninth tick without progress reaches 4.5 s and triggers the rescue.
-    s.T += dt;
-    if (s.T > 4f) {
+    s.StuckFor += dt;
+    if (s.StuckFor > 4f) {
       CompanionsPlugin.Log.LogInfo($"[Dungeon] she could not find a way to the owner inside (no progress 4 s, {dist:F1} m, at {me:F1}) - bringing her to the owner");
       s.Cool = 3f;
       return true;
