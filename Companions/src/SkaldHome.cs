@@ -57,7 +57,7 @@ namespace Companions
                 CatchUp(c, z, now - lastLife, z.GetInt(SeenJobHash, 0));
             // Saves when nothing is saved yet, right after a catch-up or a night slept (so the
             // same gap is never credited), on this id's first tick, or when the 30 s timer is due.
-            if (lastLife <= 0.0 || (now - lastLife) > 120.0 || !_nextSeenWrite.TryGetValue(id, out float swr) || Time.time >= swr)
+            if (lastLife <= 0.0 || (now - lastLife) > 120.0 || !_nextSeenWrite.TryGetValue(id, out float nextWrite) || Time.time >= nextWrite)
             {
                 _nextSeenWrite[id] = Time.time + 30f;
                 // Stored in milliseconds as a long, e.g. 5025.5 s is saved as 5025500.
@@ -69,7 +69,7 @@ namespace Companions
 
             // --- self-sufficiency: near home, build their own kitchen (firepit + cooking station)
             //     when they lack one, or a chest for home ---
-            if (BuildOn(z) && SkaldGuard.On("Home") && (!_nextBuild.TryGetValue(id, out float bld) || Time.time >= bld))
+            if (BuildOn(z) && SkaldGuard.On("Home") && (!_nextBuild.TryGetValue(id, out float nextBuild) || Time.time >= nextBuild))
             {
                 // The timer is set before trying, so a build that throws is retried only after
                 // another 60 s.
@@ -368,8 +368,8 @@ namespace Companions
                     if (need <= 0) break;
                     int take = Mathf.Min(need, ch.GetInventory().CountItems(name));
                     if (take <= 0) continue;
-                    var czdo = ch.GetComponent<ZNetView>();
-                    if (czdo != null && !czdo.IsOwner()) czdo.ClaimOwnership();   // only the owner's client may change a chest
+                    var chestView = ch.GetComponent<ZNetView>();
+                    if (chestView != null && !chestView.IsOwner()) chestView.ClaimOwnership();   // only the owner's client may change a chest
                     ch.GetInventory().RemoveItem(name, take); need -= take;
                 }
             }
