@@ -71,11 +71,11 @@ namespace Companions
         /// Invariant culture keeps the decimal point as '.', so a locale comma cannot collide with
         /// the ',' field separator.
         /// </summary>
-        private static string F(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+        private static string FormatFloat(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
         /// <summary>
         /// Unparseable text becomes -1, the same marker as "no sample yet" for the float fields.
         /// </summary>
-        private static float P(string s) { float v; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : -1f; }
+        private static float ParseFloat(string s) { float v; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : -1f; }
 
         /// <summary>
         /// Parses the "|"-separated sections written by Serialize. The leading "v1" part matches no
@@ -98,11 +98,11 @@ namespace Companions
                             // An entry cut short, for example by the 4000-char cap, has fewer than
                             // 7 fields and is skipped.
                             if (f.Length < 7) continue;
-                            var e = new Enemy { Key = f[0], N = (int)P(f[1]), RetreatStam = P(f[2]), RetreatN = (int)P(f[3]),
-                                Melee = (int)P(f[4]), Ranged = (int)P(f[5]), Dist = P(f[6]) };
+                            var e = new Enemy { Key = f[0], N = (int)ParseFloat(f[1]), RetreatStam = ParseFloat(f[2]), RetreatN = (int)ParseFloat(f[3]),
+                                Melee = (int)ParseFloat(f[4]), Ranged = (int)ParseFloat(f[5]), Dist = ParseFloat(f[6]) };
                             // Seven-field entries carry no Power and leave it at 0. A parsed
                             // negative Power is floored at 0.
-                            if (f.Length >= 8) e.Power = Mathf.Max(0, (int)P(f[7]));
+                            if (f.Length >= 8) e.Power = Mathf.Max(0, (int)ParseFloat(f[7]));
                             p.Enemies[e.Key] = e;
                         }
                     }
@@ -112,7 +112,7 @@ namespace Companions
                         // nor 'G' goes to Plants.
                         var dict = part[0] == 'F' ? p.Foods : part[0] == 'G' ? p.Gather : p.Plants;
                         foreach (string t in part.Substring(2).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                        { string[] kv = t.Split('='); if (kv.Length == 2) dict[kv[0]] = (int)P(kv[1]); }
+                        { string[] kv = t.Split('='); if (kv.Length == 2) dict[kv[0]] = (int)ParseFloat(kv[1]); }
                     }
                 }
             }
@@ -137,8 +137,8 @@ namespace Companions
                 // Separator characters are stripped so a key cannot break parsing. The stored key
                 // can then differ from the in-memory one.
                 sb.Append(e.Key.Replace(",", "").Replace(";", "").Replace("|", "")).Append(',')
-                  .Append(e.N).Append(',').Append(F(e.RetreatStam)).Append(',').Append(e.RetreatN).Append(',')
-                  .Append(e.Melee).Append(',').Append(e.Ranged).Append(',').Append(F(e.Dist)).Append(',').Append(e.Power).Append(';');
+                  .Append(e.N).Append(',').Append(FormatFloat(e.RetreatStam)).Append(',').Append(e.RetreatN).Append(',')
+                  .Append(e.Melee).Append(',').Append(e.Ranged).Append(',').Append(FormatFloat(e.Dist)).Append(',').Append(e.Power).Append(';');
             }
             sb.Append("|F:");
             var foods = new List<KeyValuePair<string, int>>(p.Foods);
@@ -431,15 +431,15 @@ namespace Companions
                 // Samples are held to 0.2..0.6, so backing off at 75 % stamina is learned as 60 %.
                 float kiteClamped = Mathf.Clamp(f.RetreatStam, 0.2f, 0.6f);
                 e.RetreatN++;
-                float kr = Mathf.Max(1f / e.RetreatN, 0.08f);
-                e.RetreatStam = e.RetreatStam < 0f ? kiteClamped : e.RetreatStam + (kiteClamped - e.RetreatStam) * kr;
+                float retreatRate = Mathf.Max(1f / e.RetreatN, 0.08f);
+                e.RetreatStam = e.RetreatStam < 0f ? kiteClamped : e.RetreatStam + (kiteClamped - e.RetreatStam) * retreatRate;
             }
 
             SkaldNetStore.Set(z, DataHash, Serialize(prof));
             DailySnapshot(z);
             CompanionsPlugin.Log.LogInfo(string.Format("[Learn] good fight vs {0} ({1} total, lost {2:F0} %): style {3} {4} hits at {5:F1} m",
                 key, e.N, lost * 100f, f.Ranged > f.Melee ? "ranged" : "melee", f.Hits, avg)
-                + " | distance " + (oldDist < 0f ? "-" : F(oldDist)) + " -> " + F(e.Dist)
+                + " | distance " + (oldDist < 0f ? "-" : FormatFloat(oldDist)) + " -> " + FormatFloat(e.Dist)
                 + (f.RetreatStam >= 0f ? string.Format(" | backs off at stamina {0} -> {1:F0}% ({2} times)",
                     oldRetreat < 0f ? "-" : (oldRetreat * 100f).ToString("F0") + "%", e.RetreatStam * 100f, e.RetreatN) : ""));
         }
@@ -488,10 +488,10 @@ namespace Companions
             ZDO z;
             CompanionSetup mine;
             if (!MyCompanion(out mine, out z) || !Learning(z, Cat.Gathering)) return;
-            string why2;
+            string why;
             // The same context rules as fights apply, so pickups in god, fly or ghost mode, or
             // while attached, are not counted.
-            if (!RealFightContext(Player.m_localPlayer, out why2)) return;       // watching doesn't teach
+            if (!RealFightContext(Player.m_localPlayer, out why)) return;       // watching doesn't teach
             TouchSession(z);
             Profile p = Load(z);
             int n;
@@ -510,8 +510,8 @@ namespace Companions
             ZDO z;
             CompanionSetup mine;
             if (!MyCompanion(out mine, out z) || !Learning(z, Cat.Farming)) return;
-            string why2;
-            if (!RealFightContext(Player.m_localPlayer, out why2)) return;       // watching doesn't teach
+            string why;
+            if (!RealFightContext(Player.m_localPlayer, out why)) return;       // watching doesn't teach
             TouchSession(z);
             Profile p = Load(z);
             string key = piece.m_name;
