@@ -311,10 +311,10 @@ namespace Companions
                 // 2 points per idle minute, capped at 20. Example: ran 4 min ago adds 8.
                 sc += Mathf.Clamp((now - ranAt) / 60f * 2f, 0f, 20f);        // rotation: what it hasn't done in a while climbs
                 // Harvest and hunt jobs may run 360 s before handing on. All others get 240 s.
-                if (j.Mode == cur && cur == st.Mode) { float run = now - st.Since; bool short1 = !(j.Harvest || j.Mode == 7);
+                if (j.Mode == cur && cur == st.Mode) { float run = now - st.Since; bool shortTurn = !(j.Harvest || j.Mode == 7);
                     // Going from +15 to -30 is a 45-point swing. The check ignores tools, so the
                     // job may still win if the other jobs lack them.
-                    if (run > (short1 ? 240f : 360f) && Others(allowed, j.Mode, st, now)) { sc -= 30f; why += "been at it a while; "; }   // hand it on rather than going on and on
+                    if (run > (shortTurn ? 240f : 360f) && Others(allowed, j.Mode, st, now)) { sc -= 30f; why += "been at it a while; "; }   // hand it on rather than going on and on
                     else sc += 15f;
                     // Kept only so the log can show what the winner beat.
                     curBonus = j.Mode; curScore = sc; }
@@ -332,9 +332,9 @@ namespace Companions
                     st.ToolCue = now;
                     // The set merges duplicates, e.g. Stone and Ore both asking for a pickaxe.
                     string need = string.Join(" and a ", new HashSet<string>(missing));
-                    string mine = z.GetString(CompanionSetup.NameHash, "");
+                    string cname = z.GetString(CompanionSetup.NameHash, "");
                     CompanionsPlugin.Log.LogInfo("[Life] can't work - needs a " + need + " | all: " + breakdown.ToString().Trim());
-                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((mine.Length > 0 ? mine + ": " : "") + "I need a " + need + " for the jobs you gave me."));
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((cname.Length > 0 ? cname + ": " : "") + "I need a " + need + " for the jobs you gave me."));
                 }
                 if (cur != 0) Switch(c, z, st, 0, "every ticked job is used up for now", "Nothing left to do nearby - I'll rest a while.");
                 SetStatus(z, "resting (jobs used up)");
@@ -413,8 +413,8 @@ namespace Companions
             CompanionsPlugin.Log.LogInfo("[Life] chose " + why + " (was " + NameOf(was) + ")");
             if (!string.IsNullOrEmpty(line))
             {
-                string mine = z.GetString(CompanionSetup.NameHash, "");
-                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((mine.Length > 0 ? mine + ": " : "") + line));
+                string cname = z.GetString(CompanionSetup.NameHash, "");
+                Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, SkaldWrap.Wrap((cname.Length > 0 ? cname + ": " : "") + line));
             }
         }
 
