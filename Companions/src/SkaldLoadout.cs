@@ -138,7 +138,7 @@ namespace Companions
 
             Vector3 g = me.transform.position, t = target.transform.position;
             // Example: 10 m between centres and a target radius of 1.5 gives 8.5.
-            float horx = Vector3.Distance(g, t) - target.GetRadius();                           // rough distance (minus target radius)
+            float dist = Vector3.Distance(g, t) - target.GetRadius();                           // rough distance (minus target radius)
             // target is running away: velocity and distance is same
             Vector3 vel = target.GetVelocity(); vel.y = 0f; Vector3 toM = t - g; toM.y = 0f;
             // Flat plane only. It needs more than 2 speed and a heading within 60 degrees of
@@ -151,22 +151,22 @@ namespace Companions
             bool elevChange = Mathf.Abs(t.y - g.y) > 3f || target.IsFlying();
 
             float bowSw = ModConfig.BowSwitchDistance.Value;     // farther than this -> bow
-            float meanSw = ModConfig.MeleeSwitchDistance.Value;  // closer than this -> melee
+            float meleeSw = ModConfig.MeleeSwitchDistance.Value;  // closer than this -> melee
 
             bool pressRanged, pressMelee;
             if (target.IsBoss())
             {
                 // boss: bow down to 6 m - if no bow it keeps melee
-                pressRanged = horx > 6f; pressMelee = horx <= 6f || bow == null;
+                pressRanged = dist > 6f; pressMelee = dist <= 6f || bow == null;
             }
             else
             {
                 // Running and fleeing only add pressure beyond 6 m.
-                pressRanged = horx > bowSw || (running && horx > 6f) || (fleeing && horx > 6f) || elevChange;
+                pressRanged = dist > bowSw || (running && dist > 6f) || (fleeing && dist > 6f) || elevChange;
                 // Between the two distances neither flag is set, so the learned record decides. If
                 // the melee distance is set above the bow distance both can hold, and ranged is
                 // checked first.
-                pressMelee = horx < meanSw && !elevChange;
+                pressMelee = dist < meleeSw && !elevChange;
             }
 
             // after learning: what kind of enemy this is. Only when the distance did not
@@ -181,7 +181,7 @@ namespace Companions
             }
 
             // logs
-            string label = target.m_name.Replace("$enemy_", "") + (running ? " running away " : " ") + horx.ToString("F0") + " m";
+            string label = target.m_name.Replace("$enemy_", "") + (running ? " running away " : " ") + dist.ToString("F0") + " m";
 
             // Switches only when the bow is not already ready in hand.
             if (pressRanged && bow != null && !bowReady)
@@ -213,9 +213,9 @@ namespace Companions
         {
             // Add returns false when the item was already announced.
             if (!_brokenTold.Add(it)) return;
-            string nm2 = SkaldKnow.L(it.m_shared.m_name);
-            CompanionsPlugin.Log.LogInfo("[Loadout] " + nm2 + " is BROKEN - not used until repaired");
-            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, nm + "'s " + nm2 + " is broken - it needs a workbench.");
+            string itemName = SkaldKnow.L(it.m_shared.m_name);
+            CompanionsPlugin.Log.LogInfo("[Loadout] " + itemName + " is BROKEN - not used until repaired");
+            Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, nm + "'s " + itemName + " is broken - it needs a workbench.");
         }
 
         static float _arrowNoteAt = -999f;
