@@ -51,9 +51,9 @@ namespace Companions
         /// <summary>A memory line as it sits in the diary.</summary>
         internal sealed class Entry
         {
-            public DateTime T;
-            public string K;
-            public string X;
+            public DateTime When;
+            public string Kind;
+            public string Text;
             public string Low;
         }
 
@@ -85,7 +85,7 @@ namespace Companions
         }
 
         /// <summary>A string as it goes into a JSON file - never a control character in there.</summary>
-        private static string J(string s)
+        private static string JsonEscape(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             StringBuilder b = new StringBuilder();
@@ -108,9 +108,9 @@ namespace Companions
             // Each id's files are read only once. Later calls use the cached diary.
             if (_diaries.TryGetValue(id, out d)) return d;
             d = new Diary { Id = id };
-            string d2 = Dir();
-            d.File = Path.Combine(d2, "diary_" + id + ".jsonl");
-            d.DaysFile = Path.Combine(d2, "diary_" + id + "_days.jsonl");
+            string dir = Dir();
+            d.File = Path.Combine(dir, "diary_" + id + ".jsonl");
+            d.DaysFile = Path.Combine(dir, "diary_" + id + "_days.jsonl");
             try
             {
                 if (File.Exists(d.File))
@@ -124,14 +124,14 @@ namespace Companions
                         // still kept and is grouped under that date when days are summarised.
                         DateTime.TryParseExact(m.Groups[1].Value, "yyyy-MM-dd HH:mm:ss", IC,
                                                DateTimeStyles.None, out t);
-                        // This undoes the escaping J does when writing.
+                        // This undoes the escaping JsonEscape does when writing.
                         string x = Regex.Unescape(m.Groups[3].Value);
-                        Entry en = new Entry { T = t, K = m.Groups[2].Value, X = x,
+                        Entry en = new Entry { When = t, Kind = m.Groups[2].Value, Text = x,
                                                Low = x.ToLowerInvariant() };
                         d.Entries.Add(en);
-                        if (en.K == "place" && x.StartsWith("First time in the ", StringComparison.Ordinal))
+                        if (en.Kind == "place" && x.StartsWith("First time in the ", StringComparison.Ordinal))
                             d.Biomes.Add(x.Substring(18).Split(' ')[0]);
-                        if (en.K == "people")
+                        if (en.Kind == "people")
                             d.People.Add(x.Split(' ')[0]);
                     }
                 }
@@ -173,15 +173,15 @@ namespace Companions
             try
             {
                 Diary d = Open(z);
-                Entry e = new Entry { T = DateTime.Now, K = kind,
-                                      X = text.Replace("$enemy_", "").Replace("$item_", "").Replace("$piece_", ""),
+                Entry e = new Entry { When = DateTime.Now, Kind = kind,
+                                      Text = text.Replace("$enemy_", "").Replace("$item_", "").Replace("$piece_", ""),
                                       Low = "" };
-                e.Low = e.X.ToLowerInvariant();
+                e.Low = e.Text.ToLowerInvariant();
                 d.Entries.Add(e);
                 // time, date and kind are always on the line itself, so nothing
                 // has to be kept in pace with a separate index file.
-                File.AppendAllText(d.File, "{\"t\":\"" + e.T.ToString("yyyy-MM-dd HH:mm:ss", IC) +
-                                   "\",\"k\":\"" + kind + "\",\"x\":\"" + J(e.X) + "\"}\n");
+                File.AppendAllText(d.File, "{\"t\":\"" + e.When.ToString("yyyy-MM-dd HH:mm:ss", IC) +
+                                   "\",\"k\":\"" + kind + "\",\"x\":\"" + JsonEscape(e.Text) + "\"}\n");
             }
             catch (Exception e)
             {
@@ -415,7 +415,7 @@ namespace Companions
             Dictionary<string, List<Entry>> byDay = new Dictionary<string, List<Entry>>();
             foreach (Entry e in d.Entries)
             {
-                string day = e.T.ToString("yyyy-MM-dd");
+                string day = e.When.ToString("yyyy-MM-dd");
                 // Today is left out because it is not over yet.
                 if (day == today || d.SummarisedDays.Contains(day)) continue;
                 List<Entry> l;
@@ -431,10 +431,10 @@ namespace Companions
                 string away = "";
                 foreach (Entry e in kv.Value)
                 {
-                    switch (e.K)
+                    switch (e.Kind)
                     {
                         case "fight":
-                            Match fm = Regex.Match(e.X, @"We beat a (\S+)");
+                            Match fm = Regex.Match(e.Text, @"We beat a (\S+)");
                             string who = fm.Success ? fm.Groups[1].Value : "enemy";
                             // On a miss, TryGetValue leaves c at zero, so the first fight against
                             // a kind of enemy counts as one.
@@ -445,15 +445,15 @@ namespace Companions
                         case "watched": watched++; break;
                         case "job": jobs++; break;
                         case "saw":
-                            if (e.X.Contains(" died - killed by")) sawDie++;
-                            else if (e.X.StartsWith("A raid")) raids++;
-                            else if (e.X.EndsWith("came by.")) visits++;
+                            if (e.Text.Contains(" died - killed by")) sawDie++;
+                            else if (e.Text.StartsWith("A raid")) raids++;
+                            else if (e.Text.EndsWith("came by.")) visits++;
                             break;
-                        case "place": biomes.Add(e.X.Replace("First time in the ", "").Split(' ')[0]); break;
+                        case "place": biomes.Add(e.Text.Replace("First time in the ", "").Split(' ')[0]); break;
                         case "work":
-                            if (e.X.StartsWith("I built")) built++;
-                            else if (e.X.StartsWith("Cooking")) cooked++;
-                            else if (e.X.StartsWith("While my owner was away")) away = e.X;
+                            if (e.Text.StartsWith("I built")) built++;
+                            else if (e.Text.StartsWith("Cooking")) cooked++;
+                            else if (e.Text.StartsWith("While my owner was away")) away = e.Text;
                             break;
                     }
                 }
@@ -483,7 +483,7 @@ namespace Companions
                 // The day line reuses the entry format with the time 23:59:59, so Open reads it
                 // back through the same regex and takes the first ten characters as the date. A
                 // failed write is swallowed, but the day is still marked as done for this session.
-                try { File.AppendAllText(d.DaysFile, "{\"t\":\"" + kv.Key + " 23:59:59\",\"k\":\"day\",\"x\":\"" + J(line) + "\"}\n"); }
+                try { File.AppendAllText(d.DaysFile, "{\"t\":\"" + kv.Key + " 23:59:59\",\"k\":\"day\",\"x\":\"" + JsonEscape(line) + "\"}\n"); }
                 catch { }
                 d.Days.Add(kv.Key + ": " + line);
                 d.SummarisedDays.Add(kv.Key);
@@ -502,8 +502,8 @@ namespace Companions
                 // Removing before adding keeps one copy of a note that was given again, moved to
                 // the end. An "unnote" removes it, so the list is ordered by when each note was
                 // last given.
-                if (e.K == "note") { list.Remove(e.X); list.Add(e.X); }
-                else if (e.K == "unnote") list.Remove(e.X);
+                if (e.Kind == "note") { list.Remove(e.Text); list.Add(e.Text); }
+                else if (e.Kind == "unnote") list.Remove(e.Text);
             }
             return list;
         }
@@ -609,8 +609,8 @@ namespace Companions
                 foreach (string w in words)
                     if (e.Low.Contains(w)) s += 1f;
                 // A match on the kind of event counts for more than one matching word.
-                if (kinds.Contains(e.K)) s += 1.5f;
-                if (today && e.T.ToString("yyyy-MM-dd") == t) s += 1f;
+                if (kinds.Contains(e.Kind)) s += 1.5f;
+                if (today && e.When.ToString("yyyy-MM-dd") == t) s += 1f;
                 if (s <= 0f) continue;
                 // The recency bonus is added only after the zero check, so recency alone never
                 // brings a memory in. It stays below 0.5, under a single word hit, so it only
@@ -633,7 +633,7 @@ namespace Companions
                     sb.Append("- ").Append(Cut(notes[i], 200)).Append('\n');
             }
             sb.Append("Long-term memory (true, with dates - you have " + d.Entries.Count +
-                      " memories since " + (d.Entries.Count > 0 ? d.Entries[0].T.ToString("yyyy-MM-dd") : "today") + "):\n");
+                      " memories since " + (d.Entries.Count > 0 ? d.Entries[0].When.ToString("yyyy-MM-dd") : "today") + "):\n");
 
             HashSet<Entry> shown = new HashSet<Entry>();
             int showed = 0;
@@ -642,8 +642,8 @@ namespace Companions
                 // At most eight of the best hits are shown.
                 if (showed++ >= 8) break;
                 shown.Add(kv.Value);
-                sb.Append("- ").Append(kv.Value.T.ToString("MMM d HH:mm", IC)).Append(": ")
-                  .Append(Cut(kv.Value.X, 200)).Append('\n');
+                sb.Append("- ").Append(kv.Value.When.ToString("MMM d HH:mm", IC)).Append(": ")
+                  .Append(Cut(kv.Value.Text, 200)).Append('\n');
             }
             sb.Append("Latest memories:\n");
             int latest = 0;
@@ -652,9 +652,9 @@ namespace Companions
                 Entry e = d.Entries[i];
                 // Memories already shown above, and anything said aloud, are skipped here. Spoken
                 // lines get their own list below.
-                if (shown.Contains(e) || e.K == "chat" || e.K == "remark") continue;
-                sb.Append("- ").Append(e.T.ToString("MMM d HH:mm", IC)).Append(": ")
-                  .Append(Cut(e.X, 160)).Append('\n');
+                if (shown.Contains(e) || e.Kind == "chat" || e.Kind == "remark") continue;
+                sb.Append("- ").Append(e.When.ToString("MMM d HH:mm", IC)).Append(": ")
+                  .Append(Cut(e.Text, 160)).Append('\n');
                 latest++;
             }
             // Two day summaries are shown, or three when the question mentions yesterday.
@@ -671,9 +671,9 @@ namespace Companions
             for (int i = d.Entries.Count - 1; i >= 0 && spoken.Count < 6; i--)
             {
                 Entry e = d.Entries[i];
-                if (e.K != "chat" && e.K != "remark") continue;
+                if (e.Kind != "chat" && e.Kind != "remark") continue;
                 // Spoken lines are collected from newest to oldest.
-                spoken.Add(e.K == "chat" ? Cut(e.X, 220) : Cut(e.X, 160));
+                spoken.Add(e.Kind == "chat" ? Cut(e.Text, 220) : Cut(e.Text, 160));
             }
             if (spoken.Count > 0)
             {
@@ -715,20 +715,20 @@ namespace Companions
             try
             {
                 string path = Dir();
-                string _released = System.IO.Path.Combine(path, "_released");
-                System.IO.Directory.CreateDirectory(_released);
+                string released = System.IO.Path.Combine(path, "_released");
+                System.IO.Directory.CreateDirectory(released);
                 string when = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 // The file id sits after an underscore in the name and ends at a '_' or '.', so both
                 // diary files of this companion match, and not another's whose id only begins with hers.
                 // The time suffix keeps repeated archives from clashing.
                 foreach (string fn in System.IO.Directory.GetFiles(path, "*_" + SkaldSoul.FileId(z) + "*"))
                     if (Regex.IsMatch(System.IO.Path.GetFileName(fn), "_" + SkaldSoul.FileId(z) + "[._]"))
-                        System.IO.File.Move(fn, System.IO.Path.Combine(_released,
+                        System.IO.File.Move(fn, System.IO.Path.Combine(released,
                             System.IO.Path.GetFileNameWithoutExtension(fn) + "_released_" + when +
                             System.IO.Path.GetExtension(fn)));
                 // The cached diary is dropped, so a later Open reads whatever is left on disk.
                 _diaries.Remove(SkaldSoul.FileId(z));
-                CompanionsPlugin.Log.LogInfo("[Memory] companion despawned - her diary, brain history and snapshots moved to " + _released);
+                CompanionsPlugin.Log.LogInfo("[Memory] companion despawned - her diary, brain history and snapshots moved to " + released);
             }
             catch (Exception e) { CompanionsPlugin.Log.LogWarning("[Memory] archive on despawn failed: " + e.Message); }
         }
