@@ -193,8 +193,8 @@ namespace Companions
                 var n = new Net();
                 var f = new float[bytes.Length / 4];
                 Buffer.BlockCopy(bytes, 0, f, 0, bytes.Length);
-                var newLen = n.W1.Length + n.B1.Length + n.W2.Length + n.B2.Length;
-                if (f.Length != newLen) return null;
+                var expectedLen = n.W1.Length + n.B1.Length + n.W2.Length + n.B2.Length;
+                if (f.Length != expectedLen) return null;
                 int p = 0;
                 Array.Copy(f, p, n.W1, 0, n.W1.Length); p += n.W1.Length;
                 Array.Copy(f, p, n.B1, 0, n.B1.Length); p += n.B1.Length;
@@ -230,8 +230,8 @@ namespace Companions
             // A non-empty save that did not load is treated as an old network shape.
             if (n == null && s.Length > 0)
             {
-                n = Rebuild(z, out string bhow);
-                CompanionsPlugin.Log.LogInfo("[Mind] saved brain does not fit this version's network - " + bhow);
+                n = Rebuild(z, out string how);
+                CompanionsPlugin.Log.LogInfo("[Mind] saved brain does not fit this version's network - " + how);
             }
             if (n == null) n = Net.Fresh();
             _nets[id] = n;
