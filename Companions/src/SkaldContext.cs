@@ -52,7 +52,7 @@ namespace Companions
             var counts = new Dictionary<string, int>();
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
             {
-                string n = SkaldKnow.L(it.m_shared.m_name);
+                string n = SkaldKnow.Localize(it.m_shared.m_name);
                 int c; counts.TryGetValue(n, out c);
                 counts[n] = c + it.m_stack;
             }

@@ -39,7 +39,7 @@ namespace Companions
             SkaldNetStore.Set(z, NewKey, string.Join("|", d.New));
         }
 
-        internal static string L(string token) { return Localization.instance==null ? token.Replace("$item_","").Replace("$piece_","") : Localization.instance.Localize(token); }
+        internal static string Localize(string token) { return Localization.instance==null ? token.Replace("$item_","").Replace("$piece_","") : Localization.instance.Localize(token); }
         /// <summary>
         /// Entries go in newest first and are trimmed to ScrollCap. '|' is swapped for '/' because
         /// Save joins New with '|', and a raw '|' would split one entry into two on reload.
@@ -66,7 +66,7 @@ namespace Companions
                 // only within 20 m. The snapshot is refreshed even when apart, so finds made while
                 // apart are never picked up.
                 if(_ownerSeen!=null && near) foreach(string mn in ownerKnown)
-                    if(!_ownerSeen.Contains(mn) && d.Mat.Add(mn)) { matNew=true; d.Dirty=true; Newest(d, "saw you find "+L(mn)); }
+                    if(!_ownerSeen.Contains(mn) && d.Mat.Add(mn)) { matNew=true; d.Dirty=true; Newest(d, "saw you find "+Localize(mn)); }
                 _ownerSeen = new HashSet<string>(ownerKnown);
             }
             foreach(CraftingStation s in SkaldCache.All<CraftingStation>(5f))
@@ -76,7 +76,7 @@ namespace Companions
                 int level=1; try { level = s.GetLevel(true); } catch(Exception) {}
                 // Levels only ever go up. A weaker copy of a station seen later does not lower the
                 // stored level.
-                if(!d.Sta.TryGetValue(s.m_name, out int have) || level>have) { d.Sta[s.m_name]=level; staNew=true; d.Dirty=true; Newest(d, "saw a "+L(s.m_name)+(level>1?" (level "+level+")":"")); }
+                if(!d.Sta.TryGetValue(s.m_name, out int have) || level>have) { d.Sta[s.m_name]=level; staNew=true; d.Dirty=true; Newest(d, "saw a "+Localize(s.m_name)+(level>1?" (level "+level+")":"")); }
             }
             if(matNew | staNew) Recipes(z, d, true);     // a new material or station can unlock things
             Save(z, d);
@@ -100,9 +100,9 @@ namespace Companions
                 if(d.Rec.Contains(tok) || !CanKnow(d, r)) continue;
                 d.Rec.Add(tok); d.Dirty=true; ++n;
                 if(!tell) continue;
-                string where = r.m_craftingStation!=null ? L(r.m_craftingStation.m_name) : "by hand";
-                string line = "I learned how to make "+L(tok)+" ("+where+").";
-                Newest(d, "learned "+L(tok)+" ("+where+")");
+                string where = r.m_craftingStation!=null ? Localize(r.m_craftingStation.m_name) : "by hand";
+                string line = "I learned how to make "+Localize(tok)+" ("+where+").";
+                Newest(d, "learned "+Localize(tok)+" ("+where+")");
                 if(n<=5) SkaldMemory.Add(z, "learned", line);
                 CompanionsPlugin.Log.LogInfo("[Know] "+line);
             }

@@ -123,15 +123,15 @@ namespace Companions
             }
             else
             {
-                var mats=new List<string>(); foreach(string m in d.Mat) mats.Add(SkaldKnow.L(m)); mats.Sort();
-                var stas=new List<string>(); foreach(var kv in d.Sta) stas.Add(SkaldKnow.L(kv.Key)+(kv.Value>1?" (level "+kv.Value+")":"")); stas.Sort();
+                var mats=new List<string>(); foreach(string m in d.Mat) mats.Add(SkaldKnow.Localize(m)); mats.Sort();
+                var stas=new List<string>(); foreach(var kv in d.Sta) stas.Add(SkaldKnow.Localize(kv.Key)+(kv.Value>1?" (level "+kv.Value+")":"")); stas.Sort();
                 var byStation=new Dictionary<string,List<string>>();
                 if(ObjectDB.instance!=null) foreach(Recipe rc in ObjectDB.instance.m_recipes)
                     if(rc!=null && rc.m_item!=null && d.Rec.Contains(rc.m_item.m_itemData.m_shared.m_name))
-                    { string st = rc.m_craftingStation!=null ? SkaldKnow.L(rc.m_craftingStation.m_name) : "By hand";
+                    { string st = rc.m_craftingStation!=null ? SkaldKnow.Localize(rc.m_craftingStation.m_name) : "By hand";
                       if(!byStation.TryGetValue(st, out var l)) byStation[st]=l=new List<string>();
                       // The same item made by several recipes at one station is listed once.
-                      string nm=SkaldKnow.L(rc.m_item.m_itemData.m_shared.m_name); if(!l.Contains(nm)) l.Add(nm); }
+                      string nm=SkaldKnow.Localize(rc.m_item.m_itemData.m_shared.m_name); if(!l.Contains(nm)) l.Add(nm); }
                 var rec=new System.Text.StringBuilder(); foreach(var kv in byStation) { kv.Value.Sort(); rec.Append("<b>").Append(kv.Key).Append("</b>\n").Append(string.Join(", ", kv.Value.ToArray())).Append("\n\n"); }
                 // Three columns share the width minus two 20 px gaps.
                 float col=(box.width-40)/3f;

@@ -108,7 +108,7 @@ namespace Companions
                 // usable.
                 ItemDrop.ItemData instead = BestMelee(h);
                 if (instead == null) instead = BestBow(h);
-                why = SkaldKnow.L(current.m_shared.m_name) + " is broken"; return instead;
+                why = SkaldKnow.Localize(current.m_shared.m_name) + " is broken"; return instead;
             }
             // True only when the bow in hand has matching ammo.
             bool bowReady = IsBow(current) && Arrows(h, current) > 0;
@@ -205,7 +205,7 @@ namespace Companions
         // a switch is written to the log: name, new item, old item, reason.
         internal static void Switched(CompanionSetup c, ItemDrop.ItemData from, ItemDrop.ItemData to, string why)
         {
-            CompanionsPlugin.Log.LogInfo("[Loadout] " + SkaldSight.Name(c) + ": " + (to != null ? SkaldKnow.L(to.m_shared.m_name) : "nothing") + " <- " + (from != null ? SkaldKnow.L(from.m_shared.m_name) : "nothing") + ": " + why);
+            CompanionsPlugin.Log.LogInfo("[Loadout] " + SkaldSight.Name(c) + ": " + (to != null ? SkaldKnow.Localize(to.m_shared.m_name) : "nothing") + " <- " + (from != null ? SkaldKnow.Localize(from.m_shared.m_name) : "nothing") + ": " + why);
         }
 
         // Broken = one message only (shown once)
@@ -213,7 +213,7 @@ namespace Companions
         {
             // Add returns false when the item was already announced.
             if (!_brokenTold.Add(it)) return;
-            string itemName = SkaldKnow.L(it.m_shared.m_name);
+            string itemName = SkaldKnow.Localize(it.m_shared.m_name);
             CompanionsPlugin.Log.LogInfo("[Loadout] " + itemName + " is BROKEN - not used until repaired");
             Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, nm + "'s " + itemName + " is broken - it needs a workbench.");
         }

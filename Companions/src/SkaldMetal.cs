@@ -54,7 +54,7 @@ namespace Companions
             var names = new List<string>();
             foreach (ItemDrop.ItemData it in items)
             {
-                string n = SkaldKnow.L(it.m_shared.m_name);
+                string n = SkaldKnow.Localize(it.m_shared.m_name);
                 if (!names.Contains(n)) names.Add(n);
             }
             return string.Join(", ", names.ToArray());

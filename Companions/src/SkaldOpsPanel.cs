@@ -389,7 +389,7 @@ namespace Companions
             ItemDrop.ItemData w = hu != null ? hu.GetCurrentWeapon() : null;
             if (w != null && w.m_shared != null)
             {
-                weapon = SkaldKnow.L(w.m_shared.m_name);
+                weapon = SkaldKnow.Localize(w.m_shared.m_name);
                 if (w.m_shared.m_useDurability)
                     weapon += string.Format(" ({0:F0} %", w.GetMaxDurability() > 0f ? w.m_durability / w.GetMaxDurability() * 100f : 0f) + (w.m_durability <= 0f ? " BROKEN" : "") + ")";
                 if (!string.IsNullOrEmpty(w.m_shared.m_ammoType) && hu.GetInventory() != null)

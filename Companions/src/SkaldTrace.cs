@@ -328,7 +328,7 @@ namespace Companions
             if (!__result || !SkaldDeathRecorder.IsCompanion(__instance) || go == null) return;
             var it = go.GetComponent<ItemDrop>();
             // A failure here must not stop the pickup line below from being written.
-            try { if (it != null) SkaldContext.NotePickup(SkaldKnow.L(it.m_itemData.m_shared.m_name), it.m_itemData.m_stack); }
+            try { if (it != null) SkaldContext.NotePickup(SkaldKnow.Localize(it.m_itemData.m_shared.m_name), it.m_itemData.m_stack); }
             catch (Exception) { /* diagnostics must never block an action */ }
             CompanionsPlugin.Log.LogInfo($"[Pickup] {(it != null ? $"{it.m_itemData.m_shared.m_name} x{it.m_itemData.m_stack}" : go.name)}");
         }
