@@ -9,7 +9,7 @@ namespace Companions
     {
         internal static SkaldKnowPanel Instance;
         internal static bool IsOpen { get{ return Instance!=null; } }
-        private CompanionSetup _c; private ZDO _z; private Vector2 _scroll; private bool _cmds; private GUIStyle _box, _h, _t, _credit;
+        private CompanionSetup _c; private ZDO _z; private Vector2 _scroll; private bool _cmds; private GUIStyle _box, _heading, _text, _credit;
 
         internal static void Open(CompanionSetup c)
         {
@@ -73,8 +73,8 @@ namespace Companions
         {
             if(_z==null) return;
             // Styles are built here because GUI.skin can only be used inside OnGUI.
-            if(_box==null) { _box=new GUIStyle(GUI.skin.box); _h=new GUIStyle(GUI.skin.label){fontSize=20,fontStyle=FontStyle.Bold,wordWrap=true};
-                _h.normal.textColor=new Color(1,0.85f,0.4f); _t=new GUIStyle(GUI.skin.label){fontSize=16,wordWrap=true,richText=true}; _t.normal.textColor=Color.white; }
+            if(_box==null) { _box=new GUIStyle(GUI.skin.box); _heading=new GUIStyle(GUI.skin.label){fontSize=20,fontStyle=FontStyle.Bold,wordWrap=true};
+                _heading.normal.textColor=new Color(1,0.85f,0.4f); _text=new GUIStyle(GUI.skin.label){fontSize=16,wordWrap=true,richText=true}; _text.normal.textColor=Color.white; }
             GUI.depth = -900;
             SkaldKnow.Data d=SkaldKnow.Get(_z);
             // The window is capped at 1100x760 with 30 px side and 40 px top/bottom margins. At
@@ -85,13 +85,13 @@ namespace Companions
             var prev=GUI.color; GUI.color=new Color(0.85f,0.65f,0.25f,1f); GUI.DrawTexture(new Rect(r.x-2,r.y-2,r.width+4,r.height+4), Texture2D.whiteTexture);
             GUI.color=new Color(0.06f,0.07f,0.09f,0.97f); GUI.DrawTexture(r, Texture2D.whiteTexture); GUI.color=prev;
             string name=_z.GetString(CompanionSetup.NameHash,"Your companion");
-            GUI.Label(new Rect(r.x+20,r.y+12,w-40,30), "What "+name+" knows", _h);
+            GUI.Label(new Rect(r.x+20,r.y+12,w-40,30), "What "+name+" knows", _heading);
             if(_credit==null) { _credit=new GUIStyle(GUI.skin.label){fontSize=13,fontStyle=FontStyle.Italic,alignment=TextAnchor.UpperRight}; _credit.normal.textColor=new Color(0.85f,0.65f,0.25f,0.9f); }
             GUI.Label(new Rect(r.xMax-420, r.y+16, 400, 22), "QuareTec · crafted by Example Author", _credit);
-            GUI.Label(new Rect(r.x+20,r.y+44,w-40,26), string.Format("Knows {0} materials, {1} stations, {2} of {3} recipes.", d.Mat.Count, d.Sta.Count, d.Rec.Count, SkaldKnow.TotalRecipes()), _t);
+            GUI.Label(new Rect(r.x+20,r.y+44,w-40,26), string.Format("Knows {0} materials, {1} stations, {2} of {3} recipes.", d.Mat.Count, d.Sta.Count, d.Rec.Count, SkaldKnow.TotalRecipes()), _text);
             string news = d.New.Count>0 ? string.Join("\n", d.New.ToArray()) : "(nothing learned yet - your companion learns from what they carry, what you hand them, stations they see and what you find nearby)";
-            GUI.Label(new Rect(r.x+20,r.y+74,w-40,22), "<b>Newest</b>", _t);
-            GUI.Label(new Rect(r.x+20,r.y+96,w-40,150), news, _t);
+            GUI.Label(new Rect(r.x+20,r.y+74,w-40,22), "<b>Newest</b>", _text);
+            GUI.Label(new Rect(r.x+20,r.y+96,w-40,150), news, _text);
             // The list ends 78 px above the bottom, leaving room for the buttons at yMax-64.
             Rect box=new Rect(r.x+20, r.y+252, w-40, h-330);
             if(_cmds)
@@ -117,9 +117,9 @@ namespace Companions
 "Full guide: Control\\Valheim\\docs\\QuareTec\\HANDBOOK.md";
                 // Content height is measured at the label width so the scroll view knows how far
                 // it can scroll.
-                float hh=_t.CalcHeight(new GUIContent(txt), box.width-30)+20;
+                float hh=_text.CalcHeight(new GUIContent(txt), box.width-30)+20;
                 _scroll = GUI.BeginScrollView(box, _scroll, new Rect(0,0,box.width-20,hh));
-                GUI.Label(new Rect(0,0,box.width-30,hh), txt, _t); GUI.EndScrollView();
+                GUI.Label(new Rect(0,0,box.width-30,hh), txt, _text); GUI.EndScrollView();
             }
             else
             {
@@ -135,21 +135,21 @@ namespace Companions
                 var rec=new System.Text.StringBuilder(); foreach(var kv in byStation) { kv.Value.Sort(); rec.Append("<b>").Append(kv.Key).Append("</b>\n").Append(string.Join(", ", kv.Value.ToArray())).Append("\n\n"); }
                 // Three columns share the width minus two 20 px gaps.
                 float col=(box.width-40)/3f;
-                string mt=mats.Count>0?string.Join("\n",mats.ToArray()):"-", st2=stas.Count>0?string.Join("\n",stas.ToArray()):"-", rc2=rec.Length>0?rec.ToString():"-";
+                string matText=mats.Count>0?string.Join("\n",mats.ToArray()):"-", staText=stas.Count>0?string.Join("\n",stas.ToArray()):"-", recText=rec.Length>0?rec.ToString():"-";
                 // The tallest of the three columns sets the scroll height, plus room for the
                 // headings.
-                float hh=Mathf.Max(_t.CalcHeight(new GUIContent(mt),col), Mathf.Max(_t.CalcHeight(new GUIContent(st2),col), _t.CalcHeight(new GUIContent(rc2),col)))+40;
+                float hh=Mathf.Max(_text.CalcHeight(new GUIContent(matText),col), Mathf.Max(_text.CalcHeight(new GUIContent(staText),col), _text.CalcHeight(new GUIContent(recText),col)))+40;
                 _scroll=GUI.BeginScrollView(box,_scroll,new Rect(0,0,box.width-20,hh));
-                GUI.Label(new Rect(0,0,col,24),"<b>Materials</b>",_t); GUI.Label(new Rect(0,26,col,hh),mt,_t);
-                GUI.Label(new Rect(col+20,0,col,24),"<b>Recipes</b>",_t); GUI.Label(new Rect(col+20,26,col,hh),rc2,_t);
-                GUI.Label(new Rect(2*col+40,0,col,24),"<b>Stations seen</b>",_t); GUI.Label(new Rect(2*col+40,26,col,hh),st2,_t);
+                GUI.Label(new Rect(0,0,col,24),"<b>Materials</b>",_text); GUI.Label(new Rect(0,26,col,hh),matText,_text);
+                GUI.Label(new Rect(col+20,0,col,24),"<b>Recipes</b>",_text); GUI.Label(new Rect(col+20,26,col,hh),recText,_text);
+                GUI.Label(new Rect(2*col+40,0,col,24),"<b>Stations seen</b>",_text); GUI.Label(new Rect(2*col+40,26,col,hh),staText,_text);
                 GUI.EndScrollView();
             }
             if(GUI.Button(new Rect(r.x+20,r.yMax-64,300,44), "Teach what I know (Y)")) Teach();
             // Switching views resets the scroll so the new list starts at the top.
             if(GUI.Button(new Rect(r.xMax-400,r.yMax-64,200,44), _cmds?"Knowledge (X)":"Commands (X)")) { _cmds=!_cmds; _scroll=Vector2.zero; }
             if(GUI.Button(new Rect(r.xMax-180,r.yMax-64,160,44), "Close (B)")) Close();
-            GUI.Label(new Rect(r.x+340,r.yMax-64,w-760,50), _msg, _t);
+            GUI.Label(new Rect(r.x+340,r.yMax-64,w-760,50), _msg, _text);
         }
     }
     /// <summary>
