@@ -59,7 +59,7 @@ internal static class SkaldHints {
   private static bool Pad { get { return ZInput.IsGamepadActive(); } }
 
   /// <summary>The key in yellow bold - the controller one while a gamepad is in use.</summary>
-  private static string K(string kb, string pad) { return "[<color=yellow><b>" + (Pad ? pad : kb) + "</b></color>] "; }
+  private static string KeyLabel(string kb, string pad) { return "[<color=yellow><b>" + (Pad ? pad : kb) + "</b></color>] "; }
 
   /// <summary>
   /// A key named Semicolon is shown as ";". With no config, ";" is used.
@@ -73,10 +73,10 @@ internal static class SkaldHints {
         return "";
       if (ModConfig.QuickHints == null || string.Equals(ModConfig.QuickHints.Value, "Off", System.StringComparison.OrdinalIgnoreCase))
         return "";
-      var out_ = new System.Collections.Generic.List<string>();
+      var hints = new System.Collections.Generic.List<string>();
       CompanionRest rest = c.GetComponent<CompanionRest>();
       CompanionCombatAI com = c.GetComponent<CompanionCombatAI>();
-      Humanoid bh = c.GetComponent<Humanoid>();
+      Humanoid hum = c.GetComponent<Humanoid>();
       bool asleep = rest != null && rest.IsResting;
       bool fighting = (com != null && com.IsEngaged) || SkaldOrders.HelpActive(c);
       // An untamed, living monster targeting the local player within 30 m also counts as fighting.
@@ -92,18 +92,18 @@ internal static class SkaldHints {
           }
       }
       // This line is always present, so the three-line cap leaves room for two more at most.
-      out_.Add(K("J", "LT + View") + "HELP   " + K("hold J", "hold LT + View") + "Ops");
+      hints.Add(KeyLabel("J", "LT + View") + "HELP   " + KeyLabel("hold J", "hold LT + View") + "Ops");
       if (asleep && Show("help"))
-        out_.Add(K("J", "LT + View") + "wake up and come (HELP)");
+        hints.Add(KeyLabel("J", "LT + View") + "wake up and come (HELP)");
       if (fighting && Show("order"))
-        out_.Add(K(Order + " at an enemy", "A at an enemy") + "attack that one");
-      Inventory inv = bh != null ? bh.GetInventory() : null;
+        hints.Add(KeyLabel(Order + " at an enemy", "A at an enemy") + "attack that one");
+      Inventory inv = hum != null ? hum.GetInventory() : null;
       if (inv != null && inv.GetEmptySlots() <= 2 && Show("bag"))
-        out_.Add(K("E", "A") + "its bag - it is almost full");
-      if (out_.Count > 3)
-        out_.RemoveRange(3, out_.Count - 3); // at most three lines
+        hints.Add(KeyLabel("E", "A") + "its bag - it is almost full");
+      if (hints.Count > 3)
+        hints.RemoveRange(3, hints.Count - 3); // at most three lines
       // The leading newline places the hints below the text they are appended to.
-      return out_.Count > 0 ? "\n" + string.Join("\n", out_.ToArray()) : "";
+      return hints.Count > 0 ? "\n" + string.Join("\n", hints.ToArray()) : "";
     } catch (System.Exception) { return ""; }
   }
 
