@@ -136,19 +136,19 @@ namespace Companions
             }
             if (target == null || me == null) return null;
 
-            Vector3 g = me.transform.position, t = target.transform.position;
+            Vector3 here = me.transform.position, t = target.transform.position;
             // Example: 10 m between centres and a target radius of 1.5 gives 8.5.
-            float dist = Vector3.Distance(g, t) - target.GetRadius();                           // rough distance (minus target radius)
+            float dist = Vector3.Distance(here, t) - target.GetRadius();                           // rough distance (minus target radius)
             // target is running away: velocity and distance is same
-            Vector3 vel = target.GetVelocity(); vel.y = 0f; Vector3 toM = t - g; toM.y = 0f;
+            Vector3 vel = target.GetVelocity(); vel.y = 0f; Vector3 away = t - here; away.y = 0f;
             // Flat plane only. It needs more than 2 speed and a heading within 60 degrees of
             // straight away from the companion. The sqrMagnitude test keeps a zero vector from
             // being normalized.
-            bool running = vel.magnitude > 2f && toM.sqrMagnitude > 0.01f && Vector3.Dot(vel.normalized, toM.normalized) > 0.5f;
+            bool running = vel.magnitude > 2f && away.sqrMagnitude > 0.01f && Vector3.Dot(vel.normalized, away.normalized) > 0.5f;
             // running fast
             bool fleeing = vel.magnitude > 6f;
             // different terrain level or flying target.
-            bool elevChange = Mathf.Abs(t.y - g.y) > 3f || target.IsFlying();
+            bool elevChange = Mathf.Abs(t.y - here.y) > 3f || target.IsFlying();
 
             float bowSw = ModConfig.BowSwitchDistance.Value;     // farther than this -> bow
             float meleeSw = ModConfig.MeleeSwitchDistance.Value;  // closer than this -> melee
@@ -171,13 +171,13 @@ namespace Companions
 
             // after learning: what kind of enemy this is. Only when the distance did not
             // decide and the record is trusted enough.
-            SkaldLearn.Enemy lt = SkaldLearn.For(c ? c.GetComponent<ZNetView>()?.GetZDO() : null, target);
-            if (!pressRanged && !pressMelee && lt != null && SkaldLearn.Trust(lt) >= 0.3f)
+            SkaldLearn.Enemy learned = SkaldLearn.For(c ? c.GetComponent<ZNetView>()?.GetZDO() : null, target);
+            if (!pressRanged && !pressMelee && learned != null && SkaldLearn.Trust(learned) >= 0.3f)
             {
                 // Example: Ranged 7, Melee 3 gives ranged, since 7 > 6. Ranged 5, Melee 3 decides
                 // nothing.
-                if (lt.Ranged > lt.Melee * 2) { pressRanged = true; }
-                else if (lt.Melee > lt.Ranged * 2) { pressMelee = true; }
+                if (learned.Ranged > learned.Melee * 2) { pressRanged = true; }
+                else if (learned.Melee > learned.Ranged * 2) { pressMelee = true; }
             }
 
             // logs
