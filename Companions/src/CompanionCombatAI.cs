@@ -73,7 +73,7 @@ namespace Companions
             }
             float reach = cur != null ? cur.m_shared.m_attack.m_attackRange : 1.5f;
             // Her brain (SkaldMind), once it may drive, picks the move: attack, special, block, back off or hold.
-            int move = SkaldMind.Companion(this, h, h, t, _attackAt, _special);
+            int move = SkaldMind.CompanionMove(this, h, h, t, _attackAt, _special);
             if (move == 3) { ai.MoveToPoint(dt, transform.position + (transform.position - t.transform.position).normalized * 3f, 0f, true); return true; }
             if (move == 2 || move == 4) { ai.StopMoving(); ai.LookAtPoint(t.transform.position); return true; }
             if (!ai.MoveToPoint(dt, t.transform.position, reach, true)) return true;

@@ -595,7 +595,7 @@ namespace Companions
         }
         private static readonly Dictionary<int, Shadow> _shadow = new Dictionary<int, Shadow>();
 
-        internal static int Companion(Component self, Character me, Humanoid hum, Character enemy, float lastAttackAt, bool lastWasSpecial)
+        internal static int CompanionMove(Component self, Character me, Humanoid hum, Character enemy, float lastAttackAt, bool lastWasSpecial)
         {
             // Everything below is wrapped so a brain bug falls back to the
             // companion's own rule instead of freezing the fight.
