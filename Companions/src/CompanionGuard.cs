@@ -65,10 +65,10 @@ namespace Companions
         {
             try
             {
-                if ((UnityEngine.Object)talker == null || string.IsNullOrEmpty(text)) return;
+                if (talker == null || string.IsNullOrEmpty(text)) return;
                 var c = talker.GetComponent<CompanionSetup>();
                 var me = Player.m_localPlayer;
-                if ((UnityEngine.Object)c == null || (UnityEngine.Object)me == null) return;
+                if (c == null || me == null) return;
                 // only the player's own companion
                 var zn = talker.GetComponent<ZNetView>(); var z = zn != null ? zn.GetZDO() : null;
                 // The ownership check only runs when a ZDO exists. Without one, the line is kept

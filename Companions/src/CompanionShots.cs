@@ -115,7 +115,7 @@ namespace Companions
             for (int i = 0; i < _pending.Count; i++)
             {
                 var s = _pending[i];
-                if (s.Hit || s.T != victim || (UnityEngine.Object)s.C == null) continue;
+                if (s.Hit || s.T != victim || s.C == null) continue;
                 // only a hit by her own character counts
                 if (s.C.GetComponent<Character>() != attacker) continue;
                 s.Hit = true; return;

@@ -46,9 +46,9 @@ namespace Companions {
 
     internal static bool IsPair(Character a, Character b) {
       if (!Active || a == null || b == null) return false;
-      return (a == (Character)Me && b == Her) || (a == Her && b == (Character)Me);
+      return (a == Me && b == Her) || (a == Her && b == Me);
     }
-    internal static bool InDuel(Character a) { return Active && a != null && (a == Her || a == (Character)Me); }
+    internal static bool InDuel(Character a) { return Active && a != null && (a == Her || a == Me); }
     internal static bool IsDueling(CompanionSetup c) { return Active && c != null && c == C; }
 
     /// <summary>
@@ -365,7 +365,7 @@ namespace Companions {
         if (Time.time >= _nextEngage) {
           _nextEngage = Time.time + 1f;
           CompanionCombatAI cai = C.GetComponent<CompanionCombatAI>();
-          if (cai != null && (!cai.IsEngaged || cai.TargetCreature != (Character)Me)) cai.Engage(Me);
+          if (cai != null && (!cai.IsEngaged || cai.TargetCreature != Me)) cai.Engage(Me);
           var hw = C.GetComponent<Humanoid>()?.GetCurrentWeapon();
           if (hw != null && hw.m_shared != null) _wHer.Add(hw.m_shared.m_name.Replace("$item_", ""));
           var mw = Me.GetCurrentWeapon();
@@ -398,8 +398,8 @@ namespace Companions {
           // For 3 s after any end, blows between any companion and the local player are dropped,
           // so a swing already under way cannot hurt either of them.
           if (Time.time < _graceUntil && atk != null && victim != null
-              && ((atk.GetComponent<CompanionSetup>() != null && victim == (Character)Player.m_localPlayer)
-                  || (atk == (Character)Player.m_localPlayer && victim.GetComponent<CompanionSetup>() != null)))
+              && ((atk.GetComponent<CompanionSetup>() != null && victim == Player.m_localPlayer)
+                  || (atk == Player.m_localPlayer && victim.GetComponent<CompanionSetup>() != null)))
             return false; // a late blow after the duel lands on nobody
           return true;
         }
@@ -440,8 +440,8 @@ namespace Companions {
     // --- called from SkaldDuelBlockPatch: blocks go on the scoreboard ----
     internal static void OnBlock(Humanoid who, Character attacker) {
       if (!Fighting) return;
-      if (who == (Humanoid)Her && attacker == (Character)Me) _blkHer++;
-      else if (who == (Humanoid)Me && attacker == (Character)Her) _blkMe++;
+      if (who == (Humanoid)Her && attacker == Me) _blkHer++;
+      else if (who == Me && attacker == Her) _blkMe++;
     }
   }
 
