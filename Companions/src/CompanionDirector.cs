@@ -87,8 +87,7 @@ namespace Companions
             // A failure is logged and swallowed, so Set still completes the mode change.
             try
             {
-                var harvest = ai.GetComponent<HarvestController>();
-                harvest?.SkaldAbandonTarget(why);
+                ai.GetComponent<HarvestController>()?.SkaldAbandonTarget(why);
                 ai.GetComponent<HuntController>()?.NotifyActionModeChanged();
             }
             catch (Exception e)

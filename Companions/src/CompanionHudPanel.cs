@@ -217,8 +217,7 @@ namespace Companions
                 // No BarGap is added here, so the bars touch. With TopY -4, the HP bar starts at
                 // -4 - 20 - 3 = -27 and ends at -43, and Stamina spans -43 to -59, leaving 2
                 // (PadBot) of the 61-high row.
-                float nextY = topY - BarH;
-                return (fillImg, lbl, nextY);
+                return (fillImg, lbl, topY - BarH);
             }
 
             static TextMeshProUGUI MakeText(Transform parent, string goName, string text,

@@ -26,7 +26,7 @@ namespace Companions
         {
             // The "$enemy_" prefix is stripped, so "$enemy_troll" and the logged name both become
             // "troll".
-            string n = t.m_name; return n.Replace("$enemy_", "");
+            return t.m_name.Replace("$enemy_", "");
         }
         private static ZDO Z(CompanionSetup c) { var zz = c.GetComponent<ZNetView>(); return zz != null ? zz.GetZDO() : null; }
 

@@ -150,8 +150,7 @@ namespace Companions
 
         internal bool CanResurrect(Player player)
         {
-            var nview = _nview;
-            var zdo = nview?.GetZDO();
+            var zdo = _nview?.GetZDO();
             if (zdo == null || player == null) return false;
             // A zero tombstone id, an empty owner, or an owner other than this player's ID means
             // no revive. So does a grave already marked resolved.
