@@ -209,7 +209,7 @@ namespace Companions
                 // overflow.
                 lbl.overflowMode = TextOverflowModes.Truncate;
                 var lblRT = goLabel.GetComponent<RectTransform>();
-                lblRT.anchorMin = new Vector2(0f * 0f, 0f);
+                lblRT.anchorMin = new Vector2(0f, 0f);
                 lblRT.anchorMax = new Vector2(1f, 1f);
                 lblRT.offsetMin = Vector2.zero;
                 lblRT.offsetMax = Vector2.zero;
