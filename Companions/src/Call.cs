@@ -57,8 +57,8 @@ namespace Companions
                         SkaldLife.OwnerTookOver(comp, zz, "called (" + why + ")");
                         // Follow mode is set before the distance check, so even when the metal
                         // refusal below returns early she is already walking towards the player.
-                        zz.Set(CompanionSetup.ActionModeHash, 0); comp.SetStayHome(false); comp.SetFollow(true);
-                        comp.ApplyFollowMode(0, false);
+                        zz.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow); comp.SetStayHome(false); comp.SetFollow(true);
+                        comp.ApplyFollowMode(CompanionActionMode.Follow, false);
                         float d0 = Vector3.Distance(comp.transform.position, me);
                         // More than 15 m away: items that can't travel by magic keep her walking,
                         // unless the player called anyway - then they are left in a pile.
@@ -140,7 +140,7 @@ namespace Companions
                     ZNetView zv = comp.GetComponent<ZNetView>();
                     if (!zv.IsOwner()) zv.ClaimOwnership();
                     comp.SetStayHome(false); comp.SetFollow(true);
-                    comp.ApplyFollowMode(0, false);
+                    comp.ApplyFollowMode(CompanionActionMode.Follow, false);
                     CompanionsPlugin.Log.LogInfo($"[Call] {name} arrived after {t:F0} s");
                     p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(name + " is here."));
                     CompanionTalk.Bark(comp.gameObject, "called");
@@ -188,7 +188,7 @@ namespace Companions
                 z.SetPosition(pos + Vector3.up * 0.5f);
                 z.Set(CompanionSetup.FollowHash, true);
                 z.Set(CompanionSetup.StayHomeHash, false);
-                z.Set(CompanionSetup.ActionModeHash, 0);
+                z.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
                 z.Set(SkaldLife.OnHash, false);
                 z.Set(LifeStatusHash, "");
                 z.SetOwner(0L);                                  // back to the server, like after a warp

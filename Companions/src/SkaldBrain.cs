@@ -354,7 +354,7 @@ namespace Companions
                 Humanoid hum = c.GetComponent<Humanoid>();
                 string weapon = hum?.GetCurrentWeapon()?.m_shared?.m_name?.Replace("$item_", "") ?? "fists";
                 int mode = z.GetInt(CompanionSetup.ActionModeHash, 0);
-                string did = mode == 0
+                string did = mode == CompanionActionMode.Follow
                     ? (c.GetFollow() ? "following " + owner : c.GetStayHome() ? "staying at home" : "waiting")
                     : SkaldLife.NameOfMode(mode).ToLowerInvariant() + (c.GetFollow() ? ", near " + owner : "");
                 string life = SkaldLife.On(z) ? " You are living your own life (Live Your Life is on): " + SkaldLife.Status(z) + "." : "";

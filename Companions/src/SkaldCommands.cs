@@ -105,7 +105,7 @@ internal static class SkaldCommands
                 // Mode 0 is the "no job" mode shared by train, follow, stay and home. It is set
                 // before training starts, so no job controller keeps running.
                 SkaldOrders.Wake(c, "chat: train");
-                SetMode(c, z, 0);
+                SetMode(c, z, CompanionActionMode.Follow);
                 c.SetStayHome(false);
                 SkaldPractice.SetTraining(c, true, "chat: " + said);
                 reply = "Let's train! I'll work on what I'm weakest at.";
@@ -157,7 +157,7 @@ internal static class SkaldCommands
             if (!obey) { reply = "I follow my owner's orders."; return true; }
             SkaldLife.OwnerTookOver(c, z, "chat: " + s);
             SkaldOrders.Wake(c, "chat: " + s);
-            SetMode(c, z, 0);
+            SetMode(c, z, CompanionActionMode.Follow);
             c.SetStayHome(false);
             c.SetFollow(true);
             reply = "Right behind you.";
@@ -171,7 +171,7 @@ internal static class SkaldCommands
             if (!obey) { reply = "I follow my owner's orders."; return true; }
             SkaldLife.OwnerTookOver(c, z, "chat: " + s);
             SkaldOrders.Wake(c, "chat: " + s);
-            SetMode(c, z, 0);
+            SetMode(c, z, CompanionActionMode.Follow);
             c.SetFollow(false);
             reply = "I'll wait here.";
             return Done(c, speaker, said, reply);
@@ -180,7 +180,7 @@ internal static class SkaldCommands
         {
             if (!obey) { reply = "I follow my owner's orders."; return true; }
             if (!c.HasHomePosition()) { reply = "I have no home yet - set one on my wheel."; return true; }
-            SetMode(c, z, 0);
+            SetMode(c, z, CompanionActionMode.Follow);
             c.SetFollow(false);
             c.SetStayHome(true);
             SkaldOrders.Wake(c, "chat: home");

@@ -120,7 +120,7 @@ namespace Companions {
         SkaldOrders.Wake(c, "duel");
         SkaldPractice.Stop("duel");
         _wasTraining = SkaldPractice.Training(c);
-        SkaldCommands.SetMode(c, zc, 0);
+        SkaldCommands.SetMode(c, zc, CompanionActionMode.Follow);
         c.SetStayHome(false);
         c.SetFollow(true);
         C = c; Her = her; Me = me;
