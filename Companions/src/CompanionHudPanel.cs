@@ -530,9 +530,9 @@ namespace Companions
         void UpdatePanelSize(int activeCount)
         {
             if (_panelRoot == null) return;
-            // PadH (6) here equals PadTop + PadBot (4 + 2). For two companions the height is 6 + 2
-            // * 61 + 3 = 131, and the second row at y = -68 ends at -129, 2 above the bottom.
-            float totalH = PadH + (activeCount * RowHeight) +
+            // For two companions the height is 4 + 2 + 2 * 61 + 3 = 131, and the second row at
+            // y = -68 ends at -129, 2 above the bottom.
+            float totalH = PadTop + PadBot + (activeCount * RowHeight) +
                            Mathf.Max(0, activeCount - 1) * RowGap;
             var cur = _panelRoot.sizeDelta;
             if (!Mathf.Approximately(cur.x, _cardWidth) || !Mathf.Approximately(cur.y, totalH))
