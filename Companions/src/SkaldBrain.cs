@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 namespace Companions
 {
     /// <summary>
-    /// [0.11.0] Phase 2b - the companion thinks and talks.
+    /// The companion thinks and talks.
     /// A local Ollama model (default gemma4:e4b on this PC) writes a short in-character reply whenever
     /// a chat line starts with her name. The reply goes out as a chat message under her own name.
     /// Safety, in order of strictness:
@@ -44,7 +44,7 @@ namespace Companions
         private static readonly Queue<Question> _queue = new Queue<Question>();
         private static readonly Dictionary<long, float> _lastAsk = new Dictionary<long, float>(); // peer -> time of last accepted question
         private static bool _busy, _draining;
-        // [0.11.33] our own name-tagged Phase-2 line has to be recognisable when Valheim's local-echo broadcasts it back
+        // our own name-tagged line has to be recognisable when Valheim's local-echo broadcasts it back
         internal const string NameMark = "\u2063";
         private static readonly HashSet<string> _ourReplies = new HashSet<string>();
 
@@ -111,7 +111,7 @@ namespace Companions
         // Returns true when the line was aimed at one of our companions and has been dealt with.
         private static bool OnChatToCompanion(Player speaker, Player me, string msg)
         {
-            if (!SkaldGate.Known || !SkaldGate.Allowed) return false;          // 0.7.21: server didn't confirm yet
+            if (!SkaldGate.Known || !SkaldGate.Allowed) return false;          // server didn't confirm yet
             // which companion is she speaking to? one within ~40 m, whose name the line starts with
             foreach (CompanionSetup v in CompanionSetup.AllCompanions)
             {
@@ -129,11 +129,11 @@ namespace Companions
                 if (msg.StartsWith("@c ", StringComparison.OrdinalIgnoreCase)) body = msg.Substring(3).Trim();
                 else if (msg.StartsWith("@" + cname, StringComparison.OrdinalIgnoreCase)) body = msg.Substring(cname.Length + 1).TrimStart(',', ':', ' ');
                 else if (msg.StartsWith(cname, StringComparison.OrdinalIgnoreCase) && (msg.Length == cname.Length || !char.IsLetterOrDigit(msg[cname.Length]))) body = msg.Substring(cname.Length).TrimStart(',', ':', ' ', '!');
-                // [0.11.14] within her conversation window the name is optional: you are still talking with her
+                // within her conversation window the name is optional: you are still talking with her
                 if (body == null && speaker == me && SkaldConvo.Open) { body = msg; CompanionsPlugin.Log.LogInfo("[Convo] no name needed - you are talking with her"); }
                 if (body != null)
                 {
-                    // [0.10.31] orders work without Ollama (AI InstantInterpret is local) and from allowed friends too;
+                    // orders work without Ollama (AI InstantInterpret is local) and from allowed friends too;
                     // only chat from OTHER players is gated (the safety layer below), and the model stays optional.
                     bool own = speaker == me;
                     string orderReply;
@@ -146,7 +146,7 @@ namespace Companions
                     }
                     if (!On)
                     {
-                        // [0.11.7] Auto mode: one friendly mention that AI chat is off and what to do instead
+                        // Auto mode: one friendly mention that AI chat is off and what to do instead
                         if (own)
                         {
                             // The longer notice is shown once per session, and never when Mode is
@@ -165,7 +165,7 @@ namespace Companions
                         CompanionsPlugin.Log.LogInfo("[Perms] " + speaker.GetPlayerName() + " denied: talk");
                         return true;
                     }
-                    // [0.7.1] safety filter
+                    // safety filter
                     string bad = SkaldSafety.CheckQuestion(speaker, own, body);
                     if (bad != null)
                     {
@@ -185,7 +185,7 @@ namespace Companions
                     // At most 3 entries wait in the queue. Remark uses the same cap, so questions
                     // and remarks compete for the same slots.
                     if (_queue.Count >= 3) { CompanionsPlugin.Log.LogInfo("[Brain] 3 questions already waiting - skipped"); return true; }
-                    // [0.10.4] when the asker is at the wheel, check if they ask for something - the LLM
+                    // when the asker is at the wheel, check if they ask for something - the LLM
                     // gets a NOTE with the outcome, so it answers with the truth (done / can't, here's why)
                     // instead of promising something the game then refuses to do.
                     SkaldIntents.Check(v, z, speaker, own || (SkaldPerms.For(z, speaker) & SkaldPerm.Commands) != 0, body);
@@ -201,7 +201,7 @@ namespace Companions
             return false;
         }
 
-        /// <summary>[0.10.10] a spontaneous line - queued like a question, with the moment as the prompt.</summary>
+        /// <summary>A spontaneous line - queued like a question, with the moment as the prompt.</summary>
         internal static void Remark(CompanionSetup c, ZDO z, string what)
         {
             string name = z.GetString(CompanionSetup.NameHash, "");
@@ -290,7 +290,7 @@ namespace Companions
             _draining = false;
         }
 
-        // (0.11.33) her chat lines are name-tagged client-side and must never reach the model as player input
+        // her chat lines are name-tagged client-side and must never reach the model as player input
         // (normal multiplayer chat from people WITHOUT the mod still does - ad-hoc use is allowed).
         // Format: "<TAG><NAME>: <reply>". Returns true for tagged lines and splits out the name + the real text.
         internal static bool SplitNamed(string text, out string name, out string body)
@@ -307,7 +307,7 @@ namespace Companions
             return true;
         }
 
-        /// <summary>[0.7.10] Her line goes out in CHAT, so it shows just above her head and in the chat log.</summary>
+        /// <summary>Her line goes out in CHAT, so it shows just above her head and in the chat log.</summary>
         private static void SayInChat(CompanionSetup c, string name, string reply)
         {
             try
@@ -318,7 +318,7 @@ namespace Companions
                 // The local user's ID is reused and only the display name is swapped for hers.
                 user.UserId = local.UserId;
                 Vector3 at = c.transform.position + Vector3.up * 2f;
-                // [0.11.33] name-tag the text itself so the receiving client keeps it OUT of her memory/answers:
+                // name-tag the text itself so the receiving client keeps it OUT of her memory/answers:
                 // genuine mod-less player chat carries no tag and is still read normally (ad-hoc use).
                 string full = NameMark + name + ": " + reply;
                 SkaldVoice.Spoke(name, reply);
