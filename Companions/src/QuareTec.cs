@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace Companions
 {
-    // SkaldUi.cs - interface changes only. No gameplay.
+    // Interface changes only. No gameplay.
     //   1. her loot fills from row 1 first - row 0 is filled last
     //   2. the drag ghost goes on top - it hid behind what it is dropped onto
     //   3. the pin goes blue (Config entry 'Pin blue')
@@ -206,7 +206,7 @@ namespace Companions
         private static void Postfix(InventoryGui __instance) { SkaldUiExtras.DragOnTop(__instance); }
     }
 
-    // ---- SkaldUpgrade.cs - remembering the mod's config across schema changes ----
+    // ---- remembering the mod's config across schema changes ----
     // A DEFAULT that changed stays changed in your file forever - you only keep a value you TYPED.
     // So the steps below name the schemas whose default changed: a user still on the old
     // default gets the new value; anyone with a chosen value keeps theirs. Logged.
@@ -319,7 +319,7 @@ namespace Companions
                 && Math.Abs(x - y) < 0.0001f;
         }
 
-        // ---- SkaldCheck.cs - the game-version canary ----
+        // ---- the game-version canary ----
         // A failed reflection lookup turns its feature off SILENTLY. The canary lists, in one
         // line, every static readonly member-info field of this plugin that came out NULL, so
         // whoever meets the next game update sees the exact names that are gone.
