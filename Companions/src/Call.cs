@@ -44,7 +44,7 @@ namespace Companions
             try
             {
                 if (p == null) return;
-                Vector3 me = p.transform.position;
+                Vector3 myPos = p.transform.position;
                 CompanionSetup comp = LoadedOwn(p);
                 if (comp != null)                                   // loaded: bring her off wander/rest and to you
                 {
@@ -52,34 +52,34 @@ namespace Companions
                         // Ownership is claimed before the Set calls below, so the changes are
                         // written as owner.
                         if (!zv.IsOwner()) zv.ClaimOwnership();
-                        string nm0 = zz.GetString(CompanionSetup.NameHash, "");
-                        if (nm0.Length == 0) nm0 = "Your companion";
+                        string herName = zz.GetString(CompanionSetup.NameHash, "");
+                        if (herName.Length == 0) herName = "Your companion";
                         SkaldLife.OwnerTookOver(comp, zz, "called (" + why + ")");
                         // Follow mode is set before the distance check, so even when the metal
                         // refusal below returns early she is already walking towards the player.
                         zz.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow); comp.SetStayHome(false); comp.SetFollow(true);
                         comp.ApplyFollowMode(CompanionActionMode.Follow, false);
-                        float d0 = Vector3.Distance(comp.transform.position, me);
+                        float dist = Vector3.Distance(comp.transform.position, myPos);
                         // More than 15 m away: items that can't travel by magic keep her walking,
                         // unless the player called anyway - then they are left in a pile.
-                        if (d0 > 15f)
+                        if (dist > 15f)
                         {
                             System.Collections.Generic.List<ItemDrop.ItemData> blocked = SkaldMetal.BlockedItems(comp, false);
                             if (blocked.Count > 0 && !SkaldMetal.CallAnywayArmed)
                             {
-                                SkaldMetal.Tell(nm0 + " carries " + SkaldMetal.Names(blocked) +
-                                    " - that can't travel by magic, so " + nm0 + " is walking to you (" +
-                                    SkaldMetal.Where(me, comp.transform.position) + ").\n" +
-                                    "Tap J again within 10 s to call anyway: the metal stays where " + nm0 + " is, pinned on your map.", true);
+                                SkaldMetal.Tell(herName + " carries " + SkaldMetal.Names(blocked) +
+                                    " - that can't travel by magic, so " + herName + " is walking to you (" +
+                                    SkaldMetal.Where(myPos, comp.transform.position) + ").\n" +
+                                    "Tap J again within 10 s to call anyway: the metal stays where " + herName + " is, pinned on your map.", true);
                                 return;
                             }
                             // Clearing RefusedAt after the pile is dropped means the consent is
                             // used once, and the next far call with blocked items asks again.
-                            if (blocked.Count > 0) { SkaldMetal.DropPile(comp, blocked, nm0); SkaldMetal.RefusedAt = -99f; }
-                            PortalPatches.WarpCompanion(zz.m_uid, me);
+                            if (blocked.Count > 0) { SkaldMetal.DropPile(comp, blocked, herName); SkaldMetal.RefusedAt = -99f; }
+                            PortalPatches.WarpCompanion(zz.m_uid, myPos);
                         }
-                        CompanionsPlugin.Log.LogInfo($"[Call] {why}: {nm0} was loaded {d0:F0} m away - following you now");
-                        p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(nm0 + " is coming."));
+                        CompanionsPlugin.Log.LogInfo($"[Call] {why}: {herName} was loaded {dist:F0} m away - following you now");
+                        p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap(herName + " is coming."));
                         return;
                 }
                 // Not loaded: use the name stored on the player for this world.
@@ -95,14 +95,14 @@ namespace Companions
                     return;
                 }
                 p.Message(MessageHud.MessageType.Center, SkaldWrap.Wrap("Calling " + nm + "..."));
-                string me2 = p.GetPlayerID().ToString();
-                bool anyway0 = SkaldMetal.CallAnywayArmed;
-                if (anyway0) SkaldMetal.RefusedAt = -99f;         // consume the call-anyway consent
+                string myId = p.GetPlayerID().ToString();
+                bool anyway = SkaldMetal.CallAnywayArmed;
+                if (anyway) SkaldMetal.RefusedAt = -99f;         // consume the call-anyway consent
                 if (ZNet.instance != null && ZNet.instance.IsServer())
                 {
                     // When this PC is the server, the call runs directly and notes go to this PC's
                     // own session.
-                    int moved = ServerCall(me2, me, why + " (this PC is the server)", anyway0, ZDOMan.GetSessionID());
+                    int moved = ServerCall(myId, myPos, why + " (this PC is the server)", anyway, ZDOMan.GetSessionID());
                     CompanionsPlugin.Log.LogInfo($"[Call] {why}: moved {moved} companion(s) here");
                 }
                 else
@@ -110,7 +110,7 @@ namespace Companions
                     ZNetPeer srv = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
                     // The RPC name carries the consent, so the server drops blocked items only
                     // when it receives "Skald_CallAnyway".
-                    if (srv != null) ZRoutedRpc.instance.InvokeRoutedRPC(srv.m_uid, anyway0 ? "Skald_CallAnyway" : Rpc, me2, me);
+                    if (srv != null) ZRoutedRpc.instance.InvokeRoutedRPC(srv.m_uid, anyway ? "Skald_CallAnyway" : Rpc, myId, myPos);
                     CompanionsPlugin.Log.LogInfo($"[Call] {why}: asked the server to bring {nm} (needs QuareTecRecall 0.2.0+)");
                 }
                 // Check every second whether she has arrived, then set her to follow.
