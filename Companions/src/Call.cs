@@ -366,7 +366,7 @@ namespace Companions
                 // later.
                 if (!System.IO.File.Exists(alive) || (DateTime.Now - System.IO.File.GetLastWriteTime(alive)).TotalSeconds > 60) return;  // voice app not there now
                 System.IO.File.AppendAllText(System.IO.Path.Combine(Dir, "voice_outbox.jsonl"),
-                    "{\"name\":\"" + J(name) + "\",\"text\":\"" + J(reply) + "\"}\n",
+                    "{\"name\":\"" + JsonEscape(name) + "\",\"text\":\"" + JsonEscape(reply) + "\"}\n",
                     new System.Text.UTF8Encoding(false));
             }
             catch (Exception) { }
@@ -376,7 +376,7 @@ namespace Companions
         /// Backslashes are escaped first, so the backslashes added for quotes are not doubled.
         /// Newlines become spaces so each record stays on one line of the .jsonl file.
         /// </summary>
-        private static string J(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", ""); }
+        private static string JsonEscape(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", ""); }
 
         /// <summary>
         /// Captures the "text" value, allowing escaped quotes inside it. Its escapes are undone by

@@ -28,11 +28,11 @@ namespace Companions
             // "troll".
             return t.m_name.Replace("$enemy_", "");
         }
-        private static ZDO Z(CompanionSetup c) { var zz = c.GetComponent<ZNetView>(); return zz != null ? zz.GetZDO() : null; }
+        private static ZDO ZdoOf(CompanionSetup c) { var zz = c.GetComponent<ZNetView>(); return zz != null ? zz.GetZDO() : null; }
 
         private static Dictionary<string, Rec> Load(CompanionSetup c)
         {
-            var z = Z(c);
+            var z = ZdoOf(c);
             if (z == null) return null;
             Dictionary<string, Rec> outs;
             if (_cache.TryGetValue(z.m_uid, out outs)) return outs;
@@ -60,7 +60,7 @@ namespace Companions
         }
         private static void Save(CompanionSetup c, Dictionary<string, Rec> d)
         {
-            var z = Z(c);
+            var z = ZdoOf(c);
             if (z == null) return;
             var sb = new StringBuilder(); int n = 0;
             // At most 40 creature types are written. Distances keep one decimal: 27.5 is written
