@@ -62,9 +62,9 @@ namespace Companions
                 // The gradient sprites are static and shared by every row and every panel rebuild,
                 // so only the first row ever creates them.
                 if (_gradHp == null)
-                    _gradHp = MakeGradientSprite(HpL, HpR);
+                    _gradHp = MakeGradientSprite(HpTop, HpBottom);
                 if (_gradSta == null)
-                    _gradSta = MakeGradientSprite(StaL, StaR);
+                    _gradSta = MakeGradientSprite(StaTop, StaBottom);
 
                 // Icons: food along the top strip at TopY, resting marker top-right,
                 // SE icons to its left — all clear of the bar stack
@@ -356,10 +356,10 @@ namespace Companions
             }
         }
 
-        static readonly Color HpL = new Color(0.95f, 0.20f, 0.15f);
-        static readonly Color HpR = new Color(0.55f, 0.05f, 0.03f);
-        static readonly Color StaL = new Color(1f, 0.92f, 0.15f);
-        static readonly Color StaR = new Color(0.68f, 0.52f, 0.02f);
+        static readonly Color HpTop = new Color(0.95f, 0.20f, 0.15f);
+        static readonly Color HpBottom = new Color(0.55f, 0.05f, 0.03f);
+        static readonly Color StaTop = new Color(1f, 0.92f, 0.15f);
+        static readonly Color StaBottom = new Color(0.68f, 0.52f, 0.02f);
         static readonly Color ColDarkOverlay = new Color(0, 0, 0, 0.40f);
         static readonly Color ColName = new Color(0.95f, 0.90f, 0.75f);
         static readonly Color ColBarTxt = Color.white;
