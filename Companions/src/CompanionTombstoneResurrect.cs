@@ -81,8 +81,8 @@ namespace Companions
                 if (!wasResurrecting && onMe)
                 {
                     // A long press on a removable empty grave does not open it.
-                    bool hold2 = Time.time - _pressTime >= TapWindow && CanRemoveNow(pp);
-                    if (!hold2) OpenGrave(pp); // quick tap stays the plain open
+                    bool longPress = Time.time - _pressTime >= TapWindow && CanRemoveNow(pp);
+                    if (!longPress) OpenGrave(pp); // quick tap stays the plain open
                 }
                 return;
             }
@@ -154,11 +154,11 @@ namespace Companions
             if (zdo == null || player == null) return false;
             // A zero tombstone id, an empty owner, or an owner other than this player's ID means
             // no revive. So does a grave already marked resolved.
-            long invIdCheck = zdo.GetLong(CompanionSetup.TombstoneIdHash, 0L);
+            long tombstoneId = zdo.GetLong(CompanionSetup.TombstoneIdHash, 0L);
             string owner = zdo.GetString(RespawnOwnerHash, "");
-            if (invIdCheck == 0 || string.IsNullOrEmpty(owner) ||
+            if (tombstoneId == 0 || string.IsNullOrEmpty(owner) ||
                 owner != player.GetPlayerID().ToString()) return false;
-            return !CompanionManager.IsTombstoneResolved(invIdCheck);
+            return !CompanionManager.IsTombstoneResolved(tombstoneId);
         }
 
         internal bool TryStartResurrect(Player player, bool hold)
@@ -469,14 +469,14 @@ namespace Companions
                 if (CanRemoveNow(pp))
                 {
                     // Time left until this grave despawns, if known.
-                    float gl = TombstonePreventDespawnPatch.SecondsLeft(GetComponent<TombStone>());
+                    float secondsLeft = TombstonePreventDespawnPatch.SecondsLeft(GetComponent<TombStone>());
                     // A negative value means the despawn time is unknown, and the line is left
                     // out. CeilToInt shows 4.2 s as 5 s.
-                    string gEmpty = gl >= 0f
-                        ? $"\nDisappears in {Mathf.CeilToInt(gl)} s"
+                    string despawnLine = secondsLeft >= 0f
+                        ? $"\nDisappears in {Mathf.CeilToInt(secondsLeft)} s"
                         : "";
                     // The 2 s here is the removal hold measured after the tap window.
-                    return status + gEmpty + openHint + "\n[Hold <color=yellow><b>$KEY_Use</b></color> 2 s] Remove grave now";
+                    return status + despawnLine + openHint + "\n[Hold <color=yellow><b>$KEY_Use</b></color> 2 s] Remove grave now";
                 }
                 return status + openHint;
             }

@@ -113,14 +113,14 @@ namespace Companions
                 ZNetView nview = __instance.GetComponent<ZNetView>();
                 ZDO zdo = nview != null ? nview.GetZDO() : null;
                 // A grave id of 0 means there is nothing to match, so no companion is searched.
-                long graveHome = zdo != null ? zdo.GetLong(CompanionSetup.TombstoneIdHash, 0L) : 0L;
-                if (graveHome != 0L)
+                long graveId = zdo != null ? zdo.GetLong(CompanionSetup.TombstoneIdHash, 0L) : 0L;
+                if (graveId != 0L)
                     foreach (CompanionSetup companion2 in CompanionSetup.AllCompanions)
                     {
                         ZNetView cnview = companion2.GetComponent<ZNetView>();
                         ZDO czdo = cnview != null ? cnview.GetZDO() : null;
                         if (czdo == null) continue;
-                        if (czdo.GetLong(CompanionSetup.TombstoneIdHash, 0L) != graveHome) continue;
+                        if (czdo.GetLong(CompanionSetup.TombstoneIdHash, 0L) != graveId) continue;
                         CompanionAI ai = companion2.GetComponent<CompanionAI>();
                         if (ai != null) ai.CancelTombstoneRecovery();
                         // Only the first companion with a matching grave id is stopped.
