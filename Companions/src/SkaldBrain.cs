@@ -431,27 +431,27 @@ namespace Companions
                     // request and clears _busy.
                     yield break;
                 }
-                string by = ReadResponse(req.downloadHandler.text);
-                if (string.IsNullOrEmpty(by)) { CompanionsPlugin.Log.LogWarning("[Brain] empty answer: " + req.downloadHandler.text.Substring(0, Math.Min(200, req.downloadHandler.text.Length))); yield break; }
-                if (by.Length > 240) by = by.Substring(0, 240) + "...";
-                CompanionsPlugin.Log.LogInfo("[Brain] answered in " + sw.ElapsedMilliseconds + " ms: \"" + by + "\"");
+                string reply = ReadResponse(req.downloadHandler.text);
+                if (string.IsNullOrEmpty(reply)) { CompanionsPlugin.Log.LogWarning("[Brain] empty answer: " + req.downloadHandler.text.Substring(0, Math.Min(200, req.downloadHandler.text.Length))); yield break; }
+                if (reply.Length > 240) reply = reply.Substring(0, 240) + "...";
+                CompanionsPlugin.Log.LogInfo("[Brain] answered in " + sw.ElapsedMilliseconds + " ms: \"" + reply + "\"");
                 // The reply is checked after truncation, so the text that was checked is exactly
                 // the text that gets posted.
-                string unsafeWhy = SkaldSafety.CheckReply(by, name);
+                string unsafeWhy = SkaldSafety.CheckReply(reply, name);
                 if (unsafeWhy != null)
                 {
-                    CompanionsPlugin.Log.LogWarning("[Safety] reply NOT posted (" + unsafeWhy + "): \"" + by + "\"");
+                    CompanionsPlugin.Log.LogWarning("[Safety] reply NOT posted (" + unsafeWhy + "): \"" + reply + "\"");
                     yield break;
                 }
                 // The companion can vanish during the request. Conversation and memory are still
                 // updated even when nothing is posted.
-                if (c != null) SayInChat(c, name, by);
+                if (c != null) SayInChat(c, name, reply);
                 if (!nobodyAsked) SkaldConvo.Add(asker, said);
-                SkaldConvo.Add(name, by);
-                SkaldMemory.OnChat(z, asker, askerIsOwner, said, by);
+                SkaldConvo.Add(name, reply);
+                SkaldMemory.OnChat(z, asker, askerIsOwner, said, reply);
                 // Only spontaneous remarks feed SkaldChatter, which the 90 s "probably answering
                 // that" hint reads back.
-                if (said.StartsWith("(Nobody asked", StringComparison.Ordinal)) SkaldChatter.Said(by);
+                if (said.StartsWith("(Nobody asked", StringComparison.Ordinal)) SkaldChatter.Said(reply);
             }
             finally
             {
