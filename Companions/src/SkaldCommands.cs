@@ -69,26 +69,26 @@ internal static class SkaldCommands
 
         bool obey = isOwner || (SkaldPerms.For(z, speaker) & SkaldPerm.Commands) != 0;
         // Fillers such as "let's", "please" or "go" are skipped before the training words are matched.
-        string hv = s;
+        string bare = s;
         foreach (string fill in new[] { "let's ", "lets ", "let us ", "please ", "ok ", "okay ", "now ", "go ", "can you ", "could you " })
-            if (hv.StartsWith(fill, StringComparison.Ordinal)) hv = hv.Substring(fill.Length);
+            if (bare.StartsWith(fill, StringComparison.Ordinal)) bare = bare.Substring(fill.Length);
         // Checked first because "duel stats" would otherwise also match "duel ".
-        bool duelStats = hv.StartsWith("duel stats") || hv.StartsWith("duel record") || hv.StartsWith("show duel");
+        bool duelStats = bare.StartsWith("duel stats") || bare.StartsWith("duel record") || bare.StartsWith("show duel");
         bool duelStart = !duelStats
-            && (hv == "duel" || hv.StartsWith("duel me") || hv.StartsWith("duel ") || hv.StartsWith("fight me") || hv == "spar"
-                || hv.StartsWith("spar with me") || hv.StartsWith("have a duel"));
+            && (bare == "duel" || bare.StartsWith("duel me") || bare.StartsWith("duel ") || bare.StartsWith("fight me") || bare == "spar"
+                || bare.StartsWith("spar with me") || bare.StartsWith("have a duel"));
         // A bare "stop" ends a duel only while one is running. Otherwise it falls through to the
         // stay order below.
         bool duelStop = SkaldDuel.Active
-            && (hv == "stop" || hv.StartsWith("stop duel") || hv.StartsWith("stop the duel") || hv.StartsWith("stop fighting")
-                || hv.StartsWith("enough") || hv.StartsWith("i give up") || hv.StartsWith("yield"));
+            && (bare == "stop" || bare.StartsWith("stop duel") || bare.StartsWith("stop the duel") || bare.StartsWith("stop fighting")
+                || bare.StartsWith("enough") || bare.StartsWith("i give up") || bare.StartsWith("yield"));
         bool trainOff = !duelStop
-            && (hv.StartsWith("stop train") || hv.StartsWith("stop the training") || hv.StartsWith("training off")
-                || hv.StartsWith("train off") || hv.StartsWith("end training"));
+            && (bare.StartsWith("stop train") || bare.StartsWith("stop the training") || bare.StartsWith("training off")
+                || bare.StartsWith("train off") || bare.StartsWith("end training"));
         bool trainGo = !trainOff
-            && (hv == "train" || hv.StartsWith("train with") || hv.StartsWith("stop and train") || hv.StartsWith("training on")
-                || hv.StartsWith("start training") || hv.StartsWith("time to train") || hv == "training"
-                || hv.StartsWith("do some training") || (hv.StartsWith("train ") && !hv.Contains("jump") && !hv.Contains("run") && !hv.Contains("sneak")));
+            && (bare == "train" || bare.StartsWith("train with") || bare.StartsWith("stop and train") || bare.StartsWith("training on")
+                || bare.StartsWith("start training") || bare.StartsWith("time to train") || bare == "training"
+                || bare.StartsWith("do some training") || (bare.StartsWith("train ") && !bare.Contains("jump") && !bare.Contains("run") && !bare.Contains("sneak")));
         if (duelStats || duelStart || duelStop || trainOff || trainGo)
         {
             // Refusals return true without going through Done, so they are not logged.
