@@ -31,7 +31,7 @@ namespace Companions {
     private static readonly Dictionary<ItemDrop.ItemData, float> _dur = new Dictionary<ItemDrop.ItemData, float>();
     private static float _dmgMe, _dmgHer, _bigMe, _bigHer;
     private static int _blkMe, _blkHer;
-    private static readonly HashSet<string> _wMe = new HashSet<string>(), _wHer = new HashSet<string>();
+    private static readonly HashSet<string> _weaponsMe = new HashSet<string>(), _weaponsHer = new HashSet<string>();
     private static readonly Dictionary<int, float> _mySkills = new Dictionary<int, float>(), _herSkills = new Dictionary<int, float>();
     private static bool _wasTraining;
 
@@ -56,7 +56,7 @@ namespace Companions {
     /// </summary>
     internal static float CooldownLeft { get { return Mathf.Max(0f, _cooldownUntil - Time.time); } }
 
-    private static string N() { return C != null ? SkaldSight.Name(C) : "your companion"; }
+    private static string HerName() { return C != null ? SkaldSight.Name(C) : "your companion"; }
 
     // centre message, and optionally the big on-screen text
     private static void Tell(string s, bool big = false) {
@@ -109,8 +109,8 @@ namespace Companions {
         if (me.InInterior() || her.InInterior()) return "No duels inside dungeons.";
         if (me.IsAttached() || me.IsSwimming() || her.IsSwimming()) return "Not while riding or swimming.";
         if (me.GetHealthPercentage() < 0.5f || her.GetHealthPercentage() < 0.5f) return "Both of you need at least half health to duel.";
-        string wha;
-        if (EnemyWithin(me.transform.position, 30f, out wha)) return "No duel - " + wha + ".";
+        string what;
+        if (EnemyWithin(me.transform.position, 30f, out what)) return "No duel - " + what + ".";
 
         // the owner's machine drives it
         ZNetView nv = c.GetComponent<ZNetView>();
@@ -130,15 +130,15 @@ namespace Companions {
         Snap(me.GetInventory());
         Snap(c.GetComponent<Humanoid>()?.GetInventory());
         _dmgMe = _dmgHer = _bigMe = _bigHer = 0; _blkMe = _blkHer = 0;
-        _wMe.Clear(); _wHer.Clear();
+        _weaponsMe.Clear(); _weaponsHer.Clear();
         SnapSkills(me, c);
         State = Phase.Countdown; _countEnd = Time.time + Countdown;
         // Clears any card still open so the countdown is not hidden.
         CardUntil = 0f;
         Log(string.Format("start ({0}): you {1:F0} hp vs {2} {3:F0} hp, {4:F0} m apart, max {5:F0} s, cooldown {6:F0} s after",
-          how, _meStart, N(), _herStart, d, MaxSecs, CooldownSecs));
+          how, _meStart, HerName(), _herStart, d, MaxSecs, CooldownSecs));
         SkaldHints.Used("duel");
-        return "Duel! " + N() + " vs you - 3...";
+        return "Duel! " + HerName() + " vs you - 3...";
       } catch (Exception e) {
         Anomaly("start failed: " + e);
         // A failed start leaves the state Off, so no other code treats the duel as running.
@@ -195,7 +195,7 @@ namespace Companions {
           if (now - kv.Value > 0.005f) b.Append(b.Length > 0 ? ", " : "").Append((Skills.SkillType)kv.Key)
               .Append(" +").Append((now - kv.Value).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
         }
-      return "you " + (a.Length > 0 ? a.ToString() : "-") + " / " + N() + " " + (b.Length > 0 ? b.ToString() : "-");
+      return "you " + (a.Length > 0 ? a.ToString() : "-") + " / " + HerName() + " " + (b.Length > 0 ? b.ToString() : "-");
     }
 
     internal static void Stop(string why) {
@@ -232,13 +232,13 @@ namespace Companions {
         if (put > 0) Log("durability put back on " + put + " item(s)");
       } catch (Exception e) { Anomaly("could not restore health / durability: " + e.Message); }
       // The name is read before C is cleared at the end.
-      string n = N();
+      string n = HerName();
       string title = winner == 2 ? n + " would have killed you"
         : winner == 1 ? "You win - " + n + " would have died"
         : winner == 0 ? "Draw - time is up" : "Duel stopped (" + why + ")";
       string gains = SkillGains();
       string line = string.Format("{0:0}:{1:00} | your damage {2:F0} (biggest {3:F0}), {4}'s {5:F0} (biggest {6:F0}) | blocks you {7}, {8} {9} | weapons you {10}, {11} {12} | skills {13}",
-        Mathf.Floor(secs / 60f), Mathf.Floor(secs % 60f), _dmgMe, _bigMe, n, _dmgHer, _bigHer, _blkMe, n, _blkHer, Join(_wMe), n, Join(_wHer), gains);
+        Mathf.Floor(secs / 60f), Mathf.Floor(secs % 60f), _dmgMe, _bigMe, n, _dmgHer, _bigHer, _blkMe, n, _blkHer, Join(_weaponsMe), n, Join(_weaponsHer), gains);
       Log((winner == 2 ? n.ToUpperInvariant() + " WINS" : winner == 1 ? "YOU WIN" : winner == 0 ? "DRAW" : "STOPPED") + " (" + why + ") " + line);
       Save(winner, secs, line);
       CardTitle = title;
@@ -304,7 +304,7 @@ namespace Companions {
       if (zc == null) return "";
       int w, l, d; List<string> hist;
       ParseStats(SkaldNetStore.Get(zc, StatsHash), out w, out l, out d, out hist);
-      return "Record: you " + w + " wins, " + N() + " " + l + " wins, " + d + " draws.";
+      return "Record: you " + w + " wins, " + HerName() + " " + l + " wins, " + d + " draws.";
     }
 
     // Train -> Duel stats: a toggle card (opens / closes)
@@ -367,9 +367,9 @@ namespace Companions {
           CompanionCombatAI cai = C.GetComponent<CompanionCombatAI>();
           if (cai != null && (!cai.IsEngaged || cai.TargetCreature != Me)) cai.Engage(Me);
           var hw = C.GetComponent<Humanoid>()?.GetCurrentWeapon();
-          if (hw != null && hw.m_shared != null) _wHer.Add(hw.m_shared.m_name.Replace("$item_", ""));
+          if (hw != null && hw.m_shared != null) _weaponsHer.Add(hw.m_shared.m_name.Replace("$item_", ""));
           var mw = Me.GetCurrentWeapon();
-          if (mw != null && mw.m_shared != null) _wMe.Add(mw.m_shared.m_name.Replace("$item_", ""));
+          if (mw != null && mw.m_shared != null) _weaponsMe.Add(mw.m_shared.m_name.Replace("$item_", ""));
         }
       } catch (Exception e) {
         Anomaly("tick: " + e.Message);
@@ -385,7 +385,7 @@ namespace Companions {
       // Time is truncated, so 125.7 s shows as 2:05.
       return "DUEL  " + (int)(left / 60f) + ":" + ((int)(left % 60f)).ToString("00")
         + "   You " + Me.GetHealth().ToString("F0") + "/" + Me.GetMaxHealth().ToString("F0")
-        + "   " + N() + " " + Her.GetHealth().ToString("F0") + "/" + Her.GetMaxHealth().ToString("F0");
+        + "   " + HerName() + " " + Her.GetHealth().ToString("F0") + "/" + Her.GetMaxHealth().ToString("F0");
     }
 
     // --- called from SkaldDuelDamagePatch on every blow ------------------
@@ -408,7 +408,7 @@ namespace Companions {
         // Any third attacker stops the duel and its blow lands. Self-inflicted blows (atk ==
         // victim) do not count as foreign.
         if (atk != null && !pair && atk != victim) {
-          End(-1, "something else hit " + (victim == Her ? N() : "you") + " (" + atk.m_name.Replace("$enemy_", "") + ")");
+          End(-1, "something else hit " + (victim == Her ? HerName() : "you") + " (" + atk.m_name.Replace("$enemy_", "") + ")");
           return true; // a foreign blow is real: the fight dies and takes it
         }
         // During the countdown the pair's blows to each other are dropped. Blows with no attacker,
@@ -424,7 +424,7 @@ namespace Companions {
         // duel ends. Blows with no attacker, such as burning, poison or a fall, also end the duel
         // here, and the winner is whoever was not hit.
         if (victim.GetHealth() - dmg <= 1f) {
-          Log(string.Format("{0} would have died: {1:F0} hp, hit {2:F0}", victim == Her ? N() : "you", victim.GetHealth(), dmg)
+          Log(string.Format("{0} would have died: {1:F0} hp, hit {2:F0}", victim == Her ? HerName() : "you", victim.GetHealth(), dmg)
             + (pair ? "" : " (no attacker - burning/poison/fall)"));
           End(victim == Her ? 1 : 2, "would have died");
           return false; // the killing blow never lands
