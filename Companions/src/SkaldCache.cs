@@ -11,7 +11,7 @@ namespace Companions
         private static double _sum;
         private static double _max;
         private static int _frames;
-        private static readonly Dictionary<Type, KeyValuePair<float, UnityEngine.Object[]>> _c = new Dictionary<Type, KeyValuePair<float, UnityEngine.Object[]>>();
+        private static readonly Dictionary<Type, KeyValuePair<float, UnityEngine.Object[]>> _cache = new Dictionary<Type, KeyValuePair<float, UnityEngine.Object[]>>();
         private static readonly Stopwatch _sw = new Stopwatch();
         /// <summary>
         /// The first report comes after 60 s of game time.
@@ -23,14 +23,14 @@ namespace Companions
             KeyValuePair<float, UnityEngine.Object[]> cached;
             // The cache is keyed by type and used while its entry is younger than maxAge (5 s by
             // default). The result can hold objects destroyed since the search.
-            if (_c.TryGetValue(typeof(T), out cached) && Time.time - cached.Key < maxAge)
+            if (_cache.TryGetValue(typeof(T), out cached) && Time.time - cached.Key < maxAge)
             {
                 // Each cache hit is copied into a new array, so callers may change what they get
                 // back.
                 return Array.ConvertAll(cached.Value, o => o as T);
             }
             T[] found = UnityEngine.Object.FindObjectsOfType<T>();
-            _c[typeof(T)] = new KeyValuePair<float, UnityEngine.Object[]>(Time.time, Array.ConvertAll(found, o => (UnityEngine.Object)o));
+            _cache[typeof(T)] = new KeyValuePair<float, UnityEngine.Object[]>(Time.time, Array.ConvertAll(found, o => (UnityEngine.Object)o));
             return found;
         }
 
