@@ -157,7 +157,7 @@ namespace Companions
     /// window.
     /// </summary>
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-    internal static class SkaldKnowBlockInput1 { private static void Postfix(ref bool __result) { if(SkaldKnowPanel.IsOpen) __result=false; } }
+    internal static class SkaldKnowBlockControllerInput { private static void Postfix(ref bool __result) { if(SkaldKnowPanel.IsOpen) __result=false; } }
     [HarmonyPatch(typeof(Player), "TakeInput")]
-    internal static class SkaldKnowBlockInput2 { private static void Postfix(ref bool __result) { if(SkaldKnowPanel.IsOpen) __result=false; } }
+    internal static class SkaldKnowBlockPlayerInput { private static void Postfix(ref bool __result) { if(SkaldKnowPanel.IsOpen) __result=false; } }
 }

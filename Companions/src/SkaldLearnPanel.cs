@@ -44,7 +44,7 @@ namespace Companions
 
     // While the learning panel is open the player takes no input.
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-    internal static class SkaldLearnBlockInput1
+    internal static class SkaldLearnBlockControllerInput
     {
         /// <summary>
         /// TakeInput is blocked on both the controller and the player.
@@ -52,7 +52,7 @@ namespace Companions
         private static void Postfix(ref bool __result) { if (SkaldLearnPanel.IsOpen) __result = false; }
     }
     [HarmonyPatch(typeof(Player), "TakeInput")]
-    internal static class SkaldLearnBlockInput2
+    internal static class SkaldLearnBlockPlayerInput
     {
         private static void Postfix(ref bool __result) { if (SkaldLearnPanel.IsOpen) __result = false; }
     }

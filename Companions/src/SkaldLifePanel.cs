@@ -261,7 +261,7 @@ namespace Companions
     }
 
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-    internal static class SkaldLifeBlockInput1
+    internal static class SkaldLifeBlockControllerInput
     {
         /// <summary>
         /// Both TakeInput overrides report no input while the panel is open, so buttons and sticks
@@ -271,7 +271,7 @@ namespace Companions
     }
 
     [HarmonyPatch(typeof(Player), "TakeInput")]
-    internal static class SkaldLifeBlockInput2
+    internal static class SkaldLifeBlockPlayerInput
     {
         static void Postfix(ref bool __result) { if (SkaldLifePanel.IsOpen) __result = false; }
     }

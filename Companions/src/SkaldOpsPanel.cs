@@ -500,7 +500,7 @@ namespace Companions
 
     // While the panel is open the player takes no input.
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-    internal static class SkaldOpsBlockInput1
+    internal static class SkaldOpsBlockControllerInput
     {
         /// <summary>
         /// Whatever the game decided, input is refused while the panel is open.
@@ -509,7 +509,7 @@ namespace Companions
     }
 
     [HarmonyPatch(typeof(Player), "TakeInput")]
-    internal static class SkaldOpsBlockInput2
+    internal static class SkaldOpsBlockPlayerInput
     {
         /// <summary>
         /// The same block applied on Player, so both input checks return false.

@@ -301,7 +301,7 @@ namespace Companions
     // The panel takes the input while it is open so the hotbar, actions and attacks do not react too
     // (gamepad buttons run through the same game actions as the keyboard once a token for them exists).
     [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-    internal static class SkaldPermsBlockInput1
+    internal static class SkaldPermsBlockControllerInput
     { private static void Postfix(ref bool __result) { if (SkaldPermissionsPanel.IsOpen) __result = false; } }
 
     /// <summary>
@@ -309,6 +309,6 @@ namespace Companions
     /// the panel is open.
     /// </summary>
     [HarmonyPatch(typeof(Player), "TakeInput")]
-    internal static class SkaldPermsBlockInput2
+    internal static class SkaldPermsBlockPlayerInput
     { private static void Postfix(ref bool __result) { if (SkaldPermissionsPanel.IsOpen) __result = false; } }
 }
