@@ -51,8 +51,8 @@ namespace Companions
             CompanionSetup c = _c;
             ZDO z = c.GetComponent<ZNetView>().GetZDO();
             _items.Clear();
-            Add("Follow me", delegate { SkaldOrders.Wake(c, "wheel: follow"); SkaldLife.OwnerTookOver(c, z, "wheel: follow"); SkaldCommands.SetMode(c, z, 0); c.SetStayHome(false); c.SetFollow(true); Tell(p, c, "follows you."); });
-            Add("Stay here", delegate { SkaldOrders.Wake(c, "wheel: stay"); SkaldLife.OwnerTookOver(c, z, "wheel: stay"); SkaldCommands.SetMode(c, z, 0); c.SetFollow(false); Tell(p, c, "waits here."); });
+            Add("Follow me", delegate { SkaldOrders.Wake(c, "wheel: follow"); SkaldLife.OwnerTookOver(c, z, "wheel: follow"); SkaldCommands.SetMode(c, z, CompanionActionMode.Follow); c.SetStayHome(false); c.SetFollow(true); Tell(p, c, "follows you."); });
+            Add("Stay here", delegate { SkaldOrders.Wake(c, "wheel: stay"); SkaldLife.OwnerTookOver(c, z, "wheel: stay"); SkaldCommands.SetMode(c, z, CompanionActionMode.Follow); c.SetFollow(false); Tell(p, c, "waits here."); });
             Add("Set home here", delegate { c.SetHomePosition(c.transform.position); Tell(p, c, "lives here now (home set, " + c.GetHomeRadius().ToString("F0") + " m)."); });
             Add("ZZZ  Go to bed", delegate { SkaldOrders.GoToBed(c); });
             foreach (SkaldLife.Job j in SkaldLife.Jobs)

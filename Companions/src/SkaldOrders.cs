@@ -228,7 +228,7 @@ namespace Companions
         if (name.Length == 0) name = "Your companion";
         Wake(c, "HELP (" + why + ")");
         SkaldLife.OwnerTookOver(c, zdo, "HELP (" + why + ")");
-        zdo.Set(CompanionSetup.ActionModeHash, 0);
+        zdo.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
         c.SetStayHome(false);
         c.SetFollow(true);
         c.ApplyFollowMode(0, false);

@@ -276,7 +276,7 @@ namespace Companions
             CompanionCombatAI combat = c.GetComponent<CompanionCombatAI>();
             if (combat != null && combat.IsEngaged) return "a fight";
             if (SkaldOrders.HelpActive(c)) return "HELP";
-            if (z.GetInt(CompanionSetup.ActionModeHash, 0) != 0 || c.GetStayHome()) return "a job / home";
+            if (z.GetInt(CompanionSetup.ActionModeHash, 0) != CompanionActionMode.Follow || c.GetStayHome()) return "a job / home";
             CompanionRest rest = c.GetComponent<CompanionRest>();
             if (rest != null) { if (rest.IsResting || rest.IsNavigating) return "resting"; }
             // Leash is 40 m in training, 25 m while swimming and 15 m otherwise. Before a drill

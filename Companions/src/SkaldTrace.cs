@@ -206,7 +206,7 @@ namespace Companions
             int v = z.GetInt(DataKey, 0);
             if (v >= DataVersion) return;
             var changes = new List<string>();
-            if (z.GetInt(CompanionSetup.ActionModeHash, 0) != 0) { z.Set(CompanionSetup.ActionModeHash, 0, false); changes.Add("job -> Follow"); }
+            if (z.GetInt(CompanionSetup.ActionModeHash, 0) != CompanionActionMode.Follow) { z.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow, false); changes.Add("job -> Follow"); }
             if (z.GetLong(CompanionSetup.TombstoneIdHash, 0) != 0) { z.Set(CompanionSetup.TombstoneIdHash, 0L); changes.Add("old grave-recovery target"); }
             // The formation slot and patrol/sleep flags are reset and listed even when they
             // already held the defaults.

@@ -51,7 +51,7 @@ namespace Companions
             z.Set(CompanionSetup.OwnerHash, p.GetPlayerID().ToString());
             z.Set(CompanionSetup.GraveOwnerNameHash, p.GetPlayerName());   // her owner's name, for whoever she turns away
             z.Set(CompanionSetup.FollowHash, true);
-            z.Set(CompanionSetup.ActionModeHash, 0);
+            z.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
             z.Set("Skald_DataVersion", SkaldTrace.DataVersion);   // new data: nothing for SkaldTrace.Migrate to reset
             go.GetComponent<Character>().m_name = name;
             go.GetComponent<CompanionSetup>().ApplyFollowMode(0, true);
