@@ -279,7 +279,7 @@ namespace Rensatec.LanmeNex {
                 }
                 // This toggles: it sends 2 when the pet already follows this player and 1
                 // otherwise.
-                PetBrain.Send(ch, z.GetLong("mhc_follow", 0L) == mine ? 2 : 1);
+                PetBrain.Send(ch, z.GetLong("mhc_follow", 0L) == mine ? PetBrain.C_Stay : PetBrain.C_Follow);
                 return true;
             } catch (Exception e) { Server.ErrOnce("hare interact", e); return false; }
         }
@@ -375,7 +375,7 @@ namespace Rensatec.LanmeNex {
                     if (onv == null || !onv.IsValid() || !CompanionsPlugin.Claimable(ch, onv.GetZDO())) return true;    // not claimable: vanilla handling
                     if (CompanionsPlugin.PensFull(up.GetPlayerID())) { CompanionsPlugin.Say(CompanionsPlugin.PensFullText()); __result = true; return false; }
                     // Command 14 carries the claim through the pet brain.
-                    PetBrain.Send(ch, 14);
+                    PetBrain.Send(ch, PetBrain.C_Claim);
                     __result = true;
                     return false;
                 }
@@ -400,7 +400,7 @@ namespace Rensatec.LanmeNex {
                 // Only species kind 1 can toggle Follow/Stay; every other companion kind just gets
                 // this message.
                 if (CompanionsPlugin.SpeciesKind(ch.gameObject) != 1) { CompanionsPlugin.Say("Young pets stay home until they grow up."); return false; }
-                PetBrain.Send(ch, pz.GetLong("mhc_follow", 0L) == mine ? 2 : 1);
+                PetBrain.Send(ch, pz.GetLong("mhc_follow", 0L) == mine ? PetBrain.C_Stay : PetBrain.C_Follow);
                 return false;
             } catch (Exception e) { Server.ErrOnce("Tameable.Interact", e); return true; }
         }

@@ -305,7 +305,7 @@ namespace Rensatec.LanmeNex
                 // The radius is stored as a float, and Rings reads it back with GetFloat.
                 zn.GetZDO().Set("mhc_putr", (float)putR);
                 // The order is sent only after the centre and radius are written.
-                PetBrain.Send(pet, 15); // stay-put order
+                PetBrain.Send(pet, PetBrain.C_StayPut); // stay-put order
                 done++;
             }
             CompanionsPlugin.Log.LogInfo("Companions: Stay put saved for " + done + " pet(s), " + putR + " m at " + me.transform.position.ToString("F0"));
@@ -497,24 +497,24 @@ namespace Rensatec.LanmeNex
             foreach (Character hp in CompanionsPlugin.MyPets(true, 40f))
                 if (CompanionsPlugin.IsHare(hp.gameObject)) { haveHares = true; break; }
             if ((aimed != null && CompanionsPlugin.IsHare(aimed.gameObject)) || (aimed == null && haveHares))
-                items.Add(new Item { Text = "Distract!", Cmd = 13 });
-            items.Add(new Item { Text = "Follow + Attack", Cmd = 3 });
-            items.Add(new Item { Text = "Defend Me", Cmd = 4 });
-            items.Add(new Item { Text = "Passive", Cmd = 5 });
-            items.Add(new Item { Text = "Stay / Guard here", Cmd = 2 });
+                items.Add(new Item { Text = "Distract!", Cmd = PetBrain.C_Distract });
+            items.Add(new Item { Text = "Follow + Attack", Cmd = PetBrain.C_ModeAttack });
+            items.Add(new Item { Text = "Defend Me", Cmd = PetBrain.C_ModeDefend });
+            items.Add(new Item { Text = "Passive", Cmd = PetBrain.C_ModePassive });
+            items.Add(new Item { Text = "Stay / Guard here", Cmd = PetBrain.C_Stay });
             items.Add(new Item { Text = "Stay put (roam area)...", PutPage = true });
             items.Add(new Item { Text = "Attack my target", Attack = true });
-            items.Add(new Item { Text = "Go Home", Cmd = 6 });
+            items.Add(new Item { Text = "Go Home", Cmd = PetBrain.C_Home });
             items.Add(new Item { Text = "Info  (?)", Info = true });
             items.Add(new Item { Text = "Find my pets (fix map icons)", FixPins = true });
             if (aimed != null)
                 items.Add(new Item { Text = "Pet " + CompanionsPlugin.PetName(aimed), Pet = true });
-            items.Add(new Item { Text = "Set Home here", Cmd = 7 });
+            items.Add(new Item { Text = "Set Home here", Cmd = PetBrain.C_SetHome });
             // Board shows only while the player stands on a ship.
-            if (me.GetStandingOnShip() != null) items.Add(new Item { Text = "Board this boat", Cmd = 8 });
-            items.Add(new Item { Text = "Go ashore", Cmd = 9 });
-            if (aimed != null) items.Add(new Item { Text = "Give " + CompanionsPlugin.PetName(aimed) + " to a player", Cmd = 10 });
-            if (aimed != null) items.Add(new Item { Text = "Release " + CompanionsPlugin.PetName(aimed) + "...", Cmd = 12 });
+            if (me.GetStandingOnShip() != null) items.Add(new Item { Text = "Board this boat", Cmd = PetBrain.C_Board });
+            items.Add(new Item { Text = "Go ashore", Cmd = PetBrain.C_Ashore });
+            if (aimed != null) items.Add(new Item { Text = "Give " + CompanionsPlugin.PetName(aimed) + " to a player", Cmd = PetBrain.C_Give });
+            if (aimed != null) items.Add(new Item { Text = "Release " + CompanionsPlugin.PetName(aimed) + "...", Cmd = PetBrain.C_Release });
             // someone gave you a pet
             foreach (Character pet in CompanionsPlugin.MyPets())
             {
@@ -523,7 +523,7 @@ namespace Rensatec.LanmeNex
                 // An offer is keyed by the receiver's player id and is shown only within 20 m.
                 if (z.GetLong("mhc_offer", 0L) != me.GetPlayerID()) continue;
                 if (Vector3.Distance(pet.transform.position, me.transform.position) > 20f) continue;
-                items.Add(new Item { Text = "Accept " + CompanionsPlugin.PetName(pet) + " from " + z.GetString("mhc_offername", "?"), Cmd = 11 });
+                items.Add(new Item { Text = "Accept " + CompanionsPlugin.PetName(pet) + " from " + z.GetString("mhc_offername", "?"), Cmd = PetBrain.C_Accept });
                 // Only the first matching offer is listed, and aimedOffer remembers which pet
                 // Accept acts on.
                 aimedOffer = pet;
@@ -619,7 +619,7 @@ namespace Rensatec.LanmeNex
             if (it.YesRelease)
             {
                 if (confirmPet != null)
-                    PetBrain.Send(confirmPet, 12);
+                    PetBrain.Send(confirmPet, PetBrain.C_Release);
                 confirmPet = null;
                 return;
             }
@@ -645,12 +645,12 @@ namespace Rensatec.LanmeNex
                 pb.Give(me, it.Give);
                 return;
             }
-            if (it.Cmd == 11)
+            if (it.Cmd == PetBrain.C_Accept)
             {
-                if (aimedOffer != null) PetBrain.Send(aimedOffer, 11);
+                if (aimedOffer != null) PetBrain.Send(aimedOffer, PetBrain.C_Accept);
                 return;
             }
-            if (it.Cmd == 12)
+            if (it.Cmd == PetBrain.C_Release)
             {
                 if (aimed == null) return;
                 confirmPet = aimed;
@@ -677,9 +677,9 @@ namespace Rensatec.LanmeNex
             }
             else
             {
-                bool nearAll = it.Cmd == 6 || it.Cmd == 7
-                    || it.Cmd == 3 || it.Cmd == 4
-                    || it.Cmd == 5;
+                bool nearAll = it.Cmd == PetBrain.C_Home || it.Cmd == PetBrain.C_SetHome
+                    || it.Cmd == PetBrain.C_ModeAttack || it.Cmd == PetBrain.C_ModeDefend
+                    || it.Cmd == PetBrain.C_ModePassive;
                 targets = CompanionsPlugin.MyPets(!nearAll, 40f);
             }
             if (targets.Count == 0)
