@@ -222,7 +222,7 @@ namespace Rensatec.LanmeNex {
             z.Set("mhc_ownername", me.GetPlayerName());
             z.Set("mhc_home", go.transform.position);
             z.Set("mhc_hashome", true);
-            if (CompanionsPlugin.IsHare(go)) z.Set("mhc_mode", 2);
+            if (CompanionsPlugin.IsHare(go)) z.Set("mhc_mode", CompanionsPlugin.ModePassive);
             Server.Report(z);
         }
     }

@@ -53,9 +53,9 @@ namespace Rensatec.LanmeNex
                 if (az.GetLong("mhc_follow", 0L) == 0L) return;
 
                 // Passive pets never pick a fight.
-                if (mode == 2) { __result = false; return; }
+                if (mode == ModePassive) { __result = false; return; }
 
-                if (mode == 1)
+                if (mode == ModeDefend)
                 {
                     // Defensive: only engage creatures that are going after a player or a friendly tame.
                     BaseAI baseAI = b.GetBaseAI();

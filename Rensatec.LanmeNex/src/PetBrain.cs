@@ -173,14 +173,14 @@ namespace Rensatec.LanmeNex
                 Scared(target, leader);
                 target = null;
             }
-            else if (mode != 2)
+            else if (mode != CompanionsPlugin.ModePassive)
             {
                 Character boss = BossNear(25f);
                 if (boss != null) { Scared(boss, leader); }
             }
             try
             {
-                if (target != null && mode != 2)
+                if (target != null && mode != CompanionsPlugin.ModePassive)
                 {
                     // A non-null reason means the pet should hold back from this enemy.
                     string why = PetWeak.Danger(ch, z, target);
@@ -213,8 +213,8 @@ namespace Rensatec.LanmeNex
             catch (Exception e) { Server.ErrOnce("pet weakness", e); }
             // Mode values are 0 attack, 1 defend, 2 passive. Passive never keeps a target; attack
             // drops it once the leader is over 30 m away.
-            if (mode == 2 && target != null) { ClearTarget(); }
-            else if (mode == 0 && target != null && Vector3.Distance(leader.transform.position, transform.position) > 30f) { ClearTarget(); }
+            if (mode == CompanionsPlugin.ModePassive && target != null) { ClearTarget(); }
+            else if (mode == CompanionsPlugin.ModeAttack && target != null && Vector3.Distance(leader.transform.position, transform.position) > 30f) { ClearTarget(); }
 
             Ship ship = leader.GetStandingOnShip();
             if (ship != null)
@@ -702,7 +702,7 @@ namespace Rensatec.LanmeNex
                     z.Set("mhc_home", transform.position);
                     z.Set("mhc_hashome", true);
                     // A freshly tamed hare starts passive, with home at the taming spot.
-                    z.Set("mhc_mode", 2);
+                    z.Set("mhc_mode", CompanionsPlugin.ModePassive);
                     Server.Report(z);
                     CompanionsPlugin.Say("The hare trusts you now - it is yours.");
                     return;
@@ -967,7 +967,7 @@ namespace Rensatec.LanmeNex
                 z.Set("mhc_owner", playerId);
                 z.Set("mhc_ownername", player.GetPlayerName());
                 z.Set("mhc_released", false);
-                z.Set("mhc_mode", 0);
+                z.Set("mhc_mode", CompanionsPlugin.ModeAttack);
                 z.Set("mhc_home", transform.position);
                 z.Set("mhc_hashome", true);
                 SetStay(z);
@@ -1116,7 +1116,7 @@ namespace Rensatec.LanmeNex
                     z.Set("mhc_owner", 0L);
                     z.Set("mhc_ownername", "");
                     z.Set("mhc_hashome", false);
-                    z.Set("mhc_mode", 0);
+                    z.Set("mhc_mode", CompanionsPlugin.ModeAttack);
                     z.Set("mhc_offer", 0L);
                     z.Set("mhc_offername", "");
                     // A released hare needs carrots again. Other pets stay tamed and are marked
@@ -1149,8 +1149,8 @@ namespace Rensatec.LanmeNex
         {
             switch (m)
             {
-                case 2: return "passive";
-                case 1: return "defend me";
+                case CompanionsPlugin.ModePassive: return "passive";
+                case CompanionsPlugin.ModeDefend: return "defend me";
             }
             // Any other value reads as attack mode.
             return "follow + attack";

@@ -704,7 +704,7 @@ namespace Rensatec.LanmeNex
                     if (!CompanionsPlugin.IsPet(pet, out z) || z.GetLong("mhc_follow", 0L) != me.GetPlayerID()) continue;
                     ZNetView zn = pet.GetComponent<ZNetView>();
                     if (!zn.IsOwner()) zn.ClaimOwnership();
-                    if (z.GetInt("mhc_mode", 0) == 2) z.Set("mhc_mode", 0); // passive becomes defend
+                    if (z.GetInt("mhc_mode", 0) == CompanionsPlugin.ModePassive) z.Set("mhc_mode", CompanionsPlugin.ModeAttack); // passive becomes defend
                     PetBrain pb = pet.GetComponent<PetBrain>();
                     if (pb != null) pb.AttackTarget(foe);
                 }
