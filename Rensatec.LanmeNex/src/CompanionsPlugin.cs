@@ -44,13 +44,13 @@ namespace Rensatec.LanmeNex {
                         }
                         // The cap is 6 pets per player. With 4 owned, room is 2, and a request for
                         // 4 is cut to 2.
-                        int room = 6 - CompanionsPlugin.OwnedCount(me.GetPlayerID());
+                        int room = CompanionsPlugin.MaxOwned - CompanionsPlugin.OwnedCount(me.GetPlayerID());
                         if (room <= 0) {
                             args.Context.AddString("mhcpet: " + CompanionsPlugin.PensFullText());
                             CompanionsPlugin.Say(CompanionsPlugin.PensFullText());
                             return;
                         }
-                        if (count > room) { count = room; args.Context.AddString("mhcpet: only room for " + room + " more (cap " + 6 + ")."); }
+                        if (count > room) { count = room; args.Context.AddString("mhcpet: only room for " + room + " more (cap " + CompanionsPlugin.MaxOwned + ")."); }
                         // count them before the coroutines mark themselves owned, so the loop cannot overshoot
                         CompanionsPlugin.Owned[me.GetPlayerID()] = CompanionsPlugin.OwnedCount(me.GetPlayerID()) + count;
                         for (int i = 0; i < count; i++) {
@@ -76,18 +76,18 @@ namespace Rensatec.LanmeNex {
         // Sheet field lists - Snapshot and SpawnBack below read and write in matching orders.
         static string[] S() {
             List<string> s = new List<string> { "mhc_ownername" };
-            for (int i = 0; i < 3; i++) s.Add("mhc_food" + i);
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) s.Add("mhc_food" + i);
             return s.ToArray();
         }
         static string[] I() { return new string[] { "mhc_mode", "mhc_downs" }; }
         static string[] L() {
             List<string> lst = new List<string> { "mhc_owner", "mhc_follow", "mhc_downsms" };
-            for (int i = 0; i < 3; i++) lst.Add("mhc_foodend" + i);
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) lst.Add("mhc_foodend" + i);
             return lst.ToArray();
         }
         static string[] F() {
             List<string> lst = new List<string> { "mhc_basehp" };
-            for (int i = 0; i < 3; i++) { lst.Add("mhc_foodhp" + i); lst.Add("mhc_foodrg" + i); lst.Add("mhc_foodlen" + i); }
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) { lst.Add("mhc_foodhp" + i); lst.Add("mhc_foodrg" + i); lst.Add("mhc_foodlen" + i); }
             return lst.ToArray();
         }
 
@@ -299,7 +299,7 @@ namespace Rensatec.LanmeNex {
                 if (hareOwner == 0L) {     // unowned: show how it is claimed with the wheel
                     // It takes 3 carrots to tame, and the counter shows how many have been given
                     // so far.
-                    __result = __result + "\nGive it " + 3 + " carrots on your pet wheel " + CompanionsPlugin.WheelHint() + " to tame it (" + z.GetInt("mhc_tamecount", 0) + " so far)";
+                    __result = __result + "\nGive it " + CompanionsPlugin.HareTameCarrots + " carrots on your pet wheel " + CompanionsPlugin.WheelHint() + " to tame it (" + z.GetInt("mhc_tamecount", 0) + " so far)";
                     return;
                 }
                 if (hareOwner == CompanionsPlugin.LocalId()) {   // the owner reads how to use it
@@ -307,10 +307,10 @@ namespace Rensatec.LanmeNex {
                     try { if (Localization.instance != null) useKey = Localization.instance.Localize(useKey); } catch { }   // resolve the control-bind token, like vanilla's hover texts
                     __result = __result + "\n" + useKey + " Follow / Stay\n" + CompanionsPlugin.WheelHint() + " Pet commands";
                     int downs = CompanionsPlugin.Downs(z);
-                    if (downs > 0) __result = __result + "\nKnock-outs: <color=#ff7060>" + downs + " / " + 3 + "</color>";
+                    if (downs > 0) __result = __result + "\nKnock-outs: <color=#ff7060>" + downs + " / " + CompanionsPlugin.MaxDowns + "</color>";
                 }
                 // The level is derived from the stored XP and shown against a cap of 20.
-                __result = __result + "\nLevel " + PetLevels.LevelOf(z.GetFloat("mhc_xp", 0f)) + " / " + 20;
+                __result = __result + "\nLevel " + PetLevels.LevelOf(z.GetFloat("mhc_xp", 0f)) + " / " + PetLevels.MaxLevel;
                 __result = __result + "\nOwner: <color=yellow>" + z.GetString("mhc_ownername", "?") + "</color>" + (CompanionsPlugin.IsDown(z) ? "\n<color=#ff6060>KNOCKED OUT</color>" : (z.GetLong("mhc_follow", 0L) != 0L ? "\nFollowing" : "\nStaying"));
             } catch { }
         }
@@ -445,12 +445,12 @@ namespace Rensatec.LanmeNex {
                     int have = 0; long now = CompanionsPlugin.NowMs();
                     // A food slot counts only if it has a name and its end time is still ahead of
                     // now.
-                    for (int i = 0; i < 3; i++) if (pz.GetString("mhc_food" + i, "").Length > 0 && pz.GetLong("mhc_foodend" + i, 0L) > now) have++;
-                    sb.Append("\nFood: ").Append(have).Append(" / ").Append(3).Append("   (Info on the wheel for details)");
+                    for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) if (pz.GetString("mhc_food" + i, "").Length > 0 && pz.GetLong("mhc_foodend" + i, 0L) > now) have++;
+                    sb.Append("\nFood: ").Append(have).Append(" / ").Append(CompanionsPlugin.FoodSlots).Append("   (Info on the wheel for details)");
                     int downs = CompanionsPlugin.Downs(pz);
-                    if (downs > 0) sb.Append("\nKnock-outs: <color=#ff7060>").Append(downs).Append(" / ").Append(3).Append("</color>");
+                    if (downs > 0) sb.Append("\nKnock-outs: <color=#ff7060>").Append(downs).Append(" / ").Append(CompanionsPlugin.MaxDowns).Append("</color>");
                 }
-                sb.Append("\nLevel ").Append(PetLevels.LevelOf(pz.GetFloat("mhc_xp", 0f))).Append(" / ").Append(20);
+                sb.Append("\nLevel ").Append(PetLevels.LevelOf(pz.GetFloat("mhc_xp", 0f))).Append(" / ").Append(PetLevels.MaxLevel);
                 sb.Append("\nOwner: <color=yellow>").Append(pz.GetString("mhc_ownername", "?")).Append("</color>");
                 if (CompanionsPlugin.IsDown(pz)) {
                     // This is seconds left, found by subtracting the elapsed time from the
@@ -561,7 +561,7 @@ namespace Rensatec.LanmeNex {
                 if (b == null) return true;
                 // With 3 knock-outs already recorded, the next death is the fourth and is final,
                 // unless the pet is down at that moment.
-                if (!CompanionsPlugin.IsDown(z) && CompanionsPlugin.Downs(z) >= 3) {
+                if (!CompanionsPlugin.IsDown(z) && CompanionsPlugin.Downs(z) >= CompanionsPlugin.MaxDowns) {
                     CompanionsPlugin.Tell(CompanionsPlugin.PlayerById(z.GetLong("mhc_owner", 0L)), CompanionsPlugin.PetName(__instance) + " was knocked out " + 4 + " times and died.");
                     Server.Forget(z);   // gone for good
                     return true;

@@ -141,8 +141,8 @@ namespace Rensatec.LanmeNex
             {
                 // speedSet stops the 1.5x from compounding on later ticks; it is not saved.
                 speedSet = true;
-                ch.m_runSpeed *= 1.5f;
-                ch.m_speed *= 1.5f;
+                ch.m_runSpeed *= CompanionsPlugin.HareSpeed;
+                ch.m_speed *= CompanionsPlugin.HareSpeed;
             }
             // re-enable the vanilla brain, unless the hare is being steered behind its owner
             if (bai != null && !bai.enabled && seatShip == null)
@@ -271,7 +271,7 @@ namespace Rensatec.LanmeNex
             }
             Vector3 spot = z.GetVec3("mhc_putpos", transform.position);
             // Radius defaults to 5 and is clamped to 0..40. The wander range never goes below 0.5.
-            float radius = Mathf.Clamp(z.GetFloat("mhc_putr", 5f), 0f, 40f);
+            float radius = Mathf.Clamp(z.GetFloat("mhc_putr", 5f), 0f, CompanionsPlugin.PutMax);
             // origRange is captured once (-1 means unset), so later ticks cannot overwrite the
             // value restored on exit.
             if (origRange < 0f) { origRange = brain.m_randomMoveRange; }
@@ -313,7 +313,7 @@ namespace Rensatec.LanmeNex
             int maxHp = Mathf.RoundToInt(PetLevels.LevelBase(ch, z));
             CompanionsPlugin.Log.LogInfo("Companions: " + CompanionsPlugin.PetName(ch) + " reached level " + level + " (max health " + maxHp + " before food)");
             CompanionsPlugin.Tell(CompanionsPlugin.PlayerById(z.GetLong("mhc_owner", 0L)),
-                CompanionsPlugin.PetName(ch) + " reached level " + level + "!  Max health " + maxHp + (level >= 20 ? " - the highest level" : ""));
+                CompanionsPlugin.PetName(ch) + " reached level " + level + "!  Max health " + maxHp + (level >= PetLevels.MaxLevel ? " - the highest level" : ""));
         }
 
         void Scared(Character boss, Player leader)
@@ -381,7 +381,7 @@ namespace Rensatec.LanmeNex
                 EnterDownOld();
                 return;
             }
-            CompanionsPlugin.Tell(CompanionsPlugin.PlayerById(owner), name + " is knocked out (" + downs + " / 3) - it comes back to you in 90 s, healed." + (downs >= 3 ? " One more knock-out within the hour KILLS it!" : ""));
+            CompanionsPlugin.Tell(CompanionsPlugin.PlayerById(owner), name + " is knocked out (" + downs + " / 3) - it comes back to you in 90 s, healed." + (downs >= CompanionsPlugin.MaxDowns ? " One more knock-out within the hour KILLS it!" : ""));
             Server.Forget(z);
             CompanionsPlugin.Instance.StartCoroutine(Return.DestroySoon(nv));
         }
@@ -394,7 +394,7 @@ namespace Rensatec.LanmeNex
             if (z.GetFloat("mhc_down", 0f) > 0f) { ch.SetHealth(1f); return; }
             int downs = CompanionsPlugin.Downs(z);
             // Tick and FirstAid both work out the time left from mhc_down and mhc_downms.
-            z.Set("mhc_down", 90f);
+            z.Set("mhc_down", CompanionsPlugin.KnockoutSeconds);
             z.Set("mhc_downms", CompanionsPlugin.NowMs());
             ch.SetHealth(1f);
             ch.SetMoveDir(Vector3.zero); ch.SetRun(false);
@@ -403,14 +403,14 @@ namespace Rensatec.LanmeNex
             if (bai != null) { bai.enabled = false; }
             if (seatShip != null) { Unseat(true); }
             CompanionsPlugin.Tell(CompanionsPlugin.PlayerById(z.GetLong("mhc_owner", 0L)),
-                CompanionsPlugin.PetName(ch) + " is knocked out (" + downs + " / 3) - it wakes in 90 s. " + (downs >= 3 ? "One more knock-out within the hour KILLS it!" : "E on it for first aid."));
+                CompanionsPlugin.PetName(ch) + " is knocked out (" + downs + " / 3) - it wakes in 90 s. " + (downs >= CompanionsPlugin.MaxDowns ? "One more knock-out within the hour KILLS it!" : "E on it for first aid."));
         }
 
         void WakeUp(ZDO z)
         {
             z.Set("mhc_down", 0f);
             // Wakes with 30% of max health, at least 1.
-            ch.SetHealth(Mathf.Max(1f, ch.GetMaxHealth() * 0.3f));
+            ch.SetHealth(Mathf.Max(1f, ch.GetMaxHealth() * CompanionsPlugin.WakeHealthPct));
             try { ch.SetMoveDir(Vector3.zero); ch.SetRun(false); } catch { }
             try
             {
@@ -513,16 +513,16 @@ namespace Rensatec.LanmeNex
             float since = (now - last) / 1000f;
             // The 60 s cooldown is a ZDO timestamp, so it holds across respawns; 0 means never
             // used. Example: used 42.3 s ago shows "ready in 18 s".
-            if (last != 0L && since < 60f)
+            if (last != 0L && since < CompanionsPlugin.DistractCooldown)
             {
-                CompanionsPlugin.Say("Distract is resting - ready in " + Mathf.CeilToInt(60f - since) + " s.");
+                CompanionsPlugin.Say("Distract is resting - ready in " + Mathf.CeilToInt(CompanionsPlugin.DistractCooldown - since) + " s.");
                 return false;
             }
             int count = 0;
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c != null && !c.IsPlayer() && !c.IsTamed() && !c.IsDead() && !c.IsBoss() && c.GetComponent<MonsterAI>() != null
-                    && Vector3.Distance(c.transform.position, transform.position) <= 15f) { count++; }
+                    && Vector3.Distance(c.transform.position, transform.position) <= CompanionsPlugin.DistractRadius) { count++; }
             }
             // Nothing is spent when no monster is within 15 m. The timestamp is written only after
             // this check.
@@ -532,7 +532,7 @@ namespace Rensatec.LanmeNex
                 return false;
             }
             z.Set("mhc_distractms", now);
-            distractUntil = Time.time + 10f;
+            distractUntil = Time.time + CompanionsPlugin.DistractSeconds;
             // Zeroing nextTaunt makes the first Taunt run at once.
             nextTaunt = 0f;
             Taunt();
@@ -552,7 +552,7 @@ namespace Rensatec.LanmeNex
             string name = it.m_dropPrefab != null ? it.m_dropPrefab.name : "";
             int free = -1;
             int slot = -1;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++)
             {
                 string food = z.GetString("mhc_food" + i, "");
                 long end = z.GetLong("mhc_foodend" + i, 0L);
@@ -574,7 +574,7 @@ namespace Rensatec.LanmeNex
             if (slot < 0) { slot = free; }
             if (slot < 0) { return 0; }
             bool otherFood = false;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++)
             {
                 if (i != slot && z.GetString("mhc_food" + i, "").Length > 0 && z.GetLong("mhc_foodend" + i, 0L) > now) { otherFood = true; }
             }
@@ -582,7 +582,7 @@ namespace Rensatec.LanmeNex
             if (!otherFood && z.GetFloat("mhc_basehp", 0f) <= 0f) { z.Set("mhc_basehp", ch.GetMaxHealth()); }
             // Duration is twice the food burn time, at least 60 s: e.g. burn time 1200 gives 2400
             // s.
-            float duration = Mathf.Max(60f, it.m_shared.m_foodBurnTime * 2f);
+            float duration = Mathf.Max(60f, it.m_shared.m_foodBurnTime * CompanionsPlugin.FoodTimeFactor);
             z.Set("mhc_food" + slot, name);
             z.Set("mhc_foodhp" + slot, it.m_shared.m_food);
             z.Set("mhc_foodrg" + slot, it.m_shared.m_foodRegen);
@@ -604,7 +604,7 @@ namespace Rensatec.LanmeNex
             float bonus = 0f;
             float regen = 0f;
             bool fed = false;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < CompanionsPlugin.FoodSlots; i++)
             {
                 // Expired slots are cleared here, which also frees them for EatFood.
                 if (z.GetString("mhc_food" + i, "").Length == 0) { continue; }
@@ -638,12 +638,12 @@ namespace Rensatec.LanmeNex
             // regenAcc only grows with tick dt. EatFood and RPC_Xp pass 0, so they never cause a
             // regen heal.
             regenAcc += dt;
-            if (regenAcc >= 10f)
+            if (regenAcc >= CompanionsPlugin.FoodRegenSeconds)
             {
                 regenAcc = 0f;
                 // Every 10 s it heals base * regen / 25, e.g. base 200 and regen 2 gives 16 hp.
                 // Never while down.
-                if (regen > 0f && ch.GetHealth() < max && !CompanionsPlugin.IsDown(z)) { ch.Heal(baseHp * regen / 25f, true); }
+                if (regen > 0f && ch.GetHealth() < max && !CompanionsPlugin.IsDown(z)) { ch.Heal(baseHp * regen / CompanionsPlugin.PlayerBaseHealth, true); }
             }
         }
 
@@ -694,7 +694,7 @@ namespace Rensatec.LanmeNex
                 }
                 int count = z.GetInt("mhc_tamecount", 0) + 1;
                 me.GetInventory().RemoveItem(it, 1);
-                if (count >= 3)
+                if (count >= CompanionsPlugin.HareTameCarrots)
                 {
                     z.Set("mhc_tamecount", 0);
                     z.Set("mhc_owner", me.GetPlayerID());
@@ -742,7 +742,7 @@ namespace Rensatec.LanmeNex
                 string itemName = Localization.instance != null ? Localization.instance.Localize(it.m_shared.m_name) : it.m_shared.m_name;
                 if (eaten > 0)
                 {
-                    CompanionsPlugin.Say(name + " eats " + itemName + ": +" + Mathf.RoundToInt(it.m_shared.m_food) + "% health for " + Mathf.RoundToInt(it.m_shared.m_foodBurnTime * 2f / 60f) + " min" + (petFood ? " (and fed)." : "."));
+                    CompanionsPlugin.Say(name + " eats " + itemName + ": +" + Mathf.RoundToInt(it.m_shared.m_food) + "% health for " + Mathf.RoundToInt(it.m_shared.m_foodBurnTime * CompanionsPlugin.FoodTimeFactor / 60f) + " min" + (petFood ? " (and fed)." : "."));
                     return;
                 }
                 CompanionsPlugin.Say(name + " eats - healed and fed.");
@@ -1020,7 +1020,7 @@ namespace Rensatec.LanmeNex
                     {
                         // At most 2 followers per player. A pet already following this player
                         // skips the check.
-                        if (CompanionsPlugin.FollowerCount(playerId) >= 2)
+                        if (CompanionsPlugin.FollowerCount(playerId) >= CompanionsPlugin.MaxFollowers)
                         {
                             CompanionsPlugin.Say("You already have 2 pets following you.");
                             return;

@@ -204,7 +204,7 @@ namespace Rensatec.LanmeNex
 
         private void OpenPutPage(Player me)
         {
-            putPets = aimed != null ? new List<Character> { aimed } : CompanionsPlugin.MyPets(true, 40f);
+            putPets = aimed != null ? new List<Character> { aimed } : CompanionsPlugin.MyPets(true, CompanionsPlugin.CommandRadius);
             if (putPets.Count == 0)
             {
                 CompanionsPlugin.Say("Look at your pet, or have a following pet near you.");
@@ -494,7 +494,7 @@ namespace Rensatec.LanmeNex
                 items.Add(new Item { Text = "Give...", GivePage = true });
             }
             bool haveHares = false;
-            foreach (Character hp in CompanionsPlugin.MyPets(true, 40f))
+            foreach (Character hp in CompanionsPlugin.MyPets(true, CompanionsPlugin.CommandRadius))
                 if (CompanionsPlugin.IsHare(hp.gameObject)) { haveHares = true; break; }
             if ((aimed != null && CompanionsPlugin.IsHare(aimed.gameObject)) || (aimed == null && haveHares))
                 items.Add(new Item { Text = "Distract!", Cmd = PetBrain.C_Distract });
@@ -680,7 +680,7 @@ namespace Rensatec.LanmeNex
                 bool nearAll = it.Cmd == PetBrain.C_Home || it.Cmd == PetBrain.C_SetHome
                     || it.Cmd == PetBrain.C_ModeAttack || it.Cmd == PetBrain.C_ModeDefend
                     || it.Cmd == PetBrain.C_ModePassive;
-                targets = CompanionsPlugin.MyPets(!nearAll, 40f);
+                targets = CompanionsPlugin.MyPets(!nearAll, CompanionsPlugin.CommandRadius);
             }
             if (targets.Count == 0)
             {
@@ -882,15 +882,15 @@ namespace Rensatec.LanmeNex
                 // into is the XP gained past the start of this level. At level 20 need is 1 and
                 // the bar shows full.
                 float into = xpNow - PetLevels.TotalFor(lvl);
-                float need = lvl >= 20 ? 1f : PetLevels.Need(lvl);
-                float barFrac = lvl >= 20 ? 1f : Mathf.Clamp01(into / need);
+                float need = lvl >= PetLevels.MaxLevel ? 1f : PetLevels.Need(lvl);
+                float barFrac = lvl >= PetLevels.MaxLevel ? 1f : Mathf.Clamp01(into / need);
                 GUI.Label(new Rect(r.x, y, 120f, 26f), "<b>Level " + lvl + "</b>", rowStyle);
                 GUI.color = new Color(0f, 0f, 0f, 0.6f);
                 GUI.DrawTexture(new Rect(r.x + 120f, y + 6f, 260f, 14f), white);
                 GUI.color = new Color(0.95f, 0.78f, 0.3f);
                 GUI.DrawTexture(new Rect(r.x + 120f, y + 6f, 260f * barFrac, 14f), white);
                 GUI.color = pre;
-                GUI.Label(new Rect(r.x + 392f, y, r.width - 392f, 26f), lvl >= 20 ? "<color=#9a9a9a>max level</color>"
+                GUI.Label(new Rect(r.x + 392f, y, r.width - 392f, 26f), lvl >= PetLevels.MaxLevel ? "<color=#9a9a9a>max level</color>"
                     : "<color=#9a9a9a>" + Mathf.FloorToInt(into) + " / " + Mathf.CeilToInt(need) + " XP - fights level it up</color>", rowStyle);
                 y += 30f;
 
@@ -902,14 +902,14 @@ namespace Rensatec.LanmeNex
             // knock-outs
             int downs = CompanionsPlugin.Downs(z);
             GUI.Label(new Rect(r.x, y, 110f, 26f), "Knock-outs", rowStyle);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < CompanionsPlugin.MaxDowns; i++)
                 GUI.DrawTexture(new Rect(r.x + 110f + i * 30f, y, 26f, 26f), Skull(i < downs));
-            GUI.Label(new Rect(r.x + 110f + 90f + 10f, y, r.width, 26f), downs >= 3 ? "<color=#ff7060>the next knock-out KILLS it</color>" : "<color=#9a9a9a>the 4th kills - one forgiven every hour</color>", rowStyle);
+            GUI.Label(new Rect(r.x + 110f + 90f + 10f, y, r.width, 26f), downs >= CompanionsPlugin.MaxDowns ? "<color=#ff7060>the next knock-out KILLS it</color>" : "<color=#9a9a9a>the 4th kills - one forgiven every hour</color>", rowStyle);
             y += 32f;
 
             // food slots
             long now = CompanionsPlugin.NowMs();
-            for (int s = 0; s < 3; s++)
+            for (int s = 0; s < CompanionsPlugin.FoodSlots; s++)
             {
                 string fn = z != null ? z.GetString("mhc_food" + s, "") : "";
                 long fe = z != null ? z.GetLong("mhc_foodend" + s, 0L) : 0L;
