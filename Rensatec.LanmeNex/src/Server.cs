@@ -174,7 +174,7 @@ namespace Rensatec.LanmeNex
                 pend.Remove(p);
                 changed = true;
                 // log EVERY return. Best-effort so a locked log does not cancel the return itself.
-                try { if (HasDir()) File.AppendAllText(@"H:\GameServers\Control\Valheim\companions_returned.log",
+                try { if (HasDir()) File.AppendAllText(Dir + "companions_returned.log",
                           DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " owner " + p.Owner + " " + p.Data + "\n"); } catch { }
                 CompanionsPlugin.Log.LogInfo("LanmeNex: a knocked-out pet was sent back to player " + p.Owner + ".");
             }
@@ -188,7 +188,7 @@ namespace Rensatec.LanmeNex
                 if (!HasDir()) return;
                 StringBuilder sb = new StringBuilder();
                 foreach (Pend p in pend) sb.Append(p.Owner).Append('|').Append(p.Due).Append('|').Append(p.Data).Append('\n');
-                File.WriteAllText(@"H:\GameServers\Control\Valheim\companions_pending.txt", sb.ToString());
+                File.WriteAllText(Dir + "companions_pending.txt", sb.ToString());
             }
             catch (Exception e) { ErrOnce("pending save", e); }
         }
@@ -199,7 +199,7 @@ namespace Rensatec.LanmeNex
             try
             {
                 pend.Clear();
-                string f = @"H:\GameServers\Control\Valheim\companions_pending.txt";
+                string f = Dir + "companions_pending.txt";
                 if (!HasDir() || !File.Exists(f)) return;
                 foreach (string line in File.ReadAllLines(f))
                 {
@@ -446,7 +446,7 @@ namespace Rensatec.LanmeNex
                 }
                 string s = "{\"time\":\"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"unix\":"
                     + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds
-                    + ",\"version\":\"0.3.23\",\"require\":" + (require ? "true" : "false")
+                    + ",\"version\":\"" + CompanionsPlugin.Version + "\",\"require\":" + (require ? "true" : "false")
                     + ",\"pets_owned\":" + mine + ",\"registry\":" + reg.Count + ",\"players\":\"" + Clean(lastCheck) + "\"}\n";
                 string f = Dir + "companions_status.json", tmp = f + ".tmp";
                 File.WriteAllText(tmp, s, new UTF8Encoding(false));
@@ -729,7 +729,7 @@ namespace Rensatec.LanmeNex
             try
             {
                 StringBuilder sb = new StringBuilder();
-                sb.Append("{\"time\":\"").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).Append("\",\"v\":\"").Append("0.3.23").Append("\",\"pets\":[\n");
+                sb.Append("{\"time\":\"").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).Append("\",\"v\":\"").Append(CompanionsPlugin.Version).Append("\",\"pets\":[\n");
                 bool first = true;
                 foreach (ZDOID id in new List<ZDOID>(reg.Keys))
                 {

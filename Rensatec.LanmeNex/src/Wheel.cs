@@ -1104,7 +1104,7 @@ namespace Rensatec.LanmeNex
                 if (live) DrawLive(new Rect(r.x + 22f, r.y + 16f, w - 44f, live0 - 16f));
                 GUI.Label(new Rect(r.x + 22f, r.y + live0 + 10f, w - 44f, h - live0 - 20f), info, InfoLabel());
                 Fill(new Rect(r.x, r.yMax + 4f, w, 32f), new Color(0f, 0f, 0f, 0.75f));
-                GUI.Label(new Rect(r.x, r.yMax + 4f, w, 30f), (MouseMode ? "Click, H or right-click to close" : "B to close") + "        LanmeNex 0.3.23", big ?? GUI.skin.label);
+                GUI.Label(new Rect(r.x, r.yMax + 4f, w, 30f), (MouseMode ? "Click, H or right-click to close" : "B to close") + "        LanmeNex " + CompanionsPlugin.Version, big ?? GUI.skin.label);
                 return;
             }
             if (!open || items.Count == 0) return;
