@@ -74,18 +74,18 @@ namespace Rensatec.LanmeNex {
         static readonly System.Reflection.MethodInfo mSetLevel = AccessTools.Method(typeof(Character), "SetLevel", new Type[] { typeof(int) });
 
         // Sheet field lists - Snapshot and SpawnBack below read and write in matching orders.
-        static string[] S() {
+        static string[] StringKeys() {
             List<string> s = new List<string> { "mhc_ownername" };
             for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) s.Add("mhc_food" + i);
             return s.ToArray();
         }
-        static string[] I() { return new string[] { "mhc_mode", "mhc_downs" }; }
-        static string[] L() {
+        static string[] IntKeys() { return new string[] { "mhc_mode", "mhc_downs" }; }
+        static string[] LongKeys() {
             List<string> lst = new List<string> { "mhc_owner", "mhc_follow", "mhc_downsms" };
             for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) lst.Add("mhc_foodend" + i);
             return lst.ToArray();
         }
-        static string[] F() {
+        static string[] FloatKeys() {
             List<string> lst = new List<string> { "mhc_basehp" };
             for (int i = 0; i < CompanionsPlugin.FoodSlots; i++) { lst.Add("mhc_foodhp" + i); lst.Add("mhc_foodrg" + i); lst.Add("mhc_foodlen" + i); }
             return lst.ToArray();
@@ -101,10 +101,10 @@ namespace Rensatec.LanmeNex {
             p.Write(prefab.name);                                                   // which pet
             p.Write(ch.GetLevel());
             p.Write(z.GetString(ZDOVars.s_tamedName, ""));                          // the pet's name
-            foreach (string key in S()) p.Write(z.GetString(key, ""));
-            foreach (string key in I()) p.Write(z.GetInt(key, 0));
-            foreach (string key in L()) p.Write(z.GetLong(key, 0L));
-            foreach (string key in F()) p.Write(z.GetFloat(key, 0f));
+            foreach (string key in StringKeys()) p.Write(z.GetString(key, ""));
+            foreach (string key in IntKeys()) p.Write(z.GetInt(key, 0));
+            foreach (string key in LongKeys()) p.Write(z.GetLong(key, 0L));
+            foreach (string key in FloatKeys()) p.Write(z.GetFloat(key, 0f));
             p.Write(z.GetBool("mhc_hashome", false));
             p.Write(z.GetVec3("mhc_home", Vector3.zero));
             // progress, natural health, levelup warnings and the knock-out attribution ride along too
@@ -171,10 +171,10 @@ namespace Rensatec.LanmeNex {
                 if (tb != null && mTame != null) mTame.Invoke(tb, null);
                 if (name.Length > 0) z.Set(ZDOVars.s_tamedName, name);                 // the pet's name persists
                 // Apply the sheet in the same fixed order Snapshot wrote it.
-                foreach (string key in S()) z.Set(key, pkg.ReadString());
-                foreach (string key in I()) z.Set(key, pkg.ReadInt());
-                foreach (string key in L()) z.Set(key, pkg.ReadLong());
-                foreach (string key in F()) z.Set(key, pkg.ReadSingle());
+                foreach (string key in StringKeys()) z.Set(key, pkg.ReadString());
+                foreach (string key in IntKeys()) z.Set(key, pkg.ReadInt());
+                foreach (string key in LongKeys()) z.Set(key, pkg.ReadLong());
+                foreach (string key in FloatKeys()) z.Set(key, pkg.ReadSingle());
                 z.Set("mhc_hashome", pkg.ReadBool());
                 z.Set("mhc_home", pkg.ReadVector3());
                 // Any knock-out time carried in the pet's state is cleared; only the knock-out
