@@ -4,7 +4,7 @@ using HarmonyLib;
 namespace Rensatec.LanmeNex
 {
     // Joystick buttons swallowed while the command wheel is open (all but block, alt keys and the left trigger), and the
-    // inventory buttons while the wheel's modifier and D-pad down are held.
+    // inventory buttons while the wheel's modifier and open button are held.
     internal static class InputFilter
     {
         internal static bool Block(string name)
@@ -13,9 +13,9 @@ namespace Rensatec.LanmeNex
             if (string.IsNullOrEmpty(name) || !name.StartsWith("Joy", StringComparison.Ordinal)) { return false; }
             if (name.IndexOf("Zoom", StringComparison.Ordinal) >= 0) { return false; }      // zoom keys always pass
             if (Wheel.IsOpen) { return name != "JoyBlock" && name != "JoyAltKeys" && name != "JoyLTrigger"; }
-            // Inventory buttons are swallowed only while both the modifier and D-pad down are
+            // Inventory buttons are swallowed only while both the modifier and open button are
             // held.
-            return (name == "JoyInventory" || name == "JoyButtonY") && Wheel.ModifierHeld() && Wheel.PadDownHeld();
+            return (name == "JoyInventory" || name == "JoyButtonY") && Wheel.ModifierHeld() && Wheel.OpenButtonHeld();
         }
     }
 
@@ -72,8 +72,8 @@ namespace Rensatec.LanmeNex
         private static bool Prefix()
         {
             // Returning false skips Show, so the inventory stays shut while the wheel is open or
-            // its modifier and D-pad down are held. If a check throws, it opens as usual.
-            try { if (Wheel.IsOpen || (Wheel.ModifierHeld() && Wheel.PadDownHeld())) { return false; } }
+            // its modifier and open button are held. If a check throws, it opens as usual.
+            try { if (Wheel.IsOpen || (Wheel.ModifierHeld() && Wheel.OpenButtonHeld())) { return false; } }
             catch { }
             return true;
         }

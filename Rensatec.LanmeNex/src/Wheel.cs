@@ -1293,7 +1293,7 @@ namespace Rensatec.LanmeNex
         private static bool MouseDown(string button) { return Bool(Control(Dev("Mouse", ref pMouseBtn), button), "wasPressedThisFrame"); }
 
         // Whether the open button is held down right now.
-        internal static bool PadDownHeld()
+        internal static bool OpenButtonHeld()
         {
             try { return PadHeld((CompanionsPlugin.WheelPadButton.Value ?? "buttonNorth").Trim()); }
             catch { return false; }
