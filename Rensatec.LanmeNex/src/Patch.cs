@@ -209,14 +209,14 @@ namespace Rensatec.LanmeNex
         {
             try
             {
-                Character pup = __instance.GetComponent<Character>();
-                if (pup == null || !pup.IsTamed() || SpeciesKind(pup.gameObject) != 1) return;
+                Character parent = __instance.GetComponent<Character>();
+                if (parent == null || !parent.IsTamed() || SpeciesKind(parent.gameObject) != 1) return;
 
-                foreach (Character hound in Character.GetAllCharacters())
+                foreach (Character young in Character.GetAllCharacters())
                 {
-                    if (hound == pup || !hound.IsTamed() || SpeciesKind(hound.gameObject) != 2) continue;
-                    if (Vector3.Distance(hound.transform.position, pup.transform.position) > 4f) continue;
-                    ZNetView hv = hound.GetComponent<ZNetView>();
+                    if (young == parent || !young.IsTamed() || SpeciesKind(young.gameObject) != 2) continue;
+                    if (Vector3.Distance(young.transform.position, parent.transform.position) > 4f) continue;
+                    ZNetView hv = young.GetComponent<ZNetView>();
                     // Only the client that owns a ZDO writes to it.
                     if (hv == null || !hv.IsValid() || !hv.IsOwner()) continue;
                     ZDO hz = hv.GetZDO();
