@@ -1088,11 +1088,11 @@ namespace Rensatec.LanmeNex
                 // The live section shows only while the pet still has a valid network view.
                 // Otherwise the panel is text only.
                 bool live = infoPet != null && infoPet.GetComponent<ZNetView>() != null && infoPet.GetComponent<ZNetView>().IsValid();
-                float live0 = live ? 396f : 0f;
+                float liveHeight = live ? 396f : 0f;
                 float w = Mathf.Min(700f, Screen.width - 40f);
                 // The live section takes 396 px on top, and the total height is capped at the
                 // screen height less 60.
-                float h = Mathf.Min(live0 + 470f, Screen.height - 60f);
+                float h = Mathf.Min(liveHeight + 470f, Screen.height - 60f);
                 Rect r = new Rect((Screen.width - w) / 2f, (Screen.height - h) / 2f, w, h);
                 // opaque panel with a gold border
                 Fill(new Rect(r.x - 2f, r.y - 2f, r.width + 4f, r.height + 4f), new Color(0.85f, 0.65f, 0.25f, 0.95f));
@@ -1101,8 +1101,8 @@ namespace Rensatec.LanmeNex
                 GUI.color = new Color(1f, 1f, 1f, 0.97f);
                 GUI.Box(r, "", infoStyle); // background, no text
                 GUI.color = pre;
-                if (live) DrawLive(new Rect(r.x + 22f, r.y + 16f, w - 44f, live0 - 16f));
-                GUI.Label(new Rect(r.x + 22f, r.y + live0 + 10f, w - 44f, h - live0 - 20f), info, InfoLabel());
+                if (live) DrawLive(new Rect(r.x + 22f, r.y + 16f, w - 44f, liveHeight - 16f));
+                GUI.Label(new Rect(r.x + 22f, r.y + liveHeight + 10f, w - 44f, h - liveHeight - 20f), info, InfoLabel());
                 Fill(new Rect(r.x, r.yMax + 4f, w, 32f), new Color(0f, 0f, 0f, 0.75f));
                 GUI.Label(new Rect(r.x, r.yMax + 4f, w, 30f), (MouseMode ? "Click, H or right-click to close" : "B to close") + "        LanmeNex " + CompanionsPlugin.Version, big ?? GUI.skin.label);
                 return;
