@@ -686,8 +686,8 @@ namespace Rensatec.LanmeNex
                     ZDO z = ZDOMan.instance.GetZDO(id);
                     if (z == null || z.GetLong("mhc_owner", 0L) != 0L) continue;
                     Vector3 zp = z.GetPosition();
-                    string owner = ""; long oWho = 0; long wWho = 0; bool multi = false;
-                    string near = ""; float nd = 100f;
+                    string owner = ""; long ownerId = 0; long nearId = 0; bool multi = false;
+                    string near = ""; float nearDist = 100f;
                     foreach (KeyValuePair<Vector3, ZDO> w in wards)
                     {
                         float dx = w.Key.x - zp.x, dz = w.Key.z - zp.z, dist = Mathf.Sqrt(dx * dx + dz * dz);
@@ -695,12 +695,12 @@ namespace Rensatec.LanmeNex
                         long pid = w.Value.GetLong(ZDOVars.s_creator, 0L);
                         if (who.Length == 0 || pid == 0) continue;
                         float wr; wardRadius.TryGetValue(w.Value.GetPrefab(), out wr);
-                        if (dist <= wr) { if (owner.Length == 0) { owner = who; oWho = pid; } else if (pid != oWho) multi = true; }
-                        else if (dist < nd) { nd = dist; near = who; wWho = pid; }
+                        if (dist <= wr) { if (owner.Length == 0) { owner = who; ownerId = pid; } else if (pid != ownerId) multi = true; }
+                        else if (dist < nearDist) { nearDist = dist; near = who; nearId = pid; }
                     }
-                    if (owner.Length > 0 && !multi) suggest[id] = new string[] { owner, oWho.ToString(), "inside " + owner + "'s ward" };
+                    if (owner.Length > 0 && !multi) suggest[id] = new string[] { owner, ownerId.ToString(), "inside " + owner + "'s ward" };
                     else if (owner.Length > 0) suggest[id] = new string[] { "", "0", "inside wards of several players - assign by hand" };
-                    else if (near.Length > 0) suggest[id] = new string[] { near, wWho.ToString(), Mathf.RoundToInt(nd) + " m from " + near + "'s ward" };
+                    else if (near.Length > 0) suggest[id] = new string[] { near, nearId.ToString(), Mathf.RoundToInt(nearDist) + " m from " + near + "'s ward" };
                 }
                 CompanionsPlugin.Log.LogInfo("Companions: owner suggestions for " + suggest.Count + " unowned tame(s) (" + wards.Count + " wards).");
             }
