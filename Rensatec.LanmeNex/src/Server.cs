@@ -380,15 +380,15 @@ namespace Rensatec.LanmeNex
             foreach (ZNetPeer peer in new List<ZNetPeer>(ZNet.instance.GetPeers()))
             {
                 if (peer == null || !peer.IsReady() || peer.m_characterID.IsNone()) continue;
-                string list; bool ok0 = hello.TryGetValue(peer.m_uid, out list);
+                string list; bool answered = hello.TryGetValue(peer.m_uid, out list);
                 float first; if (!firstSeen.TryGetValue(peer.m_uid, out first)) { firstSeen[peer.m_uid] = now; first = now; }
                 List<VRule> rules;
-                if (!peerRules.TryGetValue(peer.m_uid, out rules)) { rules = vrules; if (ok0) peerRules[peer.m_uid] = rules; }
+                if (!peerRules.TryGetValue(peer.m_uid, out rules)) { rules = vrules; if (answered) peerRules[peer.m_uid] = rules; }
                 string kick = ""; string note = "";
-                if (ok0) Evaluate(list, rules, out kick, out note);
-                status.Append(peer.m_playerName).Append(ok0 ? (kick.Length > 0 ? " MUST UPDATE " + kick : (note.Length > 0 ? " BEHIND (ok) " + note : " OK")) : " (no answer yet)").Append("; ");
+                if (answered) Evaluate(list, rules, out kick, out note);
+                status.Append(peer.m_playerName).Append(answered ? (kick.Length > 0 ? " MUST UPDATE " + kick : (note.Length > 0 ? " BEHIND (ok) " + note : " OK")) : " (no answer yet)").Append("; ");
 
-                if (ok0 && kick.Length == 0)
+                if (answered && kick.Length == 0)
                 {
                     if (note.Length > 0 && !noticed.Contains(peer.m_uid) && now - first >= 15f)
                     {
@@ -401,7 +401,7 @@ namespace Rensatec.LanmeNex
                 if (now - first < 60f) continue;                          // give a fresh connection a minute to answer
                 float nn; if (nextNag.TryGetValue(peer.m_uid, out nn) && now < nn) continue;
 
-                string what = ok0 ? kick : ("Companions, Swim, Diving (no answer from your game)");
+                string what = answered ? kick : ("Companions, Swim, Diving (no answer from your game)");
                 if (require)
                 {
                     nextNag[peer.m_uid] = now + 10f;
