@@ -411,7 +411,7 @@ namespace Rensatec.LanmeNex
                     {
                         // The 64 points are 5.625 degrees apart. Sin on x and Cos on z put point 0
                         // on +z.
-                        float a = (float)i / 64f * Mathf.PI * 2f;
+                        float a = i / 64f * Mathf.PI * 2f;
                         Vector3 p = c + new Vector3(Mathf.Sin(a) * rr, 0f, Mathf.Cos(a) * rr);
                         // lay it on whatever ground is actually there
                         float gy;
@@ -553,8 +553,7 @@ namespace Rensatec.LanmeNex
         {
             try
             {
-                object m = Dev("Mouse", ref pMouse);
-                object c = Control(m, "delta");
+                object c = Control(Dev("Mouse", ref pMouse), "delta");
                 if (c == null) return Vector2.zero;
                 MethodInfo rd = c.GetType().GetMethod("ReadValue", System.Type.EmptyTypes);
                 return rd != null ? (Vector2)rd.Invoke(c, null) : Vector2.zero;
