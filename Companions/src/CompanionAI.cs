@@ -107,7 +107,7 @@ namespace Companions
             if ((combat != null && combat.Fight(this, dt)) || SkaldBirds.Drive(this, dt)) { _drivenFrame = was; return; }
             CompanionSetup c = GetComponent<CompanionSetup>();
             // A follower whose owner came into the world after her finds him again.
-            if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == 0) c.ApplyFollowMode(0, true);
+            if (_followTarget == null && c != null && c.GetFollow() && !c.GetStayHome() && Mode() == CompanionActionMode.Follow) c.ApplyFollowMode(CompanionActionMode.Follow, true);
             // asleep, she stays in her bed till morning or till an order wakes her (SkaldOrders.Wake)
             if (GetComponent<CompanionRest>() is CompanionRest rest && rest.IsResting) return;
             if (_followTarget != null)

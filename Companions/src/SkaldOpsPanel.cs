@@ -84,14 +84,14 @@ namespace Companions
                 _items.Add(new KeyValuePair<string, Action>("Follow me", delegate { Own(c); SkaldOrders.Wake(c, "Ops: follow");
                     SkaldLife.OwnerTookOver(c, zdo, "Ops: follow");
                     // An action mode of 0 is what Status treats as no special mode.
-                    zdo?.Set(CompanionSetup.ActionModeHash, 0, false);
-                    c.SetStayHome(false); c.SetFollow(true); c.ApplyFollowMode(0, false); _msg = "Following you."; }));
+                    zdo?.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow, false);
+                    c.SetStayHome(false); c.SetFollow(true); c.ApplyFollowMode(CompanionActionMode.Follow, false); _msg = "Following you."; }));
                 _items.Add(new KeyValuePair<string, Action>("Stay here", delegate { Own(c); SkaldOrders.Wake(c, "Ops: stay");
                     SkaldLife.OwnerTookOver(c, zdo, "Ops: stay");
-                    zdo?.Set(CompanionSetup.ActionModeHash, 0, false);
+                    zdo?.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow, false);
                     c.SetFollow(false); _msg = "Waiting here."; }));
                 if (c.HasHomePosition())
-                    _items.Add(new KeyValuePair<string, Action>("Go home", delegate { Own(c); SkaldOrders.Wake(c, "Ops: home"); zdo?.Set(CompanionSetup.ActionModeHash, 0, false); c.SetFollow(false); c.SetStayHome(true); _msg = "Heading home (Stay Home is on)."; }));
+                    _items.Add(new KeyValuePair<string, Action>("Go home", delegate { Own(c); SkaldOrders.Wake(c, "Ops: home"); zdo?.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow, false); c.SetFollow(false); c.SetStayHome(true); _msg = "Heading home (Stay Home is on)."; }));
                 CompanionRest rs = c.GetComponent<CompanionRest>();
                 if (rs != null && (rs.IsResting || rs.IsNavigating))
                     _items.Add(new KeyValuePair<string, Action>("Wake up", delegate { Own(c); _msg = SkaldOrders.Wake(c, "Ops: wake") ? "Awake." : "Already awake."; }));

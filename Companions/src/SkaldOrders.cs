@@ -231,7 +231,7 @@ namespace Companions
         zdo.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
         c.SetStayHome(false);
         c.SetFollow(true);
-        c.ApplyFollowMode(0, false);
+        c.ApplyFollowMode(CompanionActionMode.Follow, false);
         // A repeat HELP restarts the 120 s window from now instead of adding to it.
         _helpUntil[c.GetInstanceID()] = Time.time + HelpSeconds;
         SkaldHints.Used("help");

@@ -54,7 +54,7 @@ namespace Companions
             z.Set(CompanionSetup.ActionModeHash, CompanionActionMode.Follow);
             z.Set("Skald_DataVersion", SkaldTrace.DataVersion);   // new data: nothing for SkaldTrace.Migrate to reset
             go.GetComponent<Character>().m_name = name;
-            go.GetComponent<CompanionSetup>().ApplyFollowMode(0, true);
+            go.GetComponent<CompanionSetup>().ApplyFollowMode(CompanionActionMode.Follow, true);
             SkaldNewCompanion.MarkHasCompanion(name);
             Game.instance?.SavePlayerProfile(false, false);
             CompanionsPlugin.Log.LogInfo("[NewCompanion] \"" + name + "\" created for " + p.GetPlayerName() + " at " + at.ToString("F0"));
