@@ -520,6 +520,9 @@ public class PetsTests
         var wolf = MyPet(p);
         var pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Minimap.instance);
         Assert.True(Engine.RunUntil(() => pins.Any(d => d.m_name.StartsWith("Wolf Lv 1") && d.m_icon != null), 30f, true));
+        // Our own refresh moves the server's pin rather than adding a second one.
+        Engine.RunUntil(() => false, 3f, true);
+        Assert.Equal(1, pins.Count(d => d.m_name.StartsWith("Wolf") && d.m_icon != null));
     }
 
     [Fact]

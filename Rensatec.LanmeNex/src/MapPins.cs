@@ -54,9 +54,9 @@ namespace Rensatec.LanmeNex
                     float best = float.MaxValue;
                     foreach (Minimap.PinData d in pins)
                     {
-                        // The name alone or with the status suffix that labels carry after it, such
-                        // as " (following)"; a longer name that merely starts with it is another pet's.
-                        if (d == null || used.Contains(d) || d.m_name == null || (d.m_name != nm && !d.m_name.StartsWith(nm + " (", StringComparison.Ordinal))) { continue; }
+                        // The name alone, or with the server's level (" Lv 1") or a status suffix such
+                        // as " (following)" after it; a longer name that merely starts with it is another pet's.
+                        if (d == null || used.Contains(d) || d.m_name == null || (d.m_name != nm && !d.m_name.StartsWith(nm + " (", StringComparison.Ordinal) && !d.m_name.StartsWith(nm + " Lv ", StringComparison.Ordinal))) { continue; }
                         float dist = Vector3.Distance(d.m_pos, at);
                         if (dist < best) { best = dist; mine = d; }
                     }
